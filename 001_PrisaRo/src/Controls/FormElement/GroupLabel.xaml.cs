@@ -1,0 +1,10 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+namespace PrisaRo.Controls {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class GroupLabel : Label {
+        public GroupLabel() {
+            InitializeComponent();
+        }
+    }
+}

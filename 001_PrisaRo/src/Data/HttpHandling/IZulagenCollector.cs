@@ -1,0 +1,7 @@
+namespace PrisaRo.Models
+{
+    public interface IZulagenCollector
+    {
+        void ZulagenCollectionChanged();
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrisaRo.Data.RestClient
+{
+    public interface IFileSaver
+    {
+        void SaveFile(string internalPath, string filename);
+    }
+}

@@ -1,0 +1,8 @@
+namespace PrisaRo.Dependencies
+{
+    public interface IAppVersion
+    {
+        string GetAppVersion();
+        string GetAppBuild();
+    }
+}

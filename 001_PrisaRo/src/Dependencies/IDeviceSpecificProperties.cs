@@ -1,0 +1,8 @@
+namespace PrisaRo.Dependencies
+{
+    public interface IDeviceSpecificProperties
+    {
+        double GetTopDeadScreenSpace();
+        double GetBottomDeadScreenSpace();
+    }
+}

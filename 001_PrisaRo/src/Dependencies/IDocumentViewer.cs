@@ -1,0 +1,7 @@
+namespace PrisaRo.Dependencies
+{
+    public interface IDocumentViewer
+    {
+        string ShowDocumentFile(string localDirectoryPath, string filename, string mimeType);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrisaRo.Dependencies
+{
+    public interface IMapsLauncher
+    {
+        string LaunchMaps(string location);
+    }
+}

@@ -1,0 +1,8 @@
+namespace PrisaRo.Dependencies
+{
+    public interface IPhotoCollectorDelegate
+    {
+        void CollectionChangedBeforePop();
+        void CollectionChangedAfterPop();
+    }
+}

@@ -1,0 +1,9 @@
+using PrisaRo.Themes;
+
+namespace PrisaRo.Dependencies
+{
+    public interface IThemeChanger
+    {
+        void SetTheme(ThemeMode themeMode);
+    }
+}

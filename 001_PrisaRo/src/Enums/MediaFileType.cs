@@ -1,0 +1,8 @@
+namespace PrisaRo.Enums
+{
+    public enum MediaFileType
+    {
+        Image,
+        Video
+    }
+}

@@ -1,0 +1,7 @@
+namespace LoginAutofill
+{
+    public interface ICrossAutofillManager
+    {
+        void Commit();
+    }
+}

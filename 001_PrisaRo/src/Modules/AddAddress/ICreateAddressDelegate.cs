@@ -1,0 +1,9 @@
+using PrisaRo.Data;
+
+namespace PrisaRo.Modules.AddAddress
+{
+    public interface ICreateAddressDelegate
+    {
+        void CreateAddress(Adresse adresse);
+    }
+}

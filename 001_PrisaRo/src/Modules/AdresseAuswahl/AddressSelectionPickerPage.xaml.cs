@@ -1,0 +1,25 @@
+using PrisaRo.Data;
+using LabelMobile.Log;
+using PrisaRo.Modules.ModuleTemplate;
+using System;
+using System.Collections.Generic;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrisaRo.Modules.AdresseAuswahl
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class AddressSelectionPickerPage : ModulePage
+    {
+        public AddressSelectionPickerPage(string previousPageTitle, List<Adresse> adresses, Action<Adresse> confirmAction, string pageTitle = "Adresswahl")
+        {
+            InitializeComponent();
+
+            #region ViewModel
+
+            BindingContext = new AddressSelectionPickerViewModel(previousPageTitle, adresses, confirmAction, pageTitle);
+
+            #endregion
+        }
+    }
+}

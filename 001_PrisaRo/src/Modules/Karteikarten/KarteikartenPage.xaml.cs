@@ -1,0 +1,26 @@
+using PrisaRo.Controls;
+using PrisaRo.Data;
+using PrisaRo.Models;
+using PrisaRo.Modules.ModuleTemplate;
+using LabelMobile.UserRoles;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrisaRo.Modules.Karteikarten
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class KarteikartenPage : ModulePage
+	{
+		public KarteikartenPage(KarteikartenModel karteikartenModel)
+		{
+			KarteikartenViewModel vm = new KarteikartenViewModel(karteikartenModel);
+			BindingContext = vm;
+			InitializeComponent();
+		}
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+		}
+	}
+}

@@ -1,0 +1,39 @@
+using PrisaRo.Data;
+using PrisaRo.Helper;
+using PrisaRo.Models.Feature;
+using PrisaRo.Modules.Auftrag.AuftragDetails;
+using PrisaRo.Modules.Kontaktpersonen;
+using PrisaRo.Modules.ModuleTemplate;
+using PrisaRo.UI;
+using System.Windows.Input;
+using Xamarin.Forms;
+
+namespace PrisaRo.Modules.Karteikarten
+{
+    public class KarteikartenViewModel : ModulePageViewModel
+    {
+        public KarteikartenModel KarteikartenModel { get; protected set; }
+        public ICommand ShowKarteikarteEditCommand { get; protected set; }
+
+        public bool IsEditingAllowed { get; } = CustomFeatures.ChangeKarteikarte.IsSet();
+
+        public KarteikartenViewModel(KarteikartenModel karteikartenModel) : base(karteikartenModel)
+        {
+
+            KarteikartenModel = karteikartenModel;
+
+            ShowKarteikarteEditCommand = new Command(ShowKarteikarteEdit);
+        }
+
+        public override bool IsHomebuttonVisible()
+        {
+            return true;
+        }
+
+        async void ShowKarteikarteEdit()
+        {
+            var updateParams = new KarteikartenModel.KarteikarteParameters { ShowEditPage = true };
+            await UpdateModel(updateParams);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using PrisaRo.Data;
+
+namespace PrisaRo.Modules.Kundendienst.LeistungDetails
+{
+    public interface ILeistungDelegate
+    {
+        void LeistungFertig(Leistung leistung);
+    }
+}

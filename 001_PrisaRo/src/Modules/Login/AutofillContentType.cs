@@ -1,0 +1,9 @@
+namespace PrisaRo.Modules.Login
+{
+    public enum AutofillContentType
+    {
+        None,
+        UsernameAsNumber,
+        Password
+    }
+}

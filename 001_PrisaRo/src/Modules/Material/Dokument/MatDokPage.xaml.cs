@@ -1,0 +1,18 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrisaRo.Modules.Material.Dokument
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MatDokPage : ModuleTemplate.ModulePage
+    {
+        public MatDokViewModel ViewModel { get; private set; }
+        public MatDokPage(string previousPageTitle, int projektLabelId, int kdLabelId, int aufgabeId, int sonstigesDokumentId)
+        {
+            ViewModel = new MatDokViewModel(previousPageTitle, projektLabelId, kdLabelId, aufgabeId, sonstigesDokumentId);
+            BindingContext = ViewModel;
+            InitializeComponent();
+            NativeBackAllowed = false;
+        }
+    }
+}

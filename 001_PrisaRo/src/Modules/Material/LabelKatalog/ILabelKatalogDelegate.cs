@@ -1,0 +1,7 @@
+namespace PrisaRo.Modules.Material.LabelKatalog
+{
+    public interface ILabelKatalogDelegate
+    {
+        void OnArtikelSelected(LabelKatalogItem artikel);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace PrisaRo.Modules.QrCode
+{
+    public interface IQrCodeDelegate
+    {
+        bool IsLoading { get; set; }
+        void SetContent(string qrCodeString, List<QrTextRow> textRows);
+    }
+}

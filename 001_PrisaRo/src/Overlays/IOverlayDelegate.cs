@@ -1,0 +1,7 @@
+namespace PrisaRo.Overlays
+{
+    public interface IOverlayDelegate
+    {
+        void OnOverlayClosed();
+    }
+}

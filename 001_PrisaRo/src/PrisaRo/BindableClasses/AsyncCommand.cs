@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using System.Windows.Input;
+
+namespace PrisaRo
+{
+    public interface IAsyncCommand : ICommand
+    {
+        Task ExecuteAsync(object parameter);
+    }
+}

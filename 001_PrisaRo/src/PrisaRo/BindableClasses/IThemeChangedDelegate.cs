@@ -1,0 +1,7 @@
+namespace PrisaRo
+{
+    public interface IThemeChangedDelegate
+    {
+        void OnThemeChanged();
+    }
+}

@@ -1,0 +1,15 @@
+using Xamarin.Forms.Xaml;
+using Xamarin.Forms;
+
+namespace PrisaRo.Controls {
+
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class WhitePicker : Picker
+    {
+        public WhitePicker() {
+            InitializeComponent();
+        }
+
+    }
+
+}

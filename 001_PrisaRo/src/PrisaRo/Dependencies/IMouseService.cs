@@ -1,0 +1,8 @@
+namespace PrisaRo.Interfaces
+{
+    public interface IMouseService
+    {
+        bool IsLeftMouseButtonReleased();
+        void SetIsLeftMouseButtonReleasedToFalse();
+    }
+}

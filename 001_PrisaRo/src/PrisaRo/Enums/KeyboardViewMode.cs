@@ -1,0 +1,8 @@
+namespace PrisaRo.Enums
+{
+    public enum KeyboardViewMode
+    {
+        Resize,
+        Overlay
+    }
+}

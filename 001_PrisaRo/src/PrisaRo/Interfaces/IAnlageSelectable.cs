@@ -1,0 +1,9 @@
+using PrisaRo.Data;
+
+namespace PrisaRo.Interfaces
+{
+    public interface IAnlageSelectable
+    {
+        void SelectAnlage(Anlage anlage);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrisaRo.Interfaces
+{
+    public interface ILabelObject
+    {
+        int LabelId { get; set; }
+    }
+}

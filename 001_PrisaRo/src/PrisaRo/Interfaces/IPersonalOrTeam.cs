@@ -1,0 +1,7 @@
+namespace PrisaRo.Interfaces
+{
+    public interface IPersonalOrTeam : ILabelObject
+    {
+        string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrisaRo
+{
+	public class LockHelper<T>
+	{
+        public T value;
+	}
+}

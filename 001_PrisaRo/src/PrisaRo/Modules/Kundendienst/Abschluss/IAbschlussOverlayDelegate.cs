@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace PrisaRo.Modules.Kundendienst.Abschluss
+{
+    public interface IAbschlussOverlayDelegate
+    {
+        Task Pop();
+    }
+}

@@ -1,0 +1,7 @@
+namespace PrisaRo.Selectables
+{
+    public interface ICopyable<T>
+    {
+        ICopyable<T> Copy();
+    }
+}

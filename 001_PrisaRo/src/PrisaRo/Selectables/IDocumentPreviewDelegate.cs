@@ -1,0 +1,7 @@
+namespace PrisaRo.Selectables
+{
+    public interface IDocumentPreviewDelegate
+    {
+        void OnDocumentPreviewDisappear();
+    }
+}

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace PrisaRo.Controls
+{
+   [XamlCompilation(XamlCompilationOptions.Compile)]
+   public partial class ArrowTile : ImageTile
+   {
+      public ArrowTile()
+      {
+         InitializeComponent();
+      }
+   }
+}

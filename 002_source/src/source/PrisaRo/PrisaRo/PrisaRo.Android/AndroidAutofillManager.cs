@@ -1,0 +1,21 @@
+using Android.App;
+using Android.Views.Autofill;
+using Java.Lang;
+using Xamarin.Forms;
+using Application = Android.App.Application;
+
+
+namespace LoginAutofill.Droid
+{
+    public class AndroidAutofillManager : ICrossAutofillManager
+    {
+        public void Commit()
+        {
+            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            {
+                var autofillManager = (AutofillManager)Application.Context.GetSystemService(Class.FromType(typeof(AutofillManager)));
+                autofillManager.Commit();
+            }
+        }
+    }
+}

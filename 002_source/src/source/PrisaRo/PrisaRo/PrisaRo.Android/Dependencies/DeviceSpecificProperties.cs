@@ -1,0 +1,18 @@
+using Android.Content.Res;
+using PrisaRo.Dependencies;
+
+namespace PrisaRo.Droid
+{
+    public class DeviceSpecificProperties : IDeviceSpecificProperties
+    {
+        public double GetTopDeadScreenSpace()
+        {
+            return 0.0;
+        }
+
+        public double GetBottomDeadScreenSpace()
+        {
+            return 0.0;
+        }
+    }
+}

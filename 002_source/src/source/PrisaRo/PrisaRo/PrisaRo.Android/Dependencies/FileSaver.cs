@@ -1,0 +1,24 @@
+using System;
+using Java.IO;
+using PrisaRo.Data.RestClient;
+using Android.OS;
+using Xamarin.Forms;
+
+
+namespace PrisaRo.Droid
+{
+    public class FileSaver : IFileSaver
+    {
+        public void SaveFile(string internalPath, string filename)
+        {
+            var sourceFilepath = System.IO.Path.Combine(internalPath, filename);
+            var bytes = System.IO.File.ReadAllBytes(sourceFilepath);
+
+            var destFilepath =
+                System.IO.Path.Combine(Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath,
+                                                                                                filename);
+
+            System.IO.File.WriteAllBytes(destFilepath, bytes);
+        }
+    }
+}
