@@ -14,7 +14,6 @@ using PrisaRo.Modules.Projekte;
 using PrisaRo.Modules.Spielwiese;
 using PrisaRo.Modules.Stempeluhr;
 using PrisaRo.Overlays;
-using PrisaRo.Resources;
 using Microsoft.EntityFrameworkCore;
 using Plugin.Media.Abstractions;
 using System;

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Resources;
 
 namespace PrisaRo.Modules.ProjektAdressen
 {

@@ -1,27 +1,18 @@
 using AppCenter = Microsoft.AppCenter.AppCenter;
 using Microsoft.AppCenter.Crashes;
-using LabelMobile.Shared;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PrisaRo.Data;
 using ZXing.Net.Mobile.Forms;
 using Xamarin.Essentials;
-using Plugin.Permissions;
-using Plugin.Permissions.Abstractions;
 using Xamarin.Forms.PlatformConfiguration;
 
 namespace PrisaRo.Modules.Checkliste
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class AnsichtListe : ContentView
 	{
 	
-
-		public AnsichtListe ()
-		{
-		
-		}
 
 		private DataTemplate CreateCheckTemplate ()
 		{

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using Xamarin.Forms.Internals;
-using LabelMobile.EntityFramework;
-using LabelMobile.Pages;
 
 namespace PrisaRo.Models
 {
@@ -158,7 +156,7 @@ namespace PrisaRo.Models
                     {
                         kdCheckItems = new ItemObservableCollection<Data.KDCheck>(
                         db.Checklisten
-                            .Where(c => c.KdAuftragId == (auftrag?.LabelId ?? 0) && c.Art == Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
+                            .Where(c => c.KdAuftragId == (auftrag == null ? 0 : auftrag.LabelId) && c.Art == Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
                             .OrderBy(c => c.Reihenfolge)
                             );
                     }
@@ -166,7 +164,7 @@ namespace PrisaRo.Models
                     {
                         kdCheckItems = new ItemObservableCollection<Data.KDCheck>(
                         db.Checklisten
-                            .Where(c => c.KdAuftragId == (auftrag?.LabelId ?? 0) && c.Art != Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
+                            .Where(c => c.KdAuftragId == (auftrag == null ? 0 : auftrag.LabelId) && c.Art != Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
                             .OrderBy(c => c.Reihenfolge)
                             );
                     }
@@ -230,7 +228,7 @@ namespace PrisaRo.Models
                     {
                         kdCheckItems = new ItemObservableCollection<Data.KDCheck>(
                         db.Checklisten
-                            .Where(c => c.KdAuftragId == (auftrag?.LabelId ?? 0) && c.AnlageId == (anlage?.LabelId ?? 0) && c.Art == Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
+                            .Where(c => c.KdAuftragId == (auftrag == null ? 0 : auftrag.LabelId) && c.AnlageId == (anlage == null ? 0 : anlage.LabelId) && c.Art == Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
                             .OrderBy(c => c.Reihenfolge)
                             );
                     }
@@ -238,7 +236,7 @@ namespace PrisaRo.Models
                     {
                         kdCheckItems = new ItemObservableCollection<Data.KDCheck>(
                         db.Checklisten
-                            .Where(c => c.KdAuftragId == (auftrag?.LabelId ?? 0) && c.AnlageId == (anlage?.LabelId ?? 0) && c.Art != Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
+                            .Where(c => c.KdAuftragId == (auftrag == null ? 0 : auftrag.LabelId) && c.AnlageId == (anlage == null ? 0 : anlage.LabelId) && c.Art != Data.KDCheck.ChecklisteArt.KDABSCHLUSS)
                             .OrderBy(c => c.Reihenfolge)
                             );
                     }

@@ -94,8 +94,8 @@ namespace PrisaRo.Models
 
         public static bool ReadFeaturesFromResponse(XmlDocument responseXml, bool allowEmptyGlobalFeatures = true)
         {
-            var features = responseXml.SelectSingleNode("prisaro/content/features/featurestrings/benutzer").InnerText;
-            var featuresGlobal = responseXml.SelectSingleNode("prisaro/content/features/featurestrings/global").InnerText;
+            var features = responseXml.SelectSingleNode("labelmobile/content/features/featurestrings/benutzer").InnerText;
+            var featuresGlobal = responseXml.SelectSingleNode("labelmobile/content/features/featurestrings/global").InnerText;
             if (!allowEmptyGlobalFeatures)
             {
                 if (featuresGlobal == "" || featuresGlobal.IndexOf('1') == -1)
@@ -112,7 +112,7 @@ namespace PrisaRo.Models
             Einstellung.Schreiben(Einstellung.Keys.Features, Features);
             Einstellung.Schreiben(Einstellung.Keys.FeaturesGlobal, FeaturesGlobal);
 
-            var paketNode = responseXml.SelectSingleNode("prisaro/content/paket");
+            var paketNode = responseXml.SelectSingleNode("labelmobile/content/paket");
             if (paketNode != null)
             {
                 var paket = paketNode.InnerText;
@@ -121,7 +121,7 @@ namespace PrisaRo.Models
                 DependencyService.Get<IPreferences>().SetStringForKey(paket, "Paket");
             }
 
-            var stempeluhrNode = responseXml.SelectSingleNode("prisaro/content/stempeluhr");
+            var stempeluhrNode = responseXml.SelectSingleNode("labelmobile/content/stempeluhr");
             if (stempeluhrNode != null)
             {
                 var stempeluhr = stempeluhrNode.InnerText;

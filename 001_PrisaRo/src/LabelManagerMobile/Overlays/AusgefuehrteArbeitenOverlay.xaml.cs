@@ -4,7 +4,7 @@ using PrisaRo.Controls;
 using PrisaRo.Converters;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using static PrisaRo.Models.OpenAI;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -46,7 +46,7 @@ namespace PrisaRo.Modules.TerminDetails
             {
                 return new Command(() =>
                 {
-                    DatePicker.Show(TerminDetailsModel.Termin.Datum,
+                    Overlays.DatePicker.Show(TerminDetailsModel.Termin.Datum,
                         result =>
                         {
                             TerminDetailsModel.Termin.Datum = result;
@@ -175,7 +175,7 @@ namespace PrisaRo.Modules.TerminDetails
             await base.UpdateModel(uparam,
                 async () =>
                 {
-                    await ModulePage.PopAsync(numberPagesToPop: 1, updateModel: false);
+                    await ModulePage.PopAsync(count: 1);
 
                     var uparam_kal = new KalenderModel.KalenderUpdateParameters();
                     await UpdateModel(KalenderModel, uparam_kal);
@@ -246,7 +246,7 @@ namespace PrisaRo.Modules.TerminDetails
             await base.UpdateModel(uparam,
                 async () =>
                 {
-                    await ModulePage.PopAsync(numberPagesToPop: 1, updateModel: false);
+                    await ModulePage.PopAsync(count: 1);
 
                     var uparam_kal = new KalenderModel.KalenderUpdateParameters();
                     await UpdateModel(KalenderModel, uparam_kal);
@@ -283,7 +283,7 @@ namespace PrisaRo.Modules.TerminDetails
                 {
                     Personal = (Personal)result;
                 },
-                closedCallback: null,
+                cancelAction: null,
                 title: "Mitarbeiter wählen");
         }
     };

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System;
 using System.Globalization;
 using System.Xml;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 
 namespace PrisaRo.Modules.Material.Vorlage
 {

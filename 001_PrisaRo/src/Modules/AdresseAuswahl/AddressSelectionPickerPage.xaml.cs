@@ -1,5 +1,4 @@
 using PrisaRo.Data;
-using LabelMobile.Log;
 using PrisaRo.Modules.ModuleTemplate;
 using System;
 using System.Collections.Generic;

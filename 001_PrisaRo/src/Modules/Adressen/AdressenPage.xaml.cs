@@ -7,9 +7,7 @@ using Xamarin.Forms.Xaml;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Overlays;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.EditAdresse;
 using PrisaRo.Modules.AdresseDetails;
-using Microsoft.EntityFrameworkCore.Internal;
 
 namespace PrisaRo.Modules.Adressen
 {

@@ -3,12 +3,11 @@ using System.Windows.Input;
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using Xamarin.Forms;
 using System.Collections.ObjectModel;
 using PrisaRo.Models;
 using PrisaRo.Modules.AdresseDetails;
-using PrisaRo.Modules.Ordner.OrdnerBarcode;
 
 namespace PrisaRo.Modules.Adressen
 {

@@ -2,7 +2,7 @@ using PrisaRo.Data.FileSystem;
 using PrisaRo.Enums;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.CombinedGallery;
 using PrisaRo.Modules.CombinedGallery.Settings;
 using PrisaRo.Modules.Dokumente;
@@ -563,7 +563,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
                         if (_BaseModel is DokumenteModel)
                         {
                             var param = new DokumenteModel.DokumenteParameters();
-                            await UpdateModel(_BaseModel, param, loadInBackground: true);
+                            await UpdateModel(_BaseModel, param);
                         }
                     }
                 }
@@ -706,7 +706,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
 
                 int farbPickerValue = 0;
 
-                var aufgNode = Data.RequestHandler.Instance.ResponseXml.SelectSingleNode("prisaro/content/aufg");
+                var aufgNode = Data.RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/aufg");
                 if (aufgNode != null)
                 {
                     Aufgabe.LabelId = int.Parse(aufgNode.Attributes.GetNamedItem("id").InnerText);
@@ -866,7 +866,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
                     NotifyPropertyChanged(nameof(IsKalenderSwitchEnabled));
                 }
 
-                var taetigkeitenNode = Data.RequestHandler.Instance.ResponseXml.SelectNodes("prisaro/content/taetigkeiten/taetigkeit");
+                var taetigkeitenNode = Data.RequestHandler.Instance.ResponseXml.SelectNodes("labelmobile/content/taetigkeiten/taetigkeit");
                 if (taetigkeitenNode != null)
                 {
                     Taetigkeiten = new List<Taetigkeit>();
@@ -978,8 +978,8 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
 
             var requestXml = Data.RequestHandler.Instance.RequestXml;
 
-            requestXml.SelectSingleNode("prisaro").AppendChild(requestXml.CreateElement("apiv")).InnerXml = "2";
-            var dataNode = requestXml.SelectSingleNode("prisaro/data");
+            requestXml.SelectSingleNode("labelmobile").AppendChild(requestXml.CreateElement("apiv")).InnerXml = "2";
+            var dataNode = requestXml.SelectSingleNode("labelmobile/data");
 
             var persNode = requestXml.CreateElement("pers");
             if (Aufgabe.PersonalOrTeam is Data.Personal)
@@ -1019,7 +1019,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
 
             if (Aufgabe.LabelId == 0)
             {
-                Aufgabe.LabelId = int.Parse(Data.RequestHandler.Instance.ResponseXml.SelectSingleNode("prisaro/header/aufgabelfdnr").InnerText);
+                Aufgabe.LabelId = int.Parse(Data.RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/header/aufgabelfdnr").InnerText);
                 response = await Data.FileSystem.LocalFile.UpdateNewlyCreatedAufgabeImages(Aufgabe.LabelId, true, loader);
             }
             else

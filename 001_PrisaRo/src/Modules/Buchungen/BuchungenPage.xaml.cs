@@ -3,28 +3,14 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using PrisaRo.Controls;
 using PrisaRo.Data;
-using PrisaRo.Data.Stammdaten;
-using PrisaRo.Extensions;
-using PrisaRo.Modules.Auftrage;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Utils;
-using PrisaRo.Utils.Logic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Buchungen
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class BuchungenPage : ModulePage
 	{
-        [XmlIgnore, Bindable(false)]
-        public CollectionWrapper<Leistung> DataLeistung { get; set; } = new CollectionWrapper<Leistung>();
-
-        public BuchungenPage()
-		{
-			InitializeComponent();
-		}
-
         private DataTemplate CreateLeistungTemplate()
         {
             return new DataTemplate(() =>

@@ -3,17 +3,15 @@ using Xamarin.Forms.Xaml;
 
 
 using PrisaRo.Controls;
-using LabelMobile.Extensions;
 
 namespace PrisaRo.Modules.Checkliste
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AnsichtListe : ContentView
     {
         #region -----------------------------------------------------------------------------------------
         /* Data Template */
         #endregion -----------------------------------------------------------------------------------------
-        private static DataTemplate LoadDataTemplate()
+        private static DataTemplate LoadEingabeDataTemplate()
         {
             return new DataTemplate(() =>
             {

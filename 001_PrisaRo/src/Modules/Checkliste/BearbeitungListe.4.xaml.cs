@@ -1,22 +1,16 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using LabelMobile.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Shapes;
 using Xamarin.Forms.Xaml;
 using LabelButton = PrisaRo.Controls.Button;
+using ImageButton = PrisaRo.Controls.ImageButton;
 
 namespace PrisaRo.Modules.Checkliste
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BearbeitungListe : ContentView
     {
-        public BearbeitungListe()
-        {
-            InitializeComponent();
-        }
-
         private object FindStaticResource(string key)
         {
             if (Resources != null && Resources.TryGetValue(key, out var value))

@@ -14,7 +14,7 @@ namespace PrisaRo.Modules.Checkliste
     using PrisaRo.Modules.Karteikarten;
     using PrisaRo.Modules.KarteikarteEdit;
     using PrisaRo.Modules.Material;
-    using PrisaRo.Models.Feature;
+    using static PrisaRo.Models.Feature;
 
     public class ChecklisteViewModel : ModulePageViewModel
     {
@@ -276,7 +276,7 @@ namespace PrisaRo.Modules.Checkliste
                 // Die Position wird über die Id statt über die Referenz ermittelt,
                 // da die KDChecks inzwischen neu geladen worden sein können.
                 var position = Checkliste.GetKDCheckPosition(c => c.LabelId == checkItem.LabelId);
-                if (position.groupIndex < 0)
+                if (position.i1 < 0)
                 {
                     // Dieser Fall sollte eigentlich gar nicht eintreten! Wenn er trotzdem einmal
                     // geschehen ist, hier per OnlineLog doch einmal die relevanten Werte mitschneiden.
@@ -294,7 +294,7 @@ namespace PrisaRo.Modules.Checkliste
 
                 checkItem.Aktiv = !checkItem.Aktiv;
                 checkItem.Bearbeitet = true;
-                Checkliste.CheckItemGroups[position.groupIndex].ReportItemChange(checkItem);
+                Checkliste.CheckItemGroups[position.i1].ReportItemChange(checkItem);
                 checkItem.SaveToDb();
             }
         });
@@ -305,7 +305,7 @@ namespace PrisaRo.Modules.Checkliste
             {
                 // Hier gilt das gleich wie oben im anderen Command.
                 var position = Checkliste.GetKDCheckPosition(c => c.LabelId == checkItem.LabelId);
-                if (position.groupIndex < 0)
+                if (position.i1 < 0)
                 {
                     // Dieser Fall sollte eigentlich gar nicht eintreten! Wenn er trotzdem einmal
                     // geschehen ist, hier per OnlineLog doch einmal die relevanten Werte mitschneiden.
@@ -323,7 +323,7 @@ namespace PrisaRo.Modules.Checkliste
 
                 checkItem.OK = !checkItem.OK;
                 checkItem.Bearbeitet = true;
-                Checkliste.CheckItemGroups[position.groupIndex].ReportItemChange(checkItem);
+                Checkliste.CheckItemGroups[position.i1].ReportItemChange(checkItem);
                 checkItem.SaveToDb();
             }
         });
@@ -499,7 +499,7 @@ namespace PrisaRo.Modules.Checkliste
                 }
             }
 
-            var karteikarte = Karteikarte.FromDb(anlageLabelId);
+            var karteikarte = Models.Karteikarte.FromDb(anlageLabelId);
 
             var connected = DependencyService.Get<ConnectionStatus>().IsConnected();
             if (!connected && karteikarte.Eintraege.Count == 0)

@@ -2,12 +2,11 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Dokumente
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DokumentePage : ModuleTemplate.ModulePage
     {
-        private void LoadDataTemplate()
+        private Xamarin.Forms.DataTemplate LoadDataTemplate()
         {
-            DataTemplate = new Xamarin.Forms.DataTemplate(() =>
+            return new Xamarin.Forms.DataTemplate(() =>
             {
                 var dockTile = new Controls.ArrowTile();
                 dockTile.SetBinding(Controls.ImageTile.CommandProperty,

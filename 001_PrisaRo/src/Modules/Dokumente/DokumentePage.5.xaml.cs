@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Dokumente
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DokumentePage : ModulePage
     {
         /// <summary>

@@ -9,7 +9,6 @@ using PrisaRo.Data;
 using PrisaRo.Data.FileSystem;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Models;
-using PrisaRo.Models.LabelNavigation;
 using PrisaRo.Modules.Aufgaben;
 using PrisaRo.Modules.DokumentDetails;
 using PrisaRo.Modules.ModuleTemplate;

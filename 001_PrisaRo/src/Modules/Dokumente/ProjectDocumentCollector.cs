@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.Dokumente

@@ -123,7 +123,7 @@ namespace PrisaRo.Modules.Einstellungen
             get
             {
                 if (Mandanten == null) return false;
-                if (Models.Feature.Paket == Models.Feature.Pakete.Grund || Models.Feature.Paket == Models.Feature.Pakete.Unbekannt)
+                if (Models.Feature.Paket == Models.Feature.Pakete.Grund || Models.Feature.Paket == Models.Feature.Pakete.Undefiniert)
                 {
                     if (!LabelVersion.IsSolriraVersionRequirementFulfilled(5, 97, new DateTime(2022, 10, 06))) return false; // minor version 97 was released 06.10.2022
                 }

@@ -4,14 +4,16 @@ using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
 
 using Xamarin.Forms;
+using ScrollView = Xamarin.Forms.ScrollView;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.KDEdit
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KDEditPage : ModulePage
     {
+        private KDEditPage SearchTreeModulePage;
+
         private void InitializeComponent()
         {
             var nameScope = NameScope.GetNameScope(this) ?? new NameScope();

@@ -1,8 +1,6 @@
 using PrisaRo.Data;
-using PrisaRo.Helper;
 using PrisaRo.Modules.Karteikarten;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.UI;
 using System.Collections.Generic;
 using Xamarin.Forms;
 

@@ -2,7 +2,6 @@ using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.UserRoles;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

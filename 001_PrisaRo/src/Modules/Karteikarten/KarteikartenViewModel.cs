@@ -1,10 +1,6 @@
 using PrisaRo.Data;
-using PrisaRo.Helper;
-using PrisaRo.Models.Feature;
-using PrisaRo.Modules.Auftrag.AuftragDetails;
-using PrisaRo.Modules.Kontaktpersonen;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.UI;
 using System.Windows.Input;
 using Xamarin.Forms;
 

@@ -2,7 +2,6 @@ using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Enums;
-using PrisaRo.Helpers;
 using PrisaRo.Models;
 using PrisaRo.Modules.Lager.Scan;
 using PrisaRo.Modules.ModuleTemplate;

@@ -4,6 +4,7 @@ namespace PrisaRo.Modules.Login
     {
         None,
         UsernameAsNumber,
-        Password
+        Password,
+        Username = UsernameAsNumber // the name the Android head switches on
     }
 }

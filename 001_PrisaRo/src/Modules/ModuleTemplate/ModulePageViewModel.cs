@@ -7,12 +7,8 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
-using LabelMobile.Resources;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Selectables;
-using LabelMobile.Services.AI;
-using LabelMobile.Services.ApplicationLink;
-using LabelMobile.Services.Solrira;
 using Newtonsoft.Json.Linq;
 using Plugin.Media.Abstractions;
 using Xamarin.Forms;
@@ -190,7 +186,7 @@ namespace PrisaRo.Modules.ModuleTemplate
         {
             return await UpdateModel(model, updateParameter, onSuccessAsync, null);
         }
-        public async Task<bool> UpdateModel(BaseModel model, BaseModel.UpdateParameters updateParameter, Action onSuccess = null, bool forceUpdate = false)
+        public async Task<bool> UpdateModel(BaseModel model, BaseModel.UpdateParameters updateParameter, Action onSuccess, bool forceUpdate = false)
         {
             return await UpdateModel(model, updateParameter, null, onSuccess, forceUpdate);
         }
@@ -218,7 +214,7 @@ namespace PrisaRo.Modules.ModuleTemplate
         {
             return await UpdateModel(Model, null, null, onSuccess);
         }
-        protected virtual async Task<bool> UpdateModel(BaseModel model, BaseModel.UpdateParameters? updateParameter, Func<Task<bool>> onSuccessAsync = null, Action onSuccess = null, bool forceUpdate = false)
+        protected virtual async Task<bool> UpdateModel(BaseModel model, BaseModel.UpdateParameters? updateParameter, Func<Task<bool>> onSuccessAsync, Action onSuccess = null, bool forceUpdate = false)
         {
             if (IsLoadingSpinnerRunning && !forceUpdate)
             {

@@ -118,7 +118,7 @@ namespace PrisaRo.Modules.Projekte
                 }
 
                 // Response auf Projekte mappen
-                var responseNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("prisaro/content/projekte");
+                var responseNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/projekte");
                 if (responseNode == null)
                 {
                     NotifyAll();
@@ -150,7 +150,7 @@ namespace PrisaRo.Modules.Projekte
         }
         public void UpdateFromXmlResponse(XmlDocument responseXml)
         {
-            var projektNodes = responseXml.SelectNodes("prisaro/content/projekte/projekt");
+            var projektNodes = responseXml.SelectNodes("labelmobile/content/projekte/projekt");
             if (projektNodes == null) { NotifyAll(); return; }
 
             List<Personal> personalliste = Personal.GetPersonalliste();

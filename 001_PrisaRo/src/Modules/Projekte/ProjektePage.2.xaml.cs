@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Projekte
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProjektePage : ModulePage
     {
         private ViewCell CreateProjektCell()

@@ -3,7 +3,6 @@ using PrisaRo.Data.RestClient;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
-using PrisaRo.Tools;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -87,22 +86,22 @@ namespace PrisaRo.Modules.QrCode
                     if (AbholIdentData.BestellNr > 0)
                     {
                         // Nachfrage, Popup anzeigen
-                        Popup.Show("Falls keine Bestellung abgeholt wurde, wird das gerade erzeugte Bestelldokument in Solrira wieder storniert.", "Wurde eine Bestellung abgeholt?", okBtnTitle: "Ja", okBtnClicked: async () =>
+                        Popup.Show("Falls keine Bestellung abgeholt wurde, wird das gerade erzeugte Bestelldokument in Solrira wieder storniert.", "Wurde eine Bestellung abgeholt?", confirmText: "Ja", confirmTask: async () =>
                         {
                             // Bestaetigen in Solrira
                             Task.Run(() => AbholIdentData.AbholIdentConfirm(true)); // eigener Thread
                             // Navigation
-                            await ModulePage.PopAsync(options: 2);
-                        }, cancelBtnTitle: "Nein",
-                        cancelBtnClicked: async () =>
+                            await ModulePage.PopAsync(count: 2);
+                        }, cancelText: "Nein",
+                        cancelAction: async () =>
                         {
                             // Stornieren in Solrira, falls dort eine Bestellung angelegt wurde
                             Task.Run(() => AbholIdentData.AbholIdentConfirm(false)); // eigener Thread
                             // Navigation
-                            await ModulePage.PopAsync(options: 2);
+                            await ModulePage.PopAsync(count: 2);
                         });
                     }
-                    else await ModulePage.PopAsync(options: 2);
+                    else await ModulePage.PopAsync(count: 2);
                 });
             }
         }
@@ -153,10 +152,10 @@ namespace PrisaRo.Modules.QrCode
                 if (!string.IsNullOrEmpty(errorMessage)) Tools.RunOnMainThread(() =>
                 {
                     Popup.Show("Beim Erzeugen der Abhol-Ident-Daten ist ein Fehler aufgetreten:" + System.Environment.NewLine + errorMessage, "",
-                    okBtnTitle: "Ok",
-                    okBtnClicked: async () =>
+                    confirmText: "Ok",
+                    confirmTask: async () =>
                     {
-                        await ModulePage.PopAsync(options: 1);
+                        await ModulePage.PopAsync(count: 1);
                     });
                 });
             });

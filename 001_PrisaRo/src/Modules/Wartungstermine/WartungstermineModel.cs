@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PrisaRo.Data;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Essentials;

@@ -1,7 +1,6 @@
 using PrisaRo.Controls;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

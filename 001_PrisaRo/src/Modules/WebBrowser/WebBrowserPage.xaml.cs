@@ -1,5 +1,4 @@
 using PrisaRo.Controls;
-using LabelMobile.Extensions;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;

@@ -1,10 +1,5 @@
 using System.Windows.Input;
-using LabelMobile.DataAccess;
-using LabelMobile.Extensions;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Sidebar;
-using LabelMobile.Services;
-using LabelMobile.Utility;
 using PrisaRo;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;

@@ -2,12 +2,12 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml;
 using System.Threading.Tasks;
-using PrisaRo.Services;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Data;
 using PrisaRo.Data.Database;
 using PrisaRo.Models;
 using Personal = PrisaRo.Data.Personal;
+using Stundenart = PrisaRo.Data.Stundenart;
 
 
 namespace PrisaRo.Modules.ModuleSelection
@@ -57,91 +57,91 @@ namespace PrisaRo.Modules.ModuleSelection
             {
                 Feature.ReadFeaturesFromResponse(responseXml, true);
 
-                XmlNode instellung = responseXml.SelectSingleNode("prisaro/content/AufgabeEmailSenden");
+                XmlNode instellung = responseXml.SelectSingleNode("labelmobile/content/AufgabeEmailSenden");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.AufgabeEmailSenden, instellung.InnerText);
                 
-                XmlNode setting = responseXml.SelectSingleNode("prisaro/content/AufgabeEmailSendenTeam");
+                XmlNode setting = responseXml.SelectSingleNode("labelmobile/content/AufgabeEmailSendenTeam");
                 if (setting != null)
                     Einstellung.Schreiben(Einstellung.Keys.AufgabeTeamEmailSenden, setting.InnerText);
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/AufgabeKeineEigeneEmailSenden");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/AufgabeKeineEigeneEmailSenden");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.AufgabeKeineEigeneEmailSenden, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/AwZeit");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/AwZeit");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.ArbeitswertInMinuten, instellung.InnerText);
 
                 LabelVersion.ReadLabelVersionInformationFromXmlResponse(
-                    responseXml.SelectSingleNode("prisaro/content/solriraversion"), 
-                    responseXml.SelectSingleNode("prisaro/content/solriradatum"));
-                instellung = responseXml.SelectSingleNode("prisaro/content/anzahlgeraete");
+                    responseXml.SelectSingleNode("labelmobile/content/solriraversion"), 
+                    responseXml.SelectSingleNode("labelmobile/content/solriradatum"));
+                instellung = responseXml.SelectSingleNode("labelmobile/content/anzahlgeraete");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.NumberLoggedInDevices, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/buchungenmonate");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/buchungenmonate");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.Buchungenmonate, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/UnterschriftHinweis");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/UnterschriftHinweis");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.UnterschriftHinweis, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/Fotodokumentation");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/Fotodokumentation");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.Fotodokumentationspflicht, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/tage_rueckwirkend");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_rueckwirkend");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.TageRueckwirkend, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/maximal_bis_monatsanfang");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/maximal_bis_monatsanfang");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.MaximalBisMonatsanfang, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/editieren_zulassen");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/editieren_zulassen");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.EditierenZulassen, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/tage_im_voraus");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_im_voraus");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.TageImVoraus, instellung.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/zwpruefung");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/zwpruefung");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.ZwPruefung, instellung.InnerText);
 
-                setting = responseXml.SelectSingleNode("prisaro/content/MaterialSofortVerbaut");
+                setting = responseXml.SelectSingleNode("labelmobile/content/MaterialSofortVerbaut");
                 if (setting != null)
                     Einstellung.Schreiben(Einstellung.Keys.MaterialSofortVerbaut, setting.InnerText);
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/KeinMaterialMitMenge0");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/KeinMaterialMitMenge0");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.KeinMaterialMitMenge0, instellung.InnerText);
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/checkkorr");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/checkkorr");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.CheckKorrText, instellung.InnerText);
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/AbholidentKeineBestAnlegen");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/AbholidentKeineBestAnlegen");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.AbholidentKeineBestellungAnlegen, instellung.InnerText);
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/Marketingnummer");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/Marketingnummer");
                 if (instellung != null && int.TryParse(instellung.InnerText, out int marketingnummer) && marketingnummer >= 0)
                     Einstellung.Schreiben(Einstellung.Keys.KdMarketingschluesselNummer, marketingnummer.ToString());
 
-                instellung = responseXml.SelectSingleNode("prisaro/content/KmAusZeitwirtschaft");
+                instellung = responseXml.SelectSingleNode("labelmobile/content/KmAusZeitwirtschaft");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaft, instellung.InnerText);
 
                 instellung = 
-                    responseXml.SelectSingleNode("prisaro/content/KmAusZeitwirtschaft_NurWennKMInAnlOdAdr");
+                    responseXml.SelectSingleNode("labelmobile/content/KmAusZeitwirtschaft_NurWennKMInAnlOdAdr");
                 if (instellung != null)
                     Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaftNurWennKmInAnlOdAdr, instellung.InnerText);
 
-                XmlNodeList monteurNodes = responseXml.SelectNodes("prisaro/content/personal/pers");
+                XmlNodeList monteurNodes = responseXml.SelectNodes("labelmobile/content/personal/pers");
                 if (monteurNodes != null && monteurNodes.Count > 0)
                 {
                     // mark all entries in database as deleted
@@ -199,7 +199,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 db.Mandanten.RemoveRange(db.Mandanten);
                 db.SaveChanges();
 
-                XmlNodeList teamNodes = responseXml.SelectNodes("prisaro/content/aufgabenteams/team");
+                XmlNodeList teamNodes = responseXml.SelectNodes("labelmobile/content/aufgabenteams/team");
                 if (teamNodes != null && teamNodes.Count > 0)
                 {
                     var items = new List<Team>();
@@ -222,7 +222,7 @@ namespace PrisaRo.Modules.ModuleSelection
                     db.SaveChanges();
                 }
 
-                XmlNodeList nodes = responseXml.SelectNodes("prisaro/content/persteam/item");
+                XmlNodeList nodes = responseXml.SelectNodes("labelmobile/content/persteam/item");
                 if (nodes != null && nodes.Count > 0)
                 {
                     var items = new List<PersTeam>();
@@ -246,7 +246,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 }
                 
 
-                XmlNodeList itemNodes = responseXml.SelectNodes("prisaro/content/mandanten/mand");
+                XmlNodeList itemNodes = responseXml.SelectNodes("labelmobile/content/mandanten/mand");
                 if (itemNodes != null && itemNodes.Count > 0)
                 {
                     foreach (XmlNode node in itemNodes)
@@ -266,7 +266,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 db.Stundenarten.RemoveRange(db.Stundenarten);
                 db.SaveChanges();
 
-                XmlNodeList stundenartNodes = responseXml.SelectNodes("prisaro/content/stundenarten/stundenart");
+                XmlNodeList stundenartNodes = responseXml.SelectNodes("labelmobile/content/stundenarten/stundenart");
                 if (stundenartNodes != null && stundenartNodes.Count > 0)
                 {
                     foreach (XmlNode node in stundenartNodes)
@@ -306,7 +306,7 @@ namespace PrisaRo.Modules.ModuleSelection
                     db.SaveChanges();
                 }
 
-                XmlNodeList akNodes = responseXml.SelectNodes("prisaro/content/arbeitskategorien/arbeitskategorie");
+                XmlNodeList akNodes = responseXml.SelectNodes("labelmobile/content/arbeitskategorien/arbeitskategorie");
                 if (akNodes != null && akNodes.Count > 0)
                 {
                     db.Arbeitskategorien.ToList().ForEach(a => a.Aktiv = 0);
@@ -329,7 +329,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 }
 
                 XmlNodeList abNodes = 
-                    responseXml.SelectNodes("prisaro/content/arbeitsbereiche/arbeitsbereich");
+                    responseXml.SelectNodes("labelmobile/content/arbeitsbereiche/arbeitsbereich");
 
                 if (abNodes != null && abNodes.Count > 0)
                 {
@@ -356,7 +356,7 @@ namespace PrisaRo.Modules.ModuleSelection
                     db.SaveChanges();
                 }
 
-                XmlNodeList zwNodes = responseXml.SelectNodes("prisaro/content/zulagen/zulage");
+                XmlNodeList zwNodes = responseXml.SelectNodes("labelmobile/content/zulagen/zulage");
                 if (zwNodes != null && zwNodes.Count > 0)
                 {
                     db.Zulagen.ToList().ForEach(a => a.Aktiv = 0);
@@ -398,7 +398,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 }
 
                 XmlNodeList cnNodes =
-                    responseXml.SelectNodes("prisaro/content/abschlusscheckliste/checkeintraege/zeile");
+                    responseXml.SelectNodes("labelmobile/content/abschlusscheckliste/checkeintraege/zeile");
                 if (cnNodes != null)
                 {
                     db.Checklisten.RemoveRange(db.Checklisten.Where(c =>
@@ -437,7 +437,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 db.Checkcombonamen.RemoveRange(db.Checkcombonamen);
 
                 XmlNodeList comboNamen = 
-                    responseXml.SelectNodes("prisaro/content/checkcombonamen/combo");
+                    responseXml.SelectNodes("labelmobile/content/checkcombonamen/combo");
                 if (comboNamen != null && comboNamen.Count > 0)
                 {
                     foreach (XmlNode node in comboNamen)
@@ -458,7 +458,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 db.Checkcomboinhalte.RemoveRange(db.Checkcomboinhalte);
 
                 XmlNodeList comboInhalt =
-                    responseXml.SelectNodes("prisaro/content/checkcomboinhalte/inhalt");
+                    responseXml.SelectNodes("labelmobile/content/checkcomboinhalte/inhalt");
                 if (comboInhalt != null && comboInhalt.Count > 0)
                 {
                     foreach (XmlNode node in comboInhalt)
@@ -479,19 +479,19 @@ namespace PrisaRo.Modules.ModuleSelection
                 // Stempeluhr-Rückbuchzeiten
                 StampStatus.Current.StampValidation
                     .ImportStampPropertiesFromXml(
-                    responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/stempelzurueck"), 
-                    responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/stempelvoraus"),
-                    responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/stempel_max_arbeitszeit"),
-                    responseXml.SelectSingleNode("prisaro/content/zeitenbuchen/stempel_min_vor_beginn"));
+                    responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/stempelzurueck"), 
+                    responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/stempelvoraus"),
+                    responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/stempel_max_arbeitszeit"),
+                    responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/stempel_min_vor_beginn"));
 
                 var zeitmeldungNodes = Zeitmeldung.ImportZeitmeldungGraph(
-                    responseXml.SelectSingleNode("prisaro/content/zeitmeldungen"));
+                    responseXml.SelectSingleNode("labelmobile/content/zeitmeldungen"));
 
                 Zeitmeldung.ImportZeitmeldungenFromXml(
-                    responseXml.SelectSingleNode("prisaro/content/zeitstempel_meine_heute"), zeitmeldungNodes);
+                    responseXml.SelectSingleNode("labelmobile/content/zeitstempel_meine_heute"), zeitmeldungNodes);
 
                 XmlNodeList lmeNodes =
-                    responseXml.SelectNodes("prisaro/content/liefermengeneinheiten/lme");
+                    responseXml.SelectNodes("labelmobile/content/liefermengeneinheiten/lme");
                 if (lmeNodes != null && lmeNodes.Count > 0)
                 {
                     XmlNode lme = lmeNodes[0];
@@ -501,7 +501,7 @@ namespace PrisaRo.Modules.ModuleSelection
                     });
                 }
 
-                XmlNode mandantenNode = responseXml.SelectSingleNode("prisaro/content/mandanten");
+                XmlNode mandantenNode = responseXml.SelectSingleNode("labelmobile/content/mandanten");
                 if (mandantenNode != null)
                 {
                     int last = int.Parse(mandantenNode.Attributes.GetNamedItem("last").InnerText);
@@ -511,7 +511,7 @@ namespace PrisaRo.Modules.ModuleSelection
                     });
                 }
 
-                Personalzeit.ImportPersonalzeiten(responseXml.SelectNodes("prisaro/content/personalzeiten/zeit"));
+                Personalzeit.ImportPersonalzeiten(responseXml.SelectNodes("labelmobile/content/personalzeiten/zeit"));
 
                 bool hasProjektAuftragsarbeit = db.ZeitmeldungNodes.FirstOrDefault(
                     z => z.Meldungsart == StampType.ProjektAuftragsarbeit ||
@@ -521,26 +521,26 @@ namespace PrisaRo.Modules.ModuleSelection
                 Einstellung.Schreiben(Einstellung.Keys.StempeluhrAuftragsOderProjektArbeitMoeglich, 
                     hasProjektAuftragsarbeit ? "1" : "0");
 
-                Projekt.ImportLagerProjekteFromXml(responseXml.SelectSingleNode("prisaro/content/lagerorte"));
+                Projekt.ImportLagerProjekteFromXml(responseXml.SelectSingleNode("labelmobile/content/lagerorte"));
 
-                Projekt.ImportProjektlisteSettingsFromXml(responseXml.SelectSingleNode("prisaro/content/projektliste"));
-                KDAuftrProperties.ImportKdlisteSettingsFromXml(responseXml.SelectSingleNode("prisaro/content/kdliste"));
+                Projekt.ImportProjektlisteSettingsFromXml(responseXml.SelectSingleNode("labelmobile/content/projektliste"));
+                KDAuftrProperties.ImportKdlisteSettingsFromXml(responseXml.SelectSingleNode("labelmobile/content/kdliste"));
 
-                Prioritaet.SaveFromXml(responseXml.SelectSingleNode("prisaro/content/kdprioritaeten"));
-                KDStatus.SaveFromXml(responseXml.SelectSingleNode("prisaro/content/kdstatusarten"));
+                Prioritaet.SaveFromXml(responseXml.SelectSingleNode("labelmobile/content/kdprioritaeten"));
+                KDStatus.SaveFromXml(responseXml.SelectSingleNode("labelmobile/content/kdstatusarten"));
 
-                var kdzusatzfelderNodes = responseXml.SelectSingleNode("prisaro/content/kdzusatzfelder");
+                var kdzusatzfelderNodes = responseXml.SelectSingleNode("labelmobile/content/kdzusatzfelder");
                 if (kdzusatzfelderNodes != null)
                     KDZusatzfelder.SaveFromXml(kdzusatzfelderNodes);
 
-                var leistungzeitnode = responseXml.SelectSingleNode("prisaro/content/leistung_inrechnungzeit");
+                var leistungzeitnode = responseXml.SelectSingleNode("labelmobile/content/leistung_inrechnungzeit");
                 if (leistungzeitnode != null)
                     Einstellung.Schreiben(Einstellung.Keys.LeistungShowInRechnungZeit, leistungzeitnode.InnerText);
 
-                var fahrtstreckenode = responseXml.SelectSingleNode("prisaro/content/fahrtstrecke_erfassbar");
+                var fahrtstreckenode = responseXml.SelectSingleNode("labelmobile/content/fahrtstrecke_erfassbar");
                 if (fahrtstreckenode != null)
                     Einstellung.Schreiben(Einstellung.Keys.FahrtstreckeErfassbar, fahrtstreckenode.InnerText);
-                var kiVerfuegbarNode = responseXml.SelectSingleNode("prisaro/content/ki_aktiv");
+                var kiVerfuegbarNode = responseXml.SelectSingleNode("labelmobile/content/ki_aktiv");
                 if (kiVerfuegbarNode != null)
                 {
                     Einstellung.Schreiben(Einstellung.Keys.KIVerfuegbar, kiVerfuegbarNode.InnerText);
@@ -551,7 +551,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 }
                     
 
-                var kiBausteineVerfuegbarNode = responseXml.SelectSingleNode("prisaro/content/ki_bausteine");
+                var kiBausteineVerfuegbarNode = responseXml.SelectSingleNode("labelmobile/content/ki_bausteine");
                 if (kiBausteineVerfuegbarNode != null)
                 {
                     var bausteine = kiBausteineVerfuegbarNode.InnerText.Split(',').Select(v => Tools.Obj2Int(v)).ToList();
@@ -567,7 +567,7 @@ namespace PrisaRo.Modules.ModuleSelection
                 }
 
                 // LMOptionen
-                var lmoptionenNodes = responseXml.SelectNodes("prisaro/content/lmoptionen/lmoption");
+                var lmoptionenNodes = responseXml.SelectNodes("labelmobile/content/lmoptionen/lmoption");
                 if(lmoptionenNodes != null)
                 {
                     db.LMOptionen.RemoveRange(db.LMOptionen);

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PrisaRo.Controls;
-using LabelMobile.Views;
 using System.Globalization;
 using PrisaRo.Models;
 using System.Runtime.CompilerServices;

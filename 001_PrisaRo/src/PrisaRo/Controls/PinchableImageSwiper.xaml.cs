@@ -7,7 +7,6 @@ using PrisaRo;
 using PrisaRo.Dependencies;
 using FFImageLoading.Cache;
 using FFImageLoading.Forms;
-using FFImageLoading.Args;
 
 namespace PrisaRo.Controls
 {

@@ -1,10 +1,8 @@
-using LabelMobile.Utilities;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.IO;
 using System.Linq;
-using FFImageLoading.Extensions;
 
 namespace PrisaRo.Data
 {

@@ -63,7 +63,7 @@ namespace PrisaRo.Data {
       LocalFile file = Files[fileIndex];
 
       XmlDocument document = httpHandler.GetRequestXml(HttpHandler.Request.UploadFiles);
-      var data = document.SelectSingleNode("prisaro/data");
+      var data = document.SelectSingleNode("labelmobile/data");
 
       var photosNode = document.CreateElement("fotos");
       var filesNode = document.CreateElement("files");
@@ -104,6 +104,8 @@ namespace PrisaRo.Data {
       fileNode.AppendChild(document.CreateElement("kda")).InnerText = file.KdAuftragLabelId.ToString();
       fileNode.AppendChild(document.CreateElement("aufgabe")).InnerText = file.AufgabeLabelId.ToString();
       fileNode.AppendChild(document.CreateElement("buchung_arbeit")).InnerText = file.BuchungArbeitszeitLabelId.ToString();
+      fileNode.AppendChild(document.CreateElement("anlage")).InnerText = file.AnlageLabelId.ToString();
+      fileNode.AppendChild(document.CreateElement("adresse")).InnerText = file.AdresseLabelId.ToString();
       fileNode.AppendChild(document.CreateElement("bezeichnung")).InnerText = file.Title;
       fileNode.AppendChild(document.CreateElement("beschreibung")).InnerText = file.Description;
       if (isImage) {

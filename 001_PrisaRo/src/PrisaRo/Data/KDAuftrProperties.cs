@@ -1532,6 +1532,7 @@ namespace PrisaRo.Data
         }
 
         LMOption _LMOption;
+        [NotMapped]
         public LMOption LMOption
         {
             get

@@ -1,8 +1,6 @@
 using PrisaRo.Data.Database;
 using PrisaRo.Data.FileSystem;
-using PrisaRo.Data.Rest;
 using PrisaRo.Dependencies;
-using PrisaRo.Resources;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System;
@@ -276,7 +274,7 @@ namespace PrisaRo.Data
 
         private void MigrateDocuments()
         {
-            List<MatDokument> matDokumente = DbContext.MatDokumente.Where(d => d.LabelId == 0 && d.Quelle == (int)MatDokument.Quelldatei.PORTAL && d.ProjektId > 0 && d.KdAuftragId == 0).ToList();
+            List<MatDokument> matDokumente = DbContext.MatDokumente.Where(d => d.LabelId == 0 && d.Quelle == 1 && d.ProjektId > 0 && d.KdAuftragId == 0).ToList();
 
             if (matDokumente.Count == 0)
             {
@@ -506,7 +504,7 @@ namespace PrisaRo.Data
         private static int GetMigrationVersionBeforeCreateAndAdd()
         {
             string fromSetting = Einstellung.Lesen(Einstellung.Keys.LastMigrationVersionBeforeCreateAndAdd);
-            int fromPref = Preferences.Get("MigrationVersionBeforeCreateAndAdd", default);
+            int fromPref = Preferences.Get("MigrationVersionBeforeCreateAndAdd", 0);
 
             if(!string.IsNullOrEmpty(fromSetting) && int.TryParse(fromSetting, out int fromSettingInt))
             {
@@ -521,7 +519,7 @@ namespace PrisaRo.Data
         public static int GetMigrationVersionAfterCreateAndAdd()
         {
             string fromSetting = Einstellung.Lesen(Einstellung.Keys.LastMigrationVersion);
-            int fromPref = Preferences.Get("MigrationVersion", default);
+            int fromPref = Preferences.Get("MigrationVersion", 0);
 
             if (!string.IsNullOrEmpty(fromSetting) && int.TryParse(fromSetting, out int fromSettingInt))
             {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Xml;
-using Tools = PrisaRo.Data.Tools;
+using Tools = PrisaRo.Tools;
 
 namespace PrisaRo.Models
 {

@@ -1,65 +1,46 @@
-using PrisaRo.Data.Database;
-using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 
-namespace PrisaRo.Models
+namespace PrisaRo.Data.Database
 {
     public class Arbeitsbereich
     {
+        [NotMapped]
+        private Arbeitskategorie _ArbeitskategorieObject;
+
+        [Key]
+        public int Id { get; set; }
         public int LabelId { get; set; }
         public int Mandant { get; set; }
         public int Aktiv { get; set; }
         public int Reihenfolge { get; set; }
-        public Arbeitskategorie Arbeitskategorie { get; set; }
+        public int ArbeitskategorieLabelId { get; set; }
         public string Bereich { get; set; }
-        public Stundenart Stundenart { get; set; }
+        public int StundenartLabelId { get; set; }
+        public int ZulageLabelId { get; set; }
         public string Kuerzel { get; set; }
 
-        public static Arbeitsbereich FromDb(int labelId)
+        [NotMapped]
+        public Arbeitskategorie ArbeitskategorieObject
         {
-            // falls ein Fehler auftritt, kommt das letzte Objekt aus der Datenbank zurueck
-            var ret = new Arbeitsbereich();
-            ret.LabelId = labelId;
-
-            var db = Data.Database.Arbeitsbereich.GetFromDbByLabelId(labelId);
-            if (db != null)
+            get
             {
-                ret.Mandant = db.Mandant;
-                ret.Aktiv = db.Aktiv;
-                ret.Reihenfolge = db.Reihenfolge;
-                ret.Arbeitskategorie = Arbeitskategorie.FromDb(db.ArbeitskategorieLabelId);
-                ret.Bereich = db.Bereich;
-                ret.Stundenart = Stundenart.FromDb(db.StundenartLabelId);
+                if (_ArbeitskategorieObject == null || _ArbeitskategorieObject.LabelId != ArbeitskategorieLabelId)
+                    _ArbeitskategorieObject = Arbeitskategorie.GetFromDb(ArbeitskategorieLabelId);
+                return _ArbeitskategorieObject;
             }
-            return ret;
         }
 
-        public static Arbeitsbereich FromDb(Data.Database.Arbeitsbereich arbeitsbereichDb, List<Arbeitskategorie> arbeitskategorien = null)
+        [NotMapped]
+        public Stundenart Stundenart => Stundenart.GetFromDbByLabelId(StundenartLabelId);
+
+        public static Arbeitsbereich GetFromDbByLabelId(int labelId)
         {
-            var ret = new Arbeitsbereich
+            using (var db = new SqliteDB())
             {
-                LabelId = arbeitsbereichDb.LabelId,
-                Mandant = arbeitsbereichDb.Mandant,
-                Aktiv = arbeitsbereichDb.Aktiv,
-                Reihenfolge = arbeitsbereichDb.Reihenfolge,
-                Bereich = arbeitsbereichDb.Bereich,
-                Stundenart = Stundenart.FromDb(arbeitsbereichDb.StundenartLabelId),
-            };
-
-            if (arbeitskategorien != null)
-            {
-                ret.Arbeitskategorie = arbeitskategorien.FirstOrDefault(k => k.LabelId == arbeitsbereichDb.ArbeitskategorieLabelId);
-                if (ret.Arbeitskategorie == null)
-                {
-                    ret.Arbeitskategorie = new Arbeitskategorie();
-                }
+                return db.Arbeitsbereiche.FirstOrDefault(a => a.LabelId == labelId);
             }
-            else
-            {
-                ret.Arbeitskategorie = Arbeitskategorie.FromDb(arbeitsbereichDb.ArbeitskategorieLabelId);
-            }
-
-            return ret;
         }
     }
 }

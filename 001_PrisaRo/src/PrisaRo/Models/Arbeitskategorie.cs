@@ -1,41 +1,24 @@
-using PrisaRo.Data.Database;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
 
-namespace PrisaRo.Models
+namespace PrisaRo.Data.Database
 {
     public class Arbeitskategorie
     {
+        [Key]
+        public int Id { get; set; }
         public int LabelId { get; set; }
         public int Aktiv { get; set; }
-        public int HauptkategorieId { get; set; }
+        public int HauptkategorieLabelId { get; set; }
         public int Reihenfolge { get; set; }
         public string Name { get; set; }
 
-        public static Arbeitskategorie FromDb(int labelId)
+        public static Arbeitskategorie GetFromDb(int labelId)
         {
-            // falls ein Fehler auftritt, kommt das letzte Objekt aus der Datenbank zurueck
-            var ret = new Arbeitskategorie();
-            ret.LabelId = labelId;
-
-            var db = Data.Database.Arbeitskategorie.GetFromDb(labelId);
-            if (db != null)
+            using (var db = new SqliteDB())
             {
-                ret.Name = db.Name;
-                ret.Reihenfolge = db.Reihenfolge;
-                ret.HauptkategorieId = db.HauptkategorieLabelId;
-                ret.Aktiv = db.Aktiv;
+                return db.Arbeitskategorien.FirstOrDefault(k => k.LabelId == labelId);
             }
-            return ret;
-        }
-
-        public static Arbeitskategorie FromDb(Data.Database.Arbeitskategorie arbeitskategorieDb)
-        {
-            var ret = new Arbeitskategorie();
-            ret.LabelId = arbeitskategorieDb.LabelId;
-            ret.Name = arbeitskategorieDb.Name;
-            ret.Reihenfolge = arbeitskategorieDb.Reihenfolge;
-            ret.HauptkategorieId = arbeitskategorieDb.HauptkategorieLabelId;
-            ret.Aktiv = arbeitskategorieDb.Aktiv;
-            return ret;
         }
     }
 }

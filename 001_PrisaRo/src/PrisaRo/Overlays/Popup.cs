@@ -27,7 +27,7 @@ namespace PrisaRo.Overlays
             string editorText = "",
             double editorHeight = 200,
             string editorPlaceholderText = "",
-            int editorMaxLength = -1,
+            int maxLength = -1,
             Action<string> editorAction = null,
             bool showTextVerbessernButton = false
         )
@@ -56,7 +56,7 @@ namespace PrisaRo.Overlays
                     confirmAction: confirmAction,
                     cancelText: cancelText,
                     cancelAction: cancelAction,
-                    cancelOnBackgroundClick: cancelOnBackgroundClick,
+                    cancelOnBackground: cancelOnBackgroundClick,
                     showEntry: showEntry,
                     entryText: entryText,
                     entryIsPassword: entryIsPassword,
@@ -66,12 +66,18 @@ namespace PrisaRo.Overlays
                     editorText: editorText,
                     editorHeight: editorHeight,
                     editorPlaceholderText: editorPlaceholderText,
-                    editorMaxLength: editorMaxLength,
+                    editorMaxLength: maxLength,
                     editorAction: editorAction,
                     showTextVerbessernButton: showTextVerbessernButton),
                 false
             );
         }
+
+        // the older form (text:, buttonText:, action:, hasEntry:/hasEditor: ...): action is an Action, a Func<Task> or, with an entry/editor, an Action<string>
+        public static void Show(Delegate action = null, string text = "", string title = "", string buttonText = null, string cancelText = "",
+                                bool hasEntry = false, string entryText = "", bool hasEditor = false, string longText = "", string cancelButtonText = null)
+            => Show(text, title, false, buttonText ?? cancelButtonText ?? "Ok", action as Func<Task>, action as Action, cancelText, showEntry: hasEntry, entryText: entryText,
+                    entryAction: action as Action<string>, showEditor: hasEditor, editorText: longText, editorAction: action as Action<string>);
 
         public static void Show(BasePopup basePopup)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using LabelMobile.Styling;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using LabelMobile.Styling;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

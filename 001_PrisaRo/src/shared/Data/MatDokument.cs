@@ -1,5 +1,4 @@
 using PrisaRo.Interfaces;
-using LabelMobile.Legacy;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -7,8 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
-using PrisaRo.Data.Customization;
-using LabelMobile.Legacy.IO;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Xamarin.Forms;

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using LabelMobile.Legacy;
 
 namespace PrisaRo.Data
 {

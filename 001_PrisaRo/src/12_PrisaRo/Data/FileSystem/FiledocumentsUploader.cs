@@ -100,7 +100,7 @@ namespace PrisaRo.Data
 
             // Create request for file upload
             XmlDocument doc = httpHandler.GetRequestXml(HttpHandler.Request.UploadFiles);
-            XmlNode data = doc.SelectSingleNode("prisaro/data");
+            XmlNode data = doc.SelectSingleNode("labelmobile/data");
 
             XmlNode documentFilesNode = doc.CreateElement("dateidokumente");
             XmlAttribute numberChuncksOfFile = doc.CreateAttribute("number_chunks"); // Attribut mit Anzahl der Chunks zu data hinzufügen

@@ -295,13 +295,12 @@ namespace PrisaRo.Modules.ModuleTemplate
             {
                 Popup.Show(
                     "Möchten Sie Label Mobile wirklich beenden?",
-                    callbackActionOk: () => 
+                    confirmAction: () => 
                     { 
                         Process.GetCurrentProcess().CloseMainWindow();
                     }, 
-                    callbackTextOk:"Ja", 
-                    callbackTextCancel: "Nein", 
-                    cancelIsDestructive: false
+                    confirmText: "Ja", 
+                    cancelText: "Nein"
                     );
                 return true;
             }

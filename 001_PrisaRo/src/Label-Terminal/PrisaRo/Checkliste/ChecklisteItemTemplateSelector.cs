@@ -1,6 +1,5 @@
 using System;
 using PrisaRo.Data;
-using LabelMobile.ViewModels;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.Checkliste

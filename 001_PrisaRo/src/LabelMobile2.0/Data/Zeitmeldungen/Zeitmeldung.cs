@@ -240,10 +240,10 @@ namespace PrisaRo.Data.Database
 		}
 
 		[NotMapped]
-		public List<Data.Database.ZeitmeldungNode> FolgeNodes => Data.Database.ZeitmeldungNode.GetNodeByLabelId(ZeitmeldungNodeLabelId)?.FolgeNodes ?? new List<Data.Database.ZeitmeldungNode>();
+		public List<ZeitmeldungNode> FolgeNodes => ZeitmeldungNode.GetNodeByLabelId(ZeitmeldungNodeLabelId)?.FolgeNodes ?? new List<ZeitmeldungNode>();
 
 		[NotMapped]
-		public List<Data.Database.ZeitmeldungNode> FolgeNodesNotLinked => Data.Database.ZeitmeldungNode.GetNodeByLabelId(ZeitmeldungNodeLabelId)?.FolgeNodesNotLinked ?? new List<Data.Database.ZeitmeldungNode>();
+		public List<ZeitmeldungNode> FolgeNodesNotLinked => ZeitmeldungNode.GetNodeByLabelId(ZeitmeldungNodeLabelId)?.FolgeNodesNotLinked ?? new List<ZeitmeldungNode>();
 
 		[NotMapped]
 		private ILabelObject _LinkedObject;
@@ -444,7 +444,7 @@ namespace PrisaRo.Data.Database
 
 			string standortaufzeichnung = zeitmeldungenNode.Attributes.GetNamedItem("standortaufzeichnung")?.Value;
 			Einstellung.Schreiben(new Dictionary<Einstellung.Keys.Key, string>() { { Einstellung.Keys.ZeitmeldungenMitGPS, standortaufzeichnung ?? "0" } });
-			List<Data.Database.ZeitmeldungNode> dbZeitmeldungNodes = new List<Data.Database.ZeitmeldungNode>();
+			List<ZeitmeldungNode> dbZeitmeldungNodes = new List<ZeitmeldungNode>();
 			using (var db = new SqliteDB())
 			{
 				XmlNodeList zeitmeldungenNodes = zeitmeldungenNode.SelectNodes("zeitmeldung");

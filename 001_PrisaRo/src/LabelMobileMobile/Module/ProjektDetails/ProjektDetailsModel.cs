@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using PrisaRo.Data;
 using PrisaRo.Data.FileSystem;
-using PrisaRo.Data.HttpHandler;
+using static PrisaRo.Data.HttpHandler;
 
 using PrisaRo.Overlays;
 using PrisaRo.Modules.ModuleTemplate;
@@ -13,7 +13,6 @@ using PrisaRo.Modules.Projekte;
 using PrisaRo.Modules.Dokumente;
 using Xamarin.Forms;
 using PrisaRo.Data.RestClient;
-using LabelMobile.Helper;
 
 namespace PrisaRo.Modules.ProjektDetails
 {

@@ -68,7 +68,7 @@ namespace PrisaRo.Modules.Projekte
 		public async void ShowProjektDetails(object obj)
 		{
 			var projektId = (int)obj;
-			if (Feature.Paket == Feature.Pakete.BASIS || Feature.Paket == Feature.Pakete.Grund)
+			if (Feature.Paket == Feature.Pakete.Basis || Feature.IsGrundPaket)
 			{
 				if (Feature.Stempeluhr)
 				{

@@ -2,6 +2,7 @@ using PrisaRo.Data;
 using PrisaRo.Models;
 using PrisaRo.Overlays;
 using PrisaRo.Data.RestClient;
+using Database = PrisaRo.Data.Database;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Buchungen;
 using PrisaRo.Interfaces;
@@ -551,7 +552,7 @@ namespace PrisaRo.Modules.Stempeluhr
             }
             else//uploadAll
             {
-                LoadingOverlay loadingOverlay = new LoadingOverlay("", "Hochladen", cancelable: false);
+                LoadingOverlay loadingOverlay = new LoadingOverlay("", "Hochladen", isInterruptible: false);
                 await loadingOverlay.Show();
                 string gpsError = "";
                 if (attachGps)

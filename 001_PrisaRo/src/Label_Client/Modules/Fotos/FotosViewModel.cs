@@ -230,7 +230,7 @@ namespace PrisaRo.Modules.Fotos
         {
             get
             {
-                return App.AppTheme == AppTheme.Light
+                return App.AppTheme == App.Theme.Light
                         ? Color.White : Color.FromHex("#111111");
             }
         }

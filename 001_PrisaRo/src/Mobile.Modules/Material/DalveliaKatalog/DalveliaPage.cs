@@ -5,10 +5,7 @@ using System.Collections.Generic;
 
 using PrisaRo.Data;
 using PrisaRo.Models;
-using LabelMobile.ViewModels;
 using PrisaRo.Overlays;
-using LabelMobile.Messages;
-using LabelMobile.Resources;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,12 +1,10 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Modules.Main;
 using PrisaRo.Modules.ModuleSelection;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Stempeluhr;
 using PrisaRo.Selectables;
-using LabelMobile.Utils;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -23,7 +21,7 @@ namespace PrisaRo.Overlays
         public bool IsHomebuttonVisible { get; set; }
         public bool IsStampButtonVisible { get; private set; }
         public bool IsKIChatVisible => Feature.CustomFeatures.KIChat.IsSet() && Einstellung.Lesen(Einstellung.Keys.KIVerfuegbar) != "0";
-        public bool IsEmailButtonVisible => Feature.Paket != Feature.Pakete.Grund && Feature.Paket != Feature.Pakete.Free;
+        public bool IsEmailButtonVisible => Feature.Paket != Feature.Pakete.Grund && Feature.Paket != Feature.Pakete.Undefiniert;
 
         private object NachrichtObjekt { get; set; }
         private Action HomebuttonAction { get; set; }
@@ -94,7 +92,7 @@ namespace PrisaRo.Overlays
             var orgX = TranslationX;
             var orgY = TranslationY;
 
-            await TranslateTo(orgX + SidebarWidth, orgY, TranslationTimeMs);
+            await this.TranslateTo(orgX + SidebarWidth, orgY, TranslationTimeMs);
             await Pop();
         }
 
@@ -109,7 +107,7 @@ namespace PrisaRo.Overlays
             TranslationX = orgX + SidebarWidth;
 
             Opacity = 1;
-            await TranslateTo(orgX, orgY, TranslationTimeMs);
+            await this.TranslateTo(orgX, orgY, TranslationTimeMs);
         }
     }
 }

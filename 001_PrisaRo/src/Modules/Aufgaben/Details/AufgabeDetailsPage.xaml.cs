@@ -2,11 +2,12 @@ using PrisaRo.Controls;
 using PrisaRo.Converters;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
+using ScrollView = Xamarin.Forms.ScrollView;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Aufgaben
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AufgabeDetailsPage : ModulePage
     {
         private void InitializeComponent()

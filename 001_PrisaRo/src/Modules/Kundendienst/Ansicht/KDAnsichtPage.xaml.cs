@@ -20,7 +20,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             zurueckLabel.GestureRecognizers.Add(zurueckTap);
 
             // Ausführung
-            var ausfuehrenButton = new Button();
+            var ausfuehrenButton = new Button { Text = "Ausführen" };
             ausfuehrenButton.SetBinding(Button.CommandProperty, nameof(KDAnsichtViewModel.ShowAusfuehrungCommand));
             ausfuehrenButton.SetBinding(VisualElement.IsVisibleProperty, nameof(KDAnsichtViewModel.IsAusfuehrenButtonShown));
 
@@ -31,7 +31,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             fotosButton.SetBinding(Button.TextProperty, nameof(KDAnsichtViewModel.FotosText));
 
             // Material
-            var materialButton = new Button();
+            var materialButton = new Button { Text = "Material" };
             materialButton.SetBinding(Button.CommandProperty, nameof(KDAnsichtViewModel.ShowMaterialArtikelCommand));
             materialButton.SetBinding(VisualElement.IsEnabledProperty, nameof(KDAnsichtViewModel.IsMaterialEnabled));
 
@@ -91,7 +91,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             // Monteur
             var monteurLabel = new Label();
             monteurLabel.SetBinding(Label.TextProperty, "Auftrag.Monteur.Name");
-            var monteurButton = new Button();
+            var monteurButton = new Button { Text = "Monteur ändern" };
             monteurButton.SetBinding(VisualElement.IsEnabledProperty, nameof(KDAnsichtViewModel.IsChangeMitarbeiterButtonEnabled));
             monteurButton.SetBinding(Button.CommandProperty, nameof(KDAnsichtViewModel.ShowPersonalPickerCommand));
 

@@ -54,7 +54,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 
 				if(Feature.Stempeluhr && Einstellung.Lesen(Einstellung.Keys.StempeluhrPopupUnterdruecken) != "1" && Einstellung.Lesen(Einstellung.Keys.StempeluhrAuftragsOderProjektArbeitMoeglich) == "1")
 				{
-					if(lastActiveTimeReport == null || (lastActiveTimeReport != null && (lastActiveTimeReport.LinkedLabelId != KdAusfuehrungViewModel.Auftrag.LabelId || lastActiveTimeReport.LinkedLabelType != LabelArtSystem.kdauftr || lastActiveTimeReport.Meldungsart != StampType.ProjektAuftragsarbeit)))
+					if(lastActiveTimeReport == null || (lastActiveTimeReport != null && (lastActiveTimeReport.LinkedLabelId != KdAusfuehrungViewModel.Auftrag.LabelId || lastActiveTimeReport.LinkedLabelType != (int)LinkedLabelTypes.Auftrag || lastActiveTimeReport.Meldungsart != StampType.ProjektAuftragsarbeit)))
 					{
 						await Task.Delay(200);
 						await StempeluhrPopup.Show(KdAusfuehrungViewModel.Auftrag);
@@ -70,7 +70,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 		{
 			base.OnPush();
 
-			Checkliste checklist = Checkliste.GetFromDbByAuftrag(KdAusfuehrungViewModel.Auftrag);
+			Models.Checkliste checklist = Models.Checkliste.GetFromDbByAuftrag(KdAusfuehrungViewModel.Auftrag);
 
 			if(checklist.CheckItemGroups.Count <= 0)
 			{

@@ -6,12 +6,11 @@ using System.Windows.Input;
 using PrisaRo.Data;
 using PrisaRo.Data.Database;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.Kundendienst.Abschluss;
 using PrisaRo.Modules.Kundendienst.Details;
 using PrisaRo.Modules.Kundendienst.LeistungDetails;
 using PrisaRo.Modules.Kundendienst.LeistungListe;
-using PrisaRo.Modules.Kundendienst.Sync;
 using PrisaRo.Modules.Leistung.Zusammenfassung;
 using PrisaRo.Modules.Material;
 using PrisaRo.Modules.ModuleSelection;
@@ -752,7 +751,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
             {
                 return new Command(async () =>
                 {
-                    await ModulePage.PushAsync(() => new ChecklistePage(PageTitle, Auftrag, isAbschlussCheckliste: true));
+                    await ModulePage.PushAsync(() => new ChecklistePage(PageTitle, Auftrag, kdabschluss: true));
                 });
             }
         }
@@ -806,7 +805,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 
                     if (errorMessage == "")
                     {
-                        Toast.Show("Büroinfo erfolgreich übertragen", ToastLength.ShortMedium);
+                        Toast.Show("Büroinfo erfolgreich übertragen");
                     }
                     else
                     {

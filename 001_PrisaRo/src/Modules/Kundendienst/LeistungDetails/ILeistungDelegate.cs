@@ -4,6 +4,6 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 {
     public interface ILeistungDelegate
     {
-        void LeistungFertig(Leistung leistung);
+        void LeistungFertig(Data.Leistung leistung);
     }
 }

@@ -1,20 +1,13 @@
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Kundendienst.Services;
-using LabelMobile.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LabelMobile.CustomClasses;
-using LabelMobile.Mobile;
 using PrisaRo.Models;
 using System.Dynamic;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using ZXing;
 using ZXing.Net.Mobile.Forms;
-using ZXing.Net.Mobile.Core;
-using static PrisaRo.Models.LeistungMitMitarbeitern;
-using PrisaRo.Modules.Musterbestellung;
 
 namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 {

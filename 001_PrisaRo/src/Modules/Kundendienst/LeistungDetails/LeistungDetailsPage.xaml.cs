@@ -1,39 +1,23 @@
 using PrisaRo.Controls;
-using PrisaRo.Helpers;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Stundenerfassung.Stundendetails;
 using System.Threading;
 
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
 using Xamarin.Forms.Xaml;
 
 
 #nullable enable
 namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LeistungDetailsPage : ModulePage
     {
-        public LeistungDetailsPage()
-        {
-            InitializeComponent();
-
-            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-
-            LeistungDetailsViewModel = new LeistungDetailsViewModel();
-
-            LeistungDetailsViewModel.PreviousPageTitle = "Abbrechen";
-            LeistungDetailsViewModel.NavigateBackCommand = new TaskCommand(() => NavigateBack());
-
-            BindingContext = LeistungDetailsViewModel;
-        }
+        private LeistungDetailsPage LeistungDetailsPageView;
+        private PrisaRo.Controls.ScrollView scrollview;
 
         private void InitializeComponent()
         {
             LeistungDetailsPageView = this;
-            SetBinding(ModulePage.PreviousPageTitleProperty, "PreviousPageTitle");
-            SetBinding(ModulePage.IsInBearbeitungProperty, "IsInBearbeitung");
-            SetBinding(ModulePage.NavigateBackCommandProperty, "NavigateBackCommand");
 
             // Kopfzeile mit Bearbeiten, Abbrechen und Fertig
             var bearbeitenButton = new Button();

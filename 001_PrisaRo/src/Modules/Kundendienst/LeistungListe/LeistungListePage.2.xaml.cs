@@ -1,29 +1,13 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
-using PrisaRo.Logic.Kundendienst;
-using PrisaRo.Logic.Kundendienst.LeistungListe;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Welcome;
-using PrisaRo.Resources.i18n;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Kundendienst.LeistungListe
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LeistungListePage : ModulePage
     {
-        public LeistungListePage()
-        {
-            this.InitializeComponent();
-            this.Title = LanguageManager.getString("OverviewLeistungen");
-
-            LeistungListeViewModel viewModel = new LeistungListeViewModel();
-            viewModel.ModulTyp = ModulTyp.LeistungListe;
-            viewModel.Page = this;
-            this.BindingContext = viewModel;
-        }
-
         private DataTemplate CreateLeistungItemTemplate()
         {
             return new DataTemplate(() =>

@@ -1,18 +1,10 @@
-using LabelMobile.Buttons;
-using LabelMobile.Extensions;
-using LabelMobile.Images;
 using PrisaRo.Modules.Kundendienst.LeistungDetails;
-using PrisaRo.Modules.BasicModules.KDLeistung;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
-using LabelMobile.Descriptions;
 using PrisaRo.Data;
-using LabelMobile.Design.Labels;
 using PrisaRo.Models;
 using PrisaRo.Modules.Buchungen;
 using PrisaRo.Modules.Stempeluhr;
-using LabelMobile.Tables;
-using LabelMobile.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +12,6 @@ using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using static PrisaRo.Data.Konstanten;
 
 namespace PrisaRo.Modules.Kundendienst.LeistungListe
 {
@@ -220,7 +211,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
 
         async void ShowLeistung(object obj)
         {
-            Leistung leistung = (Leistung)obj;
+            Data.Leistung leistung = (Data.Leistung)obj;
             if (Auftrag != null) await ModulePage.PushAsync(() => new LeistungDetailsPage(PageTitle, Auftrag, leistung, null));
             else if (Projekt != null) await ModulePage.PushAsync(() => new LeistungDetailsPage(PageTitle, Projekt, leistung, null));
             else Popup.Show("Die Leistung konnte zu keinem Projekt oder Auftrag zugeordnet werden.");
@@ -232,7 +223,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
             {
                 int abgeschlossen = 0;
                 int auftragID = Auftrag.LabelId;
-                Leistungen = Models.Leistungen.GetLeistungenFromDb(abgeschlossen, null, null, auftragID: auftragID);
+                Leistungen = Models.Leistungen.GetLeistungenFromDb(abgeschlossen, null, null, kdLabelId: auftragID);
             }
             else if (Projekt != null)
             {
@@ -245,21 +236,8 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
         }
     }
 
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LeistungListePage : ModulePage
     {
-        public LeistungListePage(string previousPageTitle, KDAuftr auftrag)
-            : base(new LeistungListeViewModel(previousPageTitle, auftrag))
-        {
-            InitializeComponent();
-        }
-
-        public LeistungListePage(string previousPageTitle, Projekt projekt)
-            : base(new LeistungListeViewModel(previousPageTitle, projekt))
-        {
-            InitializeComponent();
-        }
-
         protected override void OnAppearing()
         {
             ((LeistungListeViewModel)BindingContext).UpdateLeistungListe();
@@ -274,9 +252,9 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
 
             var viewModel = (LeistungListeViewModel)BindingContext;
             if (viewModel.Auftrag != null)
-                await PushAsync(new LeistungDetailsPage(PageTitle, viewModel.Auftrag, (Data.Leistung)e.Item, null));
+                await PushAsync(new LeistungDetailsPage(viewModel.PageTitle, viewModel.Auftrag, (Data.Leistung)e.Item, null));
             else if (viewModel.Projekt != null)
-                await PushAsync(new LeistungDetailsPage(PageTitle, viewModel.Projekt, (Data.Leistung)e.Item, null));
+                await PushAsync(new LeistungDetailsPage(viewModel.PageTitle, viewModel.Projekt, (Data.Leistung)e.Item, null));
             else
                 Popup.Show("Die Leistung konnte zu keinem Projekt oder Auftrag zugeordnet werden.");
         }

@@ -40,8 +40,8 @@ namespace PrisaRo.Modules.Lager.Scan
                         Artikel.Gesamtpreis = (Artikel.Einzelpreis / Artikel.Preiseinheit) * Artikel.Menge;
 
                         NotifyPropertyChanged(nameof(Menge));
-                        NotifyPropertyChanged(nameof(MengeFormatiert));
-                        NotifyPropertyChanged(nameof(Gesamtpreis));
+                        NotifyPropertyChanged(nameof(Artikel.MengeFormatiert));
+                        NotifyPropertyChanged(nameof(Artikel.Gesamtpreis));
 
                         if (Artikel.Menge == 0)
                         {

@@ -1,23 +1,14 @@
 using PrisaRo.Data;
-using LabelMobile.Devices;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Views;
 using Microsoft.EntityFrameworkCore;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace PrisaRo.Modules.Lager.Scan
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ScanPage : ModulePage
     {
-        public ScanPage()
-        {
-            InitializeComponent();
-            ScanPageView.DataTemplate = LoadDataTemplate();
-        }
-
         private DataTemplate LoadDataTemplate()
         {
             return new DataTemplate(() =>

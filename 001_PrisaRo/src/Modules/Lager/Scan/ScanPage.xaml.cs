@@ -1,9 +1,4 @@
-using LabelMobile.Api;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Popups;
-using LabelMobile.Services;
-using LabelMobile.Utils;
-using LabelMobile.ViewModels;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -11,12 +6,7 @@ using ZXing.Mobile;
 using ZXing.Net.Mobile.Forms;
 
 namespace PrisaRo.Modules.Lager.Scan {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ScanPage : ModulePage {
-        public ScanPage() {
-            InitializeComponent();
-        }
-
         private static DataTemplate CreateScanItemTemplate() {
             return new DataTemplate(() => {
                 var artnrLabel = new Label();

@@ -1,6 +1,5 @@
 using PrisaRo.Controls;
 using PrisaRo.Data.Database;
-using PrisaRo.Data.External;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -9,7 +9,7 @@ using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Unterschrift;
 using static PrisaRo.Modules.Unterschrift.UnterschriftModel;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 
 namespace PrisaRo.Modules.Leistung.Zusammenfassung
 {

@@ -3,10 +3,8 @@ namespace PrisaRo.Modules.Material.DalveliaKatalog
   using Xamarin.Forms;
   using Xamarin.Forms.Xaml;
 
-  using PrisaRo.Helpers;
   using PrisaRo.Modules.ModuleTemplate;
 
-  [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class DalveliaPage : ModulePage
   {
     protected override async void OnBindingContextChanged()

@@ -1,6 +1,5 @@
 using FFImageLoading.Forms;
 using PrisaRo.Data;
-using LabelMobile.Utils;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,34 +1,10 @@
-using LabelMobile.ViewModels;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 
 namespace PrisaRo.Modules.Material.Vorlage {
-	[XamlCompilation( XamlCompilationOptions.Compile )]
 	public partial class VorlagePage : ModulePage {
-
-		public VorlagePage() {
-			InitializeComponent();
-			lvTreffer.ItemTemplate = CreateTrefferTemplate();
-			Components.Add( new Vorlagen() );
-			Components.Add( new VorlageStueckliste() );
-			Components.Add( new VorlageFormel() );
-			Components.Add( new VorlageMaterial() );
-			Components.Add( new VorlageAlternativ() );
-			Components.Add( new VorlageMaterial() );
-		}
-
-		public VorlagePage( string paraAnzeigeName, DataModuleTemplate paraDataModuleTemplate ) : base( paraAnzeigeName, paraDataModuleTemplate ){
-			InitializeComponent();
-			lvTreffer.ItemTemplate = CreateTrefferTemplate();
-			Components.Add( new Vorlagen() );
-			Components.Add( new VorlageStueckliste() );
-			Components.Add( new VorlageFormel() );
-			Components.Add( new VorlageMaterial() );
-			Components.Add( new VorlageAlternativ() );
-			Components.Add( new VorlageMaterial() );
-		}
 
 		// Zeile der Trefferliste: Kopfzeilen mit Artikeldaten, aufgeklappt mit Menge, Formelhinweis und Buttons
 		private DataTemplate CreateTrefferTemplate() {
@@ -127,6 +103,22 @@ namespace PrisaRo.Modules.Material.Vorlage {
 				grid.Children.Add( detailGrid, 0, 5, 2, 3 );
 
 				return new ViewCell { View = grid };
+			} );
+		}
+
+		// Zeile der Auswahlliste: Menge und Kurztext, Kontextmenü "Löschen" (MenuItem_Clicked)
+		private DataTemplate CreateAuswahlTemplate() {
+			return new DataTemplate( () => {
+				var mengeLabel = new Label { WidthRequest = 60, HorizontalTextAlignment = TextAlignment.End };
+				mengeLabel.SetBinding( Label.TextProperty, "MengeFormatiert" );
+				var kurztextLabel = new Label { FontAttributes = FontAttributes.Bold };
+				kurztextLabel.SetBinding( Label.TextProperty, "Artikel.Kurztext" );
+				var loeschenItem = new MenuItem { Text = "Löschen", IsDestructive = true };
+				loeschenItem.SetBinding( MenuItem.CommandParameterProperty, "." );
+				loeschenItem.Clicked += MenuItem_Clicked;
+				var cell = new ViewCell { View = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { mengeLabel, kurztextLabel } } };
+				cell.ContextActions.Add( loeschenItem );
+				return cell;
 			} );
 		}
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using System.Windows.Input;
-using static PrisaRo.Modules.ModuleTemplate.ModelPage;
 using static PrisaRo.Modules.ModuleTemplate.ModulePageViewModel;
 using System.Linq.Expressions;
 using PrisaRo.Modules.ModuleTemplate;

@@ -4,7 +4,7 @@ using Xamarin.Forms;
 namespace PrisaRo.Controls {
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class WhiteDatePicker : DatePicker
+    public partial class WhiteDatePicker : Xamarin.Forms.DatePicker
     {
         public WhiteDatePicker() {
             InitializeComponent();

@@ -4,7 +4,7 @@ using Xamarin.Forms;
 namespace PrisaRo.Controls {
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class WhitePicker : Picker
+    public partial class WhitePicker : Xamarin.Forms.Picker
     {
         public WhitePicker() {
             InitializeComponent();

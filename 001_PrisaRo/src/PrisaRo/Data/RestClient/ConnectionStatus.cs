@@ -11,7 +11,9 @@ namespace PrisaRo.Data.RestClient {
       SecondGeneration,
       ThirdGeneration,
       FourthGeneration,
-      Wifi
+      Wifi,
+      // the names the Android head (ConnectivityStatus) returns: Other = its Wi-Fi branch
+      Off = NoConnection, Other = Wifi, Mobile2G = SecondGeneration, Mobile3G = ThirdGeneration, Mobile4G = FourthGeneration
     }
 
     public abstract Boolean IsConnected();

@@ -1,6 +1,4 @@
 using PrisaRo.Data;
-using PrisaRo.Modules.ParentPage;
-using LabelMobile.Resources.Styles;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.AdresseDetails

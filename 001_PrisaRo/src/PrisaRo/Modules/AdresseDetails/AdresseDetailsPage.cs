@@ -1,16 +1,17 @@
 using PrisaRo.Controls;
 using PrisaRo.Converters;
 using PrisaRo.Models;
-using PrisaRo.Support;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ImageButton = PrisaRo.Controls.ImageButton;
+using ScrollView = Xamarin.Forms.ScrollView;
 
 namespace PrisaRo.Modules.AdresseDetails
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AdresseDetailsPage : ModuleTemplate.ModulePage, IThemeChangedDelegate
     {
+        AdresseDetailsPage AdresseDetailsModulePage;
+
         private void InitializeComponent()
         {
             var stringNotNullOrEmptyBoolConverter = new StringNotNullOrEmptyBoolConverter();

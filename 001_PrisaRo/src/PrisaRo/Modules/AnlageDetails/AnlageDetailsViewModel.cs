@@ -3,14 +3,13 @@ using PrisaRo.Data.FileSystem;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Enums;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.AdresseDetails;
 using PrisaRo.Modules.Anlagen;
 using PrisaRo.Modules.Checkliste;
 using PrisaRo.Modules.CombinedGallery;
 using PrisaRo.Modules.CombinedGallery.Settings;
 using PrisaRo.Modules.Dokumente;
-using PrisaRo.Modules.Favorites;
 using PrisaRo.Modules.FotosLegacy;
 using PrisaRo.Modules.Karteikarten;
 using PrisaRo.Modules.Logbuch;
@@ -23,7 +22,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using TaskUtilities;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.AnlageDetails
@@ -76,7 +74,7 @@ namespace PrisaRo.Modules.AnlageDetails
         {
             get
             {
-                if (!LabelVersion.IsSolriraVersionRequirementFulfilled(major: 5, build: 96, new DateTime(2021, 08, 09)))
+                if (!LabelVersion.IsSolriraVersionRequirementFulfilled(5, 96, new DateTime(2021, 08, 09)))
                 {
                     return false;
                 }
@@ -97,7 +95,7 @@ namespace PrisaRo.Modules.AnlageDetails
         {
             get
             {
-                return !LabelVersion.IsSolriraVersionRequirementFulfilled(major: 5, build: 96, new DateTime(2021, 09, 28)) || AnlageDetailsModel.Anlage.AnzDokumente > 0;
+                return !LabelVersion.IsSolriraVersionRequirementFulfilled(5, 96, new DateTime(2021, 09, 28)) || AnlageDetailsModel.Anlage.AnzDokumente > 0;
             }
         }
 
@@ -259,7 +257,7 @@ namespace PrisaRo.Modules.AnlageDetails
 
             await UpdateModel(dokumenteModel, parameters, async () =>
             {
-                await ModulePage.PushAsync(new DokumentePage(dokumenteModel, showFilter: true), true);
+                await ModulePage.PushAsync(new DokumentePage(dokumenteModel), true);
                 return true;
             });
         }
@@ -272,7 +270,7 @@ namespace PrisaRo.Modules.AnlageDetails
                 return;
             }
 
-            await AnlageDetailsPage.Show(hauptnummerLabelId: AnlageDetailsModel.Anlage.HauptnummerLabelId, Model.PageTitle, true);
+            await AnlageDetailsPage.Show(anlageLabelId: AnlageDetailsModel.Anlage.HauptnummerLabelId, Model.PageTitle, true);
         });
 
         public ICommand ShowGeraeteCommand => new Command(async () =>
@@ -376,7 +374,7 @@ namespace PrisaRo.Modules.AnlageDetails
                     return;
                 }
                  
-                var (errorCode, errorMessage) = await verweis.UploadToSolrira(withLoadingIndicator: false);
+                var (errorCode, errorMessage) = await verweis.UploadToSolrira();
 
                 switch (errorCode)
                 {

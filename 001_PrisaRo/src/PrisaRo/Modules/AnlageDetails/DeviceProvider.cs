@@ -5,7 +5,6 @@ using PrisaRo.Modules.Checkliste;
 using PrisaRo.Overlays;
 using System;
 using System.Threading.Tasks;
-using TaskUtilities;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.AnlageDetails

@@ -14,6 +14,11 @@ namespace PrisaRo.Modules.Buchungen
             InitializeComponent();
         }
 
+        public BuchungenPage(string previousPageTitle) : this()
+        {
+            BindingContext = new BuchungenViewModel(previousPageTitle);
+        }
+
         private void InitializeComponent()
         {
             var resources = new ResourceDictionary();
@@ -36,9 +41,9 @@ namespace PrisaRo.Modules.Buchungen
             resources.Add("AllTrueMultiConverter", new AllTrueMultiConverter());
             resources.Add("StringWithoutNewLiner", new StringWithoutNewLiner());
 
-            var buchungTemplate = new DataTemplate(CreateBuchungTemplate);
+            var buchungTemplate = CreateLeistungTemplate();
             resources.Add("BuchungTemplate", buchungTemplate);
-            var leistungTemplate = new DataTemplate(CreateLeistungTemplate);
+            var leistungTemplate = CreateLeistungTemplate();
             resources.Add("LeistungTemplate", leistungTemplate);
 
             var layout = new StackLayout();

@@ -171,7 +171,7 @@ namespace PrisaRo.Modules.Buchungen
             };
 
                 //db data
-                var leistungenDb = Models.Leistungen.GetLeistungenFromDb(Personal.LabelId, Datum, Datum, uploadStatuses: uploadStatuses);
+                var leistungenDb = Models.Leistungen.GetLeistungenFromDb(Personal.LabelId, Datum, Datum, uploadStati: uploadStatuses);
                 foreach (var buchung in buchungenFromSolrira)
                 {
                     var leistungDb = leistungenDb.FirstOrDefault(l => (l.BuchungArbeitszeitLabelId == buchung.LabelId) || (l.BuchungFahrtzeitLabelId == buchung.LabelId));

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Checkliste
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class AnsichtListe : ContentView
 	{
 		private object LoadDataTemplate()

@@ -1,7 +1,6 @@
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms;
 using PrisaRo.Data;
-using LabelMobile.Model;
 using PrisaRo.Models;
 using PrisaRo.Controls;
 
@@ -22,6 +21,16 @@ namespace PrisaRo.Modules.Checkliste
 		{
 			this.InitializeComponent ();
 		}
+
+		public AnsichtListe (ChecklisteViewModel viewModel) : this ()
+		{
+			BindingContext = viewModel;
+		}
+
+		// the list is only shown outside editing: the remark is shown, a tap on an article row says why nothing can be changed here
+		private void Nachtrag_Bearbeiten (object sender, System.EventArgs e) => (BindingContext as ChecklisteViewModel)?.BemerkungCommand.Execute ((sender as BindableObject)?.BindingContext);
+
+		private void Kontakt_Oeffnen (object sender, System.EventArgs e) => (BindingContext as ChecklisteViewModel)?.StatusFrameCommand.Execute (null);
 		#endregion
 	}
 }

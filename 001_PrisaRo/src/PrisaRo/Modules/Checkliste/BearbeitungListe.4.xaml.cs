@@ -1,12 +1,11 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
 using Xamarin.Forms;
+using ImageButton = PrisaRo.Controls.ImageButton;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Checkliste
 {
-    [XamlFilePath("Modules/Checkliste/BearbeitungListe.xaml")]
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BearbeitungListe : ContentView
     {
         private object LoadEmptyTemplate()

@@ -1,14 +1,9 @@
 using PrisaRo.Data;
-using PrisaRo.Data.KDCheck;
+using static PrisaRo.Data.KDCheck;
 using PrisaRo.Data.RestClient;
-using PrisaRo.Data.SQLite;
-using PrisaRo.Helpers;
 using PrisaRo.Models;
-using PrisaRo.Modules.Einsatzbericht;
-using PrisaRo.Modules.Material.MaterialKorrektur;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
-using Microsoft.EntityFrameworkCore.Internal;
 using System;
 using System.Runtime.CompilerServices;
 using Xamarin.Essentials;

@@ -19,12 +19,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Xml;
-using Label_Mobile;
-using Label_Mobile.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using PrisaRo.Models;
-using PrisaRo.Modules.EmailModul;
 
 namespace PrisaRo.Modules.CombinedGallery
 {
@@ -407,7 +404,7 @@ namespace PrisaRo.Modules.CombinedGallery
             }
         }
 
-        public Task GetSolriRaThumbnails(List<string> labelIds, CancellationToken cancellationToken, int millisecondsDelay)
+        public Task GetSolriRaThumbnails(List<string> labelIds, CancellationToken cancellationToken, int millisecondsDelay = 0)
         {
             return Task.Run(async () =>
             {

@@ -7,7 +7,6 @@ using ZXing.Net.Mobile.Forms;
 using PrisaRo.Data;
 using PrisaRo.Controls;
 using PrisaRo.Themes;
-using LabelMobile.Controllers;
 using PrisaRo.Models;
 
 

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.FeatureTester
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class FeatureTesterPage : ModulePage
     {
         private View BuildLayout()

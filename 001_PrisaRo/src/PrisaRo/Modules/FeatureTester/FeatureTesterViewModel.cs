@@ -410,7 +410,7 @@ namespace PrisaRo.Modules.FeatureTester
 			{
 				Feature.SetFeatureString(Features);
 				Feature.SetFeaturesGlobal(FeaturesGlobal);
-				await ModulePage.PopAsync(true);
+				await ModuleTemplate.ModulePage.PopAsync(true);
 			}
 		);
 	}

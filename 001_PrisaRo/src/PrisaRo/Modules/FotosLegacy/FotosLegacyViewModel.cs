@@ -7,9 +7,7 @@ using PrisaRo.Models;
 using PrisaRo.Modules.CombinedGallery.Settings;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Unterschrift;
-using PrisaRo.Modules.Unterschrift.Base;
 using PrisaRo.Overlays;
-using LabelMobile.Spalten;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using System;
@@ -19,7 +17,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using TaskUtilities;
 using Xamarin.Forms;
 using static PrisaRo.Modules.Unterschrift.UnterschriftModel;
 

@@ -13,7 +13,7 @@ using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Wartungstermine;
 using PrisaRo.Overlays;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -238,14 +238,14 @@ namespace PrisaRo.Modules.KDEdit
             };
 
             RequestHandler.Instance.PrepareRequestXml(Request.AdresseDetails, parameters);
-            string errorMessage = await RequestHandler.Instance.SendRequestAndValidateResponse(silent: true);
+            string errorMessage = await RequestHandler.Instance.SendRequestAndValidateResponse();
 
             if (errorMessage != "")
             {
                 return (new Adresse(), errorMessage);
             }
 
-            var addressNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("prisaro/content/adr");
+            var addressNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/adr");
             Adresse address = new Adresse();
 
             XmlNode xmlWriteNode = addressNode.SelectSingleNode("rgadr");

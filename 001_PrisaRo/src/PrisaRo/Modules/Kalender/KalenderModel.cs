@@ -6,7 +6,6 @@ using System.Xml;
 using Xamarin.Forms;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Modules.Kalender.AppointmentGraph;
 using PrisaRo.Modules.ModuleTemplate;
 using System.Threading.Tasks;
 using System.Collections;
@@ -26,7 +25,7 @@ namespace PrisaRo.Modules.Kalender
         public TermineEventArgs TermineEventArg { get; protected set; }
 
         public List<Personal> Personalliste { get; protected set; }
-        public List<Appointment> Appointments { get; protected set; }
+        public List<Termin> Appointments { get; protected set; }
         public CalendarDay CalendarDay { get; protected set; }
         #endregion
 

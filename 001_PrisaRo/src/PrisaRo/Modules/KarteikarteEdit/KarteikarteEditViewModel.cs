@@ -158,7 +158,7 @@ namespace PrisaRo.Modules.KarteikarteEdit
                 }
 
                 var qrVerweis = new QRVerweis(requestQrId, QRVerweis.Arten.KARTEIKARTE,karteieintragLabelId);
-                bool hasInternet = await DependencyService.Get<RestClient.ConnectionStatus>().IsConnectedAsync();
+                bool hasInternet = await DependencyService.Get<Data.RestClient.ConnectionStatus>().IsConnectedAsync();
 
                 if (!hasInternet)
                 {

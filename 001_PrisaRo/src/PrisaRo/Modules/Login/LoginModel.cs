@@ -15,7 +15,10 @@ namespace PrisaRo.Modules.Login
     {
         public AutofillContentType Type { get; set; }
 
-        public AutofillEffect() : base("LoginAutofill.AutofillEffect")
+        // the Android head registers its effect with EffectName as both group and name
+        public const string EffectName = "LoginAutofill";
+
+        public AutofillEffect() : base(EffectName + "." + EffectName)
         {
 
         }

@@ -1,11 +1,8 @@
-using ClassLibraryStandard.Validation;
 using PrisaRo.Modules.ModuleTemplate;
 using System;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LabelMobile.Core.Data;
-using LabelMobile.Core.Infrastructure;
 using PrisaRo.Modules.Material;
 
 namespace PrisaRo.Modules.Material

@@ -61,7 +61,7 @@ namespace PrisaRo.Modules.Positionen
 
 
 
-			 XmlNodeList positionenXml = RequestHandler.Instance.ResponseXml.SelectNodes("prisaro/content/positionen/position");
+			 XmlNodeList positionenXml = RequestHandler.Instance.ResponseXml.SelectNodes("labelmobile/content/positionen/position");
 			 Positionen = new List<Position>();
 
 			 // Filter Positionen setzen

@@ -1,5 +1,4 @@
 using PrisaRo.Data;
-using PrisaRo.Modules.AuftragLesen;
 using PrisaRo.Modules.ModuleTemplate;
 using SignaturePad.Forms;
 using Xamarin.Forms;

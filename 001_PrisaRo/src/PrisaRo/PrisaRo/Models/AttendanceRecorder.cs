@@ -116,7 +116,7 @@ namespace PrisaRo.Models
             StempeluhrDelegate?.ZeitmeldungenCountChanged();
         }
 
-        public async Task<string> UploadTimeReports(bool alsoIfRemovable)
+        public async Task<string> UploadTimeReports(bool alsoIfRemovable = false)
         {
             var zeitmeldungenToUpload = new List<Zeitmeldung>();
 
@@ -206,7 +206,7 @@ namespace PrisaRo.Models
 
             return ActiveTimeReports
                 .Where(
-                    z => z.LinkedLabelType == (int)LinkedLabelTypes.CustomerOrder &&
+                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Auftrag &&
                     z.LinkedLabelId == customerOrderLabelId &&
                     z.Meldungsart == StampType.ProjektAuftragsarbeit &&
                     z.Stempel >= LastStartOfWorkTimeReport.Stempel
@@ -224,7 +224,7 @@ namespace PrisaRo.Models
 
             return ActiveTimeReports
                 .Where(
-                    z => z.LinkedLabelType == (int)LinkedLabelTypes.CustomerOrder &&
+                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Auftrag &&
                     z.LinkedLabelId == customerOrderLabelId &&
                     z.Meldungsart == StampType.FahrzeitProjektAuftragsarbeit &&
                     z.Stempel >= LastStartOfWorkTimeReport.Stempel
@@ -242,7 +242,7 @@ namespace PrisaRo.Models
 
             return ActiveTimeReports
                 .Where(
-                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Project &&
+                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Projekt &&
                     z.LinkedLabelId == projectLabelId &&
                     z.Meldungsart == StampType.ProjektAuftragsarbeit &&
                     z.Stempel >= LastStartOfWorkTimeReport.Stempel
@@ -260,7 +260,7 @@ namespace PrisaRo.Models
 
             return ActiveTimeReports
                 .Where(
-                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Project &&
+                    z => z.LinkedLabelType == (int)LinkedLabelTypes.Projekt &&
                     z.LinkedLabelId == projectLabelId &&
                     z.Meldungsart == StampType.FahrzeitProjektAuftragsarbeit &&
                     z.Stempel >= LastStartOfWorkTimeReport.Stempel
@@ -332,7 +332,7 @@ namespace PrisaRo.Models
             zeitmeldungNode.AppendChild(erstelltNode);
             zeitmeldungNode.AppendChild(nameNode);
             zeitmeldungNode.AppendChild(zeitmeldungNodeLabelIdNode);
-            if (zeitmeldung.LinkedLabelType != (int)LinkedLabelTypes.None)
+            if (zeitmeldung.LinkedLabelType != (int)LinkedLabelTypes.Undefiniert)
             {
                 zeitmeldungNode.AppendChild(linkedLabelIdNode);
             }

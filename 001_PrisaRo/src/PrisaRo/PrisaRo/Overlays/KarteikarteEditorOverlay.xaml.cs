@@ -1,10 +1,4 @@
 using PrisaRo.Converters;
-using PrisaRo.Data.Models;
-using PrisaRo.Data.Services;
-using LabelMobile.Extensions;
-using LabelMobile.Pages;
-using Plugin.Permissions;
-using SkiaSharp.Views.Forms;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -13,6 +13,7 @@ using PrisaRo.Interfaces;
 using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Models;
+using Stundenart = PrisaRo.Data.Stundenart;
 using PrisaRo.Modules.Aufgaben.Liste;
 using PrisaRo.Themes;
 

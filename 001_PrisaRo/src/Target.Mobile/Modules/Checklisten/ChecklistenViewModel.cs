@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.Material;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Checkliste;

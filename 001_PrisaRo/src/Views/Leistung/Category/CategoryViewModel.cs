@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;
-using LabelMobile.Resources.Interfaces;
 using PrisaRo.Data.Database;
 using System;
-using static PrisaRo.Constants;
 using PrisaRo.Modules.ModuleTemplate;
 using System.Collections.ObjectModel;
-using static PrisaRo.Resources.LanguageStringsUtf;
 
 namespace PrisaRo.Modules.Leistung.Arbeitskategorien
 {

@@ -1,10 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using FluentValidation.Results;
-using PrisaRo.Common;
-using PrisaRo.Locales;
-using PrisaRo.Localize;
-using PrisaRo.Main;
 using PrisaRo.Modules.Kalender;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;

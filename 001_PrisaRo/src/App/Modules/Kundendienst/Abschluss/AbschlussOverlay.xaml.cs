@@ -1,7 +1,6 @@
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Models;
-using WelmeTix;
 using System;
 using System.Threading.Tasks;
 using Plugin.Media;

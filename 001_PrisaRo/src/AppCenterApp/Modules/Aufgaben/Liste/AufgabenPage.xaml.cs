@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.Aufgaben.Legacy;
 using PrisaRo.Modules.Aufgaben.Liste;
 using PrisaRo.Modules.ModuleTemplate;
@@ -22,7 +22,7 @@ namespace PrisaRo.Modules.Aufgaben
             BindingContext = AufgabenViewModel;
         }
 
-        public static async Task<bool> Show(string subTitle, string previousPageTitle, int adresseLabelId)
+        public static async Task<bool> Show(string subTitle, string previousPageTitle, int adresseLabelId = 0)
         {
             if (!AufgabenFeatures.AccessAufgaben.IsSet())
             {

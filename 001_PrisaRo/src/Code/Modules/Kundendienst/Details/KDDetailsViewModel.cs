@@ -9,14 +9,11 @@ using PrisaRo.Modules.Dokumente;
 using PrisaRo.Modules.FotosLegacy;
 using PrisaRo.Modules.Logbuch;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Nachricht;
 using PrisaRo.Modules.Positionen;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using PrisaRo.Overlays;
-using PrisaRo.Action;
-using PrisaRo.Converter;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Modules.QrCode;
 using PrisaRo.Modules.AnlageDetails;
@@ -24,7 +21,6 @@ using PrisaRo.Data.FileSystem;
 using PrisaRo.Enums;
 using System;
 using System.Collections.Generic;
-using PrisaRo.Action.ActionSteps;
 using Xamarin.Forms.Xaml;
 using System.Linq.Expressions;
 using System.Linq;
@@ -225,7 +221,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
                 {
                     if (!CustomFeatures.AbholIdentErzeugen.IsSet())
                     {
-                        Popup.Show("Sie sind für Abhol-Ident nicht berechtigt.", actionTitle: "Ok");
+                        Popup.Show("Sie sind für Abhol-Ident nicht berechtigt.", confirmText: "Ok");
                     }
                     else
                     {
@@ -301,7 +297,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
             await UpdateModel(model, parameters, async () =>
             {
                 await ModulePage.PushAsync(new PositionenPage(model));
-            }, showLoadingOverlay: false);
+            });
         }
 
         private async void ShowDokumente()
@@ -314,7 +310,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
 
             await UpdateModel(model, parameters, async () =>
             {
-                await ModulePage.PushAsync(new DokumentePage(model, showCategoriesList: true));
+                await ModulePage.PushAsync(new DokumentePage(model));
                 return true;
             });
         }
@@ -347,7 +343,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
 
             if (!String.IsNullOrEmpty(aiResult.ErrorMessage))
             {
-                Popup.Show(aiResult.ErrorMessage, actionTitle: "Ok");
+                Popup.Show(aiResult.ErrorMessage, confirmText: "Ok");
                 return;
             }
 
@@ -431,7 +427,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
 
             if (!string.IsNullOrEmpty(downloadResult.ErrorMessage))
             {
-                Popup.Show(downloadResult.ErrorMessage, actionTitle: "Ok");
+                Popup.Show(downloadResult.ErrorMessage, confirmText: "Ok");
                 return;
             }
 
@@ -445,7 +441,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
                 return;
             if (labelId <= 0)
             {
-                Popup.Show("Beim Öffnen der Adresse ist ein Fehler aufgetreten.", actionTitle: "Ok");
+                Popup.Show("Beim Öffnen der Adresse ist ein Fehler aufgetreten.", confirmText: "Ok");
                 return;
             }
 
@@ -465,7 +461,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
         {
             if ((Auftrag.AdrBau == null) || (Auftrag.AdrBau.LabelId <= 0))
             {
-                Popup.Show("Beim Anzeigen des Logbuches ist ein Fehler aufgetreten.", actionTitle: "Ok");
+                Popup.Show("Beim Anzeigen des Logbuches ist ein Fehler aufgetreten.", confirmText: "Ok");
                 return;
             }
 
@@ -489,7 +485,7 @@ namespace PrisaRo.Modules.Kundendienst.Details
         {
             if (!(obj is int anlageId))
             {
-                Popup.Show("Beim Anzeigen der Anlage ist ein Fehler aufgetreten.", actionTitle: "Ok");
+                Popup.Show("Beim Anzeigen der Anlage ist ein Fehler aufgetreten.", confirmText: "Ok");
                 return;
             }
 

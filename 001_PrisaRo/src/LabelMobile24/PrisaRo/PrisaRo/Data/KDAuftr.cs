@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Xamarin.Essentials;
 using PrisaRo.Data.FileSystem;
-using PrisaRo.Data.View;
-using PrisaRo.Data.WCF;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
 using PrisaRo.Modules.Logbuch;
@@ -17,11 +15,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.PlatformConfiguration.TizenSpecific;
 using Xamarin.Forms.Xaml;
-using LabelMobile.Pages;
-using LabelMobile.Exceptions;
-using LabelMobile.Views;
-using LabelMobile.Views.View;
-using LabelMobile.Views.Navigation;
 using System.Data.Common;
 
 namespace PrisaRo.Data
@@ -29,7 +22,7 @@ namespace PrisaRo.Data
     public class KDAuftr : KDAuftrProperties
     {
         //Konstruktoren
-        public KDAuftr(int labelId) //Referenztyp
+        public KDAuftr(int labelId = 0) //Referenztyp
         {
 
             this.LabelId = labelId;
@@ -1168,7 +1161,7 @@ namespace PrisaRo.Data
                     var statusNode = kdNode.SelectSingleNode("status");
                     if (statusNode != null)
                     {
-                        int statusneu = KDStatus.OldStatusnummerToStatusnummer(Int32.Parse(statusNode.Attributes.GetNamedItem("id").InnerText));
+                        statusneu = KDStatus.OldStatusnummerToStatusnummer(Int32.Parse(statusNode.Attributes.GetNamedItem("id").InnerText));
                         if (this.ChangePropertySolriraSide("Statusnummer", statusneu))
                         {
                             var status = KDStatus.GetFromDbByStatusnummer(statusneu);

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.ComponentModel.DataAnnotations;
 using PrisaRo.Overlays;
 using System.Text.Json;
-using PrisaRo.Data.Encryption;
 using Newtonsoft.Json.Linq;
 using PrisaRo.Models;
 

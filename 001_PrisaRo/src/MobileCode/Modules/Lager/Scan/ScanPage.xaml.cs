@@ -1,8 +1,6 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
-using PrisaRo.Helpers;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Resources;
 using System;
 using System.Linq;
 using Xamarin.Essentials;

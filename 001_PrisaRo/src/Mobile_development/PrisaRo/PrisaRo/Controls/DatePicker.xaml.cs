@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using SelectButton = PrisaRo.Controls.IntervalSelectionButton;
 
 namespace PrisaRo.Controls
 {

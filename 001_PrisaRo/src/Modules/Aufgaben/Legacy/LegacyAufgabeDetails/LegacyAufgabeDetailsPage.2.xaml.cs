@@ -4,7 +4,6 @@ using PrisaRo.Modules.ModuleTemplate;
 
 namespace PrisaRo.Modules.Aufgaben.Legacy
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LegacyAufgabeDetailsPage : ModulePage
     {
         private const string AufgabePath = "LegacyAufgabeDetailsModel.Aufgabe";

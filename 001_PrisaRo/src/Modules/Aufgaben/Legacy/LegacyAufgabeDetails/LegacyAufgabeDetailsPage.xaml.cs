@@ -1,15 +1,3 @@
-using LabelMobile.Common.Permissions;
-using LabelMobile.Common.Services;
-using LabelMobile.Common.UI.CustomComponents;
-using LabelMobile.Common.XF.Xaml;
-using LabelMobile.Core.Helpers.ErrorsHandler;
-using LabelMobile.DataHelpers.Contracts.Filters;
-using LabelMobile.DataHelpers.Database.Entities;
-using LabelMobile.DataHelpers.Database.Services;
-using PrisaRo.Models.Identification;
-using PrisaRo.Models.Orders;
-using PrisaRo.Modules.TakePhoto;
-using PrisaRo.Modules.TakePhoto.TPViewModels;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms.Xaml;
 

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using PrisaRo.Data;
 using Xamarin.Forms;
 using System.Windows.Input;
 using PrisaRo.Data.Database;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using Stundenart = PrisaRo.Data.Stundenart;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Overlays;
 using System.Threading.Tasks;
 using PrisaRo.Modules.ModuleTemplate;
@@ -628,7 +630,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    DatePicker.Show(Leistung.Datum, (result) =>
+                    Overlays.DatePicker.Show(Leistung.Datum, (result) =>
                     {
                         var (minimalesDatum, maximalesDatum) = GetMinAndMaxDatum();
                         if (result.Date < minimalesDatum || result.Date > maximalesDatum)
@@ -841,7 +843,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    TimePicker.Show(Leistung.Dauer, (result) =>
+                    Overlays.TimePicker.Show(Leistung.Dauer, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -869,7 +871,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    TimePicker.Show(Leistung.VonZeit, (result) =>
+                    Overlays.TimePicker.Show(Leistung.VonZeit, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -899,7 +901,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             get
             {
                 return new Command(() => {
-                    TimePicker.Show(Leistung.BisZeit, (result) =>
+                    Overlays.TimePicker.Show(Leistung.BisZeit, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -930,7 +932,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    TimePicker.Show(Leistung.InRechnungZeit, (result) =>
+                    Overlays.TimePicker.Show(Leistung.InRechnungZeit, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -951,7 +953,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    TimePicker.Show(Leistung.FahrtZeit, (result) =>
+                    Overlays.TimePicker.Show(Leistung.FahrtZeit, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -971,7 +973,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 return new Command(() =>
                 {
-                    TimePicker.Show(Leistung.Pause, (result) =>
+                    Overlays.TimePicker.Show(Leistung.Pause, (result) =>
                     {
                         using (var db = new SqliteDB())
                         {
@@ -1375,7 +1377,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 
         private TimeSpan GetZeitErfasstAusAnderenLeistungen(bool includeArbeitszeit, bool includeFahrtzeit)
         {
-            if (!GlobalFeatures.Stempeluhr)
+            if (!Models.Feature.Stempeluhr)
             {
                 return TimeSpan.Zero;
             }
@@ -1776,7 +1778,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 
             SetStartZeitModus(isNewLeistung);
 
-            if (GlobalFeatures.Stempeluhr)
+            if (Models.Feature.Stempeluhr)
             {
                 Device.StartTimer(new TimeSpan(0, 0, 10), () =>
                 {

@@ -4,25 +4,18 @@ using System.Windows.Input;
 using PrisaRo.Data;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.Adressen;
 using PrisaRo.Modules.AdresseAuswahl;
 using PrisaRo.Modules.Anlagen;
 using PrisaRo.Modules.AnlageAuswahl;
-using PrisaRo.Modules.AufwandHinzufuegen;
-using PrisaRo.Modules.Auftragserfassung.AnlageHinzufuegen;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
 using Xamarin.Forms;
-using PrisaRo.Data.Types;
 using PrisaRo.Modules.AddAddress;
-using PrisaRo.Modules.Kardex.KardexAuftrag;
-using PrisaRo.Modules.Artikel.ArtikelAuswahl;
 using PrisaRo.Modules.Dokumente;
 using PrisaRo.Modules.Kalender;
 using PrisaRo.Modules.Kundendienst.Details;
-using PrisaRo.Modules.KundendienstAuftrag;
-using PrisaRo.Modules.Mangelanzeigen;
 
 namespace PrisaRo.Modules.Kundendienst.Bearbeitung
 {
@@ -238,7 +231,7 @@ namespace PrisaRo.Modules.Kundendienst.Bearbeitung
 
         public ICommand ChangeAufragstextCommand => new Command(() =>
         {
-            Popup.Show("", "Arbeit", false, "Übernehmen", null, null, "Abbrechen", null, hasEntry: true, entryText: Auftrag.Auftragtext, entryAction: result =>
+            Popup.Show("", "Arbeit", false, "Übernehmen", null, null, "Abbrechen", null, showEntry: true, entryText: Auftrag.Auftragtext, entryAction: result =>
             {
                 Auftrag.Auftragtext = result;
             });
@@ -246,7 +239,7 @@ namespace PrisaRo.Modules.Kundendienst.Bearbeitung
 
         public ICommand ChangeAnmerkungCommand => new Command(() =>
         {
-            Popup.Show("", "Anmerkung", false, "Übernehmen", null, null, "Abbrechen", null, hasEntry: true, entryText: Auftrag.Anmerkung, entryAction: result =>
+            Popup.Show("", "Anmerkung", false, "Übernehmen", null, null, "Abbrechen", null, showEntry: true, entryText: Auftrag.Anmerkung, entryAction: result =>
             {
                 Auftrag.Anmerkung = result;
             });

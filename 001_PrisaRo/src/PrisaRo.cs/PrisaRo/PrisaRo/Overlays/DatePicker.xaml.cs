@@ -1,5 +1,6 @@
 using PrisaRo.Controls;
 using Xamarin.Forms.Xaml;
+using SelectButton = PrisaRo.Controls.IntervalSelectionButton;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using LabelMobile.Common;
 using PrisaRo.Modules.ModuleTemplate;
 using System;
 using System.Windows.Input;

@@ -1,6 +1,6 @@
 using Xamarin.Forms;
+using ScrollView = Xamarin.Forms.ScrollView;
 using Plugin.Media.Abstractions;
-using LabelMobile.Model.StaticModel;
 using Xamarin.Essentials;
 using PrisaRo.Controls;
 using PrisaRo.Converters;

@@ -10,7 +10,7 @@ namespace PrisaRo.Modules.Aufgaben
     {
         AufgabeDetailsViewModel AufgabeDetailsViewModel { get; set; }
 
-        public AufgabeDetailsPage(int labelId, ModuleTemplate.BaseModel baseModel)
+        public AufgabeDetailsPage(int labelId, ModuleTemplate.BaseModel baseModel = null)
         {
             InitializeComponent();
             NativeBackAllowed = false;

@@ -3,7 +3,7 @@ using PrisaRo.Data.FileSystem;
 using PrisaRo.Enums;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.AdresseAuswahl;
 using PrisaRo.Modules.AdresseDetails;
 using PrisaRo.Modules.CombinedGallery;
@@ -456,7 +456,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
             {
                 LegacyAufgabeDetailsModel.SelectingAdresse = true;
             }
-            await this.ModulePage.PushAsync(new AdresseAuswahlPage(this.LegacyAufgabeDetailsModel, this.Model.PageTitle), true);
+            await ModulePage.PushAsync(new AdresseAuswahlPage(this.LegacyAufgabeDetailsModel, this.Model.PageTitle), true);
         }
 
         private async void FinishEditMode()
@@ -523,7 +523,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
                 new Func<Task<bool>>(async () =>
                 {
                     bool aenderungErlaubt = this.Personal.LabelId == PrisaRo.Data.Personal.AktuelleMonteurIdentNr || AufgabenFeatures.ChangeAufgabenOfOthers.IsSet();
-                    await this.ModulePage.PushAsync(new DokumentePage(dokumenteModel, aenderungErlaubt), true);
+                    await ModulePage.PushAsync(new DokumentePage(dokumenteModel, aenderungErlaubt), true);
                     return true;
                 }));
         }

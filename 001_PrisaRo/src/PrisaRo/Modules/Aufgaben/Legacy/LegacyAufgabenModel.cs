@@ -1,4 +1,4 @@
-using PrisaRo.Data.HttpHandler;
+using static PrisaRo.Data.HttpHandler;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
 using System;
@@ -74,7 +74,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
             this.BisDatum = DateTime.Today;
         }
 
-        public async override Task<string> Update(UpdateParameters updateParameters)
+        public async override Task<string> Update(UpdateParameters updateParameters = null)
         {
             //make request
             IDictionary<string, string> requestContent = new Dictionary<string, string>()

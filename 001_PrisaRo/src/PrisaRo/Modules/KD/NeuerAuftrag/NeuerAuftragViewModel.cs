@@ -11,7 +11,7 @@ using PrisaRo.Modules.Kalender;
 using PrisaRo.Modules.Karteikarten;
 using PrisaRo.Modules.Logbuch;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Overlays;
 using Xamarin.Forms;
 using System.Windows.Input;

@@ -6,10 +6,8 @@ using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Data.RestClient;
 using PrisaRo.Models;
-using PrisaRo.Modules.Home;
 using PrisaRo.Modules.Kundendienst.Ansicht;
 using PrisaRo.Modules.KDEdit;
-using PrisaRo.Modules.Kundendienst.Verknuepfung;
 using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Overlays;
 using Xamarin.Forms;
@@ -520,7 +518,7 @@ namespace PrisaRo.Modules.Kundendienst.Abschluss
                     {
                         await ModulePage.PushAsync(KDEditPage.CreateEditPageFromNewOrder(PageTitle, Auftrag, this));
                     }
-                    else if (FollowUpOrder.LabelId > 0 || FollowUpOrder.UploadStatus != OrderUploadStatus.Ready)
+                    else if (FollowUpOrder.LabelId > 0 || FollowUpOrder.UploadStatus != OrderUploadStatus.Outstanding)
                     {
                         await ModulePage.PushAsync(new KDAnsichtPage(PageTitle, FollowUpOrder, true, null, true));
                     }

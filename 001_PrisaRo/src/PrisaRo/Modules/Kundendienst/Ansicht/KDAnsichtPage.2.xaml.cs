@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Kundendienst.Ansicht
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     [XamlFilePath("Modules/Kundendienst/Ansicht/KDAnsichtPage.xaml")]
     public partial class KDAnsichtPage : ModulePage
     {
@@ -50,7 +49,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             var ansprechpartnerPicker = new Picker();
             ansprechpartnerPicker.SetBinding(Picker.SelectedItemProperty, "Auftrag.Ansprechpartner", BindingMode.TwoWay);
 
-            var phonePickerButton = new Button();
+            var phonePickerButton = new Button { Text = "Telefon" };
             phonePickerButton.SetBinding(Button.CommandProperty, "ShowPhonePickerCommand");
 
             var ansprechpartnerNameEntry = new Entry();
@@ -62,7 +61,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             var ansprechpartnerName2SecondEntry = new Entry();
             ansprechpartnerName2SecondEntry.SetBinding(Entry.TextProperty, "Auftrag.Ansprechpartner.Name2", BindingMode.TwoWay);
 
-            var auftragstextEditorButton = new Button();
+            var auftragstextEditorButton = new Button { Text = "Auftragstext bearbeiten" };
             auftragstextEditorButton.SetBinding(Button.CommandProperty, "OpenAuftragtextEditorCommand");
             auftragstextEditorButton.SetBinding(VisualElement.IsEnabledProperty, "IsAuftragstextEditable");
 
@@ -72,7 +71,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             var uebersetzenTextEditor = new Editor();
             uebersetzenTextEditor.SetBinding(Editor.TextProperty, "Auftrag.Auftragtext", BindingMode.TwoWay);
 
-            var translateButton = new Button();
+            var translateButton = new Button { Text = "Übersetzen" };
             translateButton.SetBinding(Button.CommandProperty, "TranslateCommand");
 
             var uebersetzenLayout = new StackLayout
@@ -81,7 +80,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             };
             uebersetzenLayout.SetBinding(VisualElement.IsVisibleProperty, "IsKIUebersetzenEnabled");
 
-            var anmerkungEditorButton = new Button();
+            var anmerkungEditorButton = new Button { Text = "Anmerkung bearbeiten" };
             anmerkungEditorButton.SetBinding(Button.CommandProperty, "OpenAnmerkungEditorCommand");
             anmerkungEditorButton.SetBinding(VisualElement.IsEnabledProperty, "IsAnmerkungEditable");
 

@@ -211,7 +211,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
 
                             Auftrag.SaveToDb();
 
-                            Checkliste checklist = Checkliste.GetFromDbByAuftrag(Auftrag);
+                            Models.Checkliste checklist = Models.Checkliste.GetFromDbByAuftrag(Auftrag);
 
                             if(checklist.CheckItemGroups.Count <= 0)
                             {
@@ -239,7 +239,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
                                 || (currentLastUnfinishedTimeReport != null && ((currentLastUnfinishedTimeReport.LinkedLabelId
                                                                                     != Auftrag.LabelId)
                                                                                 || (currentLastUnfinishedTimeReport.LinkedLabelType
-                                                                                    != ZeiterfassungLabelType.KDAuftrag)
+                                                                                    != (int)LinkedLabelTypes.Auftrag)
                                                                                 || (currentLastUnfinishedTimeReport.Meldungsart
                                                                                     != StampType.ProjektAuftragsarbeit))))
                                 Device.BeginInvokeOnMainThread(async () =>
@@ -306,8 +306,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             if(IsAuftragMine)
             {
                 await ModuleTemplate.ModulePage.PushAsync(() =>
-                        new KDAusfuehrungPage(PageTitle, Auftrag, DocumentCollector, KdAuftraegeDelegate),
-                    topBarVisible: true);
+                        new KDAusfuehrungPage(PageTitle, Auftrag, DocumentCollector, KdAuftraegeDelegate));
                 return;
             }
 
@@ -422,8 +421,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             }
 
             await ModuleTemplate.ModulePage.PushAsync(
-                new AdresseAuswahlPage(this, PageTitle),
-                topBarVisible: true);
+                new AdresseAuswahlPage(this, PageTitle));
         });
 
         public ICommand OpenPrioritaetPickerCommand => new Command(() =>
@@ -773,7 +771,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
 
         public ICommand OpenAnlagePickerCommand => new Command(() =>
         {
-            if(this.Auftrag.AnzChecklisten > 0 || Checkliste.IsKdChecklisteInDb(this.Auftrag.LabelId))
+            if(this.Auftrag.AnzChecklisten > 0 || Models.Checkliste.IsKdChecklisteInDb(this.Auftrag.LabelId))
                 Popup.Show("Sie sind dabei die Anlage des Auftrages zu ändern, obwohl dem Auftrag eine Checkliste zugeordnet ist. Die Checkliste geht bei der Änderung verloren.", "", false, "Fortfahren", null, () =>
                 {
                     OpenAnlagePicker();
@@ -848,7 +846,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             var loadingOverlay = new LoadingOverlay("Anlage wird gespeichert", "");
             await loadingOverlay.Show();
 
-            Checkliste.DeleteKdChecklisteFromDb(Auftrag.LabelId);
+            Models.Checkliste.DeleteKdChecklisteFromDb(Auftrag.LabelId);
 
             Auftrag.ChangePropertyUserSide("AnlageLabelId", anlage.LabelId);
             Auftrag.Anlage = anlage;

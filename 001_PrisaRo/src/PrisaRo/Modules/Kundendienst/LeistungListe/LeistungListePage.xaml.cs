@@ -26,7 +26,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
 
         public override void OnPush()
         {
-            Leistung.RemoveOldUploadedProjectServices();
+            Data.Leistung.RemoveOldUploadedProjectServices();
         }
 
         public override void OnAppearingAfterPop()

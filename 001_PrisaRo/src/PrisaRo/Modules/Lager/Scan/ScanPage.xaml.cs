@@ -1,7 +1,6 @@
 using PrisaRo.Controls;
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Services;
 using Microsoft.EntityFrameworkCore;
 using SkiaSharp;
 using System;
@@ -13,13 +12,12 @@ using ZXing.Mobile;
 
 namespace PrisaRo.Modules.Lager.Scan
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ScanPage : ModulePage
     {
         public ScanPage()
         {
             InitializeComponent();
-            suchEntry.Completed += SuchEntry_Completed;
+            suchEntry.entry.Completed += SuchEntry_Completed;
         }
 
         private void SuchEntry_Completed(object sender, EventArgs e)

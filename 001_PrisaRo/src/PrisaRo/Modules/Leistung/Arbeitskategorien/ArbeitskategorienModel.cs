@@ -1,6 +1,5 @@
 using PrisaRo.Data;
 using PrisaRo.Data.Database;
-using LabelMobile.Extensions;
 using Plugin.Media.Abstractions;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Services.Ui;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,13 +106,13 @@ namespace PrisaRo.Modules.Material.Vorlage
                 if (kdAuftragId > 0)
                 {
                     MatTextkopf = db.MatDokumente
-                            .FirstOrDefault(d => d.KdAuftragId == kdAuftragId && d.Quelle == (int)MatDokFilterEnum.Vorlage);
+                            .FirstOrDefault(d => d.KdAuftragId == kdAuftragId && d.Quelle == 2);
                     ProjektId = 0;
                 }
                 else if (projektId > 0)
                 {
                     MatTextkopf = db.MatDokumente
-                            .FirstOrDefault(d => d.ProjektId == projektId && d.Quelle == (int)MatDokFilterEnum.Vorlage);
+                            .FirstOrDefault(d => d.ProjektId == projektId && d.Quelle == 2);
                     ProjektId = projektId;
                 }
 

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Material.Vorlage
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VorlagePage : ModulePage
     {
         private VorlagePage VorlagePageView;
@@ -180,11 +179,7 @@ namespace PrisaRo.Modules.Material.Vorlage
             lvTreffer.SetBinding(ItemsView<Cell>.ItemsSourceProperty, new Binding("VorlageModel.Vorlagematerialien"));
             lvTreffer.SetDynamicResource(VisualElement.BackgroundColorProperty, "BackgroundColorFrame");
 
-            var vorlageItemTemplate = new VorlageItemTemplate();
-            var vorlageDataTemplate = new DataTemplate(vorlageItemTemplate.LoadDataTemplate);
-            vorlageItemTemplate.parentValues = new object[] { vorlageDataTemplate, lvTreffer, listStack, contentGrid, moduleStack, module, rootLayout, this };
-            vorlageItemTemplate.root = this;
-            lvTreffer.ItemTemplate = vorlageDataTemplate;
+            lvTreffer.ItemTemplate = CreateTrefferTemplate();
             lvTreffer.Behaviors.Add(new DeselectItemBehavior());
             listStack.Children.Add(lvTreffer);
 
@@ -230,11 +225,7 @@ namespace PrisaRo.Modules.Material.Vorlage
             auswahlListView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, new Binding("Auswahl"));
             auswahlListView.ItemTapped += ListView_AuswahlItemTapped;
 
-            var auswahlItemTemplate = new AuswahlItemTemplate();
-            var auswahlDataTemplate = new DataTemplate(auswahlItemTemplate.LoadDataTemplate);
-            auswahlItemTemplate.parentValues = new object[] { auswahlDataTemplate, auswahlListView, auswahlStack, contentGrid, moduleStack, module, rootLayout, this };
-            auswahlItemTemplate.root = this;
-            auswahlListView.ItemTemplate = auswahlDataTemplate;
+            auswahlListView.ItemTemplate = CreateAuswahlTemplate();
             auswahlListView.Behaviors.Add(new DeselectItemBehavior());
             auswahlStack.Children.Add(auswahlListView);
 

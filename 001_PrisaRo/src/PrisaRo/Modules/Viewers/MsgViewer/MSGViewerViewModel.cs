@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Xamarin.Forms;
 using RecipientType = MsgReader.Outlook.RecipientType;
-using Microsoft.EntityFrameworkCore.Internal;
 using Xamarin.Forms.Internals;
 using PrisaRo.Overlays;
 
@@ -121,10 +120,10 @@ namespace PrisaRo.Modules.Viewers.MSGViewer
         {
             if(emlFile.Headers != null)
             {
-                Empfaenger = emlFile.Headers.To.Join(", ");
-                Kopie = emlFile.Headers.Cc.Join(", ");
-                Blindkopie = emlFile.Headers.Bcc.Join(", ");
-                SentOn = emlFile.Headers.DateSent;
+                Empfaenger = string.Join(", ", emlFile.Headers.To);
+                Kopie = string.Join(", ", emlFile.Headers.Cc);
+                Blindkopie = string.Join(", ", emlFile.Headers.Bcc);
+                SentOn = emlFile.Headers.DateSent.DateTime;
                 EmailSubject = emlFile.Headers.Subject;
             }
 
@@ -146,7 +145,7 @@ namespace PrisaRo.Modules.Viewers.MSGViewer
             Kopie = string.Join(", ", msg.Recipients.Where(x => x.Type == RecipientType.Cc).Select(x => x.Raw).ToArray());
             Blindkopie = string.Join(", ", msg.Recipients.Where(x => x.Type == RecipientType.Bcc).Select(x => x.Raw).ToArray());
 
-            SentOn = msg.SentOn.Value;
+            SentOn = msg.SentOn.Value.DateTime;
             EmailSubject = msg.Subject;
 
             HtmlEmailBody = new HtmlWebViewSource

@@ -55,7 +55,7 @@ namespace PrisaRo.Controls
         public ICommand OpenAdresseAuswahlCommand => new Command(async obj =>
                                                       {
                                                           await ModulePage.PushAsync(new AdresseAuswahlPage(adresseSelectable: this,
-                                                                                                            addAddressDelegate: null), true);
+                                                                                                            createAddressDelegate: null), true);
                                                       });
 
 

@@ -1,7 +1,8 @@
 using PrisaRo.Data;
-using PrisaRo.Data.HttpHandler;
+using static PrisaRo.Data.HttpHandler;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
+using Karteikarte = PrisaRo.Models.Karteikarte;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -9,14 +10,8 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Xml;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Stammdaten.Adressen.AdressenListe.AdresseDetails;
-using LabelMobile.Resx;
-using Plugin.Permissions;
-using Plugin.Permissions.Abstractions;
 using Xamarin.Forms;
-using LabelMobile.Services;
 using PrisaRo.Data.RestClient;
-using PrisaRo.Models.FileLink;
 
 namespace PrisaRo.Modules.AnlageDetails
 {
@@ -369,7 +364,7 @@ namespace PrisaRo.Modules.AnlageDetails
                 Anlage = AnlageDb;
 
                 // von der anlage auch die wartungstermine, wartungen und karteikarte laden
-                Anlage.WartungstermineList = Wartungstermin.GetWartungstermineByAnlageLabelId(Anlage.LabelId);
+                Anlage.WartungstermineList = Wartungstermin.GetTermineFromDbByAnlageLabelId(Anlage.LabelId);
                 Anlage.Karteikarte = Karteikarte.FromDb(Anlage.LabelId);
                 Anlage.AnzGeraete = Anlage.GetDevicesSubDeviceCount(AnlageDb.LabelId); 
             }
@@ -411,7 +406,7 @@ namespace PrisaRo.Modules.AnlageDetails
                 // Checkliste zur Anlage heraussuchen. Wenn sie nicht vorhanden ist und wir eine Verbindung haben, holen wir sie uns
                 if(Anlage.LabelId != 0)
                 {
-                    Checkliste checkliste = Checkliste.GetFromDbByAnlage(AnlageDb);
+                    Models.Checkliste checkliste = Models.Checkliste.GetFromDbByAnlage(AnlageDb);
                     ClVh = checkliste.CheckItemGroups.Count;
                     if(ClVh <= 0 && isConnected == true)
                     {

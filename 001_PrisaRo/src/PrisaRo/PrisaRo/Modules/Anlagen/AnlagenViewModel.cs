@@ -1,11 +1,7 @@
 using PrisaRo.Data;
 using PrisaRo.Modules.AnlageDetails;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.Stammdaten.Adressen.AdressenListe;
-using PrisaRo.Modules.Stammdaten.Adressen.AdressenListe.AdresseDetails;
-using PrisaRo.Modules.Vertraege;
 using PrisaRo.Models;
-using LabelMobile.Resx;
 using System;
 using System.Collections.Generic;
 using System.Linq;

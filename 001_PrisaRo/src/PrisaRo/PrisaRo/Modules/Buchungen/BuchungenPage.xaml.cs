@@ -4,31 +4,17 @@ using Xamarin.Forms.Xaml;
 using System;
 using PrisaRo.Models;
 using Xamarin.Essentials;
-using PrisaRo.DependencyInjection;
 using Plugin.Media.Abstractions;
 using Plugin.Media;
-using PrisaRo.Modules.LeistungErfassen;
-using Plugin.Permissions;
 using PrisaRo.Data;
-using PrisaRo.Settings;
 using ZXing;
-using PrisaRo.Generals;
 using System.Linq;
-using Plugin.Permissions.Abstractions;
-using PrisaRo.Modules.ProjektErfassen;
-using PrisaRo.Modules.ProjektAuswahl;
-using PrisaRo.Modules.LeistungDetails;
-using Xamarin.Essentials.Implementation;
 using FluentValidation.Validators;
 
 namespace PrisaRo.Modules.Buchungen
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    [QueryProperty(nameof(ErfassungsmodusKuerzel), nameof(ErfassungsmodusKuerzel))]
     public partial class BuchungenPage : ModulePage
     {
-        public ErfassungsmodusKuerzel ErfassungsmodusKuerzel { get; set; }
-
         private DataTemplate CreateGroupHeaderTemplate()
         {
             return new DataTemplate(() =>
@@ -87,7 +73,7 @@ namespace PrisaRo.Modules.Buchungen
 
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
         {
-            if (item is Leistung leistung && leistung.LabelId > 0)
+            if (item is Data.Leistung leistung && leistung.LabelId > 0)
             {
                 return BuchungTemplate;
             }

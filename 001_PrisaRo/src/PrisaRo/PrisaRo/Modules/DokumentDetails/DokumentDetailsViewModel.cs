@@ -7,7 +7,6 @@ using PrisaRo.Modules.Positionen;
 using PrisaRo.Modules.Viewers.MSGViewer;
 using PrisaRo.Overlays;
 using PrisaRo.Selectables;
-using LabelMobile.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -207,7 +206,7 @@ namespace PrisaRo.Modules.DokumentDetails
                 LabelId = model.Dokument.LabelId
             };
             await UpdateModel(presentedModel, updateParameters, 
-                presentAction: async () => 
+                onSuccessAsync: async () => 
                 {
                     await ModulePage.PushAsync(new PositionenPage(presentedModel));
                     return true;
@@ -230,7 +229,7 @@ namespace PrisaRo.Modules.DokumentDetails
                 Text3 = model.Dokument.Nachbemerkung
             };
             await UpdateModel(presentedModel, updateParameters, 
-                presentAction: async () => 
+                onSuccessAsync: async () => 
                 {
                     await ModulePage.PushAsync(new HinweisePage(presentedModel));
                     return true;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using PrisaRo.Data;
 using PrisaRo.Models;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Essentials;
 
@@ -140,7 +140,7 @@ namespace PrisaRo.Modules.Dokumente
             return new DokumenteModel(previousPageTitle, title, subtitle) { NurAuswaehlen = true };
         }
 
-        public (int, int, int) GetKdProjektAufgabeId()
+        public (int kdAuftragId, int projektId, int aufgabeId) GetKdProjektAufgabeId()
         {
             return (_AuftragLabelId, _ProjektLabelId, _AufgabeLabelId);
         }
@@ -259,7 +259,7 @@ namespace PrisaRo.Modules.Dokumente
                 return fehler;
             }
 
-            XmlNode antwoort = RequestHandler.Instance.ResponseXml.SelectSingleNode("prisaro/content/doks");
+            XmlNode antwoort = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/doks");
 
             if (dokumenteParameters.AbDokumentLabelId == 0)
             {

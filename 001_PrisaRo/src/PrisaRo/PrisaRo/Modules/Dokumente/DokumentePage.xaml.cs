@@ -1,17 +1,12 @@
-using LabelMobile.Codes;
-using LabelMobile.Codes.SelectionModel;
 using PrisaRo.Converters;
 using PrisaRo.Data;
 using PrisaRo.Models;
 using PrisaRo.Modules.ModuleTemplate;
-using LabelMobile.Services;
-using LabelMobile.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.Dokumente
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DokumentePage : ModulePage
     {
         private ViewCell CreateDokumentCell()

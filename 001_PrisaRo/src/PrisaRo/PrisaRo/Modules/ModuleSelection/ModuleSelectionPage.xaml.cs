@@ -16,7 +16,7 @@ namespace PrisaRo.Modules.ModuleSelection
         private ModuleSelectionViewModel ModuleSelectionViewModel { get; set; }
         private bool SkipUpdateGrunddaten;
 
-        public ModuleSelectionPage(string previousPageTitle, bool skipUpdateGrunddaten = false)
+        public ModuleSelectionPage(string previousPageTitle = "", bool skipUpdateGrunddaten = false)
         {
             InitializeComponent();
             NativeBackAllowed = false;

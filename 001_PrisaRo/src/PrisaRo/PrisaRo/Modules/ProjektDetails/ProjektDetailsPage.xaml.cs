@@ -50,7 +50,7 @@ namespace PrisaRo.Modules.ProjektDetails
             Zeitmeldung currentStamp = AttendanceRecorder.CurrentUser?.LastActiveTimeReport;
             if (Feature.Stempeluhr && Einstellung.Lesen(Einstellung.Keys.StempeluhrPopupUnterdruecken) != "1" && Einstellung.Lesen(Einstellung.Keys.StempeluhrAuftragsOderProjektArbeitMoeglich) == "1")
             {
-                if (currentStamp == null || (currentStamp != null && (currentStamp.LinkedLabelId != ProjektDetailsViewModel.ProjektDetailsModel.Projekt.LabelId || currentStamp.LinkedLabelType != (int)LabelType.Projekt || currentStamp.Meldungsart != StampType.ProjektAuftragsarbeit)))
+                if (currentStamp == null || (currentStamp != null && (currentStamp.LinkedLabelId != ProjektDetailsViewModel.ProjektDetailsModel.Projekt.LabelId || currentStamp.LinkedLabelType != (int)LinkedLabelTypes.Projekt || currentStamp.Meldungsart != StampType.ProjektAuftragsarbeit)))
                 {
                     await Task.Delay(200);
                     await StempeluhrPopup.Show(ProjektDetailsViewModel.ProjektDetailsModel.Projekt);

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Internals;
-using LabelMobile.BL;
 using PrisaRo.Controls;
 using PrisaRo.Data;
 
@@ -57,13 +56,6 @@ namespace PrisaRo.Modules.Checkliste {
             tile.Content = contentStack;
             viewCell.View = tile;
             return viewCell;
-        }
-
-        private IValueConverter FindConverter(string key) {
-            if (Resources != null && Resources.TryGetValue(key, out var value)) {
-                return (IValueConverter)value;
-            }
-            return (IValueConverter)Application.Current.Resources[key];
         }
     }
 }

@@ -1,5 +1,5 @@
 using PrisaRo.Interfaces;
-using PrisaRo.Models.Feature;
+using static PrisaRo.Models.Feature;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using LabelMobile.Utility;
 using System.Runtime.CompilerServices;
 
 namespace PrisaRo.Models

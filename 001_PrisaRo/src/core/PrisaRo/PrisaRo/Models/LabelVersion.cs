@@ -1,7 +1,4 @@
 using PrisaRo.Data;
-using PrisaRo.Data.Enums;
-using Plugin.Permissions;
-using Plugin.Permissions.Abstractions;
 using System;
 using System.Globalization;
 using System.Linq;

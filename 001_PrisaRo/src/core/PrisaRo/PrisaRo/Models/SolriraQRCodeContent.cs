@@ -1,4 +1,3 @@
-using LabelMobile.Utility;
 using Newtonsoft.Json;
 
 namespace PrisaRo.Models

@@ -251,9 +251,9 @@ namespace PrisaRo.Modules.Lager.Scan
             var popupText = "Möchten Sie den Artikel\n\"" + shortenedKurztext + "\"\nwirklich aus der Auswahl entfernen?";
 
             Popup.Show(popupText, "Artikelauswahl",
-                isCancellable: false,
-                okText: "Ja",
-                okAction: () => RemoveFromAuswahl(loeschItem),
+                cancelOnBackgroundClick: false,
+                confirmText: "Ja",
+                confirmAction: () => RemoveFromAuswahl(loeschItem),
                 cancelText: "Nein");
         }
 
@@ -394,9 +394,9 @@ namespace PrisaRo.Modules.Lager.Scan
             Popup.Show(
                 "Die Aktualisierung kann je nach Verbindungsqualität und Größe der Artikeldatenbank zeitaufwendig sein. Möchten Sie den Vorgang fortsetzen",
                 "Artikel aktualisieren",
-                isCancellable: false,
-                okText: "Ja",
-                okAction: async () => await DownloadDalveliaArtikel(),
+                cancelOnBackgroundClick: false,
+                confirmText: "Ja",
+                confirmTask: async () => await DownloadDalveliaArtikel(),
                 cancelText: "Nein");
         }
 
@@ -631,7 +631,7 @@ namespace PrisaRo.Modules.Lager.Scan
 
                 if (!String.IsNullOrEmpty(errorMessage))
                 {
-                    Show(errorMessage, okAction: async () =>
+                    Show(errorMessage, confirmTask: async () =>
                     {
                         await ModulePage.PopAsync();
                     });

@@ -1000,7 +1000,7 @@ namespace PrisaRo.Modules.KD
 			else
 			{
 				// Für manche Pakete ist die Stempeluhr notwendig zum Öffnen der Ansicht
-				if ((Models.Feature.Paket == Models.Feature.Pakete.None) || (Models.Feature.Paket == Models.Feature.Pakete.Grund))
+				if ((Models.Feature.Paket == Models.Feature.Pakete.Undefiniert) || (Models.Feature.Paket == Models.Feature.Pakete.Grund))
 				{
 					if (Models.Feature.Stempeluhr)
 					{

@@ -11,9 +11,9 @@ namespace PrisaRo.Modules.CombinedGallery.Settings
     public class CustomerOrderServiceGallerySettings : GallerySettings
     {
 
-        private Leistung Service { get; set; }
+        private Data.Leistung Service { get; set; }
 
-        public CustomerOrderServiceGallerySettings(Leistung service, bool isDeletingLocalImagesAllowed) : base()
+        public CustomerOrderServiceGallerySettings(Data.Leistung service, bool isDeletingLocalImagesAllowed) : base()
         {
             Service = service;
 

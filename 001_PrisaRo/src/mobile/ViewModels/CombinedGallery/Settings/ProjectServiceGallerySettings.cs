@@ -10,9 +10,9 @@ namespace PrisaRo.Modules.CombinedGallery.Settings
 {
     public class ProjectServiceGallerySettings : GallerySettings
     {
-        private Leistung Service { get; set; }
+        private Data.Leistung Service { get; set; }
 
-        public ProjectServiceGallerySettings(Leistung service) : base()
+        public ProjectServiceGallerySettings(Data.Leistung service) : base()
         {
             Service = service;
 

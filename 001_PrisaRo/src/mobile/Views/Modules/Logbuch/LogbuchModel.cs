@@ -286,7 +286,7 @@ namespace PrisaRo.Modules.Logbuch
         {
             LogbuchParameters logbuchParameters = (LogbuchParameters)updateParameters;
 
-            if (DependencyService.Get<RestClient.ConnectionStatus>().IsConnected())
+            if (DependencyService.Get<Data.RestClient.ConnectionStatus>().IsConnected())
             {
                 string rueckgabeString = string.Empty;
 

@@ -5,7 +5,7 @@ using Xamarin.Forms.Xaml;
 namespace PrisaRo.Controls
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class MyScrollView : ScrollView
+    public partial class MyScrollView : Xamarin.Forms.ScrollView
     {
         public MyScrollView()
         {

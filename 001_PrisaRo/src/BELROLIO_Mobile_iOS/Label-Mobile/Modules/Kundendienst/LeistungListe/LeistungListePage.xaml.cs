@@ -8,6 +8,9 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
 {
 	public partial class LeistungListePage : ModulePage 
 	{
+		private LeistungListePage LeistungListeModulePage;
+		private ListView LeistungListe;
+
 		private void InitializeComponent() {
             INameScope namescope = NameScope.GetNameScope (this) ?? new NameScope ();
             NameScope.SetNameScope (this, namescope);
@@ -132,14 +135,11 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
             moduleLayout.Children.Add (messageLayout);
 
             var listView = new ListView ();
+            LeistungListe = listView;
             listView.SetBinding (ItemsView<Cell>.ItemsSourceProperty, "Leistungen");
             listView.SeparatorVisibility = SeparatorVisibility.None;
             listView.SetBinding (VisualElement.IsVisibleProperty, new Binding ("LeistungCollectionEmpty", converter: (IValueConverter)resources["InverseBoolConverter"]));
-            var itemTemplate = new DataTemplate ();
-            var templateLoader = new LeistungListePage.so ();
-            templateLoader.parentValues = new object[]{ itemTemplate, listView, moduleLayout, module, layout, this, };
-            templateLoader.root = this;
-            ((IDataTemplate)itemTemplate).LoadTemplate = new System.Func<object>(templateLoader.LoadDataTemplate);
+            var itemTemplate = CreateLeistungItemTemplate ();
             listView.ItemTemplate = itemTemplate;
             listView.Behaviors.Add (new DeselectItemBehavior ());
             moduleLayout.Children.Add (listView);

@@ -254,14 +254,14 @@ namespace PrisaRo.Modules.Material.DalveliaKatalog
                 {
                     Overlays.Popup.Show(
                         "Es stehen derzeit keine Katalognamen auf dem Gerät zur Verfügung. Versuchen Sie durch Tippen auf \"Mobilen Katalog\" die Katalognamen abzuholen. Sollten die Katalognamen immer noch nicht vorhanden sein, muss der mobile Katalog im Büro in Solrira unter Einstellungen->Mobil->DalveLia-Katalog neu übertragen werden. Tippen Sie anschließend erneut auf \"Mobilen Katalog aktualisieren\".",
-                        dismissable: true
+                        cancelOnBackgroundClick: true
                     );
                 }
                 else
                 {
                     Overlays.Popup.Show(
                         "Es stehen derzeit keine Katalognamen auf dem Gerät zur Verfügung. Dazu ist es erforderlich, das Solrira im Büro zu aktualisieren und den mobilen Katalog unter Einstellungen->Mobil->DalveLia-Katalog neu zu übertragen. Tippen Sie anschließend in Label Mobile auf dieser Seite auf den Button \"Mobilen Katalog aktualisieren\".",
-                        dismissable: true
+                        cancelOnBackgroundClick: true
                     );
                 }
                  

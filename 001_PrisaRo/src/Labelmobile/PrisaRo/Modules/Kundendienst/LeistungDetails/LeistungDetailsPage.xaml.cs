@@ -1,19 +1,12 @@
 using System;
 using System.Threading.Tasks;
 using PrisaRo.Data;
-using PrisaRo.Modules.Kundendienst.AuftragList;
-using PrisaRo.Modules.Kundendienst.AuftragsMonteur;
-using PrisaRo.Modules.Kunden.KundenDetail;
 using PrisaRo.Controls;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Plugin.Permissions;
-using Plugin.Permissions.Abstractions;
 using PrisaRo.Overlays;
-using PrisaRo.Helpers;
 using System.Linq;
-using PrisaRo.Modules.StundenDisplay;
 
 namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 {

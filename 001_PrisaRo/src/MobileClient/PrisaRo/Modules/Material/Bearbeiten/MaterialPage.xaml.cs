@@ -1,15 +1,11 @@
 using PrisaRo.Controls;
 using PrisaRo.Converters;
 using PrisaRo.Data;
-using PrisaRo.Events;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using PrisaRo.Modules.Common;
-using PrisaRo.Utils;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using PrisaRo.Exceptions;
 
 namespace PrisaRo.Modules.Material
 {

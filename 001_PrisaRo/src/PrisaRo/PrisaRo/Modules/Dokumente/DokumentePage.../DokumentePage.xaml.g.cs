@@ -8,6 +8,9 @@ namespace PrisaRo.Modules.Dokumente
 {
     public partial class DokumentePage : ModulePage
     {
+        private DokumentePage DokumenteModulePage;
+        private ListView DokumenteListView;
+
         private void InitializeComponent()
         {
             var rootLayout = new StackLayout { Orientation = StackOrientation.Vertical };
@@ -28,39 +31,19 @@ namespace PrisaRo.Modules.Dokumente
             resources.Add("IntNotZeroConverter", intNotZeroConverter);
             resources.Add("ObjectNotNullBoolConverter", new ObjectNotNullBoolConverter());
 
-            var lokalTemplate = new DataTemplate();
-            var lokalTemplateLoader = new LokalTemplateLoader();
-            lokalTemplateLoader.parentValues = new object[] { lokalTemplate, resources, rootLayout, this };
-            lokalTemplateLoader.root = this;
-            ((IDataTemplate)lokalTemplate).LoadTemplate = lokalTemplateLoader.LoadDataTemplate;
+            var lokalTemplate = LoadDataTemplate();
             resources.Add("LokalTemplate", lokalTemplate);
 
-            var lokalTemplateDatei = new DataTemplate();
-            var lokalTemplateDateiLoader = new LokalTemplateDateiLoader();
-            lokalTemplateDateiLoader.parentValues = new object[] { lokalTemplateDatei, resources, rootLayout, this };
-            lokalTemplateDateiLoader.root = this;
-            ((IDataTemplate)lokalTemplateDatei).LoadTemplate = lokalTemplateDateiLoader.LoadDataTemplate;
+            var lokalTemplateDatei = LoadDataTemplate();
             resources.Add("LokalTemplateDatei", lokalTemplateDatei);
 
-            var labelTemplate = new DataTemplate();
-            var labelTemplateLoader = new LabelTemplateLoader();
-            labelTemplateLoader.parentValues = new object[] { labelTemplate, resources, rootLayout, this };
-            labelTemplateLoader.root = this;
-            ((IDataTemplate)labelTemplate).LoadTemplate = labelTemplateLoader.LoadDataTemplate;
+            var labelTemplate = new DataTemplate(CreateDokumentCell);
             resources.Add("LabelTemplate", labelTemplate);
 
-            var labelGroupTemplate = new DataTemplate();
-            var labelGroupTemplateLoader = new LabelGroupTemplateLoader();
-            labelGroupTemplateLoader.parentValues = new object[] { labelGroupTemplate, resources, rootLayout, this };
-            labelGroupTemplateLoader.root = this;
-            ((IDataTemplate)labelGroupTemplate).LoadTemplate = labelGroupTemplateLoader.LoadDataTemplate;
+            var labelGroupTemplate = CreateGruppenHeaderTemplate();
             resources.Add("LabelGroupTemplate", labelGroupTemplate);
 
-            var lokalGroupTemplate = new DataTemplate();
-            var lokalGroupTemplateLoader = new LokalGroupTemplateLoader();
-            lokalGroupTemplateLoader.parentValues = new object[] { lokalGroupTemplate, resources, rootLayout, this };
-            lokalGroupTemplateLoader.root = this;
-            ((IDataTemplate)lokalGroupTemplate).LoadTemplate = lokalGroupTemplateLoader.LoadDataTemplate;
+            var lokalGroupTemplate = CreateGruppenHeaderTemplate();
             resources.Add("LokalGroupTemplate", lokalGroupTemplate);
 
             var groupTemplateSelector = new DokumenteGroupTemplateSelector();

@@ -1,11 +1,9 @@
 using PrisaRo.Data;
-using PrisaRo.Managers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Leistung.Zusammenfassung
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ZusammenfassungPage : ModuleTemplate.ModulePage
     {
         private DataTemplate CreateMaterialTemplate()

@@ -28,7 +28,7 @@ namespace PrisaRo.Modules.ModuleTemplate
 				PreviousPageTitle = previousPageTitle;
 		}
 
-		public abstract Task<string> Update(UpdateParameters updateParameters);
+		public virtual Task<string> Update(UpdateParameters updateParameters) => Task.FromResult(""); // models with nothing to load (FeatureTester, KarteikarteEdit, Arbeitskategorien, ProjektAdressen) keep it
 
 		private bool _ShowBackButton;
 

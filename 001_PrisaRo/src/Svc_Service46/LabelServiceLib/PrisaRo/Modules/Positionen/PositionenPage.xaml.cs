@@ -1,8 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LabelMobile.Resources;
 using PrisaRo.Modules.ModuleTemplate;
-using PrisaRo.Modules.AushubVerfuellung;
 
 namespace PrisaRo.Modules.Positionen
 {

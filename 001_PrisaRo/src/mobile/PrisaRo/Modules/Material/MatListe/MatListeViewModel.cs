@@ -175,7 +175,7 @@ namespace PrisaRo.Modules.Material
                 $"Die verbrauchte Artikelmenge ({newAmount}) ist höher als geplant ({artikel.Sollmenge}). Stammt die zusätzliche Menge ({zusatz}) aus dem Autolager?";
 
             Popup.Show(message, "Lager", false, "Ja", null,
-                       onHidePopup: () =>
+                       confirmAction: () =>
                        {
                            using var dbContext = new SqliteDB();
                            var positionsnr = artikel.Reihenfolge + 1;
@@ -251,7 +251,7 @@ namespace PrisaRo.Modules.Material
                 $"Die verbrauchte Artikelmenge ({newAmount}) ist höher als geplant ({artikel.Sollmenge}). Stammt die zusätzliche Menge ({zusatz}) aus dem Autolager?";
             
             Popup.Show(message, "Lager", false, "Ja", null,
-                       onHidePopup: () =>
+                       confirmAction: () =>
                        {
                            using (var dbContext = new SqliteDB())
                            {
@@ -526,7 +526,7 @@ namespace PrisaRo.Modules.Material
 
             if (!string.IsNullOrEmpty(errorMessage))
             {
-                Popup.Show(errorMessage, summary: "", false, "Ok", null);
+                Popup.Show(errorMessage, title: "", false, "Ok", null);
             }
 
             vorlageModel.UpdateVorlageFromDb(MaterialDokument.KdAuftragId, MaterialDokument.ProjektId);
@@ -569,7 +569,7 @@ namespace PrisaRo.Modules.Material
 
             if (items.Any())
             {
-                Popup.Show("Wollen Sie die geplanten Mengen übernehmen? Bereits erfasste Mengen werden überschrieben.", "Geplante Mengen übernehmen", false, "Ja", onHidePopup: () => { GeplanteMengenUebernehmen(); }, cancelBtn: "Nein");
+                Popup.Show("Wollen Sie die geplanten Mengen übernehmen? Bereits erfasste Mengen werden überschrieben.", "Geplante Mengen übernehmen", false, "Ja", confirmAction: () => { GeplanteMengenUebernehmen(); }, cancelText: "Nein");
             }
             else
             {
@@ -645,7 +645,7 @@ namespace PrisaRo.Modules.Material
 
             if (!string.IsNullOrEmpty(result.ErrorMessage))
             {
-                Popup.Show(result.ErrorMessage, summary: "", false, "Ok", null);
+                Popup.Show(result.ErrorMessage, title: "", false, "Ok", null);
                 return;
             }
             var scannedText = result.Code;

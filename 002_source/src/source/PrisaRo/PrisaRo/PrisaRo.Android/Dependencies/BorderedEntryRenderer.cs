@@ -1,6 +1,5 @@
 using Android.Content;
 using AndroidX.Core.Content;
-using PrisaRo.Modules.Assets;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 

@@ -9,6 +9,7 @@ using System.Xml;
 using Xamarin.Forms;
 using PrisaRo.Interfaces;
 using PrisaRo.Models;
+using Farbe = PrisaRo.Models.Farbe;
 using System.Linq;
 
 namespace PrisaRo.Modules.Aufgaben.Legacy

@@ -1,6 +1,3 @@
-using LabelMobile.Mobile;
-using LabelMobile.Navigation;
-using LabelMobile.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -45,7 +45,7 @@ namespace PrisaRo.Data
         private string _SchluesselNr;
 
         [NotMapped]
-        private Karteikarte _Karteikarte;
+        private Models.Karteikarte _Karteikarte;
 
         [NotMapped]
         private List<Wartungstermin> _WartungstermineList;
@@ -242,12 +242,12 @@ namespace PrisaRo.Data
         public int AnzAnlagen { get; set; }
 
         [NotMapped]
-        public Karteikarte Karteikarte
+        public Models.Karteikarte Karteikarte
         {
             get
             {
                 if (_Karteikarte == null)
-                    _Karteikarte = Karteikarte.FromDb(LabelId);
+                    _Karteikarte = Models.Karteikarte.FromDb(LabelId);
                 return _Karteikarte;
             }
             set
@@ -263,7 +263,7 @@ namespace PrisaRo.Data
             get
             {
                 if (_WartungstermineList == null)
-                    _WartungstermineList = Wartungstermin.GetWartungstermineByAnlageLabelId(LabelId);
+                    _WartungstermineList = Wartungstermin.GetTermineFromDbByAnlageLabelId(LabelId);
                 return _WartungstermineList;
             }
             set
@@ -481,7 +481,7 @@ namespace PrisaRo.Data
                 debugStelle = 23;
                 Zusatz3 = anApi.SelectSingleNode("zusatz3").InnerText;
                 debugStelle = 24;
-                this.Karteikarte = Karteikarte.FromDb(LabelId);
+                this.Karteikarte = Models.Karteikarte.FromDb(LabelId);
                 var karteikarteNode = anApi.SelectSingleNode("karteikarte");
                 var messwerteNode = anApi.SelectSingleNode("messwerte");
                 this.Karteikarte.UpdateFromSolriraResponse(karteikarteNode, messwerteNode);

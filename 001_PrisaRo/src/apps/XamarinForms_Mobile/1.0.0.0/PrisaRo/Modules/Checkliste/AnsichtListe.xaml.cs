@@ -1,19 +1,12 @@
 using PrisaRo.Controls;
-using LabelMobile.CustomEventArgs;
 using PrisaRo.Data;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PrisaRo.Modules.Checkliste
 {
-    [XamlCompilation (XamlCompilationOptions.Compile)]
     public partial class AnsichtListe : ContentView
     {
-        public AnsichtListe ()
-        {
-            InitializeComponent ();
-        }
-
         private DataTemplate CreateDisabledCheckTemplate ()
         {
             return new DataTemplate (() =>

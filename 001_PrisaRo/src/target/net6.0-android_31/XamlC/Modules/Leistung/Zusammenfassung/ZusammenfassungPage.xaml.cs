@@ -4,10 +4,8 @@ using Xamarin.Forms;
 
 using PrisaRo.Models;
 using PrisaRo.Data;
-using LabelMobile.Common;
 using PrisaRo.Controls;
 using Xamarin.Essentials;
-using static PrisaRo.Converters.StringToBoolConverter;
 
 #pragma warning disable XLS0412 // Cannot resolve reference 'DataTrigger', conditional compilation symbols might not match the current build
 namespace PrisaRo.Modules.Leistung.Zusammenfassung

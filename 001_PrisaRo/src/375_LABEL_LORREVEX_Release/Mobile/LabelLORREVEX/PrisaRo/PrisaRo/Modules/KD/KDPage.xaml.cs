@@ -1,25 +1,15 @@
-using LabelMobile.Life.Navigation;
-using LabelMobile.Life.Notification;
-using LabelMobile.Life.Resources;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LabelMobile.DataAccess;
-using LabelMobile.Helper;
 using PrisaRo.Overlays;
-using PrisaRo.Modules.KD.Models;
 using System;
 using Newtonsoft.Json;
-using LabelMobile.Authentication;
 using System.Net.Http;
-using LabelMobile.Authentication.Models;
 using SkiaSharp;
-using LabelMobile.Utility;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using ZXing;
 using System.Collections.Concurrent;
-using LabelMobile.Authentication.Api;
 
 namespace PrisaRo.Modules.KD
 {

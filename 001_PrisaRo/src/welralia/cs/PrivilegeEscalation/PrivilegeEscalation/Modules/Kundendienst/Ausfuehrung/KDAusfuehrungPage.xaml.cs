@@ -2,6 +2,7 @@ using PrisaRo.Controls;
 using PrisaRo.Converters;
 using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
+using ScrollView = Xamarin.Forms.ScrollView;
 
 namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 {

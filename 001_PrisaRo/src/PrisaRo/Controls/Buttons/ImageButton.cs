@@ -1,0 +1,40 @@
+using System.Runtime.CompilerServices;
+using Xamarin.Forms;
+
+namespace PrisaRo.Controls
+{
+    /// <summary>
+    /// Bild-Knopf der App: wie Xamarin.Forms.ImageButton, ohne Hintergrund, mit eigenem Bild im deaktivierten Zustand
+    /// </summary>
+    public class ImageButton : Xamarin.Forms.ImageButton
+    {
+        public static readonly BindableProperty DisabeldSourceProperty =
+            BindableProperty.Create(nameof(DisabeldSource), typeof(ImageSource), typeof(ImageButton), null, propertyChanged: (b, o, n) => ((ImageButton)b).UpdateSource());
+
+        public ImageSource DisabeldSource { get => (ImageSource)GetValue(DisabeldSourceProperty); set => SetValue(DisabeldSourceProperty, value); }
+
+        ImageSource enabledSource;
+
+        public ImageButton()
+        {
+            BackgroundColor = Color.Transparent;
+        }
+
+        protected override void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            base.OnPropertyChanged(propertyName);
+            if (propertyName == IsEnabledProperty.PropertyName)
+                UpdateSource();
+            else if (propertyName == SourceProperty.PropertyName && Source != DisabeldSource)
+                enabledSource = Source;
+        }
+
+        void UpdateSource()
+        {
+            if (!IsEnabled && DisabeldSource != null)
+                Source = DisabeldSource;
+            else if (enabledSource != null)
+                Source = enabledSource;
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using Xamarin.Forms;
+
+namespace PrisaRo.Modules.Kundendienst.Ansicht
+{
+    public partial class KDAnsichtPage
+    {
+        // no .xaml: the order details of CreateAuftragsdetailsView (in its RefreshView/ScrollView), then the rows of the
+        // Binding helpers (appointment, site address, installation, journey, marketing key), then CreateAuftragView
+        private void InitializeComponent()
+        {
+            var details = (RefreshView)CreateAuftragsdetailsView();
+            var inhalt = (StackLayout)((ScrollView)details.Content).Content;
+            var anlage = Knopf("Anlage anzeigen", ShowAnlageCommandBinding, null);
+            anlage.SetBinding(Button.CommandParameterProperty, AnlageBinding);
+            foreach (var view in new View[]
+            {
+                Knopf("Termin ändern", ShowTermineingrenzungOverlayBinding, IsAppointmentEditableBinding),
+                Text(TerminanmerkungBinding), Knopf("Terminanmerkung", OpenTerminanmerkungEditorCommandBinding, IsAppointmentEditableBinding),
+                Text(AdrBauLabelIdBinding), Text(AdrBauAnredeBinding), Text(AdrBauNameBinding), Text(AdrBauName2Binding),
+                Text(AdrBauStrasseBinding), Text(AdrBauPlzBinding), Text(AdrBauOrtBinding),
+                Knopf("Adresse wählen", OpenAdresseAuswahlCommandBinding, IsAdresseEditableBinding),
+                Text(AnlageAnzeigenameBinding), anlage,
+                Knopf("Anlage wählen", OpenAnlagePickerCommandBinding, IsAnlageEditableBinding),
+                Knopf("Schlüssel-Nr.", ShowSchluesselQrCommandBinding, null),
+                Text(AnfahrtBinding), Text(KdMarketingSchluesselNameBinding),
+                CreateAuftragView()
+            })
+                inhalt.Children.Add(view);
+            Content = details;
+        }
+
+        private static Label Text(Binding text)
+        {
+            var label = new Label();
+            text.StringFormat = "{0}";
+            label.SetBinding(Label.TextProperty, text);
+            return label;
+        }
+
+        private static Button Knopf(string text, Binding command, Binding isEnabled)
+        {
+            var button = new Button { Text = text };
+            button.SetBinding(Button.CommandProperty, command);
+            if (isEnabled != null)
+                button.SetBinding(VisualElement.IsEnabledProperty, isEnabled);
+            return button;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using PrisaRo.Dependencies;
+using PrisaRo.Themes;
+using Xamarin.Forms;
+
+namespace PrisaRo.Droid
+{
+    /// <summary>
+    /// Wechselt die Farbressourcen der App (hell/dunkel); "Auto" folgt dem Nachtmodus des Geräts
+    /// </summary>
+    public class ThemeChanger : IThemeChanger
+    {
+        public void SetTheme(ThemeMode themeMode)
+        {
+            var activity = MainActivity.GetInstance();
+            bool dunkel = themeMode == ThemeMode.Dark || (themeMode == ThemeMode.Auto && activity != null && activity.IsNightmode());
+
+            var resources = Xamarin.Forms.Application.Current?.Resources;
+            if (resources == null)
+                return;
+
+            resources.MergedDictionaries.Clear();
+            resources.MergedDictionaries.Add(dunkel ? (ResourceDictionary)new DarkTheme() : new LightTheme());
+
+            App.AppTheme = dunkel ? App.Theme.Dark : App.Theme.Light;
+            activity?.SetStatusBarColor();
+        }
+    }
+}
