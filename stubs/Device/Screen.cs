@@ -17,6 +17,7 @@ namespace DeviceStandIn
         readonly List<object> items = new List<object>();
         StringBuilder text;
         int depth;
+        string shown; // the text of the tappable view around, not repeated inside it
 
         public Page TopPage()
         {
@@ -69,12 +70,13 @@ namespace DeviceStandIn
         {
             if (element is VisualElement ve && !ve.IsVisible) return;
             int before = depth;
+            string outer = shown;
             switch (element)
             {
                 case Label label:
                     var s = label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(sp => sp.Text)) : label.Text;
                     if (Tappable(label)) Item(label, "[" + s + "]");
-                    else if (!string.IsNullOrWhiteSpace(s)) Line(s);
+                    else if (!string.IsNullOrWhiteSpace(s) && s != shown) Line(s);
                     return;
                 case Button button:
                     Item(button, "[" + (button.Text ?? Describe(button)) + "]" + (button.IsEnabled ? "" : " (disabled)"));
@@ -110,8 +112,13 @@ namespace DeviceStandIn
             }
             if (element is View view && Tappable(view))
             {
-                Item(view, "[" + (FirstText(view) ?? Describe(view)) + "]");
-                depth++;
+                shown = FirstText(view);
+                // a tap lands on the innermost view that takes it
+                if (!Inside(view).Any(v => Tappable(v) && FirstText(v) == shown))
+                {
+                    Item(view, "[" + (shown ?? Describe(view)) + "]");
+                    depth++;
+                }
             }
             if (element is Cell cell && cell.Parent is ListView list)
             {
@@ -121,9 +128,13 @@ namespace DeviceStandIn
             foreach (var child in element.LogicalChildren)
                 Walk(child);
             depth = before;
+            shown = outer;
         }
 
         static bool Tappable(View view) => view.GestureRecognizers.Any(g => g is TapGestureRecognizer || g is ClickGestureRecognizer || g is SwipeGestureRecognizer);
+
+        static IEnumerable<View> Inside(Element element) =>
+            element.LogicalChildren.Where(c => !(c is VisualElement v) || v.IsVisible).SelectMany(c => Inside(c).Prepend(c as View)).Where(v => v != null);
 
         static string FirstText(Element element)
         {

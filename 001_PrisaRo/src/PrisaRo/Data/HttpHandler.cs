@@ -30,7 +30,8 @@ namespace PrisaRo.Data
         #region Fields
 
         public const string OfflineErrorMessage = "Sie sind offline. Derzeit können keine Daten mit Solrira ausgetauscht werden.";
-        private const string AdminApi = "https://admin.example/api/index.php";
+        private static readonly string AdminApi = System.Environment.GetEnvironmentVariable("PRISARO_ADMIN_URL") ?? "https://admin.example/api/index.php";
+        internal static readonly string FilesApi = System.Environment.GetEnvironmentVariable("PRISARO_FILES_URL") ?? "https://files.example/file_api/";
         private Request RequestObject;
         private readonly HttpClient Client;
         private MultipartFormDataContent FilesContent;
@@ -696,7 +697,7 @@ namespace PrisaRo.Data
                 using (var httpClient = new HttpClient())
                 {
                     var ResponseMessage = await httpClient.PostAsync(
-                        "https://files.example/file_api/app_material_api.php",
+                        FilesApi + "app_material_api.php",
                         FilesContent
                     );
                     _ = ResponseMessage.StatusCode.ToString();
@@ -1000,7 +1001,7 @@ namespace PrisaRo.Data
                     content.Add(new StringContent("download_dalvelia_katalog"), "cmd");
 
                     var ResponseMessage = await httpClient.PostAsync(
-                        "https://files.example/file_api/app_material_api.php",
+                        FilesApi + "app_material_api.php",
                         content
                     );
 
@@ -1068,7 +1069,7 @@ namespace PrisaRo.Data
 
                     // POST-Request senden.
                     var ResponseMessage = await httpClient.PostAsync(
-                        "https://files.example/file_api/app_download_api.php",
+                        FilesApi + "app_download_api.php",
                         content
                     );
 

@@ -30,7 +30,7 @@ namespace PrisaRo.Data.HttpHandling {
           RequestHandler.AddRequestContent(content);
           content.Add(new StringContent(requestXml.InnerXml), "xml");
 
-          HttpResponseMessage responseMessage = await httpClient.PostAsync("https://files.example/file_api/app_upload_api.php", content);
+          HttpResponseMessage responseMessage = await httpClient.PostAsync(HttpHandler.FilesApi + "app_upload_api.php", content);
           string statusCode = responseMessage.StatusCode.ToString();
           responseMessage.EnsureSuccessStatusCode();
 

@@ -98,7 +98,7 @@ namespace PrisaRo.Data
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseSqlite("Filename=" + mstr_DbPfad);
+            optionsBuilder.UseSqlite("Filename=" + mstr_DbPfad + ";Pooling=False");
         }
 
         public bool HasRows(string query)

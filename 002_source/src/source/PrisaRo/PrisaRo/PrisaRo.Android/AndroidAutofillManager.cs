@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Application = Android.App.Application;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(LoginAutofill.Droid.AndroidAutofillManager))]
 namespace LoginAutofill.Droid
 {
     public class AndroidAutofillManager : ICrossAutofillManager

@@ -1,5 +1,6 @@
 using PrisaRo.Dependencies;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.AndroidPreferences))]
 namespace PrisaRo.Droid
 {
     /// <summary>

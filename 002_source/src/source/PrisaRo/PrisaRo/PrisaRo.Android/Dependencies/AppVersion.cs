@@ -4,6 +4,7 @@ using Xamarin.Forms;
 using Application = Android.App.Application;
 using Context = Android.Content.Context;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.AndroidAppVersion))]
 namespace PrisaRo.Droid
 {
     public class AndroidAppVersion : IAppVersion

@@ -8,6 +8,7 @@ using Plugin.Connectivity;
 using static PrisaRo.Data.RestClient.ConnectionStatus;
 using Application = Android.App.Application;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.ConnectivityStatus))]
 namespace PrisaRo.Droid
 {
     public class ConnectivityStatus : ConnectionStatus

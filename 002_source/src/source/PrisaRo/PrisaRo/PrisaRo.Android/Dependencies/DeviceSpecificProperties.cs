@@ -1,6 +1,7 @@
 using Android.Content.Res;
 using PrisaRo.Dependencies;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.DeviceSpecificProperties))]
 namespace PrisaRo.Droid
 {
     public class DeviceSpecificProperties : IDeviceSpecificProperties

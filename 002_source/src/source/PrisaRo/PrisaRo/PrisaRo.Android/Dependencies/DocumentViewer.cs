@@ -7,6 +7,7 @@ using Android.Net;
 using AndroidX.Core.Content;
 using PrisaRo.Dependencies;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.DocumentViewerAndroid))]
 namespace PrisaRo.Droid
 {
     public class DocumentViewerAndroid : IDocumentViewer

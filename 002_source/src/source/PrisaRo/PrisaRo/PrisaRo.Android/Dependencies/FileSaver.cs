@@ -5,6 +5,7 @@ using Android.OS;
 using Xamarin.Forms;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.FileSaver))]
 namespace PrisaRo.Droid
 {
     public class FileSaver : IFileSaver

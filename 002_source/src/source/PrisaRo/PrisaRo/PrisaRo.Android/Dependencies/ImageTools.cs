@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using System.Threading.Tasks;
 using PrisaRo.Enums;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.ImageTools))]
 namespace PrisaRo.Droid
 {
     /// <summary>

@@ -4,6 +4,7 @@ using System;
 using PrisaRo.Dependencies;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.MapsLauncher))]
 namespace PrisaRo.Droid
 {
     public class MapsLauncher : IMapsLauncher

@@ -1,5 +1,6 @@
 using PrisaRo.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.MouseService))]
 namespace PrisaRo.Droid
 {
     /// <summary>

@@ -3,6 +3,7 @@ using AndroidX.Core.Content;
 using System.Collections.Generic;
 using PrisaRo.Dependencies;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.PermissionChecker))]
 namespace PrisaRo.Droid
 {
     public class PermissionChecker : IPermissionChecker

@@ -2,6 +2,7 @@ using PrisaRo.Dependencies;
 using PrisaRo.Themes;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PrisaRo.Droid.ThemeChanger))]
 namespace PrisaRo.Droid
 {
     /// <summary>
