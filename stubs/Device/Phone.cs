@@ -32,6 +32,8 @@ namespace DeviceStandIn
 
         public void Start()
         {
+            // Android's files folder of the app (SpecialFolder.Personal / MyDocuments) is PRISARO_DATA here
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", FileSystem.AppDataDirectory);
             MainLoop.AttachToCurrentThread();
             MainThread.Post = MainLoop.Post;
             MainThread.IsOnLoop = () => MainLoop.IsMainThread;
