@@ -2,8 +2,9 @@
 // answered from the state with the element names the app's parsers read (shared/map/server-api.md, section 6).
 // The AI request "ki" needs a text-generating service that no served package provides: its answer is a plain
 // stand-in that hands back the text it was given (antwort = eingabe, abgeschlossen = 1).
-// Requests built by the app's missing Uploader (upload_leistung, upload_checkliste, kd_abschluss, upload_anlage,
-// upload_karteikarte, end_of_transmission, v3 foto_upload) are stored as they come (table "eingang") and acknowledged.
+// The Uploader's requests are read into the state (upload_leistung -> buchungen, upload_checkliste -> checklisten,
+// kd_abschluss -> kds, upload_anlage and upload_karteikarte -> anlagen); end_of_transmission and the unused v3
+// foto_upload are stored as they come (table "eingang") and acknowledged.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,7 +20,7 @@ namespace LabelServer
     {
         // What a current server answers, so the app takes its newest paths (the newest gate in the app is 5.100 / 10.07.2024).
         public const string SolriraVersion = "5.100", SolriraDatum = "01.01.2025 00:00";
-        static readonly string[] StoredOnly = { "upload_leistung", "upload_checkliste", "kd_abschluss", "end_of_transmission", "upload_anlage", "upload_karteikarte", "foto_upload" };
+        static readonly string[] StoredOnly = { "end_of_transmission", "foto_upload" };
         static readonly string[] Flags = { "ok", "nichtok", "korrigiert", "aktiv", "ueberschrift", "anmerkung" };
 
         class Fehler : Exception
@@ -207,6 +208,11 @@ namespace LabelServer
                 case "upload_zeitmeldung": UploadZeitmeldung(c); break;
                 case "ki": k.Add(E("antwort", c.D("eingabe")), E("abgeschlossen", 1)); break;
                 case "upload_files": UploadFiles(c); break;
+                case "upload_leistung": UploadLeistung(c); break;
+                case "upload_checkliste": UploadCheckliste(c); break;
+                case "kd_abschluss": KdAbschluss(c); break;
+                case "upload_anlage": UploadAnlage(c); break;
+                case "upload_karteikarte": UploadKarteikarte(c); break;
                 default:
                     if (!StoredOnly.Contains(c.Name)) throw new Fehler(2, $"Die Anfrage '{c.Name}' ist unbekannt.");
                     Add("eingang", E("eingang", At("id", NextId("eingang")), At("request", c.Name), At("persnr", c.Me), At("datum", Now()), new XElement(c.Data)));
@@ -914,6 +920,96 @@ namespace LabelServer
             int n = Int(A(c.Data, "number_chunks"));
             if (n < 1) throw new Fehler(798, "Die Anzahl der Pakete (number_chunks) fehlt.");
             Transfers[guid] = new Transfer { Meta = new XElement(c.Data), Pers = c.Pers, Chunks = n };
+        }
+
+        // A service becomes a booking of its employee and of each team member, a travel time a second one; a repeated
+        // transfer (same guid) answers the bookings it made before.
+        void UploadLeistung(Call c)
+        {
+            var l = c.Data.Element("leistung") ?? throw new Fehler(34, "Die Leistung fehlt.");
+            string V(string n) => (string)l.Element(n) ?? "";
+            var alt = Rows("buchungen").Where(b => A(b, "guid") == A(l, "guid") && A(l, "guid") != "" && A(l, "guid") != "0").ToList();
+            if (alt.Count == 0)
+            {
+                var kd = Int(V("kdlfdnr")) > 0 ? Need("kds", Int(V("kdlfdnr")), 30, "Der Auftrag ist Solrira unbekannt.") : null;
+                var prj = kd == null && Int(V("projektlfdnr")) > 0 ? Need("projekte", Int(V("projektlfdnr")), 21, "Das Projekt wurde nicht gefunden.") : null;
+                if (kd == null && prj == null) throw new Fehler(34, "Die Leistung gehört zu keinem Auftrag und keinem Projekt.");
+                if (prj != null && (A(prj, "aktiv") == "0" || A(prj, "zeitbuchen") == "0")) throw new Fehler(65, "Auf dieses Projekt können keine Zeiten gebucht werden.");
+                if (Dt(V("datum")) == null) throw new Fehler(35, "Das Datum der Leistung fehlt.");
+                int pers = Int(V("persnr")) > 0 ? Int(V("persnr")) : c.Me;
+                foreach (int p in V("team").Split(',').Select(Int).Where(p => p > 0).Prepend(pers).Distinct())
+                {
+                    XElement Buchung(string art, double stunden, params object[] rest) => Add("buchungen", E("buchung", At("id", NextId("buchungen")), At("guid", A(l, "guid")),
+                        At("art", art), At("persnr", p), At("kd", I(kd, "id")), At("prj", I(prj, "id")), At("datum", V("datum")), At("stunden", stunden.ToString("0.##", De)), rest));
+                    alt.Add(Buchung("arbeit", Int(V("dauer")) / 60.0, At("vonzeit", V("vonzeit")), At("biszeit", V("biszeit")), At("arbeitswerte", V("arbeitswerte")),
+                        At("arbeit", V("arbeit")), At("anmerkung", V("anmerkung")), "stundenart arbeitsbereich pause ort anfahrtkm ohneberechnung zusatzarbeit".Split(' ').Select(n => At(n, V(n))),
+                        l.Element("zulagen")?.Elements("zulage").Select(z => E("zulage", At("id", A(z, "id")), At("menge", A(z, "menge"))))));
+                    if (Int(V("fahrtzeit")) > 0)
+                        alt.Add(Buchung("fahrt", Int(V("fahrtzeit")) / 60.0, At("arbeit", "Fahrtzeit"), At("arbeitswerte", V("fahrtzeitarbeitswerte"))));
+                }
+            }
+            var mine = alt.Where(b => I(b, "persnr") == I(alt[0], "persnr")).ToList();
+            c.Content.Add(E("leistung", At("appid", A(l, "appid")), E("buchung_arbeit", I(mine.FirstOrDefault(b => A(b, "art") == "arbeit"), "id")),
+                E("buchung_fahrt", I(mine.FirstOrDefault(b => A(b, "art") == "fahrt"), "id"))));
+        }
+
+        // Rows of the order's checklist take the results; a row the app added (lfdnr 0) is appended.
+        void UploadCheckliste(Call c)
+        {
+            int kd = I(Need("kds", c.N("kdlfdnr"), 30, "Der Auftrag ist Solrira unbekannt."), "id");
+            foreach (var z in c.Data.Descendants("zeile"))
+            {
+                var row = Rows("checklisten").FirstOrDefault(r => I(r, "lfdnr") == I(z, "lfdnr") && I(z, "lfdnr") > 0)
+                    ?? Add("checklisten", E("zeile", At("lfdnr", Rows("checklisten").Select(r => I(r, "lfdnr")).DefaultIfEmpty(0).Max() + 1), At("kdlfdnr", kd), At("anlagelfdnr", I(z, "anlagelfdnr"))));
+                foreach (var f in new[] { "ok", "nichtok", "korrigiert", "aktiv" }) row.SetAttributeValue(f, A(z, f) == "1" ? 1 : 0);
+                foreach (var n in new[] { "anzahl", "ausführungsdatum", "bemerkung", "eingabetext", "karteilfdnr" }) row.SetAttributeValue(n, A(z, n));
+                row.SetAttributeValue("persnr", c.Me);
+            }
+            Dirty = true;
+        }
+
+        // Completion: Erledigt (3) and FolgeauftragAngelegt (4) close the order, Folgearbeiten (2) leaves it in work;
+        // the done work is the app's text or else the work texts of the order's bookings.
+        void KdAbschluss(Call c)
+        {
+            var k = Need("kds", c.N("lfdnr"), 30, "Der Auftrag ist Solrira unbekannt.");
+            int st = c.N("abschlussstatus");
+            if (st == 3 || st == 4) k.SetAttributeValue("statusneu", 300);
+            else if (st == 2) k.SetAttributeValue("statusneu", 100);
+            string erledigt = c.D("ausgefarbeiten").Trim() != "" ? c.D("ausgefarbeiten")
+                : string.Join("\n", Rows("buchungen").Where(b => I(b, "kd") == I(k, "id") && A(b, "art") != "fahrt" && A(b, "arbeit") != "").Select(b => A(b, "arbeit")).Distinct());
+            k.SetAttributeValue("erledigttext", erledigt);
+            foreach (var n in new[] { "bueroinfo", "kundenemail", "lmoptionlfdnr", "folgeauftrag" })
+                if (c.D(n) != "" && c.D(n) != "0") k.SetAttributeValue(n, c.D(n));
+            k.SetAttributeValue("berichtsenden", c.D("bericht"));
+            k.SetAttributeValue("abschlussdatum", c.D("datum"));
+            k.SetAttributeValue("aenderungsdatum", Now());
+            Dirty = true;
+        }
+
+        void UploadAnlage(Call c)
+        {
+            var a = Need("anlagen", c.N("id"), 22, "Die Anlage wurde nicht gefunden.");
+            if (c.D("deviceid") != "" && Rows("anlagen").Any(x => x != a && A(x, "deviceid") == c.D("deviceid")))
+                throw new Fehler(23, "Die Geräte-ID ist bereits einer anderen Anlage zugeordnet.");
+            foreach (var n in "name standorttext info anlagenart deviceid zusatz1 zusatz2 zusatz3".Split(' '))
+                if (c.Has(n)) a.SetAttributeValue(n, c.D(n));
+            Dirty = true;
+        }
+
+        // Record card: changed values replace the old ones, an entry the app added (id 0) is appended.
+        void UploadKarteikarte(Call c)
+        {
+            var a = Need("anlagen", c.N("anlageid"), 22, "Die Anlage wurde nicht gefunden.");
+            foreach (var e in c.Data.Descendants("eintrag"))
+            {
+                var row = a.Elements("eintrag").FirstOrDefault(x => I(x, "id") == I(e, "id") && I(e, "id") > 0)
+                    ?? new XElement("eintrag", At("id", Rows("anlagen").SelectMany(x => x.Elements("eintrag")).Select(x => I(x, "id")).DefaultIfEmpty(0).Max() + 1));
+                if (row.Parent == null) a.Add(row);
+                foreach (var n in new[] { "bez", "kz", "pos", "combolfdnr" }) if (A(e, n) != "") row.SetAttributeValue(n, A(e, n));
+                row.Value = e.Value;
+            }
+            Dirty = true;
         }
     }
 }

@@ -373,7 +373,7 @@ namespace LabelServer
                 Add("bilder", new XElement("bild", new XAttribute("id", id), new XAttribute("hash", guid), new XAttribute("typ", ext.ToLower()), new XAttribute("datum", Now()),
                     new XAttribute("beschreibung", V("bezeichnung") != "" ? V("bezeichnung") : V("filename")), new XAttribute("langtext", V("beschreibung")),
                     new XAttribute("prj", Int(V("prj"))), new XAttribute("kda", Int(V("kda"))), new XAttribute("aufgabe", Int(V("aufgabe"))),
-                    new XAttribute("buchung", Int(V("buchung_arbeit"))), new XAttribute("persnr", A(pers, "id")), new XAttribute("datei", WriteFile($"{guid}.{ext}", data))));
+                    new XAttribute("anlage", Int(V("anlage"))), new XAttribute("adr", Int(V("adresse"))), new XAttribute("buchung", Int(V("buchung_arbeit"))), new XAttribute("persnr", A(pers, "id")), new XAttribute("datei", WriteFile($"{guid}.{ext}", data))));
                 return;
             }
             if (Rows("dokumente").Any(d => A(d, "guid") == guid)) return;
