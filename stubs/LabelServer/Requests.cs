@@ -987,12 +987,13 @@ namespace LabelServer
             Dirty = true;
         }
 
+        // The fields the app edits; name and kind stay as Solrira has them.
         void UploadAnlage(Call c)
         {
             var a = Need("anlagen", c.N("id"), 22, "Die Anlage wurde nicht gefunden.");
             if (c.D("deviceid") != "" && Rows("anlagen").Any(x => x != a && A(x, "deviceid") == c.D("deviceid")))
                 throw new Fehler(23, "Die Geräte-ID ist bereits einer anderen Anlage zugeordnet.");
-            foreach (var n in "name standorttext info anlagenart deviceid zusatz1 zusatz2 zusatz3".Split(' '))
+            foreach (var n in "standorttext info deviceid zusatz1 zusatz2 zusatz3".Split(' '))
                 if (c.Has(n)) a.SetAttributeValue(n, c.D(n));
             Dirty = true;
         }
