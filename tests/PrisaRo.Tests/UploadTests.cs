@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Data;
 using PrisaRo.Data.Database;
+using PrisaRo.Data.FileSystem;
 using PrisaRo.Models;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -85,9 +86,16 @@ namespace PrisaRo.Tests
             eintrag.Wert = "R290, 1,2 kg";
             eintrag.ModifiedInApp = 1;
             karte.SaveToDb();
+            // and a photo of the installation
+            var foto = new LocalFile(LocalFile.GetPicturesDirectoryPath(), "typenschild.png", Guid.NewGuid().ToString("N"))
+                { AnlageLabelId = 4, Title = "Typenschild Wärmepumpe", Type = Enums.MediaFileType.Image, IsUploadable = true, TimeStampGuid = LocalFile.GetUniqueTimestampGuid() };
+            using (var bitmap = new SkiaSharp.SKBitmap(40, 30))
+            using (var png = System.IO.File.Create(foto.Path))
+                bitmap.Encode(png, SkiaSharp.SKEncodedImageFormat.Png, 100);
+            LocalFile.SaveListToDb(new System.Collections.Generic.List<LocalFile> { foto });
 
             var phone = Harness.StartPhone();
-            Assert.Equal("4", Badge(phone));
+            Assert.Equal("5", Badge(phone));
             TapHochladen(phone);
 
             Assert.Contains("[Die Daten wurden erfolgreich hochgeladen.]", phone.Show());
@@ -101,6 +109,7 @@ namespace PrisaRo.Tests
             Assert.Single(Harness.Server.State.Element("buchungen").Elements(), b => (string)b.Attribute("arbeit") == "Vorwandinstallation Bad OG" && (int)b.Attribute("prj") == 2);
             Assert.Equal("Pufferspeicher 200 l", (string)Row("anlagen", "id", 4).Attribute("info"));
             Assert.Equal("R290, 1,2 kg", Row("anlagen", "id", 4).Elements("eintrag").Single().Value);
+            Assert.Single(Harness.Server.State.Element("bilder").Elements(), b => (string)b.Attribute("beschreibung") == "Typenschild Wärmepumpe" && (int)b.Attribute("anlage") == 4);
             using (var db = new SqliteDB())
             {
                 Assert.Empty(db.KDAuftraege.Where(o => o.LabelId == 6));
