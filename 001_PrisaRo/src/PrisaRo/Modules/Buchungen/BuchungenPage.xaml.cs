@@ -47,7 +47,7 @@ namespace PrisaRo.Modules.Buchungen
             resources.Add("LeistungTemplate", leistungTemplate);
 
             var layout = new StackLayout();
-            layout.Resources.Add(resources);
+            Resources.Add(resources);
 
             var itemTemplateSelector = new BuchungenItemTemplateSelector
             {
@@ -134,8 +134,8 @@ namespace PrisaRo.Modules.Buchungen
             listView.SeparatorVisibility = SeparatorVisibility.None;
             listView.IsGroupingEnabled = true;
             listView.Footer = "";
-            listView.GroupHeaderTemplate = new DataTemplate(CreateGroupHeaderTemplate);
-            listView.FooterTemplate = new DataTemplate(CreateFooterTemplate);
+            listView.GroupHeaderTemplate = CreateGroupHeaderTemplate();
+            listView.FooterTemplate = CreateFooterTemplate();
             listView.Behaviors.Add(new DeselectItemBehavior());
             moduleContent.Children.Add(listView);
 
