@@ -57,6 +57,7 @@ namespace PrisaRo.Tests
             // a push blocks the next for half a second; a test that ended sooner leaves the flag set
             typeof(ModulePage).GetProperty(nameof(ModulePage.IsAlreadyPushing)).SetValue(null, false);
             Harness.FreshInstall();
+            StempelAmServerLoeschen();
             var phone = Harness.StartPhone();
             phone.TypeInto("Kundennummer", Harness.Server.Kdnr);
             phone.TypeInto("Identnummer", "1");
@@ -85,7 +86,8 @@ namespace PrisaRo.Tests
         static Zeitmeldung Stamp(StampType art, DateTime t)
         {
             var node = Db(db => db.ZeitmeldungNodes.First(n => n.Meldungsart == art));
-            var z = Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, 0, 0, Tools.GetTimestampGuid(), t, t, null, art);
+            // as if already on the server: the background upload leaves it there
+            var z = Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, 0, 0, Tools.GetTimestampGuid(), t, t, null, art, uploadStatus: UploadStatus.Uploaded);
             AttendanceRecorder.CurrentUser.Stamp(z);
             return z;
         }
@@ -114,6 +116,30 @@ namespace PrisaRo.Tests
             Assert.Equal(stempel.Stempel.ToString("dd.MM.yyyy HH:mm:ss"), (string)amServer.Attribute("stempel"));
             }
             finally { StempelAmServerLoeschen(); }
+        }
+
+        [Fact]
+        public void Arbeitsende_WithUnfinishedServices_WarnsFirst_AndCancelStaysClockedIn()
+        {
+            var phone = Angemeldet();
+            var jetzt = Tools.RoundDown(DateTime.Now, TimeSpan.FromMinutes(1));
+            Stamp(StampType.Pause, jetzt.AddMinutes(-10));
+            Db(db => { db.Leistungen.Add(new Leistung { MonteurId = 1, Datum = jetzt.AddHours(-1), Arbeitstext = "halb fertig" }); return db.SaveChanges(); });
+
+            phone.Tap("Pause (seit " + Uhr(jetzt.AddMinutes(-10)) + ")");
+            phone.Tap("Arbeitsende");
+
+            var screen = phone.Show();
+            Assert.Contains("Trotz unfertiger Leistungen ausstempeln?", screen);
+            Assert.Contains("Leistung von " + jetzt.AddHours(-1).ToString("dd.MM.yyyy HH:mm"), screen);
+            phone.Tap("Abbrechen");
+            Assert.True(AttendanceRecorder.CurrentUser.IsClockedIn);
+
+            phone.Tap("Arbeitsende");
+            phone.Tap("Ja");
+            Assert.False(AttendanceRecorder.CurrentUser.IsClockedIn);
+            Assert.Contains("Alles hochladen?", phone.Show());
+            phone.Tap("Nein");
         }
 
         [Fact]
