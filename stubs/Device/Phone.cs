@@ -73,6 +73,7 @@ namespace DeviceStandIn
             {
                 case "tap": error = Screen.Act(Number(parts), "tap", null); break;
                 case "type": error = Screen.Act(Number(parts), "type", parts.Length > 2 ? parts[2] : ""); break;
+                case "enter": error = Screen.Act(Number(parts), "enter", null); break;
                 case "pick": error = Screen.Act(Number(parts), "pick", parts.Length > 2 ? parts[2] : ""); break;
                 case "toggle": error = Screen.Act(Number(parts), "toggle", null); break;
                 case "swipe": error = Screen.Act(Number(parts), "swipe", parts.Length > 2 ? parts[2] : "left"); break;
@@ -80,7 +81,7 @@ namespace DeviceStandIn
                 case "home": Home(); return null;
                 case "resume": Resume(); return null;
                 case "screen": return null;
-                default: return "commands: tap N, type N text, pick N item, toggle N, swipe N left|right, back, home, resume, screen, quit";
+                default: return "commands: tap N, type N text, enter N, pick N item, toggle N, swipe N left|right, back, home, resume, screen, quit";
             }
             Settle();
             return error;

@@ -191,6 +191,9 @@ namespace DeviceStandIn
                         return null;
                     }
                     break;
+                case "enter":
+                    if (target is Entry entry) { entry.SendCompleted(); return null; }
+                    break;
                 case "pick":
                     if (target is Picker picker)
                     {

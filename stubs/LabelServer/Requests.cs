@@ -324,7 +324,7 @@ namespace LabelServer
                     At("name2", A(tel, "name")), At("email", A(tel, "email")), At("tel", A(tel, "tel1")), At("tel2", A(tel, "tel2")), At("tel3", A(tel, "tel3")), A(tel, "sn"))),
                 ob == null ? null : E("objektadr", At("id", A(ob, "id")), Kids(ob, "sw anr name name2 str plz ort")),
                 E("adressen", p.Elements("adresse").Select(x => E("adresse", At("id", A(x, "id")), E("bez", A(x, "bez")), E("sw", Sw(I(x, "id"))),
-                    I(x, "adtel") > 0 ? E("adtel", At("id", I(x, "adtel"))) : null, A(ById("adressen", I(x, "id")), "name")))));
+                    I(x, "adtel") > 0 ? E("adtel", At("id", I(x, "adtel")), A(ById("adressen", I(x, "id"))?.Elements("adtel").FirstOrDefault(t => I(t, "id") == I(x, "adtel")), "name")) : null))));
         }
 
         XElement Karteikarte(XElement anlage) =>
