@@ -32,6 +32,8 @@ namespace PrisaRo.Tests
         /// <summary>An app data folder as after installing the app (or with the files <paramref name="prepare"/> leaves).</summary>
         public static void FreshInstall(Action prepare = null)
         {
+            // let the last phone finish what it timed (e.g. the 500 ms guard after a page push), then drop the rest
+            MainLoop.RunUntilIdle(TimeSpan.FromMilliseconds(600), TimeSpan.FromSeconds(10));
             MainLoop.Reset();
             // work the last phone left running in the background may still write there
             for (int i = 0; Directory.Exists(AppData); i++)

@@ -41,14 +41,15 @@ namespace PrisaRo.Tests
         static int NumberAt(Phone phone, string text, int n)
         {
             var lines = phone.Show().Split('\n').Select(l => l.Trim()).Where(l => l.EndsWith(text) && l.Contains(") ")).ToList();
-            Assert.True(lines.Count >= n, "no " + n + ". '" + text + "' on the screen:\n" + phone.Show());
-            return int.Parse(lines[n - 1].Substring(0, lines[n - 1].IndexOf(')')));
+            Assert.True(lines.Count >= Math.Abs(n), "no " + n + ". '" + text + "' on the screen:\n" + phone.Show());
+            var line = n > 0 ? lines[n - 1] : lines[lines.Count + n];
+            return int.Parse(line.Substring(0, line.IndexOf(')')));
         }
 
         static void PickTime(Phone phone, DateTime t)
         {
             phone.Do("tap " + NumberAt(phone, "[" + t.Hour + "]", 1));
-            phone.Do("tap " + NumberAt(phone, "[" + t.Minute + "]", 2));
+            phone.Do("tap " + NumberAt(phone, "[" + t.Minute + "]", -1)); // the minutes come after the hours
         }
 
         // logged in as Max Monteur, the fields in the order of the screen

@@ -141,13 +141,17 @@ namespace PrisaRo.Tests
             var leistung = NeueLeistung(0, 2, "Estrich geprüft");
             var phone = Harness.StartPhone();
             phone.Settle();
-            // from now on nothing answers at the server's address the app stored (and this machine reaches no other host)
+            // from now on nothing answers at the server's addresses
             var frei = new TcpListener(IPAddress.Loopback, 0);
             frei.Start();
             int port = ((IPEndPoint)frei.LocalEndpoint).Port;
             frei.Stop();
             Einstellung.Schreiben(Einstellung.Keys.AnfrageDomain, $"http://127.0.0.1:{port}/api/label.php");
-            TapHochladen(phone);
+            // the admin server is gone too, so the connectivity check (pointed at it) finds no network
+            var admin = System.Environment.GetEnvironmentVariable("PRISARO_ADMIN_URL");
+            System.Environment.SetEnvironmentVariable("PRISARO_ADMIN_URL", $"http://127.0.0.1:{port}/api/index.php");
+            try { TapHochladen(phone); }
+            finally { System.Environment.SetEnvironmentVariable("PRISARO_ADMIN_URL", admin); }
 
             Assert.Contains("Sie sind offline", phone.Show());
             phone.Tap("Ok");
