@@ -75,12 +75,13 @@ namespace DeviceStandIn
                 case "type": error = Screen.Act(Number(parts), "type", parts.Length > 2 ? parts[2] : ""); break;
                 case "pick": error = Screen.Act(Number(parts), "pick", parts.Length > 2 ? parts[2] : ""); break;
                 case "toggle": error = Screen.Act(Number(parts), "toggle", null); break;
+                case "enter": error = Screen.Act(Number(parts), "enter", null); break;
                 case "swipe": error = Screen.Act(Number(parts), "swipe", parts.Length > 2 ? parts[2] : "left"); break;
                 case "back": Back(); error = null; break;
                 case "home": Home(); return null;
                 case "resume": Resume(); return null;
                 case "screen": return null;
-                default: return "commands: tap N, type N text, pick N item, toggle N, swipe N left|right, back, home, resume, screen, quit";
+                default: return "commands: tap N, type N text, enter N, pick N item, toggle N, swipe N left|right, back, home, resume, screen, quit";
             }
             Settle();
             return error;

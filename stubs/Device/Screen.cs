@@ -215,6 +215,9 @@ namespace DeviceStandIn
                     if (target is Switch s) { s.IsToggled = !s.IsToggled; return null; }
                     if (target is CheckBox c) { c.IsChecked = !c.IsChecked; return null; }
                     break;
+                case "enter":
+                    if (target is Entry e) { e.SendCompleted(); return null; }
+                    break;
                 case "swipe":
                     if (target is View view)
                     {

@@ -359,14 +359,18 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((ContentView)b).UpdateVisibleChildren());
         public View Content { get => Get<View>(ContentProperty); set => SetValue(ContentProperty, value); }
         internal override void UpdateVisibleChildren() => TemplateHost.SetChildren(this, TemplateRoot == null ? Content : null);
+        protected override void OnBindingContextChanged() { base.OnBindingContextChanged(); if (TemplateRoot != null && Content != null) SetInheritedBindingContext(Content, BindingContext); }
     }
 
     public class ContentPresenter : Layout
     {
         public static readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(ContentPresenter), null,
-            propertyChanged: (b, o, n) => { var p = (ContentPresenter)b; p.RemoveLogicalChild(o as Element); if (n != null) p.AddLogicalChild((Element)n); });
+            propertyChanged: (b, o, n) => { var p = (ContentPresenter)b; p.RemoveLogicalChild(o as Element); if (n != null) { p.AddLogicalChild((Element)n); p.Present(); } });
         public ContentPresenter() { SetBinding(ContentProperty, new TemplateBinding("Content")); }
         public View Content { get => Get<View>(ContentProperty); set => SetValue(ContentProperty, value); }
+        // as in Xamarin.Forms the presented content keeps the BindingContext of the templated control, not the template's
+        protected override void OnBindingContextChanged() { base.OnBindingContextChanged(); Present(); }
+        void Present() { var tp = FindTemplatedParent(this); if (Content != null) SetInheritedBindingContext(Content, tp != null ? tp.BindingContext : BindingContext); }
     }
 
     public class Frame : ContentView

@@ -97,6 +97,9 @@ namespace PrisaRo.Data
         public string DetailanzeigeString => string.Join(", ", new[] { Strasse?.Trim(), PlzOrt }.Where(t => !string.IsNullOrEmpty(t)));
 
         [NotMapped]
+        public string StrPlzOrt => DetailanzeigeString;
+
+        [NotMapped]
         public bool HasTels => !string.IsNullOrEmpty(Tel1) || !string.IsNullOrEmpty(Tel2) || !string.IsNullOrEmpty(Tel3);
 
         /// <summary>
