@@ -6,13 +6,21 @@ using System.Text;
 using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Data;
+using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace PrisaRo.Tests
 {
     // Addresses (jobs 22-25, 30): search and favourites, contacting the customer, service stickers, logbook.
-    public class AdressenTests
+    public class AdressenTests : IDisposable
     {
+        // the next test's login is pushed only after ModulePage's half-second push lock of this one has run out
+        public void Dispose()
+        {
+            System.Threading.Thread.Sleep(600);
+            MainLoop.RunUntilIdle();
+        }
+
         static Phone AdresseGeoeffnet(string suchwort, string zeile)
         {
             var phone = Harness.LoggedIn();
@@ -36,13 +44,19 @@ namespace PrisaRo.Tests
             phone.Tap(label);
         }
 
+        static T Await<T>(System.Threading.Tasks.Task<T> arbeit)
+        {
+            Assert.True(MainLoop.RunUntil(() => arbeit.IsCompleted, TimeSpan.FromSeconds(60)), "the app did not finish in time");
+            return arbeit.Result;
+        }
+
         static XElement[] Zeilen(string tabelle) => Harness.Server.State.Element(tabelle)?.Elements().ToArray() ?? new XElement[0];
 
         // a service sticker as printed: a URL whose qr= carries {id,kdNr,mand}, AES-encrypted with the sticker key
-        static string Sticker(string id)
+        static string Sticker(string id, string kdnr = null)
         {
             AesEncryption.QrAesKey = "Service-Sticker-Schluessel-Test";
-            string json = "{\"id\":\"" + id + "\",\"kdNr\":\"" + Harness.Server.Kdnr + "\",\"mand\":\"1\"}";
+            string json = "{\"id\":\"" + id + "\",\"kdNr\":\"" + (kdnr ?? Harness.Server.Kdnr) + "\",\"mand\":\"1\"}";
             using (var aes = Aes.Create())
             {
                 aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(AesEncryption.QrAesKey));
@@ -149,6 +163,12 @@ namespace PrisaRo.Tests
             Assert.Contains("Der Service Sticker ist für eine Anlage bestimmt.", phone.Show());
 
             Tippe(phone, "Ok");
+            phone.WillAnswer(Sticker("AD7003", "10002"));
+            Tippe(phone, "mehr.png");
+            Tippe(phone, "Service Sticker zuweisen");
+            Assert.Contains("Die Kundennummer des Service Stickers stimmt nicht mit der angemeldeten Kundennummer überein.", phone.Show());
+
+            Tippe(phone, "Ok");
             phone.WillAnswer("4006381333931");
             Tippe(phone, "mehr.png");
             Tippe(phone, "Service Sticker zuweisen");
@@ -210,6 +230,19 @@ namespace PrisaRo.Tests
 
             Tippe(phone, "material.png");
             Assert.Contains("== PositionenPage ==", phone.Show());
+        }
+
+        [Fact]
+        public void Logbook_OfAProject_HoldsOnlyTheProjectsOrders()
+        {
+            Harness.LoggedIn();
+            var model = new PrisaRo.Modules.Logbuch.LogbuchModel("Projekt");
+
+            var arbeit = model.Update(new PrisaRo.Modules.Logbuch.LogbuchModel.LogbuchParameters { LogbuchHolen = true, Projektnummer = "P-24021" });
+
+            Assert.Equal("", Await(arbeit));
+            Assert.Equal(new[] { "24003" }, model.Logbucheintraege.Select(e => e.KdAuftrag.Auftrnr).ToArray());
+            Assert.Equal("offen", model.Logbucheintraege.Single().Status.Statustext);
         }
     }
 }
