@@ -587,7 +587,7 @@ namespace LabelServer
                 var a = Need("aufgaben", c.N("id"), 41, "Die Aufgabe wurde nicht gefunden.");
                 int id = I(a, "id");
                 XElement Adr(string n) => ById("adressen", I(a, n)) is XElement x ? E(n, At("id", A(x, "id")), Kids(x, "sw name name2 str plz ort")) : null;
-                c.Content.Add(E("aufg", At("id", id), At("erfasser", I(a, "erfasser")), Kids(a, "thema text ansprname ansprtel"), E("statuszahl", I(a, "statuszahl")),
+                c.Content.Add(E("aufg", At("id", id), At("erfasser", PersName(I(a, "erfasser"))), Kids(a, "thema text ansprname ansprtel"), E("statuszahl", I(a, "statuszahl")),
                     E("adatum", A(a, "adatum")), E("anzbilder", Rows("bilder").Count(b => I(b, "aufgabe") == id)), E("anzdoks", Rows("dokumente").Count(d => I(d, "aufgabe") == id)),
                     E("ansprechpartner", At("tel", A(a, "ansprtel")), At("tel2", ""), At("tel3", ""), A(a, "ansprname")),
                     I(a, "kalendereintrag") > 0 ? E("kalendereintrag", I(a, "kalendereintrag")) : null, Kids(a, "tdatum vzeit bzeit"), Adr("adr"), Adr("objadr"),

@@ -828,7 +828,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
                     if (farbeNode != null)
                     {
                         Aufgabe.Farbe = new Farbe();
-                        int.Parse(farbeNode.Attributes.GetNamedItem("id").InnerText);
+                        Aufgabe.Farbe.LabelId = int.Parse(farbeNode.Attributes.GetNamedItem("id").InnerText);
                         Aufgabe.Farbe.Wert = Color.FromHex(farbeNode.InnerText);
                     }
 
