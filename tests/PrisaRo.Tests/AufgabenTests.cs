@@ -128,6 +128,30 @@ namespace PrisaRo.Tests
         }
 
         [Fact]
+        public void NeueAufgabe_IhreFotosWerdenAufDieNeueAufgabeHochgeladen()
+        {
+            var phone = Aufgaben();
+            phone.Tap("StackLayout");
+            Warte(phone);
+            phone.Tap("Fotos");
+            Warte(phone);
+            var foto = Path.Combine(Harness.Root, "heizraum.png");
+            using (var bild = new SkiaSharp.SKBitmap(40, 30))
+            using (var datei = File.Create(foto))
+                bild.Encode(datei, SkiaSharp.SKEncodedImageFormat.Png, 100);
+            phone.WillAnswer(foto);
+            phone.Tap("Kamera");
+            phone.Tap("Neue Aufgabe");
+            Warte(phone);
+            phone.TypeInto("", "Heizraum fotografiert");
+
+            phone.Tap("Fertig");
+
+            var id = (string)Aufgabe("Heizraum fotografiert").Attribute("id");
+            Assert.Contains(Harness.Server.State.Element("bilder").Elements(), b => (string)b.Attribute("aufgabe") == id);
+        }
+
+        [Fact]
         public void BestehendeAufgabe_SendetNurDieTexterweiterung_UndBehaeltIhreFarbe()
         {
             var phone = Aufgaben();
