@@ -74,7 +74,7 @@ namespace DeviceStandIn
             switch (element)
             {
                 case Label label:
-                    var s = label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(sp => sp.Text)) : label.Text;
+                    var s = Text(label);
                     if (Tappable(label)) Item(label, "[" + s + "]");
                     else if (!string.IsNullOrWhiteSpace(s) && s != shown) Line(s);
                     return;
@@ -141,12 +141,14 @@ namespace DeviceStandIn
             foreach (var child in element.LogicalChildren)
             {
                 if (child is VisualElement v && !v.IsVisible) continue;
-                if (child is Label l && !string.IsNullOrWhiteSpace(l.Text)) return l.Text;
+                if (child is Label l && !string.IsNullOrWhiteSpace(Text(l))) return Text(l);
                 var inner = FirstText(child);
                 if (inner != null) return inner;
             }
             return null;
         }
+
+        static string Text(Label l) => l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(sp => sp.Text)) : l.Text;
 
         static string Describe(VisualElement element)
         {

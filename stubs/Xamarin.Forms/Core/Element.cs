@@ -56,7 +56,7 @@ namespace Xamarin.Forms
                 if (_parent == value) return;
                 OnPropertyChanging(nameof(Parent));
                 _parent = value;
-                SetInheritedBindingContext(this, value?.BindingContext);
+                if (!(value is ContentPresenter)) SetInheritedBindingContext(this, value?.BindingContext); // a presenter's content takes the templated parent's context
                 OnParentSet();
                 TreeChanged();
                 OnPropertyChanged(nameof(Parent));
@@ -116,7 +116,7 @@ namespace Xamarin.Forms
         protected override void OnBindingContextChanged()
         {
             var ctx = BindingContext;
-            foreach (var c in InternalChildren.ToArray()) SetInheritedBindingContext(c, ctx);
+            if (!(this is ContentPresenter)) foreach (var c in InternalChildren.ToArray()) SetInheritedBindingContext(c, ctx);
             foreach (var x in Extras.ToArray()) SetInheritedBindingContext(x, ctx);
             base.OnBindingContextChanged();
         }

@@ -359,12 +359,13 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((ContentView)b).UpdateVisibleChildren());
         public View Content { get => Get<View>(ContentProperty); set => SetValue(ContentProperty, value); }
         internal override void UpdateVisibleChildren() => TemplateHost.SetChildren(this, TemplateRoot == null ? Content : null);
+        protected override void OnBindingContextChanged() { base.OnBindingContextChanged(); if (TemplateRoot != null && Content != null) SetInheritedBindingContext(Content, BindingContext); }
     }
 
     public class ContentPresenter : Layout
     {
         public static readonly BindableProperty ContentProperty = BindableProperty.Create(nameof(Content), typeof(View), typeof(ContentPresenter), null,
-            propertyChanged: (b, o, n) => { var p = (ContentPresenter)b; p.RemoveLogicalChild(o as Element); if (n != null) p.AddLogicalChild((Element)n); });
+            propertyChanged: (b, o, n) => { var p = (ContentPresenter)b; p.RemoveLogicalChild(o as Element); if (n != null) { p.AddLogicalChild((Element)n); SetInheritedBindingContext((View)n, FindTemplatedParent(p)?.BindingContext); } });
         public ContentPresenter() { SetBinding(ContentProperty, new TemplateBinding("Content")); }
         public View Content { get => Get<View>(ContentProperty); set => SetValue(ContentProperty, value); }
     }

@@ -202,6 +202,7 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((ContentPage)b).UpdateVisibleChildren());
         public View Content { get => Get<View>(ContentProperty); set => SetValue(ContentProperty, value); }
         internal override void UpdateVisibleChildren() => TemplateHost.SetChildren(this, TemplateRoot == null ? Content : null);
+        protected override void OnBindingContextChanged() { base.OnBindingContextChanged(); if (TemplateRoot != null && Content != null) SetInheritedBindingContext(Content, BindingContext); }
     }
 
     public class NavigationPage : Page, IPageContainer<Page>
