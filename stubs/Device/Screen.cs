@@ -109,6 +109,9 @@ namespace DeviceStandIn
                 case TimePicker time:
                     Item(time, "time: " + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                     return;
+                case WebView web:
+                    Line("web: " + (web.Source as UrlWebViewSource)?.Url);
+                    return;
             }
             if (element is View view && Tappable(view))
             {

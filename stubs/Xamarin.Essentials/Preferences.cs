@@ -1,4 +1,5 @@
-// Stand-in for Xamarin.Essentials: Preferences kept as JSON in <PRISARO_DATA>/preferences.json (read on each use, written through).
+// Stand-in for Xamarin.Essentials: Preferences kept as JSON in <PRISARO_DATA>/shared_prefs/preferences.json (read on each use, written through);
+// a folder of their own, as on Android, so what the app does to the files of its folder leaves them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,7 +12,7 @@ namespace Xamarin.Essentials
     {
         static readonly object gate = new object();
 
-        static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "preferences.json");
+        static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "shared_prefs", "preferences.json");
 
         static Dictionary<string, string> Load()
         {
@@ -21,8 +22,11 @@ namespace Xamarin.Essentials
             return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>();
         }
 
-        static void Save(Dictionary<string, string> values) =>
+        static void Save(Dictionary<string, string> values)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllText(FilePath, JsonSerializer.Serialize(values, new JsonSerializerOptions { WriteIndented = true }));
+        }
 
         static string Read(string key)
         {

@@ -27,5 +27,10 @@ namespace PrisaRo.Data
                 return db.Mandanten.OrderBy(m => m.Nummer).ToList();
             }
         }
+
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 }
