@@ -19,8 +19,9 @@ namespace PrisaRo.Droid
             if (resources == null)
                 return;
 
-            resources.MergedDictionaries.Clear();
-            resources.MergedDictionaries.Add(dunkel ? (ResourceDictionary)new DarkTheme() : new LightTheme());
+            // App.xaml loads LightTheme as its source dictionary, which is looked up before any merged one: the colours go in as own keys
+            foreach (var eintrag in dunkel ? (ResourceDictionary)new DarkTheme() : new LightTheme())
+                resources[eintrag.Key] = eintrag.Value;
 
             App.AppTheme = dunkel ? App.Theme.Dark : App.Theme.Light;
             activity?.SetStatusBarColor();
