@@ -85,7 +85,8 @@ namespace PrisaRo.Droid
 
         private async Task<bool> IsServerReachable(int timeoutMilliseconds)
         {
-            return await CrossConnectivity.Current.IsRemoteReachable("google.de",
+            // pointed at this machine (PRISARO_ADMIN_URL), the check reaches the backend instead of the internet
+            return await CrossConnectivity.Current.IsRemoteReachable(System.Environment.GetEnvironmentVariable("PRISARO_ADMIN_URL") ?? "google.de",
                                                                      80,
                                                                      timeoutMilliseconds);
         }
