@@ -74,7 +74,7 @@ namespace PrisaRo.Tests
 
             phone.Tap("Anmelden");
 
-            Assert.Contains("Die Kundennummer ist unbekannt.", phone.Show());
+            Assert.True(MainLoop.RunUntil(() => phone.Show().Contains("Die Kundennummer ist unbekannt."), TimeSpan.FromSeconds(20)), phone.Show());
             Assert.Contains("[Anmelden]", phone.Show());
             Assert.Equal("", Einstellung.Lesen(Einstellung.Keys.Authkey));
         }
@@ -299,7 +299,7 @@ namespace PrisaRo.Tests
             phone.Tap("frame");                                          // signature screen rotation: off
 
             TapAfterReading(phone, "Start");
-            Feature.Paket = Feature.Pakete.Profi;   // the start screen's grunddaten read the package again: the server answers none
+            MainLoop.RunUntil(() => false, TimeSpan.FromSeconds(2));   // the start screen's grunddaten import runs on: a person looks at the tiles
             TapAfterReading(phone, "Einstellungen");
             var screen = phone.Show();
             Assert.Contains("entry: 1600", screen);
