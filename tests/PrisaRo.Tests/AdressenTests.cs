@@ -123,19 +123,19 @@ namespace PrisaRo.Tests
         [Fact]
         public void Favourite_AddedShowsInTheFavourites_AndRemoved()
         {
-            var phone = AdresseGeoeffnet("becker", "BECKER");
+            var phone = AdresseGeoeffnet("mueller", "MUELLER");
 
             Tippe(phone, "Favorit");
-            Assert.Contains(Zeilen("favoriten"), f => (string)f.Attribute("module") == "adressen" && (string)f.Attribute("ref") == "7");
+            Assert.Contains(Zeilen("favoriten"), f => (string)f.Attribute("module") == "adressen" && (string)f.Attribute("ref") == "1");
             phone.Do("back");
             Tippe(phone, "Favoriten anzeigen");
-            Assert.Contains("[BECKER]", phone.Show());
+            Assert.Contains("[MUELLER]", phone.Show());
 
-            Tippe(phone, "BECKER");
+            Tippe(phone, "MUELLER");
             Tippe(phone, "Favorit");
-            Assert.DoesNotContain(Zeilen("favoriten"), f => (string)f.Attribute("module") == "adressen" && (string)f.Attribute("ref") == "7");
+            Assert.DoesNotContain(Zeilen("favoriten"), f => (string)f.Attribute("module") == "adressen" && (string)f.Attribute("ref") == "1");
             phone.Do("back");
-            Assert.DoesNotContain("[BECKER]", phone.Show());
+            Assert.DoesNotContain("[MUELLER]", phone.Show());
         }
 
         [Fact]
