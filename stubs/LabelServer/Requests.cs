@@ -128,7 +128,7 @@ namespace LabelServer
                 case "projekt_details": ProjektDetails(c); break;
                 case "anlagen":
                     var anlagen = c.Has("hauptnummer") ? Rows("anlagen").Where(a => I(a, "hauptnummer") == c.N("hauptnummer"))
-                        : Rows("anlagen").Where(a => I(a, "adr_standort") == c.N("adrobj") && I(a, "hauptnummer") == 0);
+                        : Rows("anlagen").Where(a => I(a, "adr_standort") == c.N("adrobj"));
                     k.Add(E("anlagen", anlagen.Select(a => E("anlage", At("id", A(a, "id")), E("standortadr", At("id", I(a, "adr_standort")), Sw(I(a, "adr_standort"))),
                         Kids(a, "name standorttext anlagenart deviceid"), E("hauptnummer", I(a, "hauptnummer"))))));
                     break;

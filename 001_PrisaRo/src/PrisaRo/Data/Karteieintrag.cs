@@ -39,6 +39,13 @@ namespace PrisaRo.Data
             get => _Wert;
             set
             {
+                // in der App geändert: den Wert von Solrira merken und zum Hochladen vormerken
+                if (_Wert != null && _Wert != value)
+                {
+                    if (string.IsNullOrEmpty(OldWert))
+                        OldWert = _Wert;
+                    ModifiedInApp = 1;
+                }
                 _Wert = value;
                 NotifyPropertyChanged();
             }

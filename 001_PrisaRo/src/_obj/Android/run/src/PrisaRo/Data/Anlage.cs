@@ -311,6 +311,13 @@ namespace PrisaRo.Data
                 if (db != null)
                     Id = db.Id;
                 Db.Update(this);
+                // die Wartungstermine mit der Anlage speichern: ohne Verbindung liest die App sie aus der Datenbank
+                if (_WartungstermineList != null)
+                {
+                    Db.Wartungstermine.RemoveRange(Db.Wartungstermine.Where(t => t.AnlageLabelId == LabelId));
+                    _WartungstermineList.ForEach(t => { t.Id = 0; t.AnlageLabelId = LabelId; });
+                    Db.Wartungstermine.AddRange(_WartungstermineList);
+                }
                 Db.SaveChanges();
             }
         }
