@@ -110,7 +110,8 @@ namespace DeviceStandIn
                     Item(time, "time: " + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                     return;
                 case WebView web:
-                    Line("web: " + (web.Source as UrlWebViewSource)?.Url);
+                    // a page given as HTML shows its text
+                    Line("web: " + ((web.Source as UrlWebViewSource)?.Url ?? System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace((web.Source as HtmlWebViewSource)?.Html ?? "", "<[^>]*>", " ")).Trim()));
                     return;
             }
             if (element is View view && Tappable(view))

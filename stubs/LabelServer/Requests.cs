@@ -756,11 +756,26 @@ namespace LabelServer
             else
             {
                 var d = Need("dokumente", c.N("id"), 40, "Das Dokument wurde nicht gefunden.");
-                bytes = A(d, "datei") != "" ? ReadFile(A(d, "datei")) : DokPdf(d);
-                (ext, titel, org) = (A(d, "datei") != "" ? A(d, "dateityp") : "pdf", $"{A(d, "arttext")} {A(d, "nr")}", A(d, "orgname"));
+                bytes = A(d, "datei") != "" ? ReadFile(A(d, "datei")) : d.Element("mail") != null ? Mail(d.Element("mail")) : DokPdf(d);
+                (ext, titel, org) = (A(d, "datei") != "" || d.Element("mail") != null ? A(d, "dateityp") : "pdf", $"{A(d, "arttext")} {A(d, "nr")}", A(d, "orgname"));
             }
             c.Header.Add(E("guid", NewDownload(bytes)));
             c.Content.Add(E("anzfiles", Math.Max(1, (bytes.Length + DownloadBlockSize - 1) / DownloadBlockSize)), E("endung", ext), E("titel", titel), E("beschreibung", text), E("orgname", org));
+        }
+
+        // An e-mail of the seed (sender, recipients, subject, text, attachments) as an Outlook .msg file.
+        static byte[] Mail(XElement m)
+        {
+            using var email = new MsgKit.Email(new MsgKit.Sender(A(m, "von"), A(m, "vonname")), (string)m.Element("betreff") ?? "");
+            foreach (var an in A(m, "an").Split(',', StringSplitOptions.RemoveEmptyEntries)) email.Recipients.AddTo(an.Trim());
+            foreach (var cc in A(m, "cc").Split(',', StringSplitOptions.RemoveEmptyEntries)) email.Recipients.AddCc(cc.Trim());
+            email.SentOn = (Dt(A(m, "datum")) ?? DateTime.Now).ToUniversalTime();
+            email.BodyText = (string)m.Element("text") ?? "";
+            email.BodyHtml = "<html><body><p>" + System.Net.WebUtility.HtmlEncode(email.BodyText).Replace("\n", "<br>") + "</p></body></html>";
+            foreach (var a in m.Elements("anhang")) email.Attachments.Add(new MemoryStream(Encoding.UTF8.GetBytes(a.Value)), A(a, "name"));
+            var ms = new MemoryStream();
+            email.Save(ms);
+            return ms.ToArray();
         }
 
         IEnumerable<string> AdrZeilen(XElement a) => a == null ? new string[0] : new[] { $"{A(a, "anr")} {A(a, "name")} {A(a, "name2")}".Trim(), A(a, "str"), $"{A(a, "plz")} {A(a, "ort")}" };

@@ -276,6 +276,7 @@ namespace PrisaRo
             {
                 BackupResetAndShowProblembehandlung(ex.Message);
             }
+            DocumentPreviewDelegate?.OnDocumentPreviewDisappear();
         }
     }
 }

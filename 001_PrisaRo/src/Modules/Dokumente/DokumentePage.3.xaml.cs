@@ -28,7 +28,7 @@ namespace PrisaRo.Modules.Dokumente
                     {
                         Converter =
                             (Xamarin.Forms.IValueConverter)
-                            Xamarin.Forms.Application.Current.Resources[
+                            Resources[
                                 "DateTimeToDayDateAndTimeStringConverter"],
                         Path = "Datum"
                     });
@@ -41,13 +41,13 @@ namespace PrisaRo.Modules.Dokumente
                     {
                         Converter =
                             (Xamarin.Forms.IValueConverter)
-                            Xamarin.Forms.Application.Current.Resources["StringWithoutNewLiner"],
+                            Resources["StringWithoutNewLiner"],
                         Path = "Bemerkung"
                     });
                 bemerkungLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, new Xamarin.Forms.Binding
                 {
                     Converter =
-                        (Xamarin.Forms.IValueConverter)Xamarin.Forms.Application.Current.Resources[
+                        (Xamarin.Forms.IValueConverter)Resources[
                             "StringNotNullOrEmptyBoolConverter"],
                     Path = "Bemerkung"
                 });
@@ -60,13 +60,13 @@ namespace PrisaRo.Modules.Dokumente
                     {
                         Converter =
                             (Xamarin.Forms.IValueConverter)
-                            Xamarin.Forms.Application.Current.Resources["StringWithoutNewLiner"],
+                            Resources["StringWithoutNewLiner"],
                         Path = "Vorbemerkung"
                     });
                 vorbemerkungLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, new Xamarin.Forms.Binding
                 {
                     Converter =
-                        (Xamarin.Forms.IValueConverter)Xamarin.Forms.Application.Current.Resources[
+                        (Xamarin.Forms.IValueConverter)Resources[
                             "StringNotNullOrEmptyBoolConverter"],
                     Path = "Vorbemerkung"
                 });

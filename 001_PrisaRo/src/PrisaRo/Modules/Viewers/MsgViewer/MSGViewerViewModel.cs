@@ -120,6 +120,7 @@ namespace PrisaRo.Modules.Viewers.MSGViewer
         {
             if(emlFile.Headers != null)
             {
+                Sender = emlFile.Headers.From?.Raw;
                 Empfaenger = string.Join(", ", emlFile.Headers.To);
                 Kopie = string.Join(", ", emlFile.Headers.Cc);
                 Blindkopie = string.Join(", ", emlFile.Headers.Bcc);
@@ -145,6 +146,7 @@ namespace PrisaRo.Modules.Viewers.MSGViewer
             Kopie = string.Join(", ", msg.Recipients.Where(x => x.Type == RecipientType.Cc).Select(x => x.Raw).ToArray());
             Blindkopie = string.Join(", ", msg.Recipients.Where(x => x.Type == RecipientType.Bcc).Select(x => x.Raw).ToArray());
 
+            Sender = msg.Sender?.Raw;
             SentOn = msg.SentOn.Value.DateTime;
             EmailSubject = msg.Subject;
 

@@ -321,7 +321,7 @@ namespace PrisaRo.Modules.Dokumente
                 Tools.RunOnMainThread(() => LabelDokumente.Add(neuesDokument));
             }
 
-            LabelDokumente.NotifyPropertyChanged(nameof(DokumenteListe.Anzahl));
+            Tools.RunOnMainThread(() => LabelDokumente.NotifyPropertyChanged(nameof(DokumenteListe.Anzahl)));
             NotifyPropertyChanged(nameof(MoreItemsAvailable));
             return "";
         }

@@ -15,7 +15,7 @@ namespace PrisaRo.Modules.Dokumente
         {
             var rootLayout = new StackLayout { Orientation = StackOrientation.Vertical };
             var resources = new ResourceDictionary();
-            rootLayout.Resources = resources;
+            Resources = resources;
 
             DokumenteModulePage = this;
 
