@@ -28,6 +28,8 @@ namespace PrisaRo.Tests
             System.Threading.Thread.Sleep(600);
             phone.Settle();
             phone.Tap(label);
+            // downloads and uploads show their overlay until the server's answer is in
+            MainLoop.RunUntil(() => !phone.Show().Contains("== LoadingOverlay =="), TimeSpan.FromSeconds(30));
         }
 
         // the page's search entry, empty or holding the last search
@@ -90,6 +92,15 @@ namespace PrisaRo.Tests
             Assert.StartsWith("%PDF", pdf);
             Assert.Contains("Angebot AN-24-1451", pdf);
             Assert.Contains("Summe netto: 417,60 EUR", pdf);
+
+            Tippe(phone, "Angebot");
+            Assert.Contains("== DokumentDetailsPage ==", phone.Show());
+            Assert.Contains("AN-24-1451", phone.Show());
+            Tippe(phone, "Positionen");
+            Assert.Contains("Thermostatventil", phone.Show());
+            phone.TypeInto("Filtern", "heizk");
+            Assert.Contains("HK-22-600", phone.Show());
+            Assert.DoesNotContain("Thermostatventil", phone.Show());
         }
 
         [Fact]
