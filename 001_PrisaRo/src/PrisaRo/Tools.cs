@@ -95,7 +95,7 @@ namespace PrisaRo
                 return "";
             int von = text.IndexOf(start, StringComparison.Ordinal);
             if (von < 0)
-                return "";
+                return text;
             von += start.Length;
             int bis = text.IndexOf(ende, von, StringComparison.Ordinal);
             return bis < 0 ? text.Substring(von) : text.Substring(von, bis - von);

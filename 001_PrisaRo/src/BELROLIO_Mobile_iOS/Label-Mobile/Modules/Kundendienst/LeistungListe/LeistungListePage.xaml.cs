@@ -38,7 +38,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
             resources.Add ("AllTrueMultiConverter", new AllTrueMultiConverter ());
 
             var layout = new StackLayout ();
-            layout.Resources = resources;
+            Resources = resources;
 
             var navBar = new NavBar ();
             var navBarLayout = new StackLayout ();

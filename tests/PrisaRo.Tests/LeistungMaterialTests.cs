@@ -1,0 +1,176 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using DeviceStandIn;
+using PrisaRo.Data;
+using PrisaRo.Models;
+using Xamarin.Forms.Internals;
+using Xunit;
+
+namespace PrisaRo.Tests
+{
+    // Services and material on an order (jobs 40, 41): the order opens past the basic package only because the test sets
+    // Feature.Paket; then a person carries it out on the phone.
+    public class LeistungMaterialTests
+    {
+        static T Run<T>(Func<Task<T>> work)
+        {
+            var task = work();
+            MainLoop.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(30));
+            return task.GetAwaiter().GetResult();
+        }
+
+        // a person waits for the page to come in: the app refuses a second push within half a second
+        static void Tippe(Phone phone, string label)
+        {
+            Thread.Sleep(550);
+            phone.Settle();
+            phone.Tap(label);
+        }
+
+        static string[] Zeilen(Phone phone) => phone.Show().Split('\n').Select(l => l.Trim()).ToArray();
+
+        static int Nummer(string zeile) => int.Parse(zeile.Substring(0, zeile.IndexOf(')')));
+
+        /// <summary>Taps the numbered line next to <paramref name="text"/>: the one holding it, else the one before it (a row's label).</summary>
+        static void TippeAuf(Phone phone, string text, bool letzte = false)
+        {
+            Thread.Sleep(550);
+            phone.Settle();
+            var zeilen = Zeilen(phone);
+            int i = letzte ? Array.FindLastIndex(zeilen, l => l.Contains(text)) : Array.FindIndex(zeilen, l => l.Contains(text));
+            Assert.True(i >= 0, "no '" + text + "' on the screen:\n" + phone.Show());
+            while (!zeilen[i].Contains(") ")) i--;
+            phone.Do("tap " + Nummer(zeilen[i]));
+        }
+
+        static void TippeLetzte(Phone phone, string knopf) => TippeAuf(phone, "[" + knopf + "]", true);
+
+        static void Tippe(Phone phone, params string[] knoepfe) { foreach (var k in knoepfe) TippeLetzte(phone, k); }
+
+        static void Warte(Phone phone, string text)
+        {
+            for (int i = 0; i < 40 && !phone.Show().Contains(text); i++) { Thread.Sleep(250); phone.Settle(); }
+            Assert.Contains(text, phone.Show());
+        }
+
+        /// <summary>A time in the app's time picker: the hour from the hour list, the minute from the quick minutes.</summary>
+        static void Zeit(Phone phone, string feld, int stunde, int minute)
+        {
+            TippeAuf(phone, "[" + feld + ":");
+            phone.Tap(stunde.ToString());
+            TippeLetzte(phone, minute.ToString());
+            Tippe(phone, "Übernehmen");
+        }
+
+        static void Text(Phone phone, string knopf, string text)
+        {
+            Tippe(phone, knopf);
+            phone.Do("type " + Nummer(Zeilen(phone).First(l => l.EndsWith("text: ()"))) + " " + text);
+            Tippe(phone, "Übernehmen");
+        }
+
+        // order 24001 of Max, opened in the service list and carried out
+        static Phone InDerAusfuehrung()
+        {
+            var phone = Harness.LoggedIn();
+            Tippe(phone, "Kundendienst");
+            Warte(phone, "[24001]");
+            Feature.Paket = Feature.Pakete.Service;
+            Tippe(phone, "24001");
+            // the list refreshes its orders after showing them
+            for (int i = 0; i < 20 && phone.Show().Contains("Warten Sie bis dieser Auftrag aktualisiert ist."); i++)
+            {
+                Tippe(phone, "Ok");
+                Thread.Sleep(500);
+                Tippe(phone, "24001");
+            }
+            Warte(phone, "== StempeluhrPopup ==");
+            Tippe(phone, "Schließen");
+            Tippe(phone, "Ausführen");
+            Assert.Contains("== KDAusfuehrungPage ==", phone.Show());
+            return phone;
+        }
+
+        static XElement Buchung(string arbeit) => Harness.Server.State.Element("buchungen").Elements().Single(b => (string)b.Attribute("arbeit") == arbeit);
+
+        [Fact]
+        public void Job40_ServiceOnAnOrder_DateOutsideTheRangeRefused_SavedAndUploaded()
+        {
+            var phone = InDerAusfuehrung();
+            Tippe(phone, "plus.png");
+            Assert.Contains("[Datum: " + DateTime.Today.ToString("dd.MM.yyyy") + "]", phone.Show());
+
+            // 7 days ahead and 14 back are allowed (seed: tage_im_voraus, tage_rueckwirkend)
+            var heute = DateTime.Today;
+            int tag = heute.Day + 8 <= DateTime.DaysInMonth(heute.Year, heute.Month) ? heute.Day + 8 : heute.Day - 15;
+            TippeAuf(phone, "[Datum:");
+            phone.Tap(tag.ToString());
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("Das Leistungsdatum liegt außerhalb des möglichen Buchungszeitraumes", phone.Show());
+            Tippe(phone, "Ok");
+            Assert.Contains("[Datum: " + heute.ToString("dd.MM.yyyy") + "]", phone.Show());
+
+            Assert.Contains("[Stundenart: Normalstunde]", phone.Show());
+            Zeit(phone, "Dauer", 1, 30);
+            Assert.Contains("[Dauer: 01:30]", phone.Show());
+            Tippe(phone, "Arbeitsbereich");
+            TippeAuf(phone, "Wartung");
+            Tippe(phone, "Fertig");
+            Text(phone, "Ort/Lage", "Heizraum UG");
+            Text(phone, "Ausgeführte Arbeit", "Brenner gereinigt, Abgaswerte gemessen");
+            Tippe(phone, "Zulage hinzufügen");
+            Tippe(phone, "Schmutzzulage je Stunde");
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("[Schmutzzulage je Stunde]", phone.Show());
+            Tippe(phone, "Fertig");
+
+            Assert.Contains("[1 Leistung]", phone.Show());
+            TippeAuf(phone, "[1 Leistung]");
+            Assert.Contains("Brenner gereinigt, Abgaswerte gemessen", phone.Show());
+            TippeAuf(phone, "Alle hochladen");
+
+            var buchung = Buchung("Brenner gereinigt, Abgaswerte gemessen");
+            Assert.Equal(("1", "1", "1,5", "1", "Heizraum UG", "1"), ((string)buchung.Attribute("persnr"), (string)buchung.Attribute("kd"), (string)buchung.Attribute("stunden"),
+                (string)buchung.Attribute("arbeitsbereich"), (string)buchung.Attribute("ort"), (string)buchung.Attribute("stundenart")));
+            Assert.Equal("1", (string)buchung.Element("zulage").Attribute("id"));
+            using (var db = new SqliteDB())
+                Assert.Equal((int)buchung.Attribute("id"), db.Leistungen.Single().BuchungArbeitszeitLabelId);
+        }
+
+        [Fact]
+        public void Job41_MaterialOnAnOrder_TemplateFormulaAndScan_DocumentWithItsPositionsSent()
+        {
+            var phone = InDerAusfuehrung();
+            Assert.Contains("2 Positionen geplant", phone.Show());
+            TippeAuf(phone, "Positionen verbaut");
+            Assert.Contains("DS-100", phone.Show());
+            Assert.Contains("ZE-100", phone.Show());
+
+            // the first position of the order's template: its quantity as a formula
+            TippeAuf(phone, "Dichtungssatz Brenner");
+            TippeAuf(phone, "Menge:");
+            var nachMenge = Zeilen(phone).SkipWhile(l => !l.StartsWith("Menge:")).Skip(1).First();
+            phone.Do("tap " + Nummer(nachMenge));
+            Tippe(phone, "CE", "2", "*", "(", "1", "+", "2", ")", "Übernehmen");
+            Assert.Contains("6,00", phone.Show());
+
+            // a barcode with catalogue and article number, found by the ERP article search
+            phone.WillAnswer("1.TV-12");
+            Tippe(phone, "Scannen");
+            Assert.Contains("Thermostatventil", phone.Show());
+            Tippe(phone, "Fertig");
+            Assert.Contains("3 Positionen verbaut", phone.Show());
+
+            var auftrag = ((Modules.Kundendienst.Ausfuehrung.KDAusfuehrungViewModel)phone.Screen.TopPage().BindingContext).Auftrag;
+            Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
+
+            var dok = Harness.Server.State.Element("dokumente").Elements().Last();
+            Assert.Equal("1", (string)dok.Attribute("kd"));
+            var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("formel"))).ToList();
+            Assert.Equal(new[] { ("DS-100", "6,00", "2*(1+2)"), ("ZE-100", "1,00", ""), ("TV-12", "1,00", "") }, positionen);
+        }
+    }
+}
