@@ -172,5 +172,59 @@ namespace PrisaRo.Tests
             var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("formel"))).ToList();
             Assert.Equal(new[] { ("DS-100", "6,00", "2*(1+2)"), ("ZE-100", "1,00", ""), ("TV-12", "1,00", "") }, positionen);
         }
+
+        [Fact]
+        public void VonBisZeit_ToBeforeFromMovesFrom_ABreakLongerThanTheSpanIsRefused()
+        {
+            var phone = InDerAusfuehrung();
+            Tippe(phone, "plus.png");
+            Tippe(phone, "Uhrzeit");
+            Assert.Contains("[Von: ", phone.Show());
+
+            Zeit(phone, "Von", 10, 30);
+            Assert.Contains("[Bis: 10:30]", phone.Show());
+            Zeit(phone, "Bis", 9, 45);
+            Assert.Contains("[Von: 09:45]", phone.Show());
+            Zeit(phone, "Bis", 11, 15);
+            Zeit(phone, "Pause", 1, 45);
+            Text(phone, "Ort/Lage", "Keller");
+            Text(phone, "Ausgeführte Arbeit", "Leck gesucht");
+            Tippe(phone, "Arbeitsbereich");
+            TippeAuf(phone, "Montage");
+            Tippe(phone, "Fertig");
+            Tippe(phone, "Fertig");
+
+            Assert.Contains("Die erfasste Arbeitszeit ist negativ. Bitte korrigieren Sie ihre Eingabe.", phone.Show());
+            using (var db = new SqliteDB())
+                Assert.Equal(0, db.Leistungen.Single().IsFertig);
+        }
+
+        [Fact]
+        public void Zeitberechnung_JeZeitmodus_DauerVonBisArbeitswerteUndFahrtzeit()
+        {
+            Harness.LoggedIn(); // Grunddaten: one work value is 5 minutes (AwZeit)
+            var dauer = new Leistung { Dauer = new TimeSpan(1, 30, 0), FahrtZeit = new TimeSpan(0, 45, 0) };
+            Assert.Equal(Leistung.ZeitModus.Dauer, dauer.GetZeiterfassungModus());
+            Assert.Equal(new TimeSpan(1, 30, 0), dauer.GetEffektiveLeistungszeit(false, false, true));
+            Assert.Equal(new TimeSpan(2, 15, 0), dauer.GetEffektiveLeistungszeit(false, true, true));
+            Assert.Equal(new TimeSpan(0, 45, 0), dauer.GetEffektiveLeistungszeit(false, true, false));
+            Assert.Equal((new TimeSpan(2, 15, 0), 27.0), dauer.GetEffektiveLeistungszeiten(false, true, true, true));
+            dauer.Team = "1,2";
+            Assert.Equal(new TimeSpan(4, 30, 0), dauer.GetEffektiveLeistungszeit(true, true, true));
+
+            var vonBis = new Leistung { VonZeit = new TimeSpan(8, 0, 0), BisZeit = new TimeSpan(12, 0, 0), Pause = new TimeSpan(0, 30, 0) };
+            Assert.Equal(Leistung.ZeitModus.VonBisZeit, vonBis.GetZeiterfassungModus());
+            Assert.Equal(new TimeSpan(3, 30, 0), vonBis.GetCalculatedDauer());
+            Assert.Null(new Leistung { VonZeit = new TimeSpan(8, 0, 0) }.GetCalculatedDauer());
+
+            var arbeitswerte = new Leistung { Arbeitswerte = 18 };
+            arbeitswerte.ErfasseFahrtzeit(6.0);
+            Assert.Equal(Leistung.ZeitModus.Arbeitswerte, arbeitswerte.GetZeiterfassungModus());
+            Assert.Null(arbeitswerte.FahrtZeit);
+            Assert.Equal(new TimeSpan(1, 30, 0), arbeitswerte.GetCalculatedDauer());
+            Assert.Equal((new TimeSpan(2, 0, 0), 24.0), arbeitswerte.GetEffektiveLeistungszeiten(false, true, true, true));
+            // a time that is no whole number of work values is rounded up
+            Assert.Equal((new TimeSpan(0, 32, 0), 7.0), new Leistung { Dauer = new TimeSpan(0, 32, 0) }.GetEffektiveLeistungszeiten(false, false, true, true));
+        }
     }
 }
