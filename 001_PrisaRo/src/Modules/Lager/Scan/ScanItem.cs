@@ -32,7 +32,7 @@ namespace PrisaRo.Modules.Lager.Scan
                     bool artikelExistiertInAuswahl;
                     using (var db = new SqliteDB())
                     {
-                        db.Attach(Artikel);
+                        db.Update(Artikel);
                         Artikel.Menge = value;
                         if (Artikel.Menge < 0) {
                             Artikel.Menge = 0;

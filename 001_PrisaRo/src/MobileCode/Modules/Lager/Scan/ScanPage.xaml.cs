@@ -21,6 +21,7 @@ namespace PrisaRo.Modules.Lager.Scan
             BindingContext = scanViewModel;
 
             InitializeComponent();
+            auswahlListe.ItemTemplate = LoadDataTemplate();
         }
         private void SearchFinished(bool isVorgangBeendet)
         {

@@ -214,7 +214,7 @@ namespace PrisaRo.Modules.Lager.Scan
             //////////////////////////////////////////////////////
             using (var sqliteDB = new SqliteDB())
             {
-                Auswahl = new ItemObservableCollection<ScanItem>(sqliteDB.MatArtikel.Where(artikel => artikel.DokId == MatDokument.Id).Select(artikel => new ScanItem(this, artikel)));
+                Auswahl = new ItemObservableCollection<ScanItem>(sqliteDB.MatArtikel.Where(artikel => artikel.DokId == MatDokument.Id).AsEnumerable().Select(artikel => new ScanItem(this, artikel)));
             }
         }
 
@@ -265,6 +265,7 @@ namespace PrisaRo.Modules.Lager.Scan
             {
                 artikel.Menge = 0;
             }
+            item.Menge = 0;
 
             NotifyPropertyChanged("Auswahl");
             NotifyPropertyChanged("Treffer");
