@@ -161,12 +161,21 @@ namespace PrisaRo.Tests
         }
 
         [Fact]
-        public void Auswahl_MengenPlusMinusFormelEindeutigeSucheUndEntfernen()
+        public void Auswahl_KatalogwahlMengenFormelEindeutigeSucheUndEntfernen()
         {
             var phone = InDerErfassung("24001");
 
+            // a chosen catalogue limits the search
+            phone.Tap("Alle Kataloge");
+            phone.Tap("Elektro");
+            phone.Tap("Übernehmen");
+            Suchen(phone, "e");
+            Assert.Contains("Steckdose Unterputz", phone.Show());
+            Assert.DoesNotContain("Kupferrohr", phone.Show());
+            phone.Tap("cross_lila.png");
             // minus at 0 stays 0 and selects nothing
-            Suchen(phone, "ventil");
+            phone.Do("type " + phone.Number("entry: e") + " ventil");
+            phone.Tap("Suchen");
             phone.Tap("minus.png");
             Assert.Contains("[0]", phone.Show());
             Assert.DoesNotContain("Gewählte Artikel", phone.Show());

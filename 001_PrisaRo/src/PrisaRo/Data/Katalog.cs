@@ -12,6 +12,8 @@ namespace PrisaRo.Data
         public string Name { get; set; }
         public int IsDalvelia { get; set; }
 
+        public override string ToString() => Name;
+
         public static List<Katalog> GetKataloge()
         {
             using (var db = new SqliteDB())
