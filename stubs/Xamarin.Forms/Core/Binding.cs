@@ -350,9 +350,11 @@ namespace Xamarin.Forms
             _root = root; _hasRoot = root != null; _subscribe = subscribe;
             if (_hasRoot && _subscribe) Subscribe();
         }
-        void Unsubscribe() { foreach (var u in _unsub) u(); _unsub.Clear(); }
+        // Property changes may come from worker threads while the main thread re-subscribes.
+        void Unsubscribe() { lock (_unsub) { foreach (var u in _unsub) u(); _unsub.Clear(); } }
 
-        void Subscribe()
+        void Subscribe() { lock (_unsub) SubscribeSteps(); }
+        void SubscribeSteps()
         {
             object o = _root;
             for (int i = 0; i < _steps.Length && o != null; i++)
@@ -380,8 +382,7 @@ namespace Xamarin.Forms
         void Resubscribe()
         {
             if (!_hasRoot) return;
-            Unsubscribe();
-            Subscribe();
+            lock (_unsub) { Unsubscribe(); Subscribe(); }
             _changed();
         }
 
