@@ -366,7 +366,8 @@ namespace Xamarin.Forms
             if (sizeChanged) { SizeAllocated(bounds.Width, bounds.Height); SizeChanged?.Invoke(this, EventArgs.Empty); }
         }
         protected void SizeAllocated(double width, double height) => OnSizeAllocated(width, height);
-        protected virtual void OnSizeAllocated(double width, double height) { }
+        // no measuring here: each child view is given the whole area of its parent
+        protected virtual void OnSizeAllocated(double width, double height) { foreach (var v in LogicalChildren.OfType<View>()) v.Layout(new Rectangle(0, 0, width, height)); }
 
         public virtual SizeRequest GetSizeRequest(double widthConstraint, double heightConstraint) => OnMeasure(widthConstraint, heightConstraint);
         public SizeRequest Measure(double widthConstraint, double heightConstraint, MeasureFlags flags = MeasureFlags.None) => GetSizeRequest(widthConstraint, heightConstraint);
