@@ -106,6 +106,7 @@ namespace PrisaRo.Data
         /// Rechnungsadresse; ohne eigene Rechnungsadresse eine leere Adresse (LabelId 0)
         /// </summary>
         [NotMapped]
+        [System.Text.Json.Serialization.JsonIgnore] // each empty billing address makes another: no end to serialize (the new address of KDEdit)
         public Adresse AdrRg
         {
             get

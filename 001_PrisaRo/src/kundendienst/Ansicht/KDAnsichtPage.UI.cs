@@ -1,3 +1,4 @@
+using PrisaRo.Models;
 using Xamarin.Forms;
 
 namespace PrisaRo.Modules.Kundendienst.Ansicht
@@ -26,6 +27,16 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
                 CreateAuftragView()
             })
                 inhalt.Children.Add(view);
+            // the additional fields (Anrufer, Fremdnummer 1-3) with their names from Grunddaten, each edited by OpenZusatzfeldEditorCommand
+            foreach (var (feld, name) in new[] { ("Anrufer", KDZusatzfelder.AnfruferBezeichner), ("Fremdnummer1", KDZusatzfelder.Fremdnummer1Bezeichner),
+                ("Fremdnummer2", KDZusatzfelder.Fremdnummer2Bezeichner), ("Fremdnummer3", KDZusatzfelder.Fremdnummer3Bezeichner) })
+                if (!string.IsNullOrEmpty(name))
+                {
+                    var knopf = Knopf(name, new Binding("OpenZusatzfeldEditorCommand"), new Binding(feld == "Anrufer" ? "IsAnruferEditable" : "IsZusatzfeldEditable"));
+                    knopf.CommandParameter = feld;
+                    inhalt.Children.Add(Text(new Binding("Auftrag." + feld)));
+                    inhalt.Children.Add(knopf);
+                }
             Content = details;
         }
 
