@@ -46,6 +46,7 @@ namespace PrisaRo.Tests
         {
             var phone = Harness.LoggedIn(identnr, passwort);
             Tippe(phone, "Kundendienst");
+            if (!phone.Show().Contains("== KDPage ==")) Tippe(phone, "Kundendienst"); // the tiles were just laid out anew with the Grunddaten: tapped again
             ListeGeladen(phone);
             return phone;
         }
@@ -315,14 +316,21 @@ namespace PrisaRo.Tests
             Assert.Equal("S12", gelesen.Text);
         }
 
-        // Rules: without Feature 23 no new order, without Feature 21 no range into the future, without Feature 20 no other employee
+        // Rules: without Feature 23 no new order, without Feature 21 no range into the future (Erika has neither)
         [Fact]
-        public void Rules_ListFeatures_NewOrderFutureRangeAndOtherEmployees()
+        public void Rules_WithoutTheFeatures_NoNewOrderAndNoRangeIntoTheFuture()
         {
             var phone = ImKundendienst("2", "erika");
             Assert.Contains("[24004]", phone.Show());
             Tippe(phone, "plus.png");
             Assert.Contains("Sie sind nicht berechtigt einen neuen Auftrag anzulegen.", phone.Show());
+            Tippe(phone, "Ok");
+
+            var zeitraum = phone.Show().Split('\n').Select(l => l.Trim()).First(l => l.Contains(") [") && l.Contains(" - "));
+            phone.Do("tap " + zeitraum.Split(')')[0]);
+            Tippe(phone, DateTime.Today.AddDays(1).Day.ToString()); // tomorrow: the range reaches into the future
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("Sie haben nicht das Recht Aufträge der Zukunft zu sehen.", phone.Show());
         }
     }
 }
