@@ -174,6 +174,7 @@ namespace PrisaRo.Tests
             Assert.Equal("Enthärter neu einstellen", (string)neu.Attribute("auftragstext"));
             Assert.Equal(("1", "1", "3", "2", "0", "1"), ((string)neu.Attribute("adrbau"), (string)neu.Attribute("adrrg"), (string)neu.Attribute("anlagennr"),
                 (string)neu.Attribute("prioritaet"), (string)neu.Attribute("statusneu"), (string)neu.Attribute("personal")));
+            neu.Remove(); // the lists of the other tests stay as seeded
         }
 
         [Fact]
@@ -238,41 +239,47 @@ namespace PrisaRo.Tests
         [Fact]
         public void Job39_ViewAnOrder_EachInlineEditSendsKdUpdate()
         {
-            var phone = AuftragGeoeffnet("24001");
+            var phone = AuftragGeoeffnet("16501");
             Assert.Contains("== KDAnsichtPage ==", phone.Show());
             var log = Mitschnitt();
 
             Tippe(phone, "Hoch");
             Tippe(phone, "Normal");
             Tippe(phone, "Übernehmen");
-            Warte(phone, () => (string)Auftrag("24001").Attribute("prioritaet") == "3");
-            Assert.Contains("<lfdnr>1</lfdnr><prioritaet>3</prioritaet>", log.ToString());
+            Warte(phone, () => (string)Auftrag("16501").Attribute("prioritaet") == "3");
+            Assert.Contains("<lfdnr>1651</lfdnr><prioritaet>3</prioritaet>", log.ToString());
 
             Tippe(phone, "offen");
             Tippe(phone, "in Arbeit");
             Tippe(phone, "Übernehmen");
-            Warte(phone, () => (string)Auftrag("24001").Attribute("statusneu") == "100");
+            Warte(phone, () => (string)Auftrag("16501").Attribute("statusneu") == "100");
 
             Tippe(phone, "Terminanmerkung");
             Eingabe(phone, "ab 9 Uhr");
             Tippe(phone, "Übernehmen");
-            Warte(phone, () => (string)Auftrag("24001").Attribute("terminanmerkung") == "ab 9 Uhr");
+            Warte(phone, () => (string)Auftrag("16501").Attribute("terminanmerkung") == "ab 9 Uhr");
 
             Tippe(phone, "Bestellnr. Kunde");
             Eingabe(phone, "BS-4712");
             Tippe(phone, "Übernehmen");
-            Warte(phone, () => (string)Auftrag("24001").Attribute("fremdnummer1") == "BS-4712");
+            Warte(phone, () => (string)Auftrag("16501").Attribute("fremdnummer1") == "BS-4712");
 
             Tippe(phone, "Anlage wählen");
             Assert.Contains("Die Checkliste geht bei der Änderung verloren.", phone.Show());
             Tippe(phone, "Fortfahren");
             Tippe(phone, "Warmwasserspeicher");
-            Warte(phone, () => (string)Auftrag("24001").Attribute("anlagennr") == "1650");
+            Warte(phone, () => (string)Auftrag("16501").Attribute("anlagennr") == "1650");
 
-            Tippe(phone, "24001");
-            Assert.Contains("clipboard: 24001", phone.Reports);
+            Tippe(phone, "16501");
+            Assert.Contains("clipboard: 16501", phone.Reports);
             Tippe(phone, "Monteur ändern");
             Assert.Contains("bereits mehrere Mitarbeiter beteiligt", phone.Show());
+            Tippe(phone, "Ok");
+
+            Tippe(phone, "mehr.png"); // job 47: the order number as QR code
+            Tippe(phone, "Auftragsnummer als QR-Code");
+            Assert.Contains("== QrCodePage ==", phone.Show());
+            Assert.Equal("16501", QrGelesen(phone));
         }
 
         [Fact]
@@ -282,7 +289,7 @@ namespace PrisaRo.Tests
             Feature.Paket = Feature.Pakete.Projekt;
             Tippe(phone, "mehr.png");
             Tippe(phone, "Auftragsnummer eingeben");
-            phone.TypeInto("Auftragsnummer eingeben", "24002");
+            phone.TypeInto("Auftragsnummer eingeben", "16502");
             Tippe(phone, "Suchen");
             Warte(phone, () => phone.Show().Contains("StempeluhrPopup"));
             Tippe(phone, "Schließen");
@@ -292,14 +299,14 @@ namespace PrisaRo.Tests
             Tippe(phone, "Übersetzen");
             Warte(phone, () => phone.Show().Contains("Übersetzung"));
             Assert.Contains("send_request ki", log.ToString());
-            Assert.Contains("Enthärtungsanlage verliert Wasser", phone.Show());
+            Assert.Contains("Salz der Enthärtungsanlage nachfüllen", phone.Show());
             Tippe(phone, "Ok");
 
             Tippe(phone, "Monteur ändern");
             Tippe(phone, "Erika Technik");
             Tippe(phone, "Übernehmen");
-            Warte(phone, () => (string)Auftrag("24002").Attribute("personal") == "2");
-            Assert.Contains("<kdlfdnr>2</kdlfdnr><montnr>2</montnr>", log.ToString());
+            Warte(phone, () => (string)Auftrag("16502").Attribute("personal") == "2");
+            Assert.Contains("<kdlfdnr>1652</kdlfdnr><montnr>2</montnr>", log.ToString());
         }
 
         [Fact]
@@ -308,12 +315,17 @@ namespace PrisaRo.Tests
             var phone = ImKundendienst();
             Tippe(phone, "schluessel.png");
             Assert.Contains("== QrCodePage ==", phone.Show());
-            Assert.Contains("S12", phone.Show());
+            var zeilen = phone.Show().Split('\n').ToList();
+            Assert.Equal(zeilen[zeilen.IndexOf("Schlüssel-Nr.") + 1], QrGelesen(phone));
+        }
+
+        // the QR image on the screen, read back with ZXing
+        static string QrGelesen(Phone phone)
+        {
             var bild = phone.Screen.TopPage().Descendants().OfType<ZXing.Net.Mobile.Forms.ZXingBarcodeImageView>().Single();
             using var bitmap = SkiaSharp.SKBitmap.Decode(bild.Png);
             var pixel = bitmap.Pixels.SelectMany(p => new[] { p.Red, p.Green, p.Blue }).ToArray();
-            var gelesen = new ZXing.BarcodeReaderGeneric().Decode(new ZXing.RGBLuminanceSource(pixel, bitmap.Width, bitmap.Height, ZXing.RGBLuminanceSource.BitmapFormat.RGB24));
-            Assert.Equal("S12", gelesen.Text);
+            return new ZXing.BarcodeReaderGeneric().Decode(new ZXing.RGBLuminanceSource(pixel, bitmap.Width, bitmap.Height, ZXing.RGBLuminanceSource.BitmapFormat.RGB24)).Text;
         }
 
         // Rules: without Feature 23 no new order, without Feature 21 no range into the future (Erika has neither)
