@@ -57,9 +57,9 @@ namespace PrisaRo.Tests
             Assert.Contains("Umwälzpumpe Heizkreis 1", screen);
 
             phone.TypeInto("Filtern", "xyz");
-            Assert.Contains("0 / 2", phone.Show());
+            Assert.Contains("0 / 3", phone.Show());
             phone.Do("type " + phone.Number("entry: xyz") + " pumpe");
-            Assert.Contains("1 / 2", phone.Show());
+            Assert.Contains("1 / 3", phone.Show());
             phone.Do("type " + phone.Number("entry: pumpe") + " ");
             phone.Do("toggle " + phone.Number("switch: on"));
             screen = phone.Show();
