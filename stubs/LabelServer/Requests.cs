@@ -1,7 +1,8 @@
 // Stand-in for Solrira's request handling behind the relay (cmd=send_request): every request of HttpHandler.Request,
 // answered from the state with the element names the app's parsers read (shared/map/server-api.md, section 6).
 // The AI request "ki" needs a text-generating service that no served package provides: its answer is a plain
-// stand-in that hands back the text it was given (antwort = eingabe, abgeschlossen = 1).
+// stand-in that hands back the text it was given; as the service works after the request, the first one is kept
+// (table "kianfragen", abgeschlossen = 0) and the identical repeat gets the answer (antwort = eingabe, abgeschlossen = 1).
 // The Uploader's requests are read into the state (upload_leistung -> buchungen, upload_checkliste -> checklisten,
 // kd_abschluss -> kds, upload_anlage and upload_karteikarte -> anlagen); end_of_transmission and the unused v3
 // foto_upload are stored as they come (table "eingang") and acknowledged.
@@ -206,7 +207,12 @@ namespace LabelServer
                     Dirty = true;
                     break;
                 case "upload_zeitmeldung": UploadZeitmeldung(c); break;
-                case "ki": k.Add(E("antwort", c.D("eingabe")), E("abgeschlossen", 1)); break;
+                case "ki":
+                    var ki = Rows("kianfragen").FirstOrDefault(x => I(x, "persnr") == c.Me && A(x, "bausteintyp") == c.D("bausteintyp") && x.Value == c.D("eingabe"));
+                    if (ki == null) Add("kianfragen", E("anfrage", At("persnr", c.Me), At("bausteintyp", c.D("bausteintyp")), At("datum", Now()), c.D("eingabe")));
+                    else { ki.Remove(); Dirty = true; }
+                    k.Add(E("antwort", ki == null ? "" : c.D("eingabe")), E("abgeschlossen", ki == null ? 0 : 1));
+                    break;
                 case "upload_files": UploadFiles(c); break;
                 case "upload_leistung": UploadLeistung(c); break;
                 case "upload_checkliste": UploadCheckliste(c); break;

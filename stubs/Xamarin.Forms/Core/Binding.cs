@@ -350,7 +350,7 @@ namespace Xamarin.Forms
             _root = root; _hasRoot = root != null; _subscribe = subscribe;
             if (_hasRoot && _subscribe) Subscribe();
         }
-        void Unsubscribe() { foreach (var u in _unsub) u(); _unsub.Clear(); }
+        void Unsubscribe() { var all = _unsub.ToArray(); _unsub.Clear(); foreach (var u in all) u(); }
 
         void Subscribe()
         {

@@ -257,7 +257,8 @@ namespace Xamarin.Forms
         Style _appliedStyle;
 
         public bool InputTransparent { get => Get<bool>(InputTransparentProperty); set => SetValue(InputTransparentProperty, value); }
-        public bool IsEnabled { get => Get<bool>(IsEnabledProperty) && IsEnabledCore; set => SetValue(IsEnabledProperty, value); }
+        // as in Xamarin.Forms 5, a disabled parent disables what it holds
+        public bool IsEnabled { get => Get<bool>(IsEnabledProperty) && IsEnabledCore && !(Parent is VisualElement p && !p.IsEnabled); set => SetValue(IsEnabledProperty, value); }
         protected virtual bool IsEnabledCore => true;
         public double X => Get<double>(XProperty);
         public double Y => Get<double>(YProperty);
