@@ -51,7 +51,8 @@ namespace Android.App
         public bool IsFinishing { get; private set; }
 
         public virtual View FindViewById(int id) => null;
-        public void Finish() { IsFinishing = true; }
+        // the activity's dialogs go with it
+        public void Finish() { IsFinishing = true; AlertDialog.Showing.RemoveAll(d => d.Owner == this); }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
@@ -94,6 +95,7 @@ namespace Android.App
         // the dialogs on screen, for the device to show
         public static List<AlertDialog> Showing { get; } = new List<AlertDialog>();
         public View View { get; private set; }
+        public Context Owner { get; private set; }
 
         public void Show() => Showing.Add(this);
         public void Dismiss() => Showing.Remove(this);
@@ -101,7 +103,7 @@ namespace Android.App
         public class Builder
         {
             readonly AlertDialog dialog = new AlertDialog();
-            public Builder(Context context) { }
+            public Builder(Context context) { dialog.Owner = context; }
             public Builder SetView(View view) { dialog.View = view; return this; }
             public AlertDialog Create() => dialog;
         }

@@ -77,14 +77,32 @@ namespace DeviceStandIn
                 case "pick": error = Screen.Act(Number(parts), "pick", parts.Length > 2 ? parts[2] : ""); break;
                 case "toggle": error = Screen.Act(Number(parts), "toggle", null); break;
                 case "swipe": error = Screen.Act(Number(parts), "swipe", parts.Length > 2 ? parts[2] : "left"); break;
+                case "share": return Share(parts.Length > 2 ? parts[2] : "", parts.Length > 1 ? parts[1] : "") == null ? "the app does not take " + parts.ElementAtOrDefault(1) : null;
                 case "back": Back(); error = null; break;
                 case "home": Home(); return null;
                 case "resume": Resume(); return null;
                 case "screen": return null;
-                default: return "commands: tap N, type N text, enter N, pick N item, toggle N, swipe N left|right, back, home, resume, screen, quit";
+                default: return "commands: tap N, type N text, enter N, pick N item, toggle N, swipe N left|right, share TYPE PATH, back, home, resume, screen, quit";
             }
             Settle();
             return error;
+        }
+
+        /// <summary>Another app shares a file (its path and type): Android starts the app's ShareActivity with the intent,
+        /// if its intent filter names the type (else null).</summary>
+        public PrisaRo.Droid.ShareActivity Share(string path, string type)
+        {
+            var filter = (Android.App.IntentFilterAttribute)Attribute.GetCustomAttribute(typeof(PrisaRo.Droid.ShareActivity), typeof(Android.App.IntentFilterAttribute));
+            if (!filter.Actions.Contains(Android.Content.Intent.ActionSend) || !filter.DataMimeTypes.Contains(type))
+                return null;
+            var intent = new Android.Content.Intent(Android.Content.Intent.ActionSend) { Type = type };
+            intent.PutExtra(Android.Content.Intent.ExtraStream, Android.Net.Uri.ForFile("device", System.IO.Path.GetFullPath(path)));
+            var share = new PrisaRo.Droid.ShareActivity { Intent = intent };
+            share.PerformCreate(null);
+            share.PerformStart();
+            share.PerformResume();
+            Settle();
+            return share;
         }
 
         static int Number(string[] parts) => parts.Length > 1 && int.TryParse(parts[1], out var n) ? n : -1;

@@ -21,6 +21,13 @@ namespace PrisaRo.Tests
             phone.Tap(label);
         }
 
+        // a push blocks the next for half a second; a test that ended sooner leaves the flag set
+        static Phone Anmelden()
+        {
+            typeof(PrisaRo.Modules.ModuleTemplate.ModulePage).GetProperty(nameof(PrisaRo.Modules.ModuleTemplate.ModulePage.IsAlreadyPushing)).SetValue(null, false);
+            return Harness.LoggedIn();
+        }
+
         static void Warten(Phone phone, Func<bool> bis)
         {
             for (int i = 0; i < 200 && !bis(); i++) { Thread.Sleep(50); phone.Settle(); }
@@ -28,7 +35,7 @@ namespace PrisaRo.Tests
 
         static Phone ImProjekt()
         {
-            var phone = Harness.LoggedIn();
+            var phone = Anmelden();
             Tippe(phone, "Projekte");
             Feature.Paket = Feature.Pakete.Projekt;
             var feld = phone.Number("entry: (Suchen)");
@@ -41,7 +48,7 @@ namespace PrisaRo.Tests
 
         static Phone ImAuftrag24001()
         {
-            var phone = Harness.LoggedIn();
+            var phone = Anmelden();
             Feature.Paket = Feature.Pakete.Service;
             Tippe(phone, "Kundendienst");
             Warten(phone, () => phone.Show().Contains("[24001]"));
@@ -239,7 +246,7 @@ namespace PrisaRo.Tests
         [Fact]
         public void Job51_AskTheAI_TheRequestIsRepeatedUntilFinished_TheAnswerIsShown()
         {
-            var phone = Harness.LoggedIn();
+            var phone = Anmelden();
             Tippe(phone, "mehr.png");
             Tippe(phone, "KI-Anfrage");
             phone.Do("type " + phone.Number("text: ()") + " Wie entlüfte ich einen Heizkörper?");
@@ -262,7 +269,7 @@ namespace PrisaRo.Tests
         [Fact]
         public void ImproveATasksText_AnEmptyTextIsRefused_TheAnswerComesBackIntoTheField()
         {
-            var phone = Harness.LoggedIn();
+            var phone = Anmelden();
             Tippe(phone, "Aufgaben");
             Tippe(phone, "StackLayout");
             TextDerAufgabe(phone);
@@ -310,7 +317,7 @@ namespace PrisaRo.Tests
             try
             {
                 grunddaten.Element("ki_bausteine").Value = "1,3";
-                var phone = Harness.LoggedIn();
+                var phone = Anmelden();
                 Tippe(phone, "Aufgaben");
                 Tippe(phone, "StackLayout");
                 TextDerAufgabe(phone);
@@ -318,7 +325,7 @@ namespace PrisaRo.Tests
                 Assert.DoesNotContain("Text verbessern", phone.Show());
 
                 grunddaten.Element("ki_aktiv").Remove();
-                phone = Harness.LoggedIn();
+                phone = Anmelden();
                 Tippe(phone, "mehr.png");
                 Assert.Contains("[Stempeln]", phone.Show());
                 Assert.DoesNotContain("KI-Anfrage", phone.Show());
