@@ -351,7 +351,7 @@ namespace Xamarin.Forms
             if (_hasRoot && _subscribe) Subscribe();
         }
         // Property changes may come from worker threads while the main thread re-subscribes.
-        void Unsubscribe() { lock (_unsub) { foreach (var u in _unsub) u(); _unsub.Clear(); } }
+        void Unsubscribe() { Action[] all; lock (_unsub) { all = _unsub.ToArray(); _unsub.Clear(); } foreach (var u in all) u(); }
 
         void Subscribe() { lock (_unsub) SubscribeSteps(); }
         void SubscribeSteps()
