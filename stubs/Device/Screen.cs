@@ -177,8 +177,7 @@ namespace DeviceStandIn
                         case Switch sw: sw.IsToggled = !sw.IsToggled; return null;
                         case CheckBox cb: cb.IsChecked = !cb.IsChecked; return null;
                         case View v when Tappable(v):
-                            // a disabled view (e.g. a BarButton) takes no taps on the views inside it either
-                            for (Element e = v; e != null; e = e.Parent) if (e is VisualElement ve && !ve.IsEnabled) return "disabled";
+                            if (!v.IsEnabled) return "disabled";
                             foreach (var g in v.GestureRecognizers.ToArray())
                             {
                                 if (g is TapGestureRecognizer tap) tap.SendTapped(v);
