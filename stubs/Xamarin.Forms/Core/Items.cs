@@ -235,7 +235,12 @@ namespace Xamarin.Forms
         readonly List<Tuple<Key, Element>> _made = new List<Tuple<Key, Element>>();
         readonly Action _refresh;
         public ItemsRealizer(Action refresh) { _refresh = refresh; }
-        void OnChanged(object s, NotifyCollectionChangedEventArgs e) => _refresh();
+        void OnChanged(object s, NotifyCollectionChangedEventArgs e)
+        {
+            // a replaced item gets a new cell, as on the phone (ReportItemChange replaces an item by itself)
+            if (e.Action == NotifyCollectionChangedAction.Replace) _made.RemoveAll(m => !m.Item1.Group && e.OldItems.Contains(m.Item1.Item));
+            _refresh();
+        }
 
         public void Watch(IEnumerable source, bool grouped)
         {
