@@ -97,5 +97,60 @@ namespace PrisaRo.Tests
             var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("vorlagelfdnr"))).ToList();
             Assert.Equal(new[] { ("TV-12", "11,00", "4"), ("HK-22-600", "2,00", "0") }, positionen);
         }
+
+        // order 24001 of Max, opened in the service list and carried out, a new service on it
+        static Phone NeueLeistung()
+        {
+            var phone = Harness.LoggedIn();
+            Tippe(phone, "[Kundendienst]");
+            Warte(phone, "[24001]");
+            Feature.Paket = Feature.Pakete.Service;
+            Tippe(phone, "[24001]");
+            for (int i = 0; i < 20 && phone.Show().Contains("Warten Sie bis dieser Auftrag aktualisiert ist."); i++)
+            {
+                Tippe(phone, "Ok");
+                Thread.Sleep(500);
+                Tippe(phone, "[24001]");
+            }
+            Warte(phone, "== StempeluhrPopup ==");
+            Tippe(phone, "Schließen", "Ausführen", "plus.png");
+            return phone;
+        }
+
+        static void Text(Phone phone, string knopf, string text)
+        {
+            Tippe(phone, knopf);
+            phone.Do("type " + Nummer(Zeilen(phone).First(l => l.EndsWith("text: ()"))) + " " + text);
+            Tippe(phone, "Übernehmen");
+        }
+
+        [Fact]
+        public void Job40_TeamServiceInWorkValues_KeyedOnTheNumberPad_UploadedForBothFitters()
+        {
+            var phone = NeueLeistung();
+            Tippe(phone, "[Max Monteur]");
+            Assert.Contains("== TeamSelectionPage ==", phone.Show());
+            Thread.Sleep(550); phone.Settle();
+            var zeilen = Zeilen(phone);
+            phone.Do("toggle " + Nummer(zeilen[Array.IndexOf(zeilen, "Erika Technik") + 1]));
+            Tippe(phone, "Fertig");
+            Assert.Contains("Erika Technik, Max Monteur", phone.Show());
+
+            Tippe(phone, "[Arbeitswerte]", "[Arbeitswerte: ", "[1]", "[8]", "Übernehmen");
+            Assert.Contains("[Arbeitswerte: 18", phone.Show());
+            Tippe(phone, "Arbeitsbereich");
+            Tippe(phone, "Wartung");
+            Tippe(phone, "Fertig");
+            Text(phone, "Ort/Lage", "Dach");
+            Text(phone, "Ausgeführte Arbeit", "Solarthermie entlüftet");
+            Tippe(phone, "Fertig");
+            Tippe(phone, "[1 Leistung]");
+            Tippe(phone, "Alle hochladen");
+
+            // one booking a fitter, both of the same service; 18 work values of 5 minutes are 1.5 hours
+            var buchungen = Harness.Server.State.Element("buchungen").Elements().Where(b => (string)b.Attribute("arbeit") == "Solarthermie entlüftet")
+                .Select(b => ((string)b.Attribute("persnr"), (string)b.Attribute("arbeitswerte"), (string)b.Attribute("stunden"), (string)b.Attribute("ort"))).ToList();
+            Assert.Equal(new[] { ("1", "18", "1,5", "Dach"), ("2", "18", "1,5", "Dach") }, buchungen);
+        }
     }
 }
