@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PrisaRo.Tests
 {
-    // Documents, job 33: a material slip made on the device (MatDokPage -> MatListePage) and uploaded with material_upload.
+    // Documents: job 33's material slip (MatDokPage -> MatListePage -> material_upload) and job 31's load more.
     public class Dokumente2Tests : IDisposable
     {
         public void Dispose()
@@ -68,6 +68,31 @@ namespace PrisaRo.Tests
             Assert.Equal("Kupferrohr 15 mm", (string)dok.Elements("position").Last().Attribute("kurztext"));
             Tippe(phone, "Ok");
             Assert.DoesNotContain("cloud.png", phone.Show());
+        }
+
+        [Fact]
+        public void Dokumente_MehrAlsEineSeite_DieLetzteZeileLaedtDieNaechste()
+        {
+            var phone = Harness.LoggedIn();
+            // 30 more offers at Becker's object address, made in the test rather than the shared seed
+            var tabelle = Harness.Server.State.Element("dokumente");
+            var vorbild = tabelle.Elements().Single(d => (string)d.Attribute("id") == "1451");
+            for (int i = 0; i < 30; i++)
+            {
+                var dok = new XElement(vorbild);
+                dok.SetAttributeValue("id", 14700 + i);
+                dok.SetAttributeValue("nr", "AN-147-" + i);
+                tabelle.Add(dok);
+            }
+            Tippe(phone, "Adressen");
+            var feld = phone.Show().Split('\n').Select(l => l.Trim()).First(l => l.Contains(") entry: "));
+            phone.Do("type " + feld.Substring(0, feld.IndexOf(')')) + " Becker");
+            phone.Do("enter " + feld.Substring(0, feld.IndexOf(')')));
+            Tippe(phone, "BECKER");
+            Tippe(phone, "Dokumente");
+
+            // the server sends 25 a page; the last row appearing asks for those below its id: 30 + the 2 of the seed, none twice
+            Assert.Contains("(32)", phone.Show());
         }
     }
 }
