@@ -24,6 +24,12 @@ namespace PrisaRo.Modules.Checkliste
 
 		public AnsichtListe (ChecklisteViewModel viewModel) : this ()
 		{
+			// die Vorlagen der .xaml binden ein anderes Datenmodell: die Zellen für KDCheck stehen im Code
+			var vorlagen = (ChecklisteItemTemplateSelector)Resources["ChecklisteItemTemplateSelector"];
+			vorlagen.NormalTemplate = vorlagen.AnkreuzTemplate = vorlagen.ArtikelTemplate = vorlagen.KarteieintragTemplate = vorlagen.UeberschriftTemplate = new DataTemplate (LoadDataTemplate);
+			vorlagen.TextTemplate = LoadEingabeDataTemplate ();
+			vorlagen.InaktivTemplate = CreateDisabledCheckTemplate ();
+			vorlagen.AnmerkungTemplate = CreateCheckItemTemplate ();
 			BindingContext = viewModel;
 		}
 
