@@ -13,7 +13,7 @@ namespace PrisaRo.Modules.Checkliste
             InitializeComponent();
             // die Vorlagen der .xaml binden ein anderes Datenmodell: die Zellen für KDCheck stehen im Code
             var vorlagen = (ChecklisteItemTemplateSelector)Resources["ChecklisteItemTemplateSelector"];
-            vorlagen.NormalTemplate = vorlagen.AnkreuzTemplate = new DataTemplate(CreateCheckCell);
+            vorlagen.NormalTemplate = vorlagen.AnkreuzTemplate = vorlagen.KarteieintragTemplate = new DataTemplate(CreateCheckCell);
             vorlagen.TextTemplate = new DataTemplate(LoadCheckItemTemplate);
             vorlagen.InaktivTemplate = new DataTemplate(LoadCheckTemplate);
             vorlagen.EmptyTemplate = new DataTemplate(LoadEmptyTemplate);
