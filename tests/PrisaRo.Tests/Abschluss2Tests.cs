@@ -32,7 +32,7 @@ namespace PrisaRo.Tests
             var zeilen = phone.Show().Split('\n').Select(l => l.Trim()).ToList();
             int i = zeilen.FindIndex(l => l == ueberschrift || l.EndsWith(") " + ueberschrift) || l.EndsWith("[" + ueberschrift + "]"));
             Assert.True(i >= 0, "no '" + ueberschrift + "' on the screen:\n" + phone.Show());
-            var zeile = zeilen.Skip(i + 1).First(l => l.EndsWith("[" + knopf + "]"));
+            var zeile = zeilen.Skip(i + 1).First(l => knopf == null ? l.Contains(") ") : l.EndsWith("[" + knopf + "]"));
             phone.Do("tap " + zeile.Substring(0, zeile.IndexOf(')')));
         }
 
@@ -120,6 +120,39 @@ namespace PrisaRo.Tests
             phone.Tap("Ok");
             using (var db = new SqliteDB())
                 Assert.All(db.Checklisten.Where(c => c.LabelId >= 1 && c.LabelId <= 3).ToList(), c => Assert.False(c.OK || c.NichtOK || c.Korrigiert || c.Bearbeitet));
+        }
+    
+
+        [Fact]
+        public void Abschliessen_OhneKundenunterschrift_WarntWennGlobalesMerkmal23Gesetzt()
+        {
+            var phone = InDerAusfuehrung("18501");
+            // global feature 23, stored the way the app stores the server's answer, before the first tap on Abschließen
+            var global = Einstellung.Lesen(Einstellung.Keys.FeaturesGlobal).PadRight(23, '0').ToCharArray();
+            global[22] = '1';
+            var antwort = new System.Xml.XmlDocument();
+            antwort.LoadXml("<labelmobile><content><features><featurestrings><benutzer>" + Einstellung.Lesen(Einstellung.Keys.Features)
+                + "</benutzer><global>" + new string(global) + "</global></featurestrings></features><stempeluhr>1</stempeluhr></content></labelmobile>");
+            Assert.True(Feature.ReadFeaturesFromResponse(antwort));
+            phone.WillAnswer("10,10 60,40 90,20;20,50 80,50");
+            TippeNach(phone, "Unterschrift Mitarbeiter", null);
+            if (phone.Show().Contains("[Unterschreiben]"))
+                Tippe(phone, "Unterschreiben");
+            phone.Tap("unterschrift");
+            Tippe(phone, "Fertig");
+
+            Tippe(phone, "Abschließen");
+            if (phone.Show().Contains("== Keine Leistung =="))
+                phone.Tap("Ja");
+            Assert.Contains("Soll der Auftrag ohne Kundenunterschrift abgeschlossen werden?", phone.Show());
+            phone.Tap("Abbrechen");
+            Assert.Contains("== KDAusfuehrungPage ==", phone.Show());
+            Tippe(phone, "Abschließen");
+            if (phone.Show().Contains("== Keine Leistung =="))
+                phone.Tap("Ja");
+            Assert.Contains("Soll der Auftrag ohne Kundenunterschrift abgeschlossen werden?", phone.Show());
+            phone.Tap("Ja");
+            Assert.Contains("== AbschlussOverlay ==", phone.Show());
         }
     }
 }
