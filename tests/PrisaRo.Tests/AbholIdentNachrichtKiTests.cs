@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Models;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -13,14 +14,6 @@ namespace PrisaRo.Tests
     // The package stays basic on the phone; a test that goes past it sets Feature.Paket itself.
     public class AbholIdentNachrichtKiTests
     {
-        // a person waits for the page to come in: the app refuses a second push within half a second
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
-        }
-
         // a push blocks the next for half a second; a test that ended sooner leaves the flag set
         static Phone Anmelden()
         {

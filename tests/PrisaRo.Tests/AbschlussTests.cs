@@ -5,6 +5,8 @@ using DeviceStandIn;
 using PrisaRo.Data;
 using PrisaRo.Models;
 using Xunit;
+using static PrisaRo.Tests.Harness;
+using Xamarin.Forms.Internals;
 
 namespace PrisaRo.Tests
 {
@@ -12,13 +14,6 @@ namespace PrisaRo.Tests
     // on the phone, the tests set Feature.Paket themselves.
     public class AbschlussTests
     {
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
-        }
-
         /// <summary>Taps the first line after <paramref name="ueberschrift"/> that ends with <paramref name="knopf"/> (or the next line).</summary>
         static void TippeNach(Phone phone, string ueberschrift, string knopf = null)
         {
@@ -261,6 +256,100 @@ namespace PrisaRo.Tests
             TippeNach(phone, "18503", "cloud.png");
             Warten(phone, () => (string)AmServer("kds", "id", 18503).Attribute("statusneu") == "300");
             Assert.Equal("300", (string)AmServer("kds", "id", 18503).Attribute("statusneu"));
+        }
+
+        // Checklists outside and inside carrying out an order (jobs 29, 42, 45): the read-only list, article rows, the signature warning.
+
+        [Fact]
+        public void Checkliste_ArtikelZeile_MengeMitPlusMinusUndFormel_KarteieintragZeile()
+        {
+            var phone = InDerAusfuehrung("18504");
+            Thread.Sleep(600);
+            phone.Settle();
+            var z = phone.Show().Split('\n').Select(l => l.Trim()).ToList();
+            var c = z.Skip(z.FindIndex(l => l == "Checkliste" || l.EndsWith(") Checkliste") || l.EndsWith("[Checkliste]")) + 1).First(l => l.Contains(") "));
+            phone.Do("tap " + c.Substring(0, c.IndexOf(')')));
+            Warten(phone, () => phone.Show().Contains("Kältemittel nachfüllen"));
+            Tippe(phone, "plus.png");
+            Tippe(phone, "plus.png");
+            Tippe(phone, "minus.png");
+            Assert.Equal(2, Zeile(18505).Anzahl);
+            Assert.True(Zeile(18505).Bearbeitet);
+            Tippe(phone, "2");
+            phone.Tap("*");
+            phone.Tap("3");
+            phone.Tap("Übernehmen");
+            Assert.Equal(6, Zeile(18505).Anzahl);
+            Assert.Contains("[6]", phone.Show());
+
+            // the record-card entry of a row: its value is edited in place
+            Tippe(phone, "R290");
+            phone.Do("type " + phone.Number("entry: R290") + " R32");
+            phone.Tap("Übernehmen");
+            Assert.Contains("[R32]", phone.Show());
+            Assert.Contains("[qrcode.png]", phone.Show());
+            using (var db = new SqliteDB())
+                Assert.Equal("R32", db.Karteieintraege.Single(k => k.LabelId == 5).Wert);
+        }
+
+        [Fact]
+        public void Checkliste_DerAnlage_ZeigtDieZeilen_UndAendertNurInDerAusfuehrung()
+        {
+            var phone = Harness.LoggedIn();
+            Tippe(phone, "Adressen");
+            phone.TypeInto("Suchen", "schule");
+            phone.Do("enter " + phone.Number("entry: schule"));
+            Tippe(phone, "SCHULE-OST");
+            Tippe(phone, "Anlagen");
+            Tippe(phone, "Gas-Brennwertkessel");
+            Tippe(phone, "Checkliste");
+            for (int i = 0; i < 40 && !phone.Show().Contains("Abgaswerte messen"); i++) { Thread.Sleep(250); phone.Settle(); }
+
+            var screen = phone.Show();
+            Assert.Contains("== ChecklistePage ==", screen);
+            Assert.Contains("Sichtprüfung", screen);
+            Assert.Contains("Brenner reinigen", screen);
+            Assert.Contains("Abgaswerte messen", screen);
+
+            // outside carrying out an order the status dot only says why nothing changes
+            phone.Do("tap " + phone.Number("[Ellipse]"));
+            Assert.Contains("Checklisten können nur im Rahmen der Ausführung eines Kundendienstauftrages geändert werden.", phone.Show());
+            phone.Tap("Ok");
+            using (var db = new SqliteDB())
+                Assert.All(db.Checklisten.Where(c => c.LabelId >= 1 && c.LabelId <= 3).ToList(), c => Assert.False(c.OK || c.NichtOK || c.Korrigiert || c.Bearbeitet));
+        }
+    
+
+        [Fact]
+        public void Abschliessen_OhneKundenunterschrift_WarntWennGlobalesMerkmal23Gesetzt()
+        {
+            var phone = InDerAusfuehrung("18501");
+            // global feature 23, stored the way the app stores the server's answer, before the first tap on Abschließen
+            var global = Einstellung.Lesen(Einstellung.Keys.FeaturesGlobal).PadRight(23, '0').ToCharArray();
+            global[22] = '1';
+            var antwort = new System.Xml.XmlDocument();
+            antwort.LoadXml("<labelmobile><content><features><featurestrings><benutzer>" + Einstellung.Lesen(Einstellung.Keys.Features)
+                + "</benutzer><global>" + new string(global) + "</global></featurestrings></features><stempeluhr>1</stempeluhr></content></labelmobile>");
+            Assert.True(Feature.ReadFeaturesFromResponse(antwort));
+            phone.WillAnswer("10,10 60,40 90,20;20,50 80,50");
+            TippeNach(phone, "Unterschrift Mitarbeiter", null);
+            if (phone.Show().Contains("[Unterschreiben]"))
+                Tippe(phone, "Unterschreiben");
+            phone.Tap("unterschrift");
+            Tippe(phone, "Fertig");
+
+            Tippe(phone, "Abschließen");
+            if (phone.Show().Contains("== Keine Leistung =="))
+                phone.Tap("Ja");
+            Assert.Contains("Soll der Auftrag ohne Kundenunterschrift abgeschlossen werden?", phone.Show());
+            phone.Tap("Abbrechen");
+            Assert.Contains("== KDAusfuehrungPage ==", phone.Show());
+            Tippe(phone, "Abschließen");
+            if (phone.Show().Contains("== Keine Leistung =="))
+                phone.Tap("Ja");
+            Assert.Contains("Soll der Auftrag ohne Kundenunterschrift abgeschlossen werden?", phone.Show());
+            phone.Tap("Ja");
+            Assert.Contains("== AbschlussOverlay ==", phone.Show());
         }
     }
 }

@@ -6,6 +6,7 @@ using DeviceStandIn;
 using PrisaRo.Data;
 using Xamarin.Forms.Internals;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -16,14 +17,6 @@ namespace PrisaRo.Tests
         {
             System.Threading.Thread.Sleep(600);
             MainLoop.RunUntilIdle();
-        }
-
-        // a person takes a moment between taps (ModulePage.PushAsync ignores a second push within half a second)
-        static void Tippe(Phone phone, string label)
-        {
-            System.Threading.Thread.Sleep(600);
-            phone.Settle();
-            phone.Tap(label);
         }
 
         static Phone AnlagenDerAdresse(string suchwort, string zeile)

@@ -67,6 +67,14 @@ namespace PrisaRo.Tests
             return int.Parse(line.Substring(0, line.IndexOf(')')));
         }
 
+        /// <summary>Taps as a person does: a moment after the last tap (ModulePage.PushAsync ignores a second push within half a second), once the app has settled.</summary>
+        public static void Tippe(Phone phone, string label)
+        {
+            System.Threading.Thread.Sleep(600);
+            phone.Settle();
+            phone.Tap(label);
+        }
+
         /// <summary>Logs in with the seed's first employee and returns the phone on the start screen.</summary>
         public static Phone LoggedIn(string identnr = "1", string password = "demo")
         {

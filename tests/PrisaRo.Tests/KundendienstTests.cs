@@ -8,6 +8,7 @@ using PrisaRo.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -20,14 +21,6 @@ namespace PrisaRo.Tests
             Harness.Server.Log = null;
             Thread.Sleep(600);
             MainLoop.RunUntilIdle();
-        }
-
-        // a person waits for the page to come in: the app refuses a second push within half a second
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(600);
-            phone.Settle();
-            phone.Tap(label);
         }
 
         // work the app runs off the main loop (the list's update of each order) is waited for as a person watches the screen

@@ -6,6 +6,7 @@ using DeviceStandIn;
 using PrisaRo.Data;
 using PrisaRo.Models;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -20,14 +21,6 @@ namespace PrisaRo.Tests
             {
                 if (value != null && value.Contains("download_dalvelia_katalog")) AnBeimAbruf = Xamarin.Essentials.DeviceDisplay.KeepScreenOn;
             }
-        }
-
-        // a person waits for the page to come in: the app refuses a second push within half a second
-        static void Tippe(Phone phone, string label)
-        {
-            System.Threading.Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
         }
 
         static XElement LetztesDokument() => Harness.Server.State.Element("dokumente").Elements("dok").Last();

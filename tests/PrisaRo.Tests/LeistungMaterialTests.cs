@@ -8,6 +8,7 @@ using PrisaRo.Data;
 using PrisaRo.Models;
 using Xamarin.Forms.Internals;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -20,14 +21,6 @@ namespace PrisaRo.Tests
             var task = work();
             MainLoop.RunUntil(() => task.IsCompleted, TimeSpan.FromSeconds(30));
             return task.GetAwaiter().GetResult();
-        }
-
-        // a person waits for the page to come in: the app refuses a second push within half a second
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
         }
 
         static string[] Zeilen(Phone phone) => phone.Show().Split('\n').Select(l => l.Trim()).ToArray();

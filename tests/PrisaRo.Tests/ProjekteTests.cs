@@ -5,6 +5,7 @@ using DeviceStandIn;
 using PrisaRo.Data;
 using PrisaRo.Models;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -12,14 +13,6 @@ namespace PrisaRo.Tests
     // phone, a test that goes past the check sets Feature.Paket itself.
     public class ProjekteTests
     {
-        // a person waits for the page to come in: the app refuses a second push within half a second
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
-        }
-
         static void Suche(Phone phone, string text)
         {
             var feld = phone.Show().Split('\n').Select(l => l.Trim()).First(l => l.Contains(") entry: "));

@@ -5,6 +5,7 @@ using System.Threading;
 using DeviceStandIn;
 using PrisaRo.Models;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -12,13 +13,6 @@ namespace PrisaRo.Tests
     // pages behind Feature 33. The package stays basic on the phone; a test that goes past it sets Feature.Paket itself.
     public class ShareAndDeveloperTests
     {
-        static void Tippe(Phone phone, string label)
-        {
-            Thread.Sleep(550);
-            phone.Settle();
-            phone.Tap(label);
-        }
-
         // a push blocks the next for half a second; a test that ended sooner leaves the flag set
         static Phone Anmelden()
         {
