@@ -12,8 +12,15 @@ namespace PrisaRo.Tests
 {
     // Carrying out an order (jobs 42-46): checklists, signatures, Büroinfo, completing and uploading; the package stays basic
     // on the phone, the tests set Feature.Paket themselves.
-    public class AbschlussTests
+    public class AbschlussTests : IDisposable
     {
+        // the app's loop settles after each test, before the next one's fresh install
+        public void Dispose()
+        {
+            Thread.Sleep(600);
+            MainLoop.RunUntilIdle();
+        }
+
         /// <summary>Taps the first line after <paramref name="ueberschrift"/> that ends with <paramref name="knopf"/> (or the next line).</summary>
         static void TippeNach(Phone phone, string ueberschrift, string knopf = null)
         {
