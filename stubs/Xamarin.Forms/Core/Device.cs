@@ -151,17 +151,31 @@ namespace Xamarin.Forms.Internals
             var last = sw.Elapsed;
             while (true)
             {
+                bool pool = false;
                 if (RunPending()) last = sw.Elapsed;
+                else if (sw.Elapsed < PoolWatch && (pool = PoolBusy())) last = sw.Elapsed;
                 var idleFor = sw.Elapsed - last;
                 if (idleFor >= quiet) return true;
                 if (sw.Elapsed >= max) return false;
-                var wait = quiet - idleFor;
+                var wait = pool ? TimeSpan.FromMilliseconds(20) : quiet - idleFor;
                 var due = NextTimerDue;
                 if (due.HasValue && due.Value < wait) wait = due.Value;
                 var left = max - sw.Elapsed;
                 if (left < wait) wait = left;
                 if (wait > TimeSpan.Zero) s_signal.WaitOne(wait);
             }
+        }
+        // Work the app runs on the thread pool (a request, and what it does with the answer before it posts back) keeps
+        // the loop from being idle, for a few seconds at most: a pool thread the app keeps for itself must not hold it.
+        static readonly TimeSpan PoolWatch = TimeSpan.FromSeconds(5);
+        static int s_poolIdleBusy = int.MaxValue;
+        static bool PoolBusy()
+        {
+            ThreadPool.GetAvailableThreads(out var available, out _);
+            ThreadPool.GetMaxThreads(out var most, out _);
+            int busy = most - available;
+            if (busy < s_poolIdleBusy) s_poolIdleBusy = busy;
+            return ThreadPool.PendingWorkItemCount > 0 || busy > s_poolIdleBusy;
         }
         public static bool RunUntilIdle() => RunUntilIdle(TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(30));
 
