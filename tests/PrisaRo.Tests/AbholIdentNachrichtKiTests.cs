@@ -21,11 +21,6 @@ namespace PrisaRo.Tests
             return Harness.LoggedIn();
         }
 
-        static void Warten(Phone phone, Func<bool> bis)
-        {
-            for (int i = 0; i < 200 && !bis(); i++) { Thread.Sleep(50); phone.Settle(); }
-        }
-
         static Phone ImProjekt()
         {
             var phone = Anmelden();

@@ -11,6 +11,7 @@ using PrisaRo.Data.FileSystem;
 using PrisaRo.Models;
 using SkiaSharp;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -21,15 +22,10 @@ namespace PrisaRo.Tests
         // a person waits for what they want to tap; the app refuses a second push within half a second
         static void Tippe(Phone phone, string label)
         {
-            Warte(phone, () => phone.Show().Contains("[" + label + "]"));
+            Warten(phone, () => phone.Show().Contains("[" + label + "]"));
             Thread.Sleep(550);
             phone.Settle();
             phone.Tap(label);
-        }
-
-        static void Warte(Phone phone, Func<bool> bis)
-        {
-            for (int i = 0; i < 80 && !bis(); i++) { Thread.Sleep(250); phone.Settle(); }
         }
 
         // what the camera hands over: a photo in one colour
@@ -54,10 +50,10 @@ namespace PrisaRo.Tests
             do
             {
                 if (phone.Show().Contains("Warten Sie bis dieser Auftrag aktualisiert ist.")) phone.Tap("Ok");
-                Warte(phone, () => !phone.Show().Contains("Aktualisiere Auftrag") && phone.Show().Contains("[24001]"));
+                Warten(phone, () => !phone.Show().Contains("Aktualisiere Auftrag") && phone.Show().Contains("[24001]"));
                 Tippe(phone, "24001");
             } while (phone.Show().Contains("Warten Sie bis dieser Auftrag aktualisiert ist."));
-            Warte(phone, () => phone.Show().Contains("== StempeluhrPopup =="));
+            Warten(phone, () => phone.Show().Contains("== StempeluhrPopup =="));
             Tippe(phone, "Schließen");
             Tippe(phone, "!");
         }

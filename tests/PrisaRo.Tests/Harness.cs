@@ -75,6 +75,12 @@ namespace PrisaRo.Tests
             phone.Tap(label);
         }
 
+        /// <summary>Lets the app work until <paramref name="bis"/> holds, for a minute at the most (the caller asserts what it needs).</summary>
+        public static void Warten(Phone phone, Func<bool> bis)
+        {
+            for (int i = 0; i < 200 && !bis(); i++) { System.Threading.Thread.Sleep(50); phone.Settle(); }
+        }
+
         /// <summary>Logs in with the seed's first employee and returns the phone on the start screen.</summary>
         public static Phone LoggedIn(string identnr = "1", string password = "demo")
         {

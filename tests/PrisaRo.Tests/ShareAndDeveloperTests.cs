@@ -20,11 +20,6 @@ namespace PrisaRo.Tests
             return Harness.LoggedIn();
         }
 
-        static void Warten(Phone phone, Func<bool> bis)
-        {
-            for (int i = 0; i < 200 && !bis(); i++) { Thread.Sleep(50); phone.Settle(); }
-        }
-
         static string Datei(string name, string inhalt)
         {
             var pfad = Path.Combine(Harness.Root, "teilen", name);

@@ -12,6 +12,7 @@ using PrisaRo.Modules.ModuleTemplate;
 using PrisaRo.Modules.Stempeluhr;
 using Xamarin.Forms;
 using Xunit;
+using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
@@ -27,11 +28,6 @@ namespace PrisaRo.Tests
         {
             Warten(phone, () => !ModulePage.IsAlreadyPushing);
             phone.Tap(kachel);
-        }
-
-        static void Warten(Phone phone, Func<bool> bis)
-        {
-            for (int i = 0; i < 200 && !bis(); i++) { System.Threading.Thread.Sleep(50); phone.Settle(); }
         }
 
         // today's stamps on the server come back at every login: the next test starts without them
