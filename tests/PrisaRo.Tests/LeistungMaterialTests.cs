@@ -12,8 +12,8 @@ using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
-    // Services and material on an order (jobs 40, 41): the order opens past the basic package only because the test sets
-    // Feature.Paket; then a person carries it out on the phone.
+    // Services and material on an order or project (jobs 40, 41): orders and projects open past the basic package only because
+    // the test sets Feature.Paket; then a person carries them out on the phone.
     public class LeistungMaterialTests
     {
         static T Run<T>(Func<Task<T>> work)
@@ -218,6 +218,102 @@ namespace PrisaRo.Tests
             Assert.Equal((new TimeSpan(2, 0, 0), 24.0), arbeitswerte.GetEffektiveLeistungszeiten(false, true, true, true));
             // a time that is no whole number of work values is rounded up
             Assert.Equal((new TimeSpan(0, 32, 0), 7.0), new Leistung { Dauer = new TimeSpan(0, 32, 0) }.GetEffektiveLeistungszeiten(false, false, true, true));
+        }
+
+        static Phone ProjektGeoeffnet(string projektnr)
+        {
+            var phone = Harness.LoggedIn();
+            Tippe(phone, "Projekte");
+            Feature.Paket = Feature.Pakete.Projekt;
+            var feld = Zeilen(phone).First(l => l.Contains(") entry: "));
+            phone.Do("type " + Nummer(feld) + " " + projektnr);
+            phone.Do("enter " + Nummer(feld));
+            Tippe(phone, projektnr);
+            Tippe(phone, "Schließen");
+            return phone;
+        }
+
+        static void Gib(Phone phone, string feld, string text)
+        {
+            Thread.Sleep(550);
+            phone.Settle();
+            Assert.Null(phone.Do("type " + Nummer(Zeilen(phone).First(l => l.Contains("entry: (" + feld + ")"))) + " " + text));
+        }
+
+        [Fact]
+        public void Job41_DeliveryNoteOfAProject_FromItsTemplateAndAnErpArticle_DocumentWithItsPositionsSent()
+        {
+            var phone = ProjektGeoeffnet("P-24017");
+            TippeAuf(phone, "Dokumente", true);
+            Tippe(phone, "plus.png");
+            TippeAuf(phone, "Angebot", true);
+            TippeAuf(phone, "Lieferschein", true);
+            Tippe(phone, "Übernehmen");
+            TippeAuf(phone, "Positionen", true);
+
+            // the project's parts list (dok 4) is its template
+            Tippe(phone, "Vorlage");
+            Warte(phone, "== VorlagePage ==");
+            Assert.Contains("Heizkörper Altbau", phone.Show());
+            Tippe(phone, "2");
+            Assert.Contains("Menge:", phone.Show());
+            Tippe(phone, "minus.png");
+            Tippe(phone, "check.png");
+            Assert.Contains("[Gewählte Artikel (1)]", phone.Show());
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("TV-12", phone.Show());
+
+            // a special article found in the ERP (the catalogue list comes with the mobile catalogue, issue 19)
+            using (var db = new SqliteDB()) { db.Kataloge.Add(new Katalog { Nummer = 1, Name = "Haustechnik" }); db.SaveChanges(); }
+            Tippe(phone, "Sonderartikel", "Artikel suchen");
+            Gib(phone, "Artikelnummer", "HK");
+            Tippe(phone, "Suchen");
+            Assert.Contains("1 - Haustechnik", phone.Show());
+            TippeAuf(phone, "HK-22-600", true);
+            Assert.Contains("[Heizkörper Typ 22 600x1000]", phone.Show());
+            Tippe(phone, "plus.png", "plus.png", "Fertig");
+            Assert.Contains("HK-22-600", phone.Show());
+            Tippe(phone, "Fertig");
+            TippeAuf(phone, "Dokumente", true);
+            Tippe(phone, "cloud.png");
+            Assert.Contains("Die Dokumente wurden erfolgreich hochgeladen.", phone.Show());
+
+            var dok = Harness.Server.State.Element("dokumente").Elements().Last();
+            Assert.Equal(("8", "1"), ((string)dok.Attribute("art"), (string)dok.Attribute("projekt")));
+            var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("vorlagelfdnr"))).ToList();
+            Assert.Equal(new[] { ("TV-12", "11,00", "4"), ("HK-22-600", "2,00", "0") }, positionen);
+        }
+
+        [Fact]
+        public void Job40_TeamServiceInWorkValues_KeyedOnTheNumberPad_UploadedForBothFitters()
+        {
+            var phone = InDerAusfuehrung();
+            Tippe(phone, "plus.png");
+            Tippe(phone, "Max Monteur");
+            Assert.Contains("== TeamSelectionPage ==", phone.Show());
+            Thread.Sleep(550); phone.Settle();
+            var zeilen = Zeilen(phone);
+            phone.Do("toggle " + Nummer(zeilen[Array.IndexOf(zeilen, "Erika Technik") + 1]));
+            Tippe(phone, "Fertig");
+            Assert.Contains("Erika Technik, Max Monteur", phone.Show());
+
+            Tippe(phone, "Arbeitswerte");
+            TippeAuf(phone, "[Arbeitswerte: ", true);
+            Tippe(phone, "1", "8", "Übernehmen");
+            Assert.Contains("[Arbeitswerte: 18", phone.Show());
+            TippeAuf(phone, "Arbeitsbereich", true);
+            TippeAuf(phone, "Wartung", true);
+            Tippe(phone, "Fertig");
+            Text(phone, "Ort/Lage", "Dach");
+            Text(phone, "Ausgeführte Arbeit", "Solarthermie entlüftet");
+            Tippe(phone, "Fertig");
+            Tippe(phone, "1 Leistung");
+            TippeAuf(phone, "Alle hochladen", true);
+
+            // one booking a fitter, both of the same service; 18 work values of 5 minutes are 1.5 hours
+            var buchungen = Harness.Server.State.Element("buchungen").Elements().Where(b => (string)b.Attribute("arbeit") == "Solarthermie entlüftet")
+                .Select(b => ((string)b.Attribute("persnr"), (string)b.Attribute("arbeitswerte"), (string)b.Attribute("stunden"), (string)b.Attribute("ort"))).ToList();
+            Assert.Equal(new[] { ("1", "18", "1,5", "Dach"), ("2", "18", "1,5", "Dach") }, buchungen);
         }
     }
 }
