@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Data;
+using PrisaRo.Data.Database;
 using PrisaRo.Models;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -123,6 +124,8 @@ namespace PrisaRo.Tests
             Assert.Contains("[1 Leistung]", phone.Show());
             TippeAuf(phone, "[1 Leistung]");
             Assert.Contains("Brenner gereinigt, Abgaswerte gemessen", phone.Show());
+            Assert.Contains("1:30 Std.", phone.Show());
+            Assert.Contains("1 Std Schmutzzulage je Stunde", phone.Show());
             TippeAuf(phone, "Alle hochladen");
 
             var buchung = Buchung("Brenner gereinigt, Abgaswerte gemessen");
@@ -280,8 +283,8 @@ namespace PrisaRo.Tests
 
             var dok = Harness.Server.State.Element("dokumente").Elements().Last();
             Assert.Equal(("8", "1"), ((string)dok.Attribute("art"), (string)dok.Attribute("projekt")));
-            var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("vorlagelfdnr"))).ToList();
-            Assert.Equal(new[] { ("TV-12", "11,00", "4"), ("HK-22-600", "2,00", "0") }, positionen);
+            var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("vorlagelfdnr"), (string)p.Attribute("art"))).ToList();
+            Assert.Equal(new[] { ("TV-12", "11,00", "4", "1"), ("HK-22-600", "2,00", "0", "1") }, positionen);
         }
 
         [Fact]
@@ -308,12 +311,55 @@ namespace PrisaRo.Tests
             Text(phone, "Ausgeführte Arbeit", "Solarthermie entlüftet");
             Tippe(phone, "Fertig");
             Tippe(phone, "1 Leistung");
+            // the row's totals are the team's
+            Assert.Contains("Arbeitszeit des Teams", phone.Show());
+            Assert.Contains("3:00 Std. (36 Arbeitswerte)", phone.Show());
             TippeAuf(phone, "Alle hochladen", true);
 
             // one booking a fitter, both of the same service; 18 work values of 5 minutes are 1.5 hours
             var buchungen = Harness.Server.State.Element("buchungen").Elements().Where(b => (string)b.Attribute("arbeit") == "Solarthermie entlüftet")
                 .Select(b => ((string)b.Attribute("persnr"), (string)b.Attribute("arbeitswerte"), (string)b.Attribute("stunden"), (string)b.Attribute("ort"))).ToList();
             Assert.Equal(new[] { ("1", "18", "1,5", "Dach"), ("2", "18", "1,5", "Dach") }, buchungen);
+        }
+
+        [Fact]
+        public void Job40_TimeFromTheTimeClock_TodaysStampsAtTheOrder_BecomeTheServicesTime()
+        {
+            var phone = InDerAusfuehrung();
+            // at work on the order from 45 to 15 minutes ago, then a break
+            var jetzt = Tools.RoundDown(DateTime.Now, TimeSpan.FromMinutes(1));
+            Stempel(StampType.ProjektAuftragsarbeit, jetzt.AddMinutes(-45), 1);
+            Stempel(StampType.Pause, jetzt.AddMinutes(-15), 0);
+            try
+            {
+                Tippe(phone, "plus.png", "Zeit aus Stempeluhr übernehmen");
+                Assert.Contains("[Dauer: 00:30]", phone.Show());
+                Tippe(phone, "Uhrzeit", "Ja", "Zeit aus Stempeluhr übernehmen");
+                Assert.Contains("[Von: " + jetzt.AddMinutes(-45).ToString("HH:mm") + "]", phone.Show());
+                Assert.Contains("[Bis: " + jetzt.AddMinutes(-15).ToString("HH:mm") + "]", phone.Show());
+                Tippe(phone, "Arbeitsbereich");
+                TippeAuf(phone, "Wartung");
+                Tippe(phone, "Fertig");
+                Text(phone, "Ausgeführte Arbeit", "Abgasweg geprüft");
+                Tippe(phone, "Fertig");
+                TippeAuf(phone, "[1 Leistung]");
+                TippeAuf(phone, "Alle hochladen");
+                MainLoop.RunUntil(() => Harness.Server.State.Element("buchungen").Elements().Any(b => (string)b.Attribute("arbeit") == "Abgasweg geprüft"), TimeSpan.FromSeconds(20));
+                Assert.Equal("0,5", (string)Buchung("Abgasweg geprüft").Attribute("stunden"));
+            }
+            finally
+            {
+                using (var db = new SqliteDB()) { db.Zeitmeldungen.RemoveRange(db.Zeitmeldungen); db.SaveChanges(); }
+                AttendanceRecorder.CurrentUser.Update();
+            }
+        }
+
+        static void Stempel(StampType art, DateTime zeit, int auftrag)
+        {
+            ZeitmeldungNode node;
+            using (var db = new SqliteDB()) node = db.ZeitmeldungNodes.First(n => n.Meldungsart == art);
+            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : 0, Tools.GetTimestampGuid(),
+                zeit, zeit, null, art, uploadStatus: UploadStatus.Uploaded));
         }
     }
 }

@@ -387,6 +387,24 @@ namespace PrisaRo.Data
             return Tools.ZeitToString(dauer, arbeitswerte, Feature.GlobalFeatures.ArbeitswerteAnzeigen.IsSet() || GetZeiterfassungModus() == ZeitModus.Arbeitswerte);
         }
 
+        /// <summary>
+        /// Arbeitszeit, Fahrtzeit und Zulagen aller Monteure der Leistung für Listen; leer, wenn nichts erfasst ist
+        /// </summary>
+        [NotMapped]
+        public string ArbeitszeitAllerMonteureText => ZeitAllerMonteureText(false, true);
+
+        [NotMapped]
+        public string FahrtzeitAllerMonteureText => ZeitAllerMonteureText(true, false);
+
+        [NotMapped]
+        public string ZulagenAllerMonteureText => string.Join(Environment.NewLine, GetZulagenMitMengen(false).Select(z => z.Item2 * AnzahlMonteure + " " + z.Item1.LME + " " + z.Item1.AnzeigeText));
+
+        private string ZeitAllerMonteureText(bool includeFahrtzeit, bool includeArbeitszeit)
+        {
+            var (zeit, arbeitswerte) = GetEffektiveLeistungszeiten(true, includeFahrtzeit, includeArbeitszeit, false);
+            return zeit > TimeSpan.Zero || arbeitswerte > 0 ? ErfassteDauerToString(zeit, arbeitswerte) : "";
+        }
+
         public void ErfasseFahrtzeit(TimeSpan? fahrtzeit)
         {
             FahrtZeit = fahrtzeit;

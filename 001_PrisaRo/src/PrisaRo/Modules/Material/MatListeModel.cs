@@ -131,6 +131,7 @@ namespace PrisaRo.Modules.Material
                         matArtikel.Reihenfolge = item.Artikel.Reihenfolge;
                         matArtikel.EK = item.Artikel.EK;
                         matArtikel.Setkopftext = item.Artikel.Setkopftext;
+                        matArtikel.Artikelart = item.Artikel.Artikelart;
 
                         MatArtikelListe.Add(new MatlisteItem { Artikel = matArtikel });
                         dbContext.MatArtikel.Add(matArtikel);
