@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Data;
+using PrisaRo.Data.Database;
 using PrisaRo.Models;
 using Xamarin.Forms.Internals;
 using Xunit;
@@ -12,8 +13,8 @@ using static PrisaRo.Tests.Harness;
 
 namespace PrisaRo.Tests
 {
-    // Services and material on an order (jobs 40, 41): the order opens past the basic package only because the test sets
-    // Feature.Paket; then a person carries it out on the phone.
+    // Services and material on an order or project (jobs 40, 41): orders and projects open past the basic package only because
+    // the test sets Feature.Paket; then a person carries them out on the phone.
     public class LeistungMaterialTests
     {
         static T Run<T>(Func<Task<T>> work)
@@ -123,6 +124,8 @@ namespace PrisaRo.Tests
             Assert.Contains("[1 Leistung]", phone.Show());
             TippeAuf(phone, "[1 Leistung]");
             Assert.Contains("Brenner gereinigt, Abgaswerte gemessen", phone.Show());
+            Assert.Contains("1:30 Std.", phone.Show());
+            Assert.Contains("1 Std Schmutzzulage je Stunde", phone.Show());
             TippeAuf(phone, "Alle hochladen");
 
             var buchung = Buchung("Brenner gereinigt, Abgaswerte gemessen");
@@ -218,6 +221,145 @@ namespace PrisaRo.Tests
             Assert.Equal((new TimeSpan(2, 0, 0), 24.0), arbeitswerte.GetEffektiveLeistungszeiten(false, true, true, true));
             // a time that is no whole number of work values is rounded up
             Assert.Equal((new TimeSpan(0, 32, 0), 7.0), new Leistung { Dauer = new TimeSpan(0, 32, 0) }.GetEffektiveLeistungszeiten(false, false, true, true));
+        }
+
+        static Phone ProjektGeoeffnet(string projektnr)
+        {
+            var phone = Harness.LoggedIn();
+            Tippe(phone, "Projekte");
+            Feature.Paket = Feature.Pakete.Projekt;
+            var feld = Zeilen(phone).First(l => l.Contains(") entry: "));
+            phone.Do("type " + Nummer(feld) + " " + projektnr);
+            phone.Do("enter " + Nummer(feld));
+            Tippe(phone, projektnr);
+            Tippe(phone, "Schließen");
+            return phone;
+        }
+
+        static void Gib(Phone phone, string feld, string text)
+        {
+            Thread.Sleep(550);
+            phone.Settle();
+            Assert.Null(phone.Do("type " + Nummer(Zeilen(phone).First(l => l.Contains("entry: (" + feld + ")"))) + " " + text));
+        }
+
+        [Fact]
+        public void Job41_DeliveryNoteOfAProject_FromItsTemplateAndAnErpArticle_DocumentWithItsPositionsSent()
+        {
+            var phone = ProjektGeoeffnet("P-24017");
+            TippeAuf(phone, "Dokumente", true);
+            Tippe(phone, "plus.png");
+            TippeAuf(phone, "Angebot", true);
+            TippeAuf(phone, "Lieferschein", true);
+            Tippe(phone, "Übernehmen");
+            TippeAuf(phone, "Positionen", true);
+
+            // the project's parts list (dok 4) is its template
+            Tippe(phone, "Vorlage");
+            Warte(phone, "== VorlagePage ==");
+            Assert.Contains("Heizkörper Altbau", phone.Show());
+            Tippe(phone, "2");
+            Assert.Contains("Menge:", phone.Show());
+            Tippe(phone, "minus.png");
+            Tippe(phone, "check.png");
+            Assert.Contains("[Gewählte Artikel (1)]", phone.Show());
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("TV-12", phone.Show());
+
+            // a special article found in the ERP (the catalogue list comes with the mobile catalogue, issue 19)
+            using (var db = new SqliteDB()) { db.Kataloge.Add(new Katalog { Nummer = 1, Name = "Haustechnik" }); db.SaveChanges(); }
+            Tippe(phone, "Sonderartikel", "Artikel suchen");
+            Gib(phone, "Artikelnummer", "HK");
+            Tippe(phone, "Suchen");
+            Assert.Contains("1 - Haustechnik", phone.Show());
+            TippeAuf(phone, "HK-22-600", true);
+            Assert.Contains("[Heizkörper Typ 22 600x1000]", phone.Show());
+            Tippe(phone, "plus.png", "plus.png", "Fertig");
+            Assert.Contains("HK-22-600", phone.Show());
+            Tippe(phone, "Fertig");
+            TippeAuf(phone, "Dokumente", true);
+            Tippe(phone, "cloud.png");
+            Assert.Contains("Die Dokumente wurden erfolgreich hochgeladen.", phone.Show());
+
+            var dok = Harness.Server.State.Element("dokumente").Elements().Last();
+            Assert.Equal(("8", "1"), ((string)dok.Attribute("art"), (string)dok.Attribute("projekt")));
+            var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("vorlagelfdnr"), (string)p.Attribute("art"))).ToList();
+            Assert.Equal(new[] { ("TV-12", "11,00", "4", "1"), ("HK-22-600", "2,00", "0", "1") }, positionen);
+        }
+
+        [Fact]
+        public void Job40_TeamServiceInWorkValues_KeyedOnTheNumberPad_UploadedForBothFitters()
+        {
+            var phone = InDerAusfuehrung();
+            Tippe(phone, "plus.png");
+            Tippe(phone, "Max Monteur");
+            Assert.Contains("== TeamSelectionPage ==", phone.Show());
+            Thread.Sleep(550); phone.Settle();
+            var zeilen = Zeilen(phone);
+            phone.Do("toggle " + Nummer(zeilen[Array.IndexOf(zeilen, "Erika Technik") + 1]));
+            Tippe(phone, "Fertig");
+            Assert.Contains("Erika Technik, Max Monteur", phone.Show());
+
+            Tippe(phone, "Arbeitswerte");
+            TippeAuf(phone, "[Arbeitswerte: ", true);
+            Tippe(phone, "1", "8", "Übernehmen");
+            Assert.Contains("[Arbeitswerte: 18", phone.Show());
+            TippeAuf(phone, "Arbeitsbereich", true);
+            TippeAuf(phone, "Wartung", true);
+            Tippe(phone, "Fertig");
+            Text(phone, "Ort/Lage", "Dach");
+            Text(phone, "Ausgeführte Arbeit", "Solarthermie entlüftet");
+            Tippe(phone, "Fertig");
+            Tippe(phone, "1 Leistung");
+            // the row's totals are the team's
+            Assert.Contains("Arbeitszeit des Teams", phone.Show());
+            Assert.Contains("3:00 Std. (36 Arbeitswerte)", phone.Show());
+            TippeAuf(phone, "Alle hochladen", true);
+
+            // one booking a fitter, both of the same service; 18 work values of 5 minutes are 1.5 hours
+            var buchungen = Harness.Server.State.Element("buchungen").Elements().Where(b => (string)b.Attribute("arbeit") == "Solarthermie entlüftet")
+                .Select(b => ((string)b.Attribute("persnr"), (string)b.Attribute("arbeitswerte"), (string)b.Attribute("stunden"), (string)b.Attribute("ort"))).ToList();
+            Assert.Equal(new[] { ("1", "18", "1,5", "Dach"), ("2", "18", "1,5", "Dach") }, buchungen);
+        }
+
+        [Fact]
+        public void Job40_TimeFromTheTimeClock_TodaysStampsAtTheOrder_BecomeTheServicesTime()
+        {
+            var phone = InDerAusfuehrung();
+            // at work on the order from 45 to 15 minutes ago, then a break
+            var jetzt = Tools.RoundDown(DateTime.Now, TimeSpan.FromMinutes(1));
+            Stempel(StampType.ProjektAuftragsarbeit, jetzt.AddMinutes(-45), 1);
+            Stempel(StampType.Pause, jetzt.AddMinutes(-15), 0);
+            try
+            {
+                Tippe(phone, "plus.png", "Zeit aus Stempeluhr übernehmen");
+                Assert.Contains("[Dauer: 00:30]", phone.Show());
+                Tippe(phone, "Uhrzeit", "Ja", "Zeit aus Stempeluhr übernehmen");
+                Assert.Contains("[Von: " + jetzt.AddMinutes(-45).ToString("HH:mm") + "]", phone.Show());
+                Assert.Contains("[Bis: " + jetzt.AddMinutes(-15).ToString("HH:mm") + "]", phone.Show());
+                Tippe(phone, "Arbeitsbereich");
+                TippeAuf(phone, "Wartung");
+                Tippe(phone, "Fertig");
+                Text(phone, "Ausgeführte Arbeit", "Abgasweg geprüft");
+                Tippe(phone, "Fertig");
+                TippeAuf(phone, "[1 Leistung]");
+                TippeAuf(phone, "Alle hochladen");
+                MainLoop.RunUntil(() => Harness.Server.State.Element("buchungen").Elements().Any(b => (string)b.Attribute("arbeit") == "Abgasweg geprüft"), TimeSpan.FromSeconds(20));
+                Assert.Equal("0,5", (string)Buchung("Abgasweg geprüft").Attribute("stunden"));
+            }
+            finally
+            {
+                using (var db = new SqliteDB()) { db.Zeitmeldungen.RemoveRange(db.Zeitmeldungen); db.SaveChanges(); }
+                AttendanceRecorder.CurrentUser.Update();
+            }
+        }
+
+        static void Stempel(StampType art, DateTime zeit, int auftrag)
+        {
+            ZeitmeldungNode node;
+            using (var db = new SqliteDB()) node = db.ZeitmeldungNodes.First(n => n.Meldungsart == art);
+            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : 0, Tools.GetTimestampGuid(),
+                zeit, zeit, null, art, uploadStatus: UploadStatus.Uploaded));
         }
     }
 }
