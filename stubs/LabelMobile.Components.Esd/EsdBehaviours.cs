@@ -1,4 +1,4 @@
-// Stand-in for the maker's component library LabelMobile.Components.Esd (not in the sources): the three behaviours
+// Stand-in (stubs/, compiled into the app) for the maker's component library LabelMobile.Components.Esd (not in the sources): the three behaviours
 // DalveliaPage.xaml uses, on the app's own popups. Behaviours take the binding context of the view they are attached to.
 using System.Windows.Input;
 using PrisaRo.Overlays;
