@@ -211,11 +211,24 @@ namespace PrisaRo.Tests
             Unterschreiben(phone, "Auftragszusammenfassung");
 
             Tippe(phone, "Abschließen");
+            // the report by e-mail: without an address the completion stops
+            TippeNach(phone, "E-Mail");
+            TippeNach(phone, "Bericht als E-Mail senden");
+            phone.Do("type " + phone.Number("entry: anna.becker@example.org") + " ");
+            phone.Tap("Ok");
+            Tippe(phone, "Fertig");
+            Assert.Contains("Um einen Bericht an den Kunden zu senden, geben Sie eine E-Mail-Adresse ein.", phone.Show());
+            phone.Tap("Ok");
+            TippeNach(phone, "Bericht als E-Mail senden");
+            phone.Do("type " + phone.Number("entry: (E-Mail-Adresse)") + " a.becker@example.org");
+            phone.Tap("Ok");
             Tippe(phone, "Fertig");
             Warten(phone, () => phone.Show().Contains("== StempeluhrPopup =="));
 
             var kd = AmServer("kds", "id", 18502);
             Assert.Equal("300", (string)kd.Attribute("statusneu"));
+            Assert.Equal("1", (string)kd.Attribute("berichtsenden"));
+            Assert.Equal("a.becker@example.org", (string)kd.Attribute("kundenemail"));
             Assert.Equal("1", (string)AmServer("checklisten", "lfdnr", 18504).Attribute("ok"));
             Assert.Single(Harness.Server.State.Element("buchungen").Elements(), b => (string)b.Attribute("arbeit") == "Heizkurve auf Neigung 0,4 gestellt" && (int)b.Attribute("kd") == 18502);
             Assert.Equal(new[] { "kunde", "monteur" }, Harness.Server.State.Element("unterschriften").Elements()
@@ -297,6 +310,18 @@ namespace PrisaRo.Tests
             Assert.Contains("[qrcode.png]", phone.Show());
             using (var db = new SqliteDB())
                 Assert.Equal("R32", db.Karteieintraege.Single(k => k.LabelId == 5).Wert);
+
+            // its QR button gives the entry a service sticker; one for an address is refused
+            var sticker = typeof(AdressenTests).GetMethod("Sticker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            phone.WillAnswer((string)sticker.Invoke(null, new object[] { "KK18001", null }));
+            Tippe(phone, "qrcode.png");
+            Assert.Contains("Der Service Sticker KK18001 wurde erfolgreich dem Karteieintrag zugewiesen.", phone.Show());
+            Assert.Contains(Harness.Server.State.Element("qrverweise").Elements(), q => (string)q.Attribute("qr") == "KK18001" && (string)q.Attribute("art") == "3" && (string)q.Attribute("verweis") == "5");
+            phone.Tap("Ok");
+            phone.WillAnswer((string)sticker.Invoke(null, new object[] { "AD18002", null }));
+            Tippe(phone, "qrcode.png");
+            Assert.Contains("Dieser Service Sticker kann nicht für eine Karteikarte verwendet werden.", phone.Show());
+            Assert.Contains("Der Code ist für eine Adresse bestimmt.", phone.Show());
         }
 
         [Fact]
@@ -357,6 +382,38 @@ namespace PrisaRo.Tests
             Assert.Contains("Soll der Auftrag ohne Kundenunterschrift abgeschlossen werden?", phone.Show());
             phone.Tap("Ja");
             Assert.Contains("== AbschlussOverlay ==", phone.Show());
+        }
+
+        [Fact]
+        public void Job45_Folgearbeiten_DerFolgeauftragWirdMitDemAbschlussHochgeladen()
+        {
+            var phone = InDerAusfuehrung("18501");
+            Unterschreiben(phone, "Unterschrift Mitarbeiter");
+            Tippe(phone, "Abschließen");
+            Tippe(phone, "Ja");
+
+            TippeNach(phone, "Folgearbeiten");
+            Tippe(phone, "Fertig");
+            Assert.Contains("Formulieren Sie eine Büroinfo zu den erforderlichen Folgearbeiten.", phone.Show());
+            phone.Tap("Ok");
+            Tippe(phone, "Folgeauftrag hinterlegen");
+            Tippe(phone, "Fertig");
+            Assert.Contains("Sie haben noch keinen Arbeitstext erfasst.", phone.Show());
+            phone.Tap("Abbrechen");
+            TippeNach(phone, "Arbeit");
+            phone.Do("type " + phone.Number("text: ()") + " Verdichter tauschen");
+            phone.Tap("Übernehmen");
+            Tippe(phone, "Fertig");
+            Assert.Contains("[Folgeauftrag vorhanden]", phone.Show());
+            Tippe(phone, "Fertig");
+            MainLoop.RunUntil(() => phone.Show().Contains("== StempeluhrPopup =="), TimeSpan.FromSeconds(20));
+
+            var folge = Harness.Server.State.Element("kds").Elements().Single(k => (string)k.Attribute("hauptauftrag") == "18501");
+            Assert.Equal("Verdichter tauschen", (string)folge.Attribute("auftragstext"));
+            Assert.Equal("7", (string)folge.Attribute("adrbau"));
+            var kd = AmServer("kds", "id", 18501);
+            Assert.Equal((string)folge.Attribute("id"), (string)kd.Attribute("folgeauftrag"));
+            Assert.Equal("300", (string)kd.Attribute("statusneu"));
         }
     }
 }
