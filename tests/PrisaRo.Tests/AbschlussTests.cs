@@ -387,7 +387,7 @@ namespace PrisaRo.Tests
         [Fact]
         public void Job45_Folgearbeiten_DerFolgeauftragWirdMitDemAbschlussHochgeladen()
         {
-            var phone = InDerAusfuehrung("18501");
+            var phone = InDerAusfuehrung("18505");
             Unterschreiben(phone, "Unterschrift Mitarbeiter");
             Tippe(phone, "Abschließen");
             Tippe(phone, "Ja");
@@ -408,10 +408,10 @@ namespace PrisaRo.Tests
             Tippe(phone, "Fertig");
             MainLoop.RunUntil(() => phone.Show().Contains("== StempeluhrPopup =="), TimeSpan.FromSeconds(20));
 
-            var folge = Harness.Server.State.Element("kds").Elements().Single(k => (string)k.Attribute("hauptauftrag") == "18501");
+            var folge = Harness.Server.State.Element("kds").Elements().Single(k => (string)k.Attribute("hauptauftrag") == "18505");
             Assert.Equal("Verdichter tauschen", (string)folge.Attribute("auftragstext"));
             Assert.Equal("7", (string)folge.Attribute("adrbau"));
-            var kd = AmServer("kds", "id", 18501);
+            var kd = AmServer("kds", "id", 18505);
             Assert.Equal((string)folge.Attribute("id"), (string)kd.Attribute("folgeauftrag"));
             Assert.Equal("300", (string)kd.Attribute("statusneu"));
         }
