@@ -303,8 +303,10 @@ namespace PrisaRo.Tests
             Assert.Contains("[6]", phone.Show());
 
             // the record-card entry of a row: its value is edited in place
-            Tippe(phone, "R290");
-            phone.Do("type " + phone.Number("entry: R290") + " R32");
+            // the entry's value as the server has it now (other jobs of the run may have changed it)
+            var wert = Db(db => db.Karteieintraege.Single(k => k.LabelId == 5).Wert);
+            TippeNach(phone, "Kältemittel");
+            phone.Do("type " + phone.Number("entry: " + wert) + " R32");
             phone.Tap("Übernehmen");
             Assert.Contains("[R32]", phone.Show());
             Assert.Contains("[qrcode.png]", phone.Show());
