@@ -35,11 +35,6 @@ namespace PrisaRo.Tests
             phone.Do("tap " + zeile.Substring(0, zeile.IndexOf(')')));
         }
 
-        static void Warten(Phone phone, Func<bool> bedingung)
-        {
-            for (int i = 0; i < 120 && !bedingung(); i++) { Thread.Sleep(250); phone.Settle(); }
-        }
-
         static T Db<T>(Func<SqliteDB, T> lesen) { using (var db = new SqliteDB()) return lesen(db); }
 
         static KDCheck Zeile(int labelId) => Db(db => db.Checklisten.Single(c => c.LabelId == labelId));
@@ -314,13 +309,12 @@ namespace PrisaRo.Tests
                 Assert.Equal("R32", db.Karteieintraege.Single(k => k.LabelId == 5).Wert);
 
             // its QR button gives the entry a service sticker; one for an address is refused
-            var sticker = typeof(AdressenTests).GetMethod("Sticker", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            phone.WillAnswer((string)sticker.Invoke(null, new object[] { "KK18001", null }));
+            phone.WillAnswer(AdressenTests.Sticker("KK18001"));
             Tippe(phone, "qrcode.png");
             Assert.Contains("Der Service Sticker KK18001 wurde erfolgreich dem Karteieintrag zugewiesen.", phone.Show());
             Assert.Contains(Harness.Server.State.Element("qrverweise").Elements(), q => (string)q.Attribute("qr") == "KK18001" && (string)q.Attribute("art") == "3" && (string)q.Attribute("verweis") == "5");
             phone.Tap("Ok");
-            phone.WillAnswer((string)sticker.Invoke(null, new object[] { "AD18002", null }));
+            phone.WillAnswer(AdressenTests.Sticker("AD18002"));
             Tippe(phone, "qrcode.png");
             Assert.Contains("Dieser Service Sticker kann nicht für eine Karteikarte verwendet werden.", phone.Show());
             Assert.Contains("Der Code ist für eine Adresse bestimmt.", phone.Show());

@@ -53,7 +53,7 @@ namespace PrisaRo.Tests
         static XElement[] Zeilen(string tabelle) => Harness.Server.State.Element(tabelle)?.Elements().ToArray() ?? new XElement[0];
 
         // a service sticker as printed: a URL whose qr= carries {id,kdNr,mand}, AES-encrypted with the sticker key
-        static string Sticker(string id, string kdnr = null)
+        internal static string Sticker(string id, string kdnr = null)
         {
             AesEncryption.QrAesKey = "Service-Sticker-Schluessel-Test";
             string json = "{\"id\":\"" + id + "\",\"kdNr\":\"" + (kdnr ?? Harness.Server.Kdnr) + "\",\"mand\":\"1\"}";
