@@ -354,6 +354,37 @@ namespace PrisaRo.Tests
             }
         }
 
+
+        [Fact]
+        public void Job41_PhotoOfAPosition_TakenWithTheCamera_TheServerHoldsItWithThePosition()
+        {
+            var phone = InDerAusfuehrung();
+            TippeAuf(phone, "Positionen verbaut");
+            TippeAuf(phone, "Dichtungssatz Brenner");
+            Tippe(phone, "bearbeiten.png");
+            TippeAuf(phone, "Fotos", true);
+            Assert.Contains("Keine Fotos vorhanden.", phone.Show());
+            var foto = System.IO.Path.Combine(Harness.Root, "position.jpg");
+            using (var bild = new SkiaSharp.SKBitmap(40, 30))
+            using (var datei = System.IO.File.Create(foto))
+                bild.Encode(datei, SkiaSharp.SKEncodedImageFormat.Jpeg, 90);
+            phone.WillAnswer(foto);
+            Tippe(phone, "Kamera");
+            phone.Do("back");
+            Assert.Contains("[!]", phone.Show());
+            Tippe(phone, "Fertig", "Fertig");
+
+            var auftrag = ((Modules.Kundendienst.Ausfuehrung.KDAusfuehrungViewModel)phone.Screen.TopPage().BindingContext).Auftrag;
+            Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
+            var dok = Harness.Server.State.Element("dokumente").Elements().Last();
+            var position = dok.Elements("position").Single(p => (string)p.Attribute("artnr") == "DS-100");
+            var bildAmServer = Harness.Server.State.Element("bilder").Elements().Single(b => (string)b.Attribute("material") == (string)dok.Attribute("id"));
+            Assert.Equal(((string)position.Attribute("artid"), "1", "jpg"), ((string)bildAmServer.Attribute("artid"), (string)bildAmServer.Attribute("kda"), (string)bildAmServer.Attribute("typ")));
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Harness.Server.DataDir, "files", (string)bildAmServer.Attribute("datei"))));
+            using (var db = new SqliteDB())
+                Assert.Empty(db.LocalFiles.Where(f => f.ArtikelId != 0));
+        }
+
         static void Stempel(StampType art, DateTime zeit, int auftrag)
         {
             ZeitmeldungNode node;
