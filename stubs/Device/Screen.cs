@@ -41,6 +41,7 @@ namespace DeviceStandIn
             if (page == null) return "(no page)\n";
             Line("== " + (string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title) + " ==");
             Walk(page);
+            foreach (var tool in page.ToolbarItems) Item(tool, "[" + tool.Text + "]"); // the navigation bar's items
             foreach (var dialog in Android.App.AlertDialog.Showing.ToArray())
             {
                 Line("-- dialog --");
@@ -174,6 +175,7 @@ namespace DeviceStandIn
                         case Row r: r.List.SendItemTapped(r.Item); return null;
                         case Button b: if (!b.IsEnabled) return "disabled"; b.SendClicked(); return null;
                         case ImageButton ib: if (!ib.IsEnabled) return "disabled"; ib.SendClicked(); return null;
+                        case MenuItem m: m.Activate(); return null;
                         case Switch sw: sw.IsToggled = !sw.IsToggled; return null;
                         case CheckBox cb: cb.IsChecked = !cb.IsChecked; return null;
                         case View v when Tappable(v):

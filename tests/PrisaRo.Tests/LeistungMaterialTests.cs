@@ -385,6 +385,38 @@ namespace PrisaRo.Tests
                 Assert.Empty(db.LocalFiles.Where(f => f.ArtikelId != 0));
         }
 
+
+        [Fact]
+        public void Job41_MobileCatalogueFromTheMaterialList_DownloadedSearchedAndTakenOver_GoesUpWithTheDocument()
+        {
+            var phone = InDerAusfuehrung();
+            TippeAuf(phone, "Positionen verbaut");
+            Tippe(phone, "Katalog");
+            Assert.Contains("Möchten Sie den mobilen Katalog jetzt abgleichen?", phone.Show());
+            Tippe(phone, "Ja");
+            MainLoop.RunUntil(() => { phone.Settle(); return phone.Show().Contains("Aktualisierung beendet"); }, TimeSpan.FromSeconds(20));
+            Tippe(phone, "Ok");
+            using (var db = new SqliteDB())
+                Assert.Equal(9, db.DalveliaArtikel.Count());
+
+            var feld = Nummer(Zeilen(phone).First(l => l.Contains("entry: (Suchbegriffe)")));
+            phone.Do("type " + feld + " thermostat");
+            phone.Do("enter " + feld);
+            Assert.Contains("Thermostatventil", phone.Show());
+            TippeAuf(phone, "TV-12", true);
+            Tippe(phone, "plus.png", "plus.png");
+            Assert.Contains("[Gewählte Artikel (1)]", phone.Show());
+            Tippe(phone, "Übernehmen");
+            Assert.Contains("Thermostatventil", phone.Show());
+            Tippe(phone, "Fertig");
+            Assert.Contains("3 Positionen verbaut", phone.Show());
+
+            var auftrag = ((Modules.Kundendienst.Ausfuehrung.KDAusfuehrungViewModel)phone.Screen.TopPage().BindingContext).Auftrag;
+            Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
+            var position = Harness.Server.State.Element("dokumente").Elements().Last().Elements("position").Last();
+            Assert.Equal(("TV-12", "1", "2,00", "Thermostatventil"), ((string)position.Attribute("artnr"), (string)position.Attribute("katnr"), (string)position.Attribute("menge"), (string)position.Attribute("kurztext")));
+        }
+
         static void Stempel(StampType art, DateTime zeit, int auftrag)
         {
             ZeitmeldungNode node;
