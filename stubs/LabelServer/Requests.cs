@@ -963,7 +963,7 @@ namespace LabelServer
                     XElement Buchung(string art, double stunden, params object[] rest) => Add("buchungen", E("buchung", At("id", NextId("buchungen")), At("guid", A(l, "guid")),
                         At("art", art), At("persnr", p), At("kd", I(kd, "id")), At("prj", I(prj, "id")), At("datum", V("datum")), At("stunden", stunden.ToString("0.##", De)), rest));
                     alt.Add(Buchung("arbeit", Int(V("dauer")) / 60.0, At("vonzeit", V("vonzeit")), At("biszeit", V("biszeit")), At("arbeitswerte", V("arbeitswerte")),
-                        At("arbeit", V("arbeit")), At("anmerkung", V("anmerkung")), "stundenart arbeitsbereich pause ort anfahrtkm ohneberechnung zusatzarbeit".Split(' ').Select(n => At(n, V(n))),
+                        At("arbeit", V("arbeit")), At("anmerkung", V("anmerkung")), "stundenart arbeitsbereich pause inrechnung ort anfahrtkm ohneberechnung zusatzarbeit".Split(' ').Select(n => At(n, V(n))),
                         l.Element("zulagen")?.Elements("zulage").Select(z => E("zulage", At("id", A(z, "id")), At("menge", A(z, "menge"))))));
                     if (Int(V("fahrtzeit")) > 0)
                         alt.Add(Buchung("fahrt", Int(V("fahrtzeit")) / 60.0, At("arbeit", "Fahrtzeit"), At("arbeitswerte", V("fahrtzeitarbeitswerte"))));

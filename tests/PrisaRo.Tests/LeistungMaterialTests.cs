@@ -196,6 +196,67 @@ namespace PrisaRo.Tests
         }
 
         [Fact]
+        public void Job40_BilledTime_FollowsTheSpanUntilKeyed_ListedAsCustomerHoursAndUploaded()
+        {
+            // the billed time shows where the driving time doesn't (Feature 27 of Max off)
+            var grunddaten = Harness.Server.State.Element("grunddaten");
+            var max = Harness.Server.State.Element("personal").Elements().Single(p => (string)p.Attribute("id") == "1");
+            var bits = (string)max.Attribute("benutzer");
+            grunddaten.Element("leistung_inrechnungzeit").Value = "1";
+            max.SetAttributeValue("benutzer", bits.Remove(26, 1).Insert(26, "0"));
+            try
+            {
+                var phone = InDerAusfuehrung();
+                Tippe(phone, "plus.png");
+                Tippe(phone, "Uhrzeit");
+                Zeit(phone, "Von", 8, 0);
+                Zeit(phone, "Bis", 10, 30);
+                Assert.Contains("[In Rechnung: 02:30]", phone.Show());
+                Zeit(phone, "In Rechnung", 2, 0);
+                Zeit(phone, "Bis", 11, 0);
+                Assert.Contains("[In Rechnung: 02:00]", phone.Show());
+                Tippe(phone, "Arbeitsbereich");
+                TippeAuf(phone, "Wartung");
+                Tippe(phone, "Fertig");
+                Text(phone, "Ausgeführte Arbeit", "Heizkreis entlüftet");
+                Tippe(phone, "Fertig");
+
+                TippeAuf(phone, "[1 Leistung]");
+                Assert.Contains("Stunden für Kunde", phone.Show());
+                Assert.DoesNotContain("Arbeitszeit", phone.Show());
+                Assert.Contains("2:00 Std.", phone.Show());
+                Assert.DoesNotContain("hochgeladen", phone.Show());
+                TippeAuf(phone, "Alle hochladen");
+                Warte(phone, "hochgeladen");
+                Assert.Equal("120", (string)Buchung("Heizkreis entlüftet").Attribute("inrechnung"));
+            }
+            finally
+            {
+                grunddaten.Element("leistung_inrechnungzeit").Value = "0";
+                max.SetAttributeValue("benutzer", bits);
+            }
+        }
+
+        [Fact]
+        public void Zeitmodi_DieGlobalenBitsDesMandanten_BestimmenDieFelderUndDenStart()
+        {
+            // bit 12: the modes an order's service may use (2 = from/to, 4 = work values), bit 13: the one it starts with (1 = from/to)
+            var mandant = Harness.Server.State.Descendants("mand").First(m => (string)m.Attribute("nr") == "1");
+            var global = (string)mandant.Attribute("global");
+            mandant.SetAttributeValue("global", global.PadRight(11, '0') + "61");
+            try
+            {
+                var phone = InDerAusfuehrung();
+                Tippe(phone, "plus.png");
+                Assert.DoesNotContain("[Dauer", phone.Show());
+                Assert.Contains("[Uhrzeit] (disabled)", phone.Show());
+                Assert.Contains("[Arbeitswerte]", phone.Show());
+                Assert.Contains("[Von: ", phone.Show());
+            }
+            finally { mandant.SetAttributeValue("global", global); }
+        }
+
+        [Fact]
         public void Zeitberechnung_JeZeitmodus_DauerVonBisArbeitswerteUndFahrtzeit()
         {
             Harness.LoggedIn(); // Grunddaten: one work value is 5 minutes (AwZeit)
@@ -383,6 +444,7 @@ namespace PrisaRo.Tests
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Harness.Server.DataDir, "files", (string)bildAmServer.Attribute("datei"))));
             using (var db = new SqliteDB())
                 Assert.Empty(db.LocalFiles.Where(f => f.ArtikelId != 0));
+            bildAmServer.Remove(); // the order's photos of FotosTests stay as seeded
         }
 
 

@@ -391,7 +391,19 @@ namespace PrisaRo.Data
         /// Arbeitszeit, Fahrtzeit und Zulagen aller Monteure der Leistung für Listen; leer, wenn nichts erfasst ist
         /// </summary>
         [NotMapped]
-        public string ArbeitszeitAllerMonteureText => ZeitAllerMonteureText(false, true);
+        public string ArbeitszeitAllerMonteureText => ShowInRechnungZeit ? ErfassteDauerToString(TimeSpan.FromTicks(InRechnungZeit.Value.Ticks * AnzahlMonteure), 0) : ZeitAllerMonteureText(false, true);
+
+        /// <summary>
+        /// Die Liste zeigt statt der Arbeitszeit die Stunden für den Kunden, wenn Solrira sie erfassen lässt und sie erfasst sind
+        /// </summary>
+        [NotMapped]
+        public bool ShowInRechnungZeit => InRechnungZeit != null && Tools.Obj2Int(Einstellung.Lesen(Einstellung.Keys.LeistungShowInRechnungZeit)) > 0;
+
+        [NotMapped]
+        public string StatusText => UploadStatus == UploadStatus.Uploaded ? "hochgeladen" : UploadStatus == UploadStatus.Failed ? "Hochladen fehlgeschlagen" : "";
+
+        [NotMapped]
+        public Xamarin.Forms.Color StatusTextColor => (Xamarin.Forms.Color)Xamarin.Forms.Application.Current.Resources[UploadStatus == UploadStatus.Failed ? "TextColorRed" : "TextColorDefault"];
 
         [NotMapped]
         public string FahrtzeitAllerMonteureText => ZeitAllerMonteureText(true, false);
