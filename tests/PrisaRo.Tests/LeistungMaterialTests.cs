@@ -238,6 +238,47 @@ namespace PrisaRo.Tests
         }
 
         [Fact]
+        public void Job40_AServiceEditedWithItsKilometres_AnotherDeleted_OnlyTheEditedOneGoesUp()
+        {
+            // the distance is kept where the server takes kilometres from the time recording
+            var km = Harness.Server.State.Element("grunddaten").Element("KmAusZeitwirtschaft");
+            km.Value = "1";
+            try
+            {
+                var phone = InDerAusfuehrung();
+                foreach (var arbeit in new[] { "Filter getauscht", "Pumpe geprüft" })
+                {
+                    Tippe(phone, "plus.png");
+                    Zeit(phone, "Dauer", 1, 0);
+                    Tippe(phone, "Arbeitsbereich");
+                    TippeAuf(phone, "Wartung");
+                    Tippe(phone, "Fertig");
+                    Text(phone, "Ausgeführte Arbeit", arbeit);
+                    Tippe(phone, "Fertig");
+                }
+                TippeAuf(phone, "[2 Leistungen]");
+                TippeAuf(phone, "Filter getauscht");
+                Tippe(phone, "Bearbeiten");
+                TippeAuf(phone, "[Fahrtstrecke:");
+                Tippe(phone, "1", "2", "Übernehmen");
+                Zeit(phone, "Dauer", 2, 0);
+                Tippe(phone, "Fertig");
+                TippeAuf(phone, "Pumpe geprüft");
+                Tippe(phone, "Löschen");
+                Assert.Contains("Soll die Leistung gelöscht werden?", phone.Show());
+                Tippe(phone, "Ja");
+                Assert.DoesNotContain("Pumpe geprüft", phone.Show());
+                Assert.Contains("2:00 Std.", phone.Show());
+                TippeAuf(phone, "Alle hochladen", true);
+
+                var buchung = Buchung("Filter getauscht");
+                Assert.Equal(("2", "12"), ((string)buchung.Attribute("stunden"), (string)buchung.Attribute("anfahrtkm")));
+                Assert.DoesNotContain(Harness.Server.State.Element("buchungen").Elements(), b => (string)b.Attribute("arbeit") == "Pumpe geprüft");
+            }
+            finally { km.Value = "0"; }
+        }
+
+        [Fact]
         public void Zeitmodi_DieGlobalenBitsDesMandanten_BestimmenDieFelderUndDenStart()
         {
             // bit 12: the modes an order's service may use (2 = from/to, 4 = work values), bit 13: the one it starts with (1 = from/to)
