@@ -14,16 +14,9 @@ namespace PrisaRo.Tests
     // The package stays basic on the phone; a test that goes past it sets Feature.Paket itself.
     public class AbholIdentNachrichtKiTests
     {
-        // a push blocks the next for half a second; a test that ended sooner leaves the flag set
-        static Phone Anmelden()
-        {
-            typeof(PrisaRo.Modules.ModuleTemplate.ModulePage).GetProperty(nameof(PrisaRo.Modules.ModuleTemplate.ModulePage.IsAlreadyPushing)).SetValue(null, false);
-            return Harness.LoggedIn();
-        }
-
         static Phone ImProjekt()
         {
-            var phone = Anmelden();
+            var phone = Harness.LoggedIn();
             Tippe(phone, "Projekte");
             Feature.Paket = Feature.Pakete.Projekt;
             var feld = phone.Number("entry: (Suchen)");
@@ -36,7 +29,7 @@ namespace PrisaRo.Tests
 
         static Phone ImAuftrag24001()
         {
-            var phone = Anmelden();
+            var phone = Harness.LoggedIn();
             Feature.Paket = Feature.Pakete.Service;
             Tippe(phone, "Kundendienst");
             Warten(phone, () => phone.Show().Contains("[24001]"));
@@ -234,7 +227,7 @@ namespace PrisaRo.Tests
         [Fact]
         public void Job51_AskTheAI_TheRequestIsRepeatedUntilFinished_TheAnswerIsShown()
         {
-            var phone = Anmelden();
+            var phone = Harness.LoggedIn();
             Tippe(phone, "mehr.png");
             Tippe(phone, "KI-Anfrage");
             phone.Do("type " + phone.Number("text: ()") + " Wie entlüfte ich einen Heizkörper?");
@@ -257,7 +250,7 @@ namespace PrisaRo.Tests
         [Fact]
         public void ImproveATasksText_AnEmptyTextIsRefused_TheAnswerComesBackIntoTheField()
         {
-            var phone = Anmelden();
+            var phone = Harness.LoggedIn();
             Tippe(phone, "Aufgaben");
             Tippe(phone, "StackLayout");
             TextDerAufgabe(phone);
@@ -305,7 +298,7 @@ namespace PrisaRo.Tests
             try
             {
                 grunddaten.Element("ki_bausteine").Value = "1,3";
-                var phone = Anmelden();
+                var phone = Harness.LoggedIn();
                 Tippe(phone, "Aufgaben");
                 Tippe(phone, "StackLayout");
                 TextDerAufgabe(phone);
@@ -313,7 +306,7 @@ namespace PrisaRo.Tests
                 Assert.DoesNotContain("Text verbessern", phone.Show());
 
                 grunddaten.Element("ki_aktiv").Remove();
-                phone = Anmelden();
+                phone = Harness.LoggedIn();
                 Tippe(phone, "mehr.png");
                 Assert.Contains("[Stempeln]", phone.Show());
                 Assert.DoesNotContain("KI-Anfrage", phone.Show());

@@ -45,7 +45,6 @@ namespace PrisaRo.Tests
         /// <summary>Max Monteur in the package Service (the phone stays basic) carrying out the order <paramref name="auftrnr"/>.</summary>
         static Phone InDerAusfuehrung(string auftrnr, Action vorher = null)
         {
-            typeof(Modules.ModuleTemplate.ModulePage).GetProperty(nameof(Modules.ModuleTemplate.ModulePage.IsAlreadyPushing)).SetValue(null, false);
             var phone = Harness.LoggedIn();
             vorher?.Invoke();
             Feature.Paket = Feature.Pakete.Service;

@@ -35,6 +35,8 @@ namespace PrisaRo.Tests
             // let the last phone finish what it timed (e.g. the 500 ms guard after a page push), then drop the rest
             MainLoop.RunUntilIdle(TimeSpan.FromMilliseconds(600), TimeSpan.FromSeconds(10));
             MainLoop.Reset();
+            // a push blocks the next for half a second; the loop of the last phone that would clear it is gone, as on a new start
+            typeof(Modules.ModuleTemplate.ModulePage).GetProperty(nameof(Modules.ModuleTemplate.ModulePage.IsAlreadyPushing)).SetValue(null, false);
             // work the last phone left running in the background may still write there
             for (int i = 0; Directory.Exists(AppData); i++)
             {

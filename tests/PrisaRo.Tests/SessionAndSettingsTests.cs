@@ -27,9 +27,6 @@ namespace PrisaRo.Tests
             phone.Tap(label);
         }
 
-        // a test that ends within half a second of a push leaves ModulePage's push lock set: the main loop that would clear it is gone
-        public SessionAndSettingsTests() => typeof(ModulePage).GetProperty(nameof(ModulePage.IsAlreadyPushing)).SetValue(null, false);
-
         static XElement Pers(string id) => Harness.Server.State.Element("personal").Elements().Single(p => (string)p.Attribute("id") == id);
 
         static XElement Session(string authkey) => Harness.Server.State.Element("sitzungen")?.Elements().SingleOrDefault(s => (string)s.Attribute("auth") == authkey);

@@ -13,13 +13,6 @@ namespace PrisaRo.Tests
     // pages behind Feature 33. The package stays basic on the phone; a test that goes past it sets Feature.Paket itself.
     public class ShareAndDeveloperTests
     {
-        // a push blocks the next for half a second; a test that ended sooner leaves the flag set
-        static Phone Anmelden()
-        {
-            typeof(PrisaRo.Modules.ModuleTemplate.ModulePage).GetProperty(nameof(PrisaRo.Modules.ModuleTemplate.ModulePage.IsAlreadyPushing)).SetValue(null, false);
-            return Harness.LoggedIn();
-        }
-
         static string Datei(string name, string inhalt)
         {
             var pfad = Path.Combine(Harness.Root, "teilen", name);
@@ -47,7 +40,7 @@ namespace PrisaRo.Tests
             foreach (var feld in new[] { "RequestApi", "Port" })
                 typeof(PrisaRo.Data.HttpHandler).GetField(feld, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .SetValue(typeof(PrisaRo.Data.HttpHandler).Assembly.GetType("PrisaRo.Data.RequestHandler").GetField("Instance").GetValue(null), "");
-            return Anmelden();
+            return Harness.LoggedIn();
         }
 
         static int Dokumente() => Harness.Server.State.Element("dokumente").Elements().Count();
@@ -59,7 +52,7 @@ namespace PrisaRo.Tests
             var bits = ((string)max.Attribute("benutzer")).ToCharArray();
             bits[32] = '1';
             max.SetAttributeValue("benutzer", new string(bits));
-            try { tun(Anmelden()); }
+            try { tun(Harness.LoggedIn()); }
             finally { bits[32] = '0'; max.SetAttributeValue("benutzer", new string(bits)); }
         }
 

@@ -51,8 +51,6 @@ namespace PrisaRo.Tests
         // logged in as Max Monteur, the fields in the order of the screen
         static Phone Angemeldet()
         {
-            // a push blocks the next for half a second; a test that ended sooner leaves the flag set
-            typeof(ModulePage).GetProperty(nameof(ModulePage.IsAlreadyPushing)).SetValue(null, false);
             Harness.FreshInstall();
             StempelAmServerLoeschen();
             var phone = Harness.StartPhone();
