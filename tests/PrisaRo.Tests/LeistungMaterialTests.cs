@@ -160,9 +160,14 @@ namespace PrisaRo.Tests
             Tippe(phone, "Fertig");
             Assert.Contains("3 Positionen verbaut", phone.Show());
 
+            // once the order is closed its material is only shown
             var auftrag = ((Modules.Kundendienst.Ausfuehrung.KDAusfuehrungViewModel)phone.Screen.TopPage().BindingContext).Auftrag;
-            Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
+            auftrag.IsHochladbar = 1;
+            TippeAuf(phone, "Positionen verbaut");
+            Assert.Contains("== KdMatPage ==", phone.Show());
+            Assert.Contains("Thermostatventil", phone.Show());
 
+            Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
             var dok = Harness.Server.State.Element("dokumente").Elements().Last();
             Assert.Equal("1", (string)dok.Attribute("kd"));
             var positionen = dok.Elements("position").Select(p => ((string)p.Attribute("artnr"), (string)p.Attribute("menge"), (string)p.Attribute("formel"))).ToList();
