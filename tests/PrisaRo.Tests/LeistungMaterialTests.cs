@@ -468,6 +468,9 @@ namespace PrisaRo.Tests
             TippeAuf(phone, "TV-12", true);
             Tippe(phone, "plus.png", "plus.png");
             Assert.Contains("[Gewählte Artikel (1)]", phone.Show());
+            // the quantity as a formula; opened again and taken as it stands, it keeps its result
+            Tippe(phone, "Formel", "*", "3", "Übernehmen", "Formel", "Übernehmen");
+            Assert.Contains("Formel vorhanden", phone.Show());
             Tippe(phone, "Übernehmen");
             Assert.Contains("Thermostatventil", phone.Show());
             Tippe(phone, "Fertig");
@@ -476,7 +479,8 @@ namespace PrisaRo.Tests
             var auftrag = ((Modules.Kundendienst.Ausfuehrung.KDAusfuehrungViewModel)phone.Screen.TopPage().BindingContext).Auftrag;
             Assert.Equal("", Run(() => auftrag.UploadMaterial(null)));
             var position = Harness.Server.State.Element("dokumente").Elements().Last().Elements("position").Last();
-            Assert.Equal(("TV-12", "1", "2,00", "Thermostatventil"), ((string)position.Attribute("artnr"), (string)position.Attribute("katnr"), (string)position.Attribute("menge"), (string)position.Attribute("kurztext")));
+            Assert.Equal(("TV-12", "1", "6,00", "2*3", "Thermostatventil"), ((string)position.Attribute("artnr"), (string)position.Attribute("katnr"), (string)position.Attribute("menge"),
+                (string)position.Attribute("formel"), (string)position.Attribute("kurztext")));
         }
 
         static void Stempel(StampType art, DateTime zeit, int auftrag)

@@ -118,6 +118,7 @@ namespace PrisaRo.Overlays
 				Formelanzeige.Text = "0";
 			else
 				Formelanzeige.Text = formel;
+			rechnen();
 		}
 
 		public static void Show(Action<string, double> formelAction, string formel = "")
