@@ -22,6 +22,15 @@ namespace LabelMobile.Components.Esd
             => BindableProperty.Create(name, typeof(TWert), typeof(EsdBehaviour<T>), default(TWert), modus, propertyChanged: (b, alt, neu) => geaendert?.Invoke(b));
     }
 
+    // an overlay the view model opens by setting IsShown
+    public abstract class EsdOverlayBehaviour : EsdBehaviour<View>
+    {
+        public static readonly BindableProperty IsShownProperty = Eigenschaft<bool>(nameof(IsShown), BindingMode.TwoWay, b => { var o = (EsdOverlayBehaviour)b; if (o.IsShown) o.Zeigen(); });
+        public bool IsShown { get => (bool)GetValue(IsShownProperty); set => SetValue(IsShownProperty, value); }
+
+        protected abstract void Zeigen();
+    }
+
     public class EntryKeyDownBehavior : EsdBehaviour<Entry>
     {
         public static readonly BindableProperty CommandProperty = Eigenschaft<ICommand>(nameof(Command));
@@ -34,40 +43,34 @@ namespace LabelMobile.Components.Esd
         }
     }
 
-    public class AlertBehaviour : EsdBehaviour<View>
+    public class AlertBehaviour : EsdOverlayBehaviour
     {
-        public static readonly BindableProperty IsShownProperty = Eigenschaft<bool>(nameof(IsShown), BindingMode.TwoWay, b => ((AlertBehaviour)b).Zeigen());
         public static readonly BindableProperty TextProperty = Eigenschaft<string>(nameof(Text));
         public static readonly BindableProperty AcceptCommandProperty = Eigenschaft<ICommand>(nameof(AcceptCommand));
-        public bool IsShown { get => (bool)GetValue(IsShownProperty); set => SetValue(IsShownProperty, value); }
         public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
         public ICommand AcceptCommand { get => (ICommand)GetValue(AcceptCommandProperty); set => SetValue(AcceptCommandProperty, value); }
         public string AcceptText { get; set; }
         public string RejectText { get; set; }
 
-        void Zeigen()
+        protected override void Zeigen()
         {
-            if (!IsShown) return;
             Popup.Show(Text, "", false, AcceptText, confirmAction: () => { IsShown = false; AcceptCommand?.Execute(null); }, cancelText: RejectText, cancelAction: () => IsShown = false);
         }
     }
 
-    public class FormelOverlayBehaviour : EsdBehaviour<View>
+    public class FormelOverlayBehaviour : EsdOverlayBehaviour
     {
-        public static readonly BindableProperty IsShownProperty = Eigenschaft<bool>(nameof(IsShown), BindingMode.TwoWay, b => ((FormelOverlayBehaviour)b).Zeigen());
         public static readonly BindableProperty FormelProperty = Eigenschaft<string>(nameof(Formel), BindingMode.TwoWay);
         public static readonly BindableProperty EvalResultProperty = Eigenschaft<double>(nameof(EvalResult), BindingMode.TwoWay);
         public static readonly BindableProperty FormelCommittedCommandProperty = Eigenschaft<ICommand>(nameof(FormelCommittedCommand));
-        public bool IsShown { get => (bool)GetValue(IsShownProperty); set => SetValue(IsShownProperty, value); }
         public string Formel { get => (string)GetValue(FormelProperty); set => SetValue(FormelProperty, value); }
         public double EvalResult { get => (double)GetValue(EvalResultProperty); set => SetValue(EvalResultProperty, value); }
         public ICommand FormelCommittedCommand { get => (ICommand)GetValue(FormelCommittedCommandProperty); set => SetValue(FormelCommittedCommandProperty, value); }
         public string Placeholder { get; set; }
         public string Instruction { get; set; }
 
-        void Zeigen()
+        protected override void Zeigen()
         {
-            if (!IsShown) return;
             FormelPopup.Show((formel, ergebnis) => { Formel = formel; EvalResult = ergebnis; FormelCommittedCommand?.Execute(null); }, Formel);
         }
     }

@@ -355,6 +355,8 @@ namespace PrisaRo.Data
 
         private int AnzahlMonteure => Math.Max(1, TeamListe.Count);
 
+        private TimeSpan FuerTeam(TimeSpan zeit) => TimeSpan.FromTicks(zeit.Ticks * AnzahlMonteure);
+
         /// <summary>
         /// Erfasste Zeit je Monteur oder (fuerTeam) des ganzen Teams
         /// </summary>
@@ -365,7 +367,7 @@ namespace PrisaRo.Data
                 zeit += GetCalculatedDauer() ?? TimeSpan.Zero;
             if (includeFahrtzeit)
                 zeit += GetFahrtzeit();
-            return fuerTeam ? TimeSpan.FromTicks(zeit.Ticks * AnzahlMonteure) : zeit;
+            return fuerTeam ? FuerTeam(zeit) : zeit;
         }
 
         /// <summary>
@@ -391,19 +393,7 @@ namespace PrisaRo.Data
         /// Arbeitszeit, Fahrtzeit und Zulagen aller Monteure der Leistung für Listen; leer, wenn nichts erfasst ist
         /// </summary>
         [NotMapped]
-        public string ArbeitszeitAllerMonteureText => ShowInRechnungZeit ? ErfassteDauerToString(TimeSpan.FromTicks(InRechnungZeit.Value.Ticks * AnzahlMonteure), 0) : ZeitAllerMonteureText(false, true);
-
-        /// <summary>
-        /// Die Liste zeigt statt der Arbeitszeit die Stunden für den Kunden, wenn Solrira sie erfassen lässt und sie erfasst sind
-        /// </summary>
-        [NotMapped]
-        public bool ShowInRechnungZeit => InRechnungZeit != null && Tools.Obj2Int(Einstellung.Lesen(Einstellung.Keys.LeistungShowInRechnungZeit)) > 0;
-
-        [NotMapped]
-        public string StatusText => UploadStatus == UploadStatus.Uploaded ? "hochgeladen" : UploadStatus == UploadStatus.Failed ? "Hochladen fehlgeschlagen" : "";
-
-        [NotMapped]
-        public Xamarin.Forms.Color StatusTextColor => (Xamarin.Forms.Color)Xamarin.Forms.Application.Current.Resources[UploadStatus == UploadStatus.Failed ? "TextColorRed" : "TextColorDefault"];
+        public string ArbeitszeitAllerMonteureText => ShowInRechnungZeit ? ErfassteDauerToString(FuerTeam(InRechnungZeit.Value), 0) : ZeitAllerMonteureText(false, true);
 
         [NotMapped]
         public string FahrtzeitAllerMonteureText => ZeitAllerMonteureText(true, false);
@@ -416,6 +406,18 @@ namespace PrisaRo.Data
             var (zeit, arbeitswerte) = GetEffektiveLeistungszeiten(true, includeFahrtzeit, includeArbeitszeit, false);
             return zeit > TimeSpan.Zero || arbeitswerte > 0 ? ErfassteDauerToString(zeit, arbeitswerte) : "";
         }
+
+        /// <summary>
+        /// Die Liste zeigt statt der Arbeitszeit die Stunden für den Kunden, wenn Solrira sie erfassen lässt und sie erfasst sind
+        /// </summary>
+        [NotMapped]
+        public bool ShowInRechnungZeit => InRechnungZeit != null && Tools.Obj2Int(Einstellung.Lesen(Einstellung.Keys.LeistungShowInRechnungZeit)) > 0;
+
+        [NotMapped]
+        public string StatusText => UploadStatus == UploadStatus.Uploaded ? "hochgeladen" : UploadStatus == UploadStatus.Failed ? "Hochladen fehlgeschlagen" : "";
+
+        [NotMapped]
+        public Xamarin.Forms.Color StatusTextColor => (Xamarin.Forms.Color)Xamarin.Forms.Application.Current.Resources[UploadStatus == UploadStatus.Failed ? "TextColorRed" : "TextColorDefault"];
 
         public void ErfasseFahrtzeit(TimeSpan? fahrtzeit)
         {
