@@ -55,7 +55,6 @@ namespace PrisaRo.Tests
         // a service sticker as printed: a URL whose qr= carries {id,kdNr,mand}, AES-encrypted with the sticker key
         internal static string Sticker(string id, string kdnr = null)
         {
-            AesEncryption.QrAesKey = "Service-Sticker-Schluessel-Test";
             string json = "{\"id\":\"" + id + "\",\"kdNr\":\"" + (kdnr ?? Harness.Server.Kdnr) + "\",\"mand\":\"1\"}";
             using (var aes = Aes.Create())
             {

@@ -10,8 +10,8 @@ namespace PrisaRo.Data
     /// </summary>
     public static class AesEncryption
     {
-        // The sticker key is not in the sources; it has to be set (e.g. by the app's configuration or a test) before stickers can be read.
-        public static string QrAesKey { get; set; } = "";
+        // The maker's sticker key is not in the sources: stickers for this build are encrypted with this key (README: Service stickers).
+        public static string QrAesKey { get; } = "PrisaRo-Service-Sticker-Schluessel";
 
         public static string DecryptBase64StringAndDecodeBase64(string base64Verschluesselt, string schluessel)
         {
