@@ -113,8 +113,9 @@ namespace PrisaRo.Tests
             Tippe(phone, "Arbeitsbereich");
             TippeAuf(phone, "Wartung");
             Tippe(phone, "Fertig");
-            Text(phone, "Ort/Lage", "Heizraum UG");
-            Text(phone, "Ausgeführte Arbeit", "Brenner gereinigt, Abgaswerte gemessen");
+            // typed into the page's own entry and editor (the popups of Ort/Lage and Ausgeführte Arbeit store them too)
+            phone.Do("type " + phone.Number("entry: ()") + " Heizraum UG");
+            phone.Do("type " + phone.Number("text: ()") + " Brenner gereinigt, Abgaswerte gemessen");
             Tippe(phone, "Zulage hinzufügen");
             Tippe(phone, "Schmutzzulage je Stunde");
             Tippe(phone, "Übernehmen");

@@ -2241,7 +2241,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
         {
             using (var db = new SqliteDB())
             {
-                db.Attach(Leistung);
+                db.Entry(Leistung).State = EntityState.Modified;
                 Leistung.IsFertig = isFertig;
                 db.SaveChanges();
             }
