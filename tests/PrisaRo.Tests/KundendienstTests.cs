@@ -262,6 +262,13 @@ namespace PrisaRo.Tests
             Tippe(phone, "Fortfahren");
             Tippe(phone, "Warmwasserspeicher");
             Warte(phone, () => (string)Auftrag("16501").Attribute("anlagennr") == "1650");
+            foreach (var knopf in new[] { "1650", "Anlage anzeigen" }) // both installation buttons open the order's installation
+            {
+                Tippe(phone, knopf);
+                Warte(phone, () => phone.Show().Contains("== AnlageDetailsPage =="));
+                Assert.Contains("Warmwasserspeicher", phone.Show());
+                phone.Do("back");
+            }
 
             Tippe(phone, "16501");
             Assert.Contains("clipboard: 16501", phone.Reports);

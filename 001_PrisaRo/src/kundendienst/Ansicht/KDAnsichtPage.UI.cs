@@ -12,7 +12,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             var details = (RefreshView)CreateAuftragsdetailsView();
             var inhalt = (StackLayout)((ScrollView)details.Content).Content;
             var anlage = Knopf("Anlage anzeigen", ShowAnlageCommandBinding, null);
-            anlage.SetBinding(Button.CommandParameterProperty, AnlageBinding);
+            anlage.SetBinding(Button.CommandParameterProperty, AnlageLabelIdBinding);
             foreach (var view in new View[]
             {
                 Knopf("Termin ändern", ShowTermineingrenzungOverlayBinding, IsAppointmentEditableBinding),

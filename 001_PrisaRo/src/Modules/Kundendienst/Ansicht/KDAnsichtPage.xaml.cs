@@ -42,7 +42,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
 
             // Anlage
             var anlageButton = new Button();
-            anlageButton.SetBinding(Button.CommandParameterProperty, "Auftrag.Anlage");
+            anlageButton.SetBinding(Button.CommandParameterProperty, "Auftrag.Anlage.LabelId");
             anlageButton.SetBinding(Button.CommandProperty, nameof(KDAnsichtViewModel.ShowAnlageCommand));
             anlageButton.SetBinding(Button.TextProperty, "Auftrag.Anlage.LabelId", stringFormat: "{0}");
 
