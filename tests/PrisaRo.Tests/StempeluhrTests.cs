@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
+using System.Xml.Linq;
 using DeviceStandIn;
 using PrisaRo.Data;
 using PrisaRo.Data.Database;
@@ -198,6 +199,28 @@ namespace PrisaRo.Tests
             Assert.True(solrira >= 0 && lokal > solrira, screen);
             Assert.InRange(screen.IndexOf("Arbeit: Heizkörper 2. OG montiert"), solrira, lokal);
             Assert.True(screen.IndexOf("Arbeit: Thermostat getauscht") > lokal, screen);
+
+            // another employee only in the Chef package: there Erika's day
+            Assert.Equal("disabled", phone.Do("tap " + phone.Number("[Max Monteur]")));
+            var erikas = new XElement("buchung", new XAttribute("id", 99), new XAttribute("persnr", 2), new XAttribute("datum", DateTime.Today.ToString("dd.MM.yyyy")),
+                new XAttribute("stunden", "1,5"), new XAttribute("vonzeit", "08:00"), new XAttribute("biszeit", "09:30"), new XAttribute("arbeit", "Pumpe entlüftet"));
+            Harness.Server.State.Element("buchungen").Add(erikas);
+            Feature.Paket = Feature.Pakete.Chef;
+            Tippe(phone, "Start");
+            Oeffnen(phone, "Zeitbuchungen");
+            var log = new System.IO.StringWriter();
+            Harness.Server.Log = log;
+            try
+            {
+                Tippe(phone, "Max Monteur");
+                Tippe(phone, "Erika Technik");
+                Tippe(phone, "Übernehmen");
+                Warten(phone, () => phone.Show().Contains("Pumpe entlüftet"));
+            }
+            finally { Harness.Server.Log = null; erikas.Remove(); }
+            Assert.Contains("[Erika Technik]", phone.Show());
+            Assert.Contains("Arbeit: Pumpe entlüftet", phone.Show());
+            Assert.Contains("<personal>2</personal>", log.ToString());
         }
 
         [Fact]

@@ -76,6 +76,12 @@ namespace PrisaRo.Modules.Buchungen
             // Module content
             var moduleContent = new StackLayout();
 
+            var mitarbeiterButton = new PickerButton();
+            mitarbeiterButton.SetBinding(TextImageButton.TextProperty, "Personal.Name");
+            mitarbeiterButton.SetBinding(TextImageButton.CommandProperty, "ShowMitarbeiterPickerCommand");
+            mitarbeiterButton.SetBinding(VisualElement.IsEnabledProperty, "IsMitarbeiterPickerEnabled");
+            moduleContent.Children.Add(mitarbeiterButton);
+
             var dateStack = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
