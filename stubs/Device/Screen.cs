@@ -110,6 +110,9 @@ namespace DeviceStandIn
                 case TimePicker time:
                     Item(time, "time: " + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture));
                     return;
+                case Slider slider:
+                    Item(slider, "slider: " + slider.Value.ToString("0.##", CultureInfo.InvariantCulture) + "  {" + slider.Minimum.ToString(CultureInfo.InvariantCulture) + " - " + slider.Maximum.ToString(CultureInfo.InvariantCulture) + "}");
+                    return;
                 case WebView web:
                     // a page given as HTML shows its text
                     Line("web: " + ((web.Source as UrlWebViewSource)?.Url ?? System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace((web.Source as HtmlWebViewSource)?.Html ?? "", "<[^>]*>", " ")).Trim()));
@@ -198,6 +201,7 @@ namespace DeviceStandIn
                         input.Unfocus();
                         return null;
                     }
+                    if (target is Slider slider && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var level)) { slider.Value = level; return null; }
                     break;
                 case "enter":
                     if (target is Entry entry) { entry.SendCompleted(); return null; }

@@ -294,6 +294,8 @@ namespace PrisaRo.Tests
             phone.Do("toggle " + phone.Number("switch: on"));            // Code 39 extended: off
             phone.Do("toggle " + phone.Number("switch: off"));           // save to the gallery (the first switch): on
             phone.Tap("frame");                                          // signature screen rotation: off
+            phone.Do("type " + phone.Number("slider: 60  {0 - 70}") + " 80");   // photo quality: the slider ends at 70
+            phone.Do("type " + phone.Number("slider: 70  {0 - 70}") + " 45");
 
             TapAfterReading(phone, "Start");
             MainLoop.RunUntil(() => false, TimeSpan.FromSeconds(2));   // the start screen's grunddaten import runs on: a person looks at the tiles
@@ -301,6 +303,8 @@ namespace PrisaRo.Tests
             var screen = phone.Show();
             Assert.Contains("entry: 1600", screen);
             Assert.Contains("entry: 1200", screen);
+            Assert.Contains("slider: 45  {0 - 70}", screen);
+            Assert.Equal(0.45, Dependencies.ImageTools.GetResizeSettings().compressionQuality);   // what a photo is stored with
             Assert.Equal("True", Einstellung.Lesen(Einstellung.Keys.InGalerieSpeichern));
             Assert.Equal("False", Einstellung.Lesen(Einstellung.Keys.ScannerUseExtendedCode39));
             Assert.Equal("0", Einstellung.Lesen(Einstellung.Keys.ForceRotateSignaturePage));

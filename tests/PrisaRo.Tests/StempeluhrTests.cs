@@ -135,6 +135,20 @@ namespace PrisaRo.Tests
             Assert.False(AttendanceRecorder.CurrentUser.IsClockedIn);
             Assert.Contains("Alles hochladen?", phone.Show());
             phone.Tap("Nein");
+
+            // the tile alone clocks in and out: the seed's Werkstatt needs no order or project (each a minute on, by its pencil)
+            var ende = AttendanceRecorder.CurrentUser.LastActiveTimeReport.Stempel;
+            Oeffnen(phone, "Stempeluhr");
+            phone.Do("tap " + (phone.Number("[Werkstatt]") + 1));
+            PickTime(phone, ende.AddMinutes(1));
+            phone.Tap("Übernehmen");
+            Assert.Contains("[Werkstatt (seit " + Uhr(ende.AddMinutes(1)) + ")]", phone.Show());
+            phone.Do("tap " + (phone.Number("[Arbeitsende]") + 1));
+            PickTime(phone, ende.AddMinutes(2));
+            phone.Tap("Übernehmen");
+            phone.Tap("Ja");
+            Assert.False(AttendanceRecorder.CurrentUser.IsClockedIn);
+            phone.Tap("Nein");
         }
 
         [Fact]
