@@ -144,6 +144,11 @@ namespace PrisaRo.Tests
         public void Job43_UnterschriftenVonMitarbeiterUndKunde_UndLoeschenDerKundenunterschrift()
         {
             var phone = InDerAusfuehrung("18501");
+            phone.WillAnswer("1.TV-12");
+            Thread.Sleep(600);
+            phone.Do("tap " + phone.Number("[0 Positionen verbaut"));
+            Tippe(phone, "Scannen");
+            Tippe(phone, "Fertig");
 
             TippeNach(phone, "Unterschrift Kunde");
             Assert.Contains("Die Unterschrift des Mitarbeiters ist noch nicht vorhanden.", phone.Show());
@@ -151,6 +156,9 @@ namespace PrisaRo.Tests
             Unterschreiben(phone, "Unterschrift Mitarbeiter");
             TippeNach(phone, "Unterschrift Kunde");
             Tippe(phone, "Ja");
+            // the summary lists the position with its text and article number
+            Assert.Contains("Thermostatventil", phone.Show());
+            Assert.Contains("TV-12", phone.Show());
             Unterschreiben(phone, "Auftragszusammenfassung");
             Tippe(phone, "abc_pencil.png");
             phone.Do("type " + phone.Number("entry: ()") + " Anna Becker");
@@ -201,6 +209,13 @@ namespace PrisaRo.Tests
             TippeNach(phone, "Vorlauftemperatur einstellen", "OK");
             Tippe(phone, "Ausführung");
             Unterschreiben(phone, "Unterschrift Mitarbeiter");
+            // the completion checklist's footer button leads on to the completion
+            TippeNach(phone, "Abschluss-Checkliste");
+            TippeNach(phone, "Arbeitsplatz gereinigt", "OK");
+            Tippe(phone, "Auftrag abschließen");
+            Warten(phone, () => phone.Show().Contains("== AbschlussOverlay =="));
+            Assert.Contains("== AbschlussOverlay ==", phone.Show());
+            Tippe(phone, "Ausführung");
             TippeNach(phone, "Unterschrift Kunde");
             Unterschreiben(phone, "Auftragszusammenfassung");
 

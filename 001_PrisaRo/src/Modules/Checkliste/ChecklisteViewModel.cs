@@ -13,6 +13,7 @@ namespace PrisaRo.Modules.Checkliste
     using PrisaRo.Data.RestClient;
     using PrisaRo.Modules.Karteikarten;
     using PrisaRo.Modules.KarteikarteEdit;
+    using PrisaRo.Modules.Kundendienst.Ausfuehrung;
     using PrisaRo.Modules.Material;
     using static PrisaRo.Models.Feature;
 
@@ -67,6 +68,19 @@ namespace PrisaRo.Modules.Checkliste
             }
             await ModulePage.PopAsync();
         }); }
+
+        public bool AchkHatAuftrag => IsKdabschlus && Checkliste.Auftrag != null;
+
+        public string AbschliessenBezeichnung => "Auftrag abschließen";
+
+        public ICommand AbschliessenCommand => new Command(async () =>
+        {
+            Checkliste.SaveToDb();
+            IsBearbeitungsModusAktiv = false;
+            // ModulePage nimmt erst kurz nach dem Zurück wieder Seiten an (IsAlreadyPushing)
+            if (await ModulePage.PopAsync() && GetCurrentViewModel() is KDAusfuehrungViewModel ausfuehrung)
+                Tools.AsyncAfter(500, () => ausfuehrung.ShowAbschlussOverlayCommand.Execute(null));
+        });
 
         public ICommand StatusFrameCommand
         {

@@ -75,6 +75,12 @@ namespace PrisaRo.Data
         [NotMapped]
         public string SollmengeFormatiert => Sollmenge.ToString("0.00", CultureInfo.GetCultureInfo("de-DE"));
 
+        [NotMapped]
+        public string Text => Kurztext;
+
+        [NotMapped]
+        public string Artikelnummer => Artnr;
+
         /// <summary>
         /// Kopie ohne Datenbank-Id
         /// </summary>
