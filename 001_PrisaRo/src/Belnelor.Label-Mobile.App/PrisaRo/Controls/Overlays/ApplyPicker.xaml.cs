@@ -249,7 +249,7 @@ namespace PrisaRo.Controls
 
             foreach (var item in ItemsSource)
             {
-                if (item.ToString().Contains(filterText))
+                if (item.ToString().Contains(filterText ?? string.Empty))
                 {
                     items.Add(new StyledObject()
                     {
