@@ -124,27 +124,35 @@ namespace PrisaRo.Modules.ModuleTemplate
 
             IsAlreadyPushing = true;
 
-            var page = await task.Invoke();
-            if (page != null)
+            try
             {
-                await Application.Current.MainPage.Navigation.PushAsync(page, animated);
-
-                if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+                var page = await task.Invoke();
+                if (page != null)
                 {
-                    modulePage.OnPush();
-                    modulePage.OnAppearingAfterPushOrPop();
+                    await Application.Current.MainPage.Navigation.PushAsync(page, animated);
+
+                    if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+                    {
+                        modulePage.OnPush();
+                        modulePage.OnAppearingAfterPushOrPop();
+                    }
+
+                    //Delayed reset of IsAlreadyPushing
+                    Tools.AsyncAfter(200, () =>
+                    {
+                        IsAlreadyPushing = false;
+                    });
+
+                    return true;
                 }
-
-                //Delayed reset of IsAlreadyPushing
-                Tools.AsyncAfter(200, () =>
-                {
-                    IsAlreadyPushing = false;
-                });
-
-                return true;
+                IsAlreadyPushing = false;
+                return false;
             }
-            IsAlreadyPushing = false;
-            return false;
+            catch
+            {
+                IsAlreadyPushing = false;
+                throw;
+            }
         }
 
         public static async Task<bool> PopAsync(bool animated = true, int count = 1, bool animateEverything = false, bool force = false)
