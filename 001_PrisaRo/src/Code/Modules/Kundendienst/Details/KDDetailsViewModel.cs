@@ -93,7 +93,8 @@ namespace PrisaRo.Modules.Kundendienst.Details
 
         public bool IsLogbuchEnabled => !IsLogbookOrder;
 
-        public bool IsDropMenuVisible { get; set; } = false;
+        private bool _IsDropMenuVisible = false;
+        public bool IsDropMenuVisible { get => _IsDropMenuVisible; set { _IsDropMenuVisible = value; NotifyPropertyChanged(nameof(IsDropMenuVisible)); } }
         public ICommand ShowDropMenuCommand => new Command(() =>
         {
             IsDropMenuVisible = true;
