@@ -418,6 +418,11 @@ namespace PrisaRo.Controls
 
             if (propertyName == DatetimeIntervalProperty.PropertyName)
             {
+                var startGathering = IsStartTimeGatheringActive;
+                var endGathering = IsEndTimeGatheringActive;
+                IsStartTimeGatheringActive = false;
+                IsEndTimeGatheringActive = false;
+
                 if (DatetimeInterval != null)
                 {
                     var currentDatetimeInterval = DatetimeInterval.GetValueOrDefault();
@@ -434,6 +439,9 @@ namespace PrisaRo.Controls
                     Endzeit = null;
                     AktiveUhrzeit = null;
                 }
+
+                IsStartTimeGatheringActive = startGathering;
+                IsEndTimeGatheringActive = endGathering;
             }
             else if (propertyName == StartzeitProperty.PropertyName)
             {
