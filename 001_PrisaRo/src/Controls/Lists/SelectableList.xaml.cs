@@ -79,7 +79,7 @@ namespace PrisaRo.Controls
                 }
                 List<StyledObject> items = new List<StyledObject>();
                 Application.Current.Resources.TryGetValue("TextColorDefault", out object textColorDefault);
-                foreach (object obj in ItemsSource)
+                foreach (object obj in ItemsSource.Cast<object>().Where(o => FilterText == null || o.ToString().ToLower().Contains(FilterText.ToLower())))
                     items.Add(new StyledObject()
                     {
                         Object = obj,
