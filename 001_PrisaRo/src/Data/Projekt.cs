@@ -211,7 +211,7 @@ namespace PrisaRo.Data
 
             set
             {
-                if (value?.LabelId != this._Verantwortlicher?.LabelId)
+                if (value?.LabelId != this._Verantwortlicher?.LabelId || (value?.LabelId ?? 0) != this._VerantwortlicherLabelId)
                 {
                     _Verantwortlicher = value;
                     _VerantwortlicherLabelId = _Verantwortlicher != null ? _Verantwortlicher.LabelId : 0;
@@ -251,7 +251,7 @@ namespace PrisaRo.Data
 
             set
             {
-                if (value?.LabelId != _AnsprechpartnerAuftraggeber?.LabelId)
+                if (value?.LabelId != _AnsprechpartnerAuftraggeber?.LabelId || (value?.LabelId ?? 0) != _AnsprechpartnerAuftraggeberLabelId)
                 {
                     _AnsprechpartnerAuftraggeber = value;
                     _AnsprechpartnerAuftraggeberLabelId = _AnsprechpartnerAuftraggeber != null ? _AnsprechpartnerAuftraggeber.LabelId : 0;
