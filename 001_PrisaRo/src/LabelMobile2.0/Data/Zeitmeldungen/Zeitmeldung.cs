@@ -397,7 +397,7 @@ namespace PrisaRo.Data.Database
 			using var db = new SqliteDB();
 
 			// fix for HK0028887 and HK0044527, just update the one in db in such an unlikely case
-			var item = db.Zeitmeldungen.FirstOrDefault(z => z.TimestampGuid == TimestampGuid && z.MonteurLabelId == MonteurLabelId && z.ErfasserLabelId == ErfasserLabelId && z.Meldungsart == Meldungsart
+			var item = db.Zeitmeldungen.AsNoTracking().FirstOrDefault(z => z.TimestampGuid == TimestampGuid && z.MonteurLabelId == MonteurLabelId && z.ErfasserLabelId == ErfasserLabelId && z.Meldungsart == Meldungsart
 						&& ((z.LinkedLabelType == 1 && z.LinkedLabelId == LinkedLabelId) || (z.LinkedLabelType == 2 && z.LinkedLabelId == LinkedLabelId)));
 
 			// the general case
