@@ -317,6 +317,7 @@ namespace PrisaRo.Data
 
                 var node10 = xmlDoc.CreateElement("personverantwortlich");
                 node10.InnerText = this.VerantwortlicherLabelId.ToString();
+                dataNode.AppendChild(node10);
 
                 var node11 = xmlDoc.CreateElement("auftragstext");
                 node11.InnerText = this.Auftragtext;
