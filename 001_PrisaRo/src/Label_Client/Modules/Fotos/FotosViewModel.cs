@@ -296,6 +296,8 @@ namespace PrisaRo.Modules.Fotos
 
         public bool IsStillDownloading { get; set; } = false;
 
+        private readonly object _OutstandingImageLock = new object();
+
         public Task DownloadImage(LocalFile image, CancellationToken cancellationToken)
         {
             return Task.Run(async () =>
@@ -311,7 +313,7 @@ namespace PrisaRo.Modules.Fotos
                 {
                     return;
                 }
-                lock (OutstandingImageLabelId)
+                lock (_OutstandingImageLock)
                 {
                     if ((int)OutstandingImageLabelId > 0
                                 && (int)OutstandingImageLabelId != image.LabelId
@@ -335,7 +337,7 @@ namespace PrisaRo.Modules.Fotos
                 if (result.ErrorMessage != string.Empty)
                 {
                     IsLoading = false;
-                    lock (OutstandingImageLabelId)
+                    lock (_OutstandingImageLock)
                     {
                         if ((int)OutstandingImageLabelId == image.LabelId)
                         {
@@ -357,7 +359,7 @@ namespace PrisaRo.Modules.Fotos
                     image.SaveToDb();
                 }
                 int outstandingImageDownload;
-                lock (OutstandingImageLabelId)
+                lock (_OutstandingImageLock)
                 {
                     if (image == CurrentImage)
                     {
