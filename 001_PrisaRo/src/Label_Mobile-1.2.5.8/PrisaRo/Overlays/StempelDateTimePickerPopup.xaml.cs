@@ -143,6 +143,7 @@ namespace PrisaRo.Overlays
             }
 
             List<PersonalzeitSuggestion> suggestions = GetPersonalzeitSuggestions(dateTime.Value);
+            PersonalzeitSuggestions = null;
             if (suggestions.Count > 0)
             {
                 dateTime = suggestions[0].DateTime;
