@@ -46,12 +46,15 @@ namespace PrisaRo.Data
         {
             using (var dbContext = new SqliteDB())
             {
-                if (GetFromDb(QrNummer)==null)
+                var existing = GetFromDb(QrNummer);
+                if (existing==null)
                 {
                     dbContext.Add(this);
                 }
                 else
                 {
+                    if (Id == 0)
+                        Id = existing.Id;
                     dbContext.Update(this);
                 }
                 dbContext.SaveChanges();
