@@ -12,7 +12,8 @@ namespace MobileLayer.Tools
             if (Preferences.ContainsKey(GlobalPropertyKeys.LASTSEND_NOTIFICATION_FILE_KEY))
             {
                 var string_date = Preferences.Get(GlobalPropertyKeys.LASTSEND_NOTIFICATION_FILE_KEY, string.Empty);
-                DateTime lastNotificationDate = DateTime.Parse(string_date);
+                if (!DateTime.TryParse(string_date, out DateTime lastNotificationDate))
+                    return false;
                 return lastNotificationDate.Date == DateTime.Now.Date;
             }
 
