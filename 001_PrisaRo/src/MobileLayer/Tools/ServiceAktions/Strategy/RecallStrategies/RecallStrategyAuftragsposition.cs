@@ -10,7 +10,7 @@ namespace MobileLayer.Tools.ServiceAktions.Strategy
         public override void RecallActionFurther(ServiceActions recallRow)
         {
             var auftragsposition = SQLiteConnector.DB.Table<Auftragsposition>().FirstOrDefault(c => c.Id == recallRow.ServiceId);
-            if (auftragsposition.Kz == 2)
+            if (auftragsposition != null && auftragsposition.Kz == 2)
             {
                 SQLiteConnector.DB.Delete(auftragsposition);
                 SQLiteConnector.DB.Delete(recallRow);
