@@ -13,7 +13,7 @@ namespace MobileLayer.Tools.ServiceAktions.Strategy
         public override void RecallActionFurther(ServiceActions recallRow)
         {
             var mitarbeiter = SQLiteConnector.DB.Table<Mitarbeiter>().FirstOrDefault(c => c.AuftragId == recallRow.ServiceId);
-            if (mitarbeiter.Kz == 2)
+            if (mitarbeiter != null && mitarbeiter.Kz == 2)
             {
                 SQLiteConnector.DB.Delete(mitarbeiter);
                 SQLiteConnector.DB.Delete(recallRow);
