@@ -61,6 +61,8 @@ namespace PrisaRo.Modules.Stempeluhr
 
                 await Task.Delay((int)(nextTimeTick - nowDateTime).TotalMilliseconds);
 
+                try
+                {
                 var stempeluhrVM = GetPushedStempeluhrViewModel();
 
                 if (stempeluhrVM != null)
@@ -72,6 +74,11 @@ namespace PrisaRo.Modules.Stempeluhr
                 {
                     // Stempelungen am Server aktualisieren
                     await AttendanceRecorder.CurrentUser.UploadTimeReports();
+                }
+                }
+                catch (Exception ex)
+                {
+                    System.Console.WriteLine("StampStatusMonitoring: " + ex);
                 }
 
             }
