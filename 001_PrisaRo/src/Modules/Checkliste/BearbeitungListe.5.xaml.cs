@@ -282,7 +282,7 @@ namespace PrisaRo.Models
 {
     public class KDCheckGroup
     {
-        public string Title;
+        public string Title { get; set; }
         public List<KDCheck> Children { get; set; }
 
         public KDCheckGroup(string title, List<KDCheck> children)
