@@ -115,6 +115,7 @@ namespace PrisaRo.Modules.Dokumente
             {
                 MessageBoxText = result;
                 ShowMessageBox = true;
+                IsLoading = false;
                 return false;
             }
             onSuccess?.Invoke();
