@@ -1780,9 +1780,14 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 
             if (Models.Feature.Stempeluhr)
             {
+                var weakSelf = new WeakReference<LeistungDetailsViewModel>(this);
                 Device.StartTimer(new TimeSpan(0, 0, 10), () =>
                 {
-                    ZeitmeldungenCountChanged();
+                    if (!weakSelf.TryGetTarget(out var self))
+                    {
+                        return false;
+                    }
+                    self.ZeitmeldungenCountChanged();
                     return true; // True = Repeat again, False = Stop the timer
                 });
             }
