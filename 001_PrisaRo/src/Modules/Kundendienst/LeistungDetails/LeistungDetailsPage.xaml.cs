@@ -151,6 +151,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             arbeitstextLabel.SetBinding(Label.TextProperty, "Leistung.Arbeitstext");
             var arbeitstextEditor = new Editor();
             arbeitstextEditor.SetBinding(Editor.TextProperty, "Leistung.Arbeitstext");
+            arbeitstextEditor.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
             var arbeitstextButton = new Button { Text = "Ausgeführte Arbeit" };
             arbeitstextButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
             arbeitstextButton.SetBinding(Button.CommandProperty, "ShowArbeitstextOverlayCommand");
