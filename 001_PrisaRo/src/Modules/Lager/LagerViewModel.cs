@@ -36,7 +36,7 @@ namespace PrisaRo.Modules.Lager
         public bool IsLagerPickerEnabled => MatDokument.Id == 0 && StorageProjects.Count > 0;
 
         public string LagerPickerString => StorageProjects.Count > 0
-            ? MatDokument.Lager.ToString()
+            ? MatDokument.Lager?.ToString()
             : "Kein Lager vorhanden";
 
         public int DokumentartColumnSpan => IsLagerentnahme
@@ -112,7 +112,7 @@ namespace PrisaRo.Modules.Lager
                     }
                     else
                     {
-                        MatDokument.Lager = StorageProjects.First();
+                        MatDokument.Lager = StorageProjects.FirstOrDefault();
                     }
                 }
             }
@@ -241,9 +241,16 @@ namespace PrisaRo.Modules.Lager
             {
                 var xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
-                xmlDocument.LoadXml(MatDokument.FreeTextLabelReference);
+                try
+                {
+                    xmlDocument.LoadXml(MatDokument.FreeTextLabelReference);
+                }
+                catch (XmlException)
+                {
+                    // plain text
+                }
                 var buyerReferenceNode = xmlDocument.SelectSingleNode("IDENT/PROJECT/BUYER_REFERENCE");
-                string kda = buyerReferenceNode.InnerText;
+                string kda = buyerReferenceNode?.InnerText ?? MatDokument.FreeTextLabelReference;
 
                 string suffix = "AID";
                 if (kda.EndsWith(suffix))
@@ -269,7 +276,7 @@ namespace PrisaRo.Modules.Lager
                 {
                     var json = JObject.Parse(MatDokument.FreeTextLabelReference);
                     var kda = json.SelectToken("KDA");
-                    MatDokument.FreeTextLabelReference = kda?.ToString();
+                    MatDokument.FreeTextLabelReference = kda?.ToString() ?? MatDokument.FreeTextLabelReference;
                 }
                 catch
                 {
