@@ -19,6 +19,7 @@ namespace PrisaRo.Modules.Lager.Scan
 
         public void UpdateSequence(string text)
         {
+            CancellationToken token;
             lock (sequenceLock)
             {
                 if (!sequenceStarted)
@@ -31,11 +32,12 @@ namespace PrisaRo.Modules.Lager.Scan
                     tokenSource.Dispose();
                 }
                 tokenSource = new CancellationTokenSource();
+                token = tokenSource.Token;
             }
 
             _ = Task.Run(async () =>
             {
-                await EndSequenceAfterDelay(text, tokenSource.Token);
+                await EndSequenceAfterDelay(text, token);
             });
         }
 
