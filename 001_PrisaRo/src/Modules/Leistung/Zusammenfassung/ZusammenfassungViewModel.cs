@@ -136,8 +136,11 @@ namespace PrisaRo.Modules.Leistung.Zusammenfassung
                 }
 
                 var checklistenZeilen = new List<KDCheck>();
-                checklistenZeilen.AddRange(db.Checklisten.Where(c => c.KdAuftragId == Auftrag.LabelId && c.Art == KDCheck.ChecklisteArt.KD && !string.IsNullOrEmpty(c.Artikelnr)).OrderBy(c => c.Reihenfolge).ToList());
-                checklistenZeilen.AddRange(db.Checklisten.Where(c => c.KdAuftragId == Auftrag.LabelId && c.Art == KDCheck.ChecklisteArt.KDABSCHLUSS && c.Unsichtbar == false && (c.OK == true || !string.IsNullOrEmpty(c.Eingabetext) || (!string.IsNullOrEmpty(c.Artikelnr) && c.Anzahl>0))).OrderBy(c => c.Reihenfolge).ToList());
+                if (Auftrag != null)
+                {
+                    checklistenZeilen.AddRange(db.Checklisten.Where(c => c.KdAuftragId == Auftrag.LabelId && c.Art == KDCheck.ChecklisteArt.KD && !string.IsNullOrEmpty(c.Artikelnr)).OrderBy(c => c.Reihenfolge).ToList());
+                    checklistenZeilen.AddRange(db.Checklisten.Where(c => c.KdAuftragId == Auftrag.LabelId && c.Art == KDCheck.ChecklisteArt.KDABSCHLUSS && c.Unsichtbar == false && (c.OK == true || !string.IsNullOrEmpty(c.Eingabetext) || (!string.IsNullOrEmpty(c.Artikelnr) && c.Anzahl>0))).OrderBy(c => c.Reihenfolge).ToList());
+                }
                 foreach (var item in checklistenZeilen)
                 {
                     this.Positionen.Add(new MatArt() { Menge = !string.IsNullOrEmpty(item.Artikelnr) ? item.Anzahl : 1, Kurztext = !string.IsNullOrEmpty(item.Eingabetext) ? item.Eingabetext.Trim() : item.Leistungstext.Trim() });
@@ -256,7 +259,7 @@ namespace PrisaRo.Modules.Leistung.Zusammenfassung
         {
             get
             {
-                if(Auftrag.LMOption.ShowArbeitszeiten== false) { return ""; }
+                if(Auftrag == null || Auftrag.LMOption.ShowArbeitszeiten== false) { return ""; }
 
                 if (this.BerechneteLeistungen.Count == 0 || Auftrag.Leistungen.Count < 2)
                     return "";
@@ -333,7 +336,7 @@ namespace PrisaRo.Modules.Leistung.Zusammenfassung
                 }
                 if (anfahrt > 0)
                 {
-                    text += anfahrt.ToString("G", CultureInfo.CreateSpecificCulture("de-DE")) + " km Anfahrt";
+                    text += anfahrt.ToString("G", CultureInfo.CreateSpecificCulture("de-DE")) + " km Anfahrt" + Environment.NewLine;
                 }
                 else
                     if(this.Auftrag!=null)
