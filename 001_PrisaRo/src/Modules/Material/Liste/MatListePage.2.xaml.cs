@@ -17,7 +17,7 @@ namespace PrisaRo.Modules.Material
             // Required when using XamlC
             InitializeComponent();
 
-            SetBinding(TitleProperty, TU("MATERIALS"));
+            Title = TU("MATERIALS");
             EBtnMaterialAjouter.Text = TU("MATERIALS_ADD_BUTTON");
 
             lblSelectedXFamily.SetBinding(Label.TextProperty, new Binding(nameof(MatListeViewModel.IsKdMat), source: BindingContext,
