@@ -221,7 +221,7 @@ namespace PrisaRo.Modules.ModuleTemplate
                 return false;
             }
             IsLoadingSpinnerRunning = true;
-            string resultText = await model?.Update(updateParameter);
+            string resultText = await (model?.Update(updateParameter) ?? Task.FromResult(""));
             if (resultText != "")
             {
                 MessageBoxText = resultText;
