@@ -134,7 +134,9 @@ namespace PrisaRo.Modules.Projekte
                 // aus Datenbank lesen
                 using (SqliteDB db = new SqliteDB())
                 {
-                    List<Projekt> dbResults = db.Projekte.Where(p => p.Favorit > 0).ToList();
+                    List<Projekt> dbResults = projekteSpecific.Favoriten
+                        ? db.Projekte.Where(p => p.Favorit > 0).ToList()
+                        : db.Projekte.ToList().Where(p => MatchesSuchwort(p, projekteSpecific.Suchwort)).ToList();
                     foreach (Projekt projekt in dbResults)
                         Projekte.Add(projekt);
                 }
@@ -198,6 +200,13 @@ namespace PrisaRo.Modules.Projekte
                     projekt.SaveToDb();
             }
             NotifyAll();
+        }
+
+        private static bool MatchesSuchwort(Projekt projekt, string suchwort)
+        {
+            foreach (string feld in new[] { projekt.Projektnr, projekt.Name, projekt.Ort, projekt.Suchwort, projekt.Beschreibung })
+                if (feld != null && feld.IndexOf(suchwort.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            return false;
         }
 
         private void NotifyAll()
