@@ -208,7 +208,8 @@ namespace PrisaRo.Modules.Material
             set
             {
                 _Katalog = value;
-                Data.Einstellung.Schreiben(Data.Einstellung.Keys.ZuletztGewaehlterKatalog, _Katalog.Id.ToString());
+                if (_Katalog != null)
+                    Data.Einstellung.Schreiben(Data.Einstellung.Keys.ZuletztGewaehlterKatalog, _Katalog.Id.ToString());
                 NotifyPropertyChanged("Katalog");
                 NotifyPropertyChanged("KatalogName");
             }
@@ -473,7 +474,8 @@ namespace PrisaRo.Modules.Material
             {
                 Katalog = null;
             }
-            Artikel.Katnr = Katalog.Nummer;
+            if (Katalog != null)
+                Artikel.Katnr = Katalog.Nummer;
 
             NotifyPropertyChanged("KatalogName");
             NotifyPropertyChanged("Artikel");
