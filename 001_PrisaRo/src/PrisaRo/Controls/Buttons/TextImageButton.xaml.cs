@@ -133,6 +133,10 @@ namespace PrisaRo.Controls
                 label.Text = Text;
                 UpdateImages();
             }
+            else if (propertyName == IsClearableProperty.PropertyName)
+            {
+                UpdateImages();
+            }
             else if (propertyName == ImageSourceProperty.PropertyName)
             {   
                 image.Source = ImageSource; 
@@ -151,6 +155,7 @@ namespace PrisaRo.Controls
                     frame.BorderColor = (Color)color;
                     image.Source = null;
                 }
+                UpdateImages();
             }
             else if (propertyName == BorderColorProperty.PropertyName)
             {
