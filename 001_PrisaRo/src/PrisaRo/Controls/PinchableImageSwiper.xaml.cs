@@ -303,6 +303,8 @@ namespace PrisaRo.Controls
                 newScale = 4;
             }
 
+            this.PreviousScrollOffset = e.ScrollY;
+
             if (this.PreviousScrollOffset < 1000 || this.PreviousScrollOffset > 99000)
             {
                 this.PreviousScrollOffset = 50000;
