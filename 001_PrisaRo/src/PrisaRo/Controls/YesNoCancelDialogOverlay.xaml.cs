@@ -79,6 +79,8 @@ namespace PrisaRo.Controls
             else
             {
                 await control.FadeTo(0.0, 500);
+                if (control.Show)
+                    return;
 
                 control.InputTransparent = true;
                 control.IsVisible = false;
