@@ -26,28 +26,26 @@ namespace PrisaRo.Data.HttpHandling {
     // also uses v2 of the api, properties kdNr etc. have to be set before calling this
     public async Task<String> Send(MultipartFormDataContent content, XmlDocument requestXml) {
       try {
-        using (var httpClient = new HttpClient()) {
-          RequestHandler.AddRequestContent(content);
-          content.Add(new StringContent(requestXml.InnerXml), "xml");
+        RequestHandler.AddRequestContent(content);
+        content.Add(new StringContent(requestXml.InnerXml), "xml");
 
-          HttpResponseMessage responseMessage = await httpClient.PostAsync(HttpHandler.FilesApi + "app_upload_api.php", content);
-          string statusCode = responseMessage.StatusCode.ToString();
-          responseMessage.EnsureSuccessStatusCode();
+        HttpResponseMessage responseMessage = await Client.PostAsync(HttpHandler.FilesApi + "app_upload_api.php", content);
+        string statusCode = responseMessage.StatusCode.ToString();
+        responseMessage.EnsureSuccessStatusCode();
 
-          string responseString = await responseMessage.Content.ReadAsStringAsync();
+        string responseString = await responseMessage.Content.ReadAsStringAsync();
 
-          ResponseXml = new XmlDocument();
-          ResponseXml.LoadXml(responseString);
-          XmlNode header = ResponseXml.SelectSingleNode("prisaro/header");
-          XmlNode error = header.SelectSingleNode("error");
-          switch (error.InnerText) {
-            case "0":
-            return "";
-            case "799":
-            default:
-            string errorText = header.SelectSingleNode("errortext").InnerText;
-            return errorText + " (" + error.InnerText + ")";
-          }
+        ResponseXml = new XmlDocument();
+        ResponseXml.LoadXml(responseString);
+        XmlNode header = ResponseXml.SelectSingleNode("prisaro/header");
+        XmlNode error = header.SelectSingleNode("error");
+        switch (error.InnerText) {
+          case "0":
+          return "";
+          case "799":
+          default:
+          string errorText = header.SelectSingleNode("errortext").InnerText;
+          return errorText + " (" + error.InnerText + ")";
         }
       } catch (UnauthorizedAccessException ex) {
         return "Zugriffsverletzung beim Upload: " + ex.Message;
