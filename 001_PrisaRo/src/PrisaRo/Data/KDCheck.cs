@@ -333,7 +333,8 @@ namespace PrisaRo.Data
                 _KarteiLabelId = value;
                 if (_Karteieintrag != null && _Karteieintrag.LabelId != KarteiLabelId)
                 {
-                    Karteieintrag = null;
+                    _Karteieintrag = null;
+                    NotifyPropertyChanged("Karteieintrag");
                 }
                 NotifyPropertyChanged();
             }
