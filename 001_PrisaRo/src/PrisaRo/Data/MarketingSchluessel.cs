@@ -25,7 +25,7 @@ namespace PrisaRo.Data
             using (var db = new SqliteDB())
             {
                 var vorhanden = db.MarketingSchluessel.FirstOrDefault(m => m.AdresseLabelId == AdresseLabelId && m.Nummer == Nummer);
-                if (vorhanden != null && vorhanden.Id != Id)
+                if (vorhanden != null)
                 {
                     vorhanden.Name = Name;
                     vorhanden.Wert = Wert;
