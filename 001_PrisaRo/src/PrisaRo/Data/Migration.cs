@@ -616,7 +616,7 @@ namespace PrisaRo.Data
                 {
                     Raw.Database.ExecuteSqlRaw(
                                         "UPDATE KDAuftraege SET TerminVon = {0}, TerminBis = {1} " +
-                                        "WHERE Id = {2}", (string)row["TerminVonAlt"], (string)row["TerminBisAlt"], (long)row["Id"]);
+                                        "WHERE Id = {2}", row["TerminVonAlt"] as string, row["TerminBisAlt"] as string, (long)row["Id"]);
                 }
            
 
@@ -1094,6 +1094,10 @@ namespace PrisaRo.Data
 
                             case "INDEX":
                                 postSqls.Add(sqlCreateOrAlter.Insert(13, "IF NOT EXISTS "));
+                            break;
+
+                            case "UNIQU":
+                                postSqls.Add(sqlCreateOrAlter.Insert(20, "IF NOT EXISTS "));
                             break;
                         }
                     }
