@@ -434,7 +434,7 @@ namespace PrisaRo.Modules.Aufgaben
 
         private void Filtern()
         {
-            var tmpAufgaben = this.Aufgaben.AsEnumerable();
+            var tmpAufgaben = this.Aufgaben?.AsEnumerable() ?? Enumerable.Empty<Aufgabe>();
             if (!String.IsNullOrEmpty(this._FilterSuchwort))
             {
                 String filterSuchwort = this._FilterSuchwort!.ToLower().Trim();
