@@ -400,7 +400,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
                 return new Command(async () =>
                 {
                     var kalenderModel = new KalenderModel(this.LegacyAufgabeDetailsModel.PageTitle);
-                    var kalenderParameters = new KalenderModel.KalenderUpdateParameters { PersonalLabelId = LegacyAufgabeDetailsModel.Aufgabe.Personal.LabelId,
+                    var kalenderParameters = new KalenderModel.KalenderUpdateParameters { PersonalLabelId = LegacyAufgabeDetailsModel.Aufgabe.Personal?.LabelId ?? 0,
                         UpdateDatum = true, Datum = FaelligDatum ?? DateTime.Now };
 
                     await this.UpdateModel(kalenderModel, kalenderParameters,
@@ -522,7 +522,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
             await this.UpdateModel(dokumenteModel, dokumenteParameters,
                 new Func<Task<bool>>(async () =>
                 {
-                    bool aenderungErlaubt = this.Personal.LabelId == PrisaRo.Data.Personal.AktuelleMonteurIdentNr || AufgabenFeatures.ChangeAufgabenOfOthers.IsSet();
+                    bool aenderungErlaubt = this.Personal?.LabelId == PrisaRo.Data.Personal.AktuelleMonteurIdentNr || AufgabenFeatures.ChangeAufgabenOfOthers.IsSet();
                     await ModulePage.PushAsync(new DokumentePage(dokumenteModel, aenderungErlaubt), true);
                     return true;
                 }));
