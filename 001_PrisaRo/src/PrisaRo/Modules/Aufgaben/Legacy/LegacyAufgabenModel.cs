@@ -142,7 +142,7 @@ namespace PrisaRo.Modules.Aufgaben.Legacy
                     Farbe = new Farbe { Wert = Color.FromHex(node.SelectSingleNode("farbe").InnerText) },
                     Taetigkeit = new Taetigkeit() { Name = node.SelectSingleNode("taetigkeit").InnerText },
                     AnlageDatum = DateTime.Parse(node.SelectSingleNode("adatum").InnerText, new CultureInfo("de-DE")),
-                    Erledigt = int.Parse(node.SelectSingleNode("statuszahl").InnerText) == 1 ? true : false,
+                    Erledigt = statusNode != null && int.Parse(statusNode.InnerText) == 1 ? true : false,
                     FaelligDatum = faelligDatum,
                     DatumBezeichnung = datumPrefix,
                     StatusBezeichnung = status
