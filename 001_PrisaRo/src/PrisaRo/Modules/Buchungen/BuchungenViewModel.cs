@@ -231,7 +231,7 @@ namespace PrisaRo.Modules.Buchungen
             {
                 Overlays.PickerPage.Show(
                     new List<Interfaces.ILabelObject>(Data.Personal.GewerblichPersonal),
-                    Personal.LabelId,
+                    Personal?.LabelId ?? default(int),
                     (result) =>
                     {
                         Personal = (Data.Personal)result;
