@@ -609,7 +609,11 @@ namespace PrisaRo.Modules.CombinedGallery
                     var extension = node.SelectSingleNode("typ").InnerText.ToLower();
                     var date = DateTime.Parse(node.SelectSingleNode("datum").InnerText);
 
-                    var fileEntry = FindSolriraImageInGroupsAndUpdate(labelId, guid);
+                    var fileEntry = await Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        lock (SolriraListLock)
+                            return FindSolriraImageInGroupsAndUpdate(labelId, guid);
+                    });
                     if (fileEntry != null)
                     {
                         if (versionRequirementFulfilled)
@@ -658,18 +662,21 @@ namespace PrisaRo.Modules.CombinedGallery
                     }
                 }
 
-                lock (SolriraListLock)
+                await Device.InvokeOnMainThreadAsync(() =>
                 {
-                    foreach (var entry in list)
+                    lock (SolriraListLock)
                     {
-                        InsertSolriraImageInCorrectPosition(entry, entry.LabelId);
+                        foreach (var entry in list)
+                        {
+                            InsertSolriraImageInCorrectPosition(entry, entry.LabelId);
+                        }
+
+                        NumberLabelIdsFetchedFromSolrira += fotoList.Count;
+
+                        if (fotoList.Count == numberLabelIdsToFetch)
+                            IsFetchingLabelIdsAllowed = true;
                     }
-
-                    NumberLabelIdsFetchedFromSolrira += fotoList.Count;
-
-                    if (fotoList.Count == numberLabelIdsToFetch)
-                        IsFetchingLabelIdsAllowed = true;
-                }
+                });
 
 
                 IsLoading = false;
