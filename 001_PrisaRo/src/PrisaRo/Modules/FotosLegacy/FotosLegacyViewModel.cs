@@ -454,9 +454,12 @@ namespace PrisaRo.Modules.FotosLegacy
 		{
 			Popup.Show("Möchten Sie das Bild wirklich löschen?", "Entfernen", false, "Ja", null, async () =>
 			{
-				Images[CurrentPosition].Delete();
-				Images.RemoveAt(CurrentPosition);
+				var currentImage = Images[CurrentPosition];
+				var removedPosition = CurrentPosition;
 				await MoveToNextAvailabeImage();
+				currentImage.Delete();
+				Images.Remove(currentImage);
+				if (CurrentPosition > removedPosition || CurrentPosition == Images.Count) { CurrentPosition--; }
 
 				NotifyPropertyChanged(nameof(IsCollectionFilled));
 				NotifyPropertyChanged(nameof(Description)); // This is done, in case the last picture sets the CurrentPosition to 0 (but CurrentPositioon has not changed) and the Description changes to String.Empty
@@ -483,10 +486,12 @@ namespace PrisaRo.Modules.FotosLegacy
 			else
 			{
 				var currentImage = Images[CurrentPosition];
+				var removedPosition = CurrentPosition;
 				await MoveToNextAvailabeImage();
 				currentImage.Delete();
 				Images.Remove(currentImage);
 
+				if (CurrentPosition > removedPosition) { CurrentPosition--; }
 				if (CurrentPosition == Images.Count) { CurrentPosition--; }
 
 				NotifyPropertyChanged(nameof(Description));
