@@ -300,7 +300,7 @@ namespace PrisaRo.Modules.KD.NeuerAuftrag
 
                 await UpdateModel(anlageDetailsModel, anlageDetailsParams);
             }
-            else if(!String.IsNullOrEmpty(NeuerAuftragModel.AdrBauSuchwort))
+            else if(!String.IsNullOrEmpty(NeuerAuftragModel.AdrBauSuchwort) && NeuerAuftragModel.ObjAdresse != null)
             {
                 ((NeuerAuftragModel)Model).SelectingBauAdresse = true;
                 AnlageDetailsModel.AnlageDetailsParameters anlageDetailsParams = new AnlageDetailsModel.AnlageDetailsParameters()
