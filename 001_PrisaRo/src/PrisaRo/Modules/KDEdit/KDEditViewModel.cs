@@ -206,6 +206,7 @@ namespace PrisaRo.Modules.KDEdit
                 if (message != string.Empty)
                 {
                     Popup.ShowOnMainThread(message, "");
+                    IsLoading = false;
                     return;
                 }
                 await SetInvoiceAddress(address);
