@@ -123,6 +123,7 @@ namespace PrisaRo.Modules.KarteikarteEdit
 
             KarteikarteEditorOverlay.Show(ke?.Wert ?? "", ke?.ComboItems, result =>
               {
+                  if (ke == null) return;
                   ke.Wert = result;
                   KarteikarteModel.KarteikarteEdited.Eintraege.ReportItemChange(ke);
               }, null, 
