@@ -10,6 +10,7 @@ namespace PrisaRo.Modules.Leistung.Zusammenfassung
     {
 		public ZusammenfassungPage()
 		{
+			InitializeComponent();
 		}
 
 		private DataTemplate CreateLeistungTemplate()
