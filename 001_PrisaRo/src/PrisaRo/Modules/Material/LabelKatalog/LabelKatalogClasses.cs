@@ -118,7 +118,7 @@ namespace PrisaRo.Modules.Material.LabelKatalog
                     lki.Suchwort = item.Suchwort;
                     lki.Kurztext = item.Kurztext;
                     lki.Lme = item.Lme;
-                    lki.EK = (double)item.EK.Value;
+                    lki.EK = (double)item.EK.GetValueOrDefault();
                     lki.Preis = item.Preis;
                     lki.Preiseinheit = item.Preiseinheit;
                     lki.Katalog = item.Katnr.ToString();
@@ -136,7 +136,7 @@ namespace PrisaRo.Modules.Material.LabelKatalog
             {
                 IDictionary<string, string> request = new Dictionary<string, string>();
                 request.Add("Artikelnr", ArtikelNummer);
-                if (Katalog.Nummer > 0)
+                if (Katalog != null && Katalog.Nummer > 0)
                 {
                     request.Add("Katalognr", Katalog.Nummer.ToString());
                 }
