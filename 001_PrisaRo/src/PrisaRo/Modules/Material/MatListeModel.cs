@@ -173,10 +173,7 @@ namespace PrisaRo.Modules.Material
 
         void VorlageAbholen()
         {
-            _ = Task.Run(async () =>
-            {
-                await VorlageAbholenAsync();
-            });
+            _ = VorlageAbholenAsync();
         }
 
         async Task<string> VorlageAbholenAsync()
