@@ -211,7 +211,7 @@ namespace PrisaRo.Modules.Viewers.MSGViewer
         private void AddInlineImageToBody(Attachment attachment)
         {
             Regex rx = new Regex("src\\s*=\\s*\"cid:(.+?)\"");
-            HtmlEmailBody.Html = rx.Replace(HtmlEmailBody.Html, "src=\"data:" + attachment.FileName.Split('.')[1] + ";base64, " + Convert.ToBase64String(attachment.Data) + "\"", 1);
+            HtmlEmailBody.Html = rx.Replace(HtmlEmailBody.Html, "src=\"data:image/" + Path.GetExtension(attachment.FileName ?? "").TrimStart('.').ToLowerInvariant() + ";base64, " + Convert.ToBase64String(attachment.Data) + "\"", 1);
         }
 
         private LocalFile AttachmentToFile(FileAttachment attachment)
