@@ -154,7 +154,7 @@ namespace PrisaRo.Controls
             if (IsEnabled)
             {
                 Application.Current.Resources.TryGetValue("TextColorBarButtonLabel", out var Color);
-                label.TextColor = (Xamarin.Forms.Color)Color;
+                label.TextColor = IsSet(TextColorProperty) ? TextColor : (Xamarin.Forms.Color)Color;
 
 
                 if (Source != null)
