@@ -34,7 +34,7 @@ namespace PrisaRo.Modules.Aufgaben
 
             ShowExisting.BindingContext = AufgabeDetailsViewModel;
             ShowExisting.SetBinding(Button.CommandProperty, "ShowExistingFotosCommand");
-            ShowExisting.IsEnabled = AufgabeDetailsViewModel is { IsLoading: false};
+            ShowExisting.SetBinding(Button.IsEnabledProperty, new Binding("IsLoading", converter: new PrisaRo.Converters.InverseBoolConverter()));
 
             Fotos_Button.BindingContext = AufgabeDetailsViewModel;
             Fotos_Button.SetBinding(Button.TextProperty, "FotosText");
