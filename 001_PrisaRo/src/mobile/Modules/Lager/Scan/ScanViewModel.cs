@@ -382,6 +382,7 @@ namespace PrisaRo.Modules.Lager.Scan
                 db.SaveChanges();
             }
 
+            IsDownloading = false;
             await loadingOverlay.FadeOutAndPop();
 
             if (showPopupOnFinish) Show("Der mobile Katalog wurde erfolgreich aktualisiert");
