@@ -89,6 +89,7 @@ namespace PrisaRo.Modules.CombinedGallery
         public void UpdateScreenSizeDependentProperties(double viewHeight)
         {
             NumberTilesPerRow = GetNumberTilesPerRows();
+            NumberOfRows = GetNumberOfRows();
             NumberRowsPerScreenHeight = GetNumberRowsPerViewHeight(viewHeight);
 
             NotifyPropertyChanged(nameof(NumberTilesPerRow));
