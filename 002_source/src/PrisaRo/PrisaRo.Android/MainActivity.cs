@@ -158,7 +158,11 @@ namespace PrisaRo.Droid
             {
                 if (cursor != null && cursor.MoveToFirst())
                 {
-                    originalName = Path.GetFileNameWithoutExtension(cursor.GetString(cursor.GetColumnIndex("_display_name")));
+                    string displayName = cursor.GetString(cursor.GetColumnIndex("_display_name"));
+                    originalName = Path.GetFileNameWithoutExtension(displayName);
+                    string displayExtension = Path.GetExtension(displayName);
+                    if (!string.IsNullOrEmpty(displayExtension))
+                        extension = displayExtension.TrimStart('.');
                 }
             }
             finally
@@ -220,6 +224,7 @@ namespace PrisaRo.Droid
             base.OnResume();
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             HandleIntent(this.Intent);
+            this.Intent = new Intent();
         }
 
         public PermissionChecker PermissionChecker { get; set; }
