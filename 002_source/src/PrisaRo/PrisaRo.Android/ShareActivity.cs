@@ -230,14 +230,17 @@ namespace PrisaRo.Droid
 
         protected async override void OnNewIntent(Intent intent)
         {
-            HandleIntent(intent);
+            base.OnNewIntent(intent);
+            this.Intent = intent;
         }
 
         protected override void OnResume()
         {
             base.OnResume();
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            HandleIntent(this.Intent);
+            var pendingIntent = this.Intent;
+            this.Intent = null;
+            HandleIntent(pendingIntent);
         }
     }
 }
