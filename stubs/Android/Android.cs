@@ -346,6 +346,7 @@ namespace Android.Graphics
         public Color(int argb) { this.argb = argb; }
         public Color(byte r, byte g, byte b, byte a) { argb = (a << 24) | (r << 16) | (g << 8) | b; }
         public static Color Red => new Color(unchecked((int)0xFFFF0000));
+        public static Color White => new Color(unchecked((int)0xFFFFFFFF));
         public int ToArgb() => argb;
         public static implicit operator int(Color color) => color.argb;
     }

@@ -41,7 +41,7 @@ namespace PrisaRo.Droid
                 array.Recycle();
             }
 
-            var animationDrawable = CreateAnimation(new Color(tint.GetColorForState(GetDrawableState(), new Color(0))));
+            var animationDrawable = CreateAnimation(new Color(tint?.GetColorForState(GetDrawableState(), new Color(0)) ?? Color.White.ToArgb()));
             Background = animationDrawable;
             ((AnimationDrawable)Background).Start();
         }
