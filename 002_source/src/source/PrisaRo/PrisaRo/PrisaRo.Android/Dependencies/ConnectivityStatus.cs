@@ -24,7 +24,7 @@ namespace PrisaRo.Droid
                 return Connection.Off;
             }
 
-            if (networkInfo.Subtype == ConnectivityType.Wifi)
+            if (networkInfo.Type == ConnectivityType.Wifi)
             {
                 return Connection.Other;
             }
