@@ -197,6 +197,8 @@ namespace Android.Content
         }
     }
 
+    public class ActivityNotFoundException : Exception { }
+
     public class ClipData
     {
         public class Item

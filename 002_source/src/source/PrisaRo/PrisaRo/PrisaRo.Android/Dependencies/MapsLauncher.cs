@@ -35,7 +35,14 @@ namespace PrisaRo.Droid
             {
                 return "Die Hauptanwendung konnte nicht gefunden werden.";
             }
-            mainActivity.StartActivity(mapIntent);
+            try
+            {
+                mainActivity.StartActivity(mapIntent);
+            }
+            catch (ActivityNotFoundException exc)
+            {
+                return $"Fehler beim Start der Kartenansicht: {exc.Message}";
+            }
             return "";
         }
     }
