@@ -74,21 +74,29 @@ namespace PrisaRo.Modules.ModuleTemplate
 
             IsAlreadyPushing = true;
 
-            await Application.Current.MainPage.Navigation.PushAsync(page, animated);
-            
-            if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+            try
             {
-                modulePage.OnPush();
-                modulePage.OnAppearingAfterPushOrPop();
-            }
+                await Application.Current.MainPage.Navigation.PushAsync(page, animated);
+            
+                if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+                {
+                    modulePage.OnPush();
+                    modulePage.OnAppearingAfterPushOrPop();
+                }
 
-            //Delayed reset of IsAlreadyPushing
-            Tools.AsyncAfter(500, () =>
+                //Delayed reset of IsAlreadyPushing
+                Tools.AsyncAfter(500, () =>
+                {
+                    IsAlreadyPushing = false;
+                });
+
+                return true;
+            }
+            catch
             {
                 IsAlreadyPushing = false;
-            });
-
-            return true;
+                throw;
+            }
         }
 
         public static async Task<bool> PushAsync(Func<ContentPage> action, bool animated = true)
@@ -98,23 +106,31 @@ namespace PrisaRo.Modules.ModuleTemplate
 
             IsAlreadyPushing = true;
 
-            var page = action.Invoke();
-
-            await Application.Current.MainPage.Navigation.PushAsync(page, animated);
-            
-            if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+            try
             {
-                modulePage.OnPush();
-                modulePage.OnAppearingAfterPushOrPop();
-            }
+                var page = action.Invoke();
 
-            //Delayed reset of IsAlreadyPushing
-            Tools.AsyncAfter(200, () =>
+                await Application.Current.MainPage.Navigation.PushAsync(page, animated);
+            
+                if (Application.Current.MainPage.Navigation.NavigationStack.Last() is ModulePage modulePage)
+                {
+                    modulePage.OnPush();
+                    modulePage.OnAppearingAfterPushOrPop();
+                }
+
+                //Delayed reset of IsAlreadyPushing
+                Tools.AsyncAfter(200, () =>
+                {
+                    IsAlreadyPushing = false;
+                });
+
+                return true;
+            }
+            catch
             {
                 IsAlreadyPushing = false;
-            });
-
-            return true;
+                throw;
+            }
         }
 
         public static async Task<bool> PushAsync(Func<Task<ContentPage>> task, bool animated = true)
