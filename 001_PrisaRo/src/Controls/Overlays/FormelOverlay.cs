@@ -76,6 +76,8 @@ namespace PrisaRo.Controls
             else
             {
                 await formelOverlay.FadeTo(0, 300);
+                if (formelOverlay.Show)
+                    return;
                 formelOverlay.InputTransparent = true;
                 formelOverlay.IsVisible = false;
             }

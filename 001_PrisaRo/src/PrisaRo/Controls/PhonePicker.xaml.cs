@@ -119,6 +119,8 @@ namespace PrisaRo.Controls
             else
             {
                 await pickerDialog.FadeTo(0, 500);
+                if (pickerDialog.Show)
+                    return;
                 // Allow our tap gesture to work again
                 pickerDialog.InputTransparent = true;
                 pickerDialog.IsVisible = false;

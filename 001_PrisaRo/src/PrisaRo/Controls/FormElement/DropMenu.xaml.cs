@@ -35,6 +35,8 @@ namespace PrisaRo.Controls
             {
                 dropMenu.InputTransparent = true;
                 await dropMenu.FadeTo(0, 200, null);
+                if (dropMenu.Show)
+                    return;
                 dropMenu.IsVisible = false;
             }
         }

@@ -83,6 +83,8 @@ namespace PrisaRo.Controls
             else
             {
                 await pickerDialog.FadeTo(0, 500);
+                if (pickerDialog.Show)
+                    return;
                 pickerDialog.InputTransparent = true;
                 pickerDialog.IsVisible = false;
             }

@@ -37,6 +37,8 @@ namespace PrisaRo.Controls
                 else
                 {
                     await loadingBrick.FadeTo(0, 200);
+                    if (IsLoading)
+                        return;
                     IsVisible = false;
                 }
         }

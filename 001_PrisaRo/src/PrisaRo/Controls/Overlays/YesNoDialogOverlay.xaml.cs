@@ -77,6 +77,8 @@ namespace PrisaRo.Controls
             else
             {
                 await overlay.FadeTo(0.0, 500);
+                if (overlay.Show)
+                    return;
                 overlay.InputTransparent = true;
                 overlay.IsVisible = false;
             }

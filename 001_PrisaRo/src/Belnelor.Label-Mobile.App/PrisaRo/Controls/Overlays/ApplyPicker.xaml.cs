@@ -277,6 +277,8 @@ namespace PrisaRo.Controls
             {
                 pickerDialog.SelectSelectedItem();
                 await pickerDialog.FadeTo(0, 500);
+                if (pickerDialog.Show)
+                    return;
                 pickerDialog.InputTransparent = true;
                 pickerDialog.IsVisible = false;
             }
