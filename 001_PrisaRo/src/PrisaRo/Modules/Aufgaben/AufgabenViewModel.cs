@@ -368,7 +368,7 @@ namespace PrisaRo.Modules.Aufgaben
                         Farbe = new Farbe() { Wert = Color.FromHex(item.SelectSingleNode("farbe")!.InnerText) },
                         Taetigkeit = new Taetigkeit() { Name = item.SelectSingleNode("taetigkeit")!.InnerText },
                         AnlageDatum = DateTime.Parse(item.SelectSingleNode("adatum")!.InnerText, new CultureInfo("de-DE")),
-                        Erledigt = int.Parse(item.SelectSingleNode("statuszahl")!.InnerText) == 1,
+                        Erledigt = status != null && int.Parse(status.InnerText) == 1,
                         FaelligDatum = prepFaelligDatum,
                         DatumBezeichnung = prepDate,
                         StatusBezeichnung = prepStatus,
