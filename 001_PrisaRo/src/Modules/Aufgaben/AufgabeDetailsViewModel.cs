@@ -500,7 +500,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
             get => new Command(async () =>
             {
                 var kalenderModel = new KalenderModel(PageTitle);
-                var param = new KalenderModel.KalenderUpdateParameters { PersonalLabelId = Aufgabe.PersonalOrTeam.LabelId, UpdateDatum = true, Datum = FaelligDatum ?? DateTime.Now };
+                var param = new KalenderModel.KalenderUpdateParameters { PersonalLabelId = Aufgabe.PersonalOrTeam?.LabelId ?? 0, UpdateDatum = true, Datum = FaelligDatum ?? DateTime.Now };
                 await UpdateModel(kalenderModel, param, async () =>
                 {
                     await ModulePage.PushAsync(new KalenderPage(kalenderModel, false));
@@ -517,7 +517,7 @@ Die Aktivierung der Einstellung ""Kalendereintrag erstellen"" wurde zurückgeset
                 var param = new DokumenteModel.DokumenteParameters { AufgabeLabelId = Aufgabe.LabelId };
                 await UpdateModel(dokumenteModel, param, async () =>
                 {
-                    var change = Aufgabe.PersonalOrTeam.LabelId == Data.Personal.AktuelleMonteurIdentNr || AufgabenFeatures.ChangeAufgabenOfOthers.IsSet();
+                    var change = Aufgabe.PersonalOrTeam?.LabelId == Data.Personal.AktuelleMonteurIdentNr || AufgabenFeatures.ChangeAufgabenOfOthers.IsSet();
                     await ModulePage.PushAsync(new DokumentePage(dokumenteModel, change));
                     return true;
                 });
