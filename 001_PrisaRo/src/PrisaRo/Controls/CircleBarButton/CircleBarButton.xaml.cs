@@ -180,7 +180,7 @@ namespace PrisaRo.Controls
             }
 
             Application.Current.Resources.TryGetValue("TextColorBarButtonLabel", out object c2);
-            label.TextColor = (Color)c2;
+            label.TextColor = IsSet(TextColorProperty) ? TextColor : (Color)c2;
             image.Source = Source;
         }
 
