@@ -109,7 +109,7 @@ namespace PrisaRo.Modules.Dokumente
             }
             else
             {
-                result = await model.Update(updateParameter);
+                result = await (model?.Update(updateParameter) ?? Task.FromResult(""));
             }
             if (result != "")
             {
