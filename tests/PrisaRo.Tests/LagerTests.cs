@@ -231,17 +231,34 @@ namespace PrisaRo.Tests
         [Fact]
         public void Nummer_GescannteFormateWerdenZurProjektOderAuftragsnummer()
         {
-            var phone = Harness.LoggedIn("4", "lager");
-            Tippe(phone, "Lagerscanner");
-            foreach (var (code, nummer) in new[] {
-                ("<IDENT><PROJECT><BUYER_REFERENCE>24003 AID</BUYER_REFERENCE></PROJECT></IDENT>", "24003"),
-                ("000024001", "24001"), ("$P$24021", "P-24021"), ("{\"KDA\":\"24002\"}", "24002") })
+            // Lena has no storage location, and the server names none
+            var lena = Harness.Server.State.Element("personal").Elements("pers").Single(p => (string)p.Attribute("id") == "4");
+            var lagerorte = Harness.Server.State.Element("grunddaten").Element("lagerorte");
+            var lager = lagerorte.Elements().ToList();
+            lena.SetAttributeValue("lagerprojekt", null);
+            lagerorte.RemoveNodes();
+            try
             {
-                phone.WillAnswer(code);
-                phone.Tap("scan.png");
-                Assert.Contains("entry: " + nummer, phone.Show());
+                var phone = Harness.LoggedIn("4", "lager");
+                Tippe(phone, "Lagerscanner");
+                Assert.Contains("Kein Lager vorhanden", phone.Show());
+                // codes of no known format stand as scanned
+                foreach (var (code, nummer) in new[] {
+                    ("<IDENT><PROJECT><BUYER_REFERENCE>24003 AID</BUYER_REFERENCE></PROJECT></IDENT>", "24003"),
+                    ("000024001", "24001"), ("$P$24021", "P-24021"), ("{\"KDA\":\"24002\"}", "24002"),
+                    ("<IDENT><PROJECT/></IDENT>", "<IDENT><PROJECT/></IDENT>"), ("{\"Auftrag\":\"24002\"}", "{\"Auftrag\":\"24002\"}") })
+                {
+                    phone.WillAnswer(code);
+                    phone.Tap("scan.png");
+                    Assert.Contains("entry: " + nummer, phone.Show());
+                }
+                Assert.Contains("switch: off\nRücknahme", phone.Show());
             }
-            Assert.Contains("switch: off\nRücknahme", phone.Show());
+            finally
+            {
+                lena.SetAttributeValue("lagerprojekt", "L-001");
+                lagerorte.Add(lager);
+            }
         }
     }
 }
