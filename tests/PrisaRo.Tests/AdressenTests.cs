@@ -188,6 +188,11 @@ namespace PrisaRo.Tests
                 Environment.SetEnvironmentVariable("PRISARO_ADMIN_URL", "http://127.0.0.1:1/api/index.php");
                 Tippe(phone, "mehr.png");
                 Tippe(phone, "Service Sticker zuweisen");
+                // scanned once more, it is kept once
+                Tippe(phone, "Ok");
+                phone.WillAnswer(Sticker("AN7101"));
+                Tippe(phone, "mehr.png");
+                Tippe(phone, "Service Sticker zuweisen");
             }
             finally { Environment.SetEnvironmentVariable("PRISARO_ADMIN_URL", backend); }
 
