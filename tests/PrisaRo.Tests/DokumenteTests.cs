@@ -85,6 +85,13 @@ namespace PrisaRo.Tests
             Assert.Contains("(0)", phone.Show());
             Assert.DoesNotContain("[Angebot]", phone.Show());
 
+            // a search the server answers with an error leaves the list searchable
+            string kdnr = Harness.Server.Kdnr;
+            Harness.Server.State.SetAttributeValue("kdnr", "0");
+            try { Suche(phone, "Heizung"); }
+            finally { Harness.Server.State.SetAttributeValue("kdnr", kdnr); }
+            Assert.Contains("Die Kundennummer ist unbekannt.", phone.Show());
+
             Suche(phone, "Heizkörpertausch");
             Assert.Contains("[Angebot]", phone.Show());
             Assert.DoesNotContain("[E-Mail]", phone.Show());
