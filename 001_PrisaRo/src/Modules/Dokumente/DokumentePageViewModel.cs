@@ -109,12 +109,13 @@ namespace PrisaRo.Modules.Dokumente
             }
             else
             {
-                result = await model.Update(updateParameter);
+                result = await (model?.Update(updateParameter) ?? Task.FromResult(""));
             }
             if (result != "")
             {
                 MessageBoxText = result;
                 ShowMessageBox = true;
+                IsLoading = false;
                 return false;
             }
             onSuccess?.Invoke();

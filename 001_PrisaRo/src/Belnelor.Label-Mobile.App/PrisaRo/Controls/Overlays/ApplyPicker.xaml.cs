@@ -249,7 +249,7 @@ namespace PrisaRo.Controls
 
             foreach (var item in ItemsSource)
             {
-                if (item.ToString().Contains(filterText))
+                if (item.ToString().Contains(filterText ?? string.Empty))
                 {
                     items.Add(new StyledObject()
                     {
@@ -277,6 +277,8 @@ namespace PrisaRo.Controls
             {
                 pickerDialog.SelectSelectedItem();
                 await pickerDialog.FadeTo(0, 500);
+                if (pickerDialog.Show)
+                    return;
                 pickerDialog.InputTransparent = true;
                 pickerDialog.IsVisible = false;
             }
