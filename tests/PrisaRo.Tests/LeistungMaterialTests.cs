@@ -374,7 +374,7 @@ namespace PrisaRo.Tests
             Tippe(phone, "Übernehmen");
             Assert.Contains("TV-12", phone.Show());
 
-            // a special article found in the ERP (the catalogue list comes with the mobile catalogue, issue 19)
+            // a special article found in the ERP (the catalogue list comes with the mobile catalogue)
             using (var db = new SqliteDB()) { db.Kataloge.Add(new Katalog { Nummer = 1, Name = "Haustechnik" }); db.SaveChanges(); }
             Tippe(phone, "Sonderartikel", "Artikel suchen");
             Gib(phone, "Artikelnummer", "HK");
