@@ -87,7 +87,7 @@ namespace PrisaRo
         }
 
         /// <summary>
-        /// Text zwischen start und ende; fehlt ende, der Rest nach start; fehlt start, ""
+        /// Text zwischen start und ende; fehlt ende, der Rest nach start; fehlt start, der ganze Text
         /// </summary>
         public static string TextBetween(string text, string start, string ende)
         {
