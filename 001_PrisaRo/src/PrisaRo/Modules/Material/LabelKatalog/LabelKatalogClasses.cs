@@ -118,7 +118,7 @@ namespace PrisaRo.Modules.Material.LabelKatalog
                     lki.Suchwort = item.Suchwort;
                     lki.Kurztext = item.Kurztext;
                     lki.Lme = item.Lme;
-                    lki.EK = (double)item.EK.GetValueOrDefault();
+                    lki.EK = item.EK.GetValueOrDefault();
                     lki.Preis = item.Preis;
                     lki.Preiseinheit = item.Preiseinheit;
                     lki.Katalog = item.Katnr.ToString();
