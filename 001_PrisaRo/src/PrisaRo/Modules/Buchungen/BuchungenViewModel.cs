@@ -231,7 +231,7 @@ namespace PrisaRo.Modules.Buchungen
             {
                 Overlays.PickerPage.Show(
                     new List<Interfaces.ILabelObject>(Data.Personal.GewerblichPersonal),
-                    Personal?.LabelId ?? default(int),
+                    Personal?.LabelId ?? 0,
                     (result) =>
                     {
                         Personal = (Data.Personal)result;
