@@ -1,8 +1,0 @@
-using PrisaRo.Modules.ModuleTemplate;
-
-namespace PrisaRo.Modules.ProjektDetails
-{
-    public partial class ProjektDetailsPage : ModulePage
-    {
-    }
-}
