@@ -1,164 +1,155 @@
-using System;
-using System.ComponentModel;
-using System.Xml.Serialization;
-using PrisaRo.Controls;
-using PrisaRo.Data;
-using PrisaRo.Modules.ModuleTemplate;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using PrisaRo.Converters;
+using PrisaRo.Controls;
+using PrisaRo.Modules.ModuleTemplate;
 
 namespace PrisaRo.Modules.Buchungen
 {
-	public partial class BuchungenPage : ModulePage
-	{
-        private DataTemplate CreateLeistungTemplate()
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class BuchungenPage : ModulePage
+    {
+        public BuchungenPage()
         {
-            return new DataTemplate(() =>
+            InitializeComponent();
+        }
+
+        public BuchungenPage(string previousPageTitle) : this()
+        {
+            BindingContext = new BuchungenViewModel(previousPageTitle);
+        }
+
+        private void InitializeComponent()
+        {
+            var resources = new ResourceDictionary();
+            resources.Add("DateTimeToDateStringConverter", new DateTimeToDateStringConverter());
+            resources.Add("StringIsEmptyBoolConverter", new StringIsEmptyBoolConverter());
+            resources.Add("StringNotNullOrEmptyBoolConverter", new StringNotNullOrEmptyBoolConverter());
+            resources.Add("DateTimeToDayString", new DateTimeToDayString());
+            var timeSpanToHoursStringConverter = new TimeSpanToHoursStringConverter();
+            resources.Add("TimeSpanToHoursStringConverter", timeSpanToHoursStringConverter);
+            resources.Add("ObjectNotNullBoolConverter", new ObjectNotNullBoolConverter());
+            var objectNullBoolConverter = new ValueConverterGroup();
+            objectNullBoolConverter.Add(new ObjectNotNullBoolConverter());
+            objectNullBoolConverter.Add(new InverseBoolConverter());
+            resources.Add("ObjectNullBoolConverter", objectNullBoolConverter);
+            resources.Add("InverseBoolConverter", new InverseBoolConverter());
+            resources.Add("IntIsZeroConverter", new IntIsZeroConverter());
+            resources.Add("IntGreaterZeroBoolConverter", new IntGreaterZeroBoolConverter());
+            resources.Add("IEnumerableToCommaSeparatedStringConverter", new IEnumerableToCommaSeparatedStringConverter());
+            resources.Add("CollectionHasEntrysConverter", new CollectionHasEntrysConverter());
+            resources.Add("AllTrueMultiConverter", new AllTrueMultiConverter());
+            resources.Add("StringWithoutNewLiner", new StringWithoutNewLiner());
+
+            var buchungTemplate = CreateLeistungTemplate();
+            resources.Add("BuchungTemplate", buchungTemplate);
+            var leistungTemplate = CreateLeistungTemplate();
+            resources.Add("LeistungTemplate", leistungTemplate);
+
+            var layout = new StackLayout();
+            Resources.Add(resources);
+
+            var itemTemplateSelector = new BuchungenItemTemplateSelector
             {
-                var kopfZeile = new StackLayout { Orientation = StackOrientation.Horizontal };
+                BuchungTemplate = buchungTemplate,
+                LeistungTemplate = leistungTemplate
+            };
+            layout.Resources.Add("BuchungenItemTemplateSelector", itemTemplateSelector);
 
-                var auftrnrLabel = new Label { FontAttributes = FontAttributes.Bold, WidthRequest = 120 };
-                auftrnrLabel.SetBinding(Label.TextProperty, new Binding("Auftrnr"));
-                auftrnrLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Auftrnr", converter: Converter("StringNotNullOrEmptyBoolConverter")));
-                kopfZeile.Children.Add(auftrnrLabel);
+            // Navigation bar
+            var navBar = new NavBar();
+            navBar.SetBinding(NavBar.IsLoadingProperty, "IsLoading");
 
-                var projektnrLabel = new Label { FontAttributes = FontAttributes.Bold, WidthRequest = 120 };
-                projektnrLabel.SetBinding(Label.TextProperty, new Binding("Projekt.Projektnr"));
-                projektnrLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Auftrnr", converter: Converter("StringIsEmptyBoolConverter")));
-                kopfZeile.Children.Add(projektnrLabel);
+            var navBarStack = new StackLayout { Orientation = StackOrientation.Horizontal };
 
-                var datumLabel = new Label();
-                datumLabel.SetBinding(Label.TextProperty, new Binding("Datum", converter: Converter("DateTimeToDateStringConverter")));
-                kopfZeile.Children.Add(datumLabel);
+            var backButton = new NavBarButton();
+            backButton.SetValue(NavBarButton.SourceProperty, "navigate_left_purple.png");
+            backButton.SetValue(NavBarButton.ImagePositionProperty, "Left");
+            backButton.SetBinding(NavBarButton.TextProperty, "PreviousPageTitle");
+            backButton.HorizontalOptions = LayoutOptions.Start;
+            backButton.SetBinding(NavBarButton.CommandProperty, "NavigateBackCommand");
+            navBarStack.Children.Add(backButton);
 
-                var projektZeile = new StackLayout { Orientation = StackOrientation.Horizontal };
+            navBar.Content = navBarStack;
+            layout.Children.Add(navBar);
 
-                var projektNameLabel = new Label();
-                projektNameLabel.SetBinding(Label.TextProperty, new Binding("Projekt.Name"));
-                projektZeile.Children.Add(projektNameLabel);
+            // Module content
+            var moduleContent = new StackLayout();
 
-                var projektnrKlammerLabel = new Label();
-                projektnrKlammerLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Auftrnr", converter: Converter("StringNotNullOrEmptyBoolConverter")));
-                var projektnrText = new FormattedString();
-                projektnrText.Spans.Add(new Span { Text = " (" });
-                projektnrText.Spans.Add(BoundSpan(new Binding("Projekt.Projektnr")));
-                projektnrText.Spans.Add(new Span { Text = ")" });
-                projektnrKlammerLabel.FormattedText = projektnrText;
-                projektZeile.Children.Add(projektnrKlammerLabel);
+            var mitarbeiterButton = new PickerButton();
+            mitarbeiterButton.SetBinding(TextImageButton.TextProperty, "Personal.Name");
+            mitarbeiterButton.SetBinding(TextImageButton.CommandProperty, "ShowMitarbeiterPickerCommand");
+            mitarbeiterButton.SetBinding(VisualElement.IsEnabledProperty, "IsMitarbeiterPickerEnabled");
+            moduleContent.Children.Add(mitarbeiterButton);
 
-                var projektOrtLabel = new Label();
-                var projektOrtText = new FormattedString();
-                projektOrtText.Spans.Add(CaptionSpan("Ort: ", 15));
-                projektOrtText.Spans.Add(BoundSpan(new Binding("Projekt.ObjektAdresse.DetailanzeigeString")));
-                projektOrtLabel.FormattedText = projektOrtText;
-                projektOrtLabel.SetBinding(VisualElement.IsVisibleProperty, new MultiBinding
-                {
-                    Converter = (IMultiValueConverter)FindResource("AllTrueMultiConverter"),
-                    Bindings =
-                    {
-                        new Binding("KdLfdnr", converter: Converter("IntIsZeroConverter")),
-                        new Binding("Projekt.ObjektAdresse", converter: Converter("ObjectNotNullBoolConverter")),
-                        new Binding("Projekt.ObjektAdresse.DetailanzeigeString", converter: Converter("StringNotNullOrEmptyBoolConverter"))
-                    }
-                });
+            var dateStack = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Spacing = 5d
+            };
 
-                var auftragOrtLabel = new Label();
-                var auftragOrtText = new FormattedString();
-                auftragOrtText.Spans.Add(CaptionSpan("Ort: ", 15));
-                auftragOrtText.Spans.Add(BoundSpan(new Binding("Auftrag.AdrBau.DetailanzeigeString")));
-                auftragOrtLabel.FormattedText = auftragOrtText;
-                auftragOrtLabel.SetBinding(VisualElement.IsVisibleProperty, new MultiBinding
-                {
-                    Converter = (IMultiValueConverter)FindResource("AllTrueMultiConverter"),
-                    Bindings =
-                    {
-                        new Binding("KdLfdnr", converter: Converter("IntGreaterZeroBoolConverter")),
-                        new Binding("Auftrag.AdrBau", converter: Converter("ObjectNotNullBoolConverter")),
-                        new Binding("Auftrag.AdrBau.DetailanzeigeString", converter: Converter("StringNotNullOrEmptyBoolConverter"))
-                    }
-                });
+            var previousDayButton = new BorderedImageButton();
+            previousDayButton.SetValue(BorderedImageButton.SourceProperty, "navigate_left_purple.png");
+            previousDayButton.SetValue(BorderedImageButton.PaddingProperty, new Thickness(5d));
+            previousDayButton.HeightRequest = 36d;
+            previousDayButton.WidthRequest = 36d;
+            previousDayButton.SetBinding(BorderedImageButton.CommandProperty, "SwipeCommand");
+            previousDayButton.SetValue(BorderedImageButton.CommandParameterProperty, 6);
+            dateStack.Children.Add(previousDayButton);
 
-                var arbeitLabel = new Label { MaxLines = 2, LineBreakMode = LineBreakMode.TailTruncation };
-                arbeitLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Arbeitstext", converter: Converter("StringNotNullOrEmptyBoolConverter")));
-                var arbeitText = new FormattedString();
-                arbeitText.Spans.Add(CaptionSpan("Arbeit: ", 15));
-                arbeitText.Spans.Add(BoundSpan(new Binding("Arbeitstext", converter: Converter("StringWithoutNewLiner"))));
-                arbeitLabel.FormattedText = arbeitText;
+            var datepickerButton = new DatepickerButton();
+            datepickerButton.SetBinding(TextImageButton.CommandProperty, "ShowDatepickerCommand");
+            datepickerButton.SetBinding(DatepickerButton.DateProperty, "Datum", BindingMode.TwoWay);
+            datepickerButton.HorizontalOptions = LayoutOptions.FillAndExpand;
+            dateStack.Children.Add(datepickerButton);
 
-                var hinweisLabel = new Label();
-                hinweisLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Buchungshinweis", converter: Converter("StringNotNullOrEmptyBoolConverter")));
-                var hinweisText = new FormattedString();
-                hinweisText.Spans.Add(new Span { Text = "Hinweis zur Buchung: ", FontAttributes = FontAttributes.Bold });
-                hinweisText.Spans.Add(BoundSpan(new Binding("Buchungshinweis")));
-                hinweisLabel.FormattedText = hinweisText;
+            var nextDayButton = new BorderedImageButton();
+            nextDayButton.SetValue(BorderedImageButton.SourceProperty, "navigate_right_purple.png");
+            nextDayButton.SetValue(BorderedImageButton.PaddingProperty, new Thickness(5d));
+            nextDayButton.HeightRequest = 36d;
+            nextDayButton.WidthRequest = 36d;
+            nextDayButton.SetBinding(BorderedImageButton.CommandProperty, "SwipeCommand");
+            nextDayButton.SetValue(BorderedImageButton.CommandParameterProperty, 5);
+            dateStack.Children.Add(nextDayButton);
 
-                var zeitZeile = new StackLayout { Orientation = StackOrientation.Horizontal };
+            moduleContent.Children.Add(dateStack);
 
-                var erfasstLabel = new Label { HorizontalOptions = LayoutOptions.Start };
-                erfasstLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("Dauer", converter: Converter("ObjectNullBoolConverter")));
-                var erfasstText = new FormattedString();
-                erfasstText.Spans.Add(CaptionSpan("Erfasst: ", 15));
-                erfasstText.Spans.Add(BoundSpan(new Binding("ZeiterfassungText")));
-                erfasstLabel.FormattedText = erfasstText;
-                zeitZeile.Children.Add(erfasstLabel);
+            // Sum of booked hours
+            var summeStack = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                HorizontalOptions = LayoutOptions.End
+            };
+            summeStack.SetBinding(VisualElement.IsVisibleProperty, "IsSummeVisible");
 
-                var gebuchtLabel = new Label { HorizontalOptions = LayoutOptions.EndAndExpand };
-                gebuchtLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("GebuchteZeit", converter: Converter("ObjectNotNullBoolConverter")));
-                var gebuchtText = new FormattedString();
-                gebuchtText.Spans.Add(CaptionSpan("Gebucht: ", 15));
-                gebuchtText.Spans.Add(BoundSpan(new Binding("GebuchteZeit", converter: Converter("TimeSpanToHoursStringConverter"))));
-                gebuchtText.Spans.Add(new Span { Text = " Std." });
-                gebuchtLabel.FormattedText = gebuchtText;
-                zeitZeile.Children.Add(gebuchtLabel);
+            summeStack.Children.Add(new Label { Text = "In Solrira gebucht: " });
 
-                var zulagenZeile = new StackLayout();
-                zulagenZeile.SetBinding(VisualElement.IsVisibleProperty, new Binding("ZulagenCollection", converter: Converter("CollectionHasEntrysConverter")));
-                var zulagenLabel = new Label();
-                var zulagenText = new FormattedString();
-                zulagenText.Spans.Add(CaptionSpan("Zulagen: ", 15));
-                zulagenText.Spans.Add(BoundSpan(new Binding("ZulagenCollection", converter: Converter("IEnumerableToCommaSeparatedStringConverter"))));
-                zulagenLabel.FormattedText = zulagenText;
-                zulagenZeile.Children.Add(zulagenLabel);
+            var summeLabel = new Label();
+            summeLabel.SetBinding(Label.TextProperty, "Summe", converter: timeSpanToHoursStringConverter);
+            summeStack.Children.Add(summeLabel);
 
-                var inhalt = new StackLayout { Spacing = 5 };
-                inhalt.Children.Add(kopfZeile);
-                inhalt.Children.Add(projektZeile);
-                inhalt.Children.Add(projektOrtLabel);
-                inhalt.Children.Add(auftragOrtLabel);
-                inhalt.Children.Add(arbeitLabel);
-                inhalt.Children.Add(hinweisLabel);
-                inhalt.Children.Add(zeitZeile);
-                inhalt.Children.Add(zulagenZeile);
+            summeStack.Children.Add(new Label { Text = " Std." });
 
-                var tile = new Tile { Content = inhalt };
-                return new ViewCell { View = tile };
-            });
+            moduleContent.Children.Add(summeStack);
+
+            // Bookings list
+            var listView = new ListView(ListViewCachingStrategy.RecycleElement);
+            listView.SetBinding(ListView.ItemsSourceProperty, "LeistungenGroups");
+            listView.ItemTemplate = itemTemplateSelector;
+            listView.HasUnevenRows = true;
+            listView.SeparatorVisibility = SeparatorVisibility.None;
+            listView.IsGroupingEnabled = true;
+            listView.Footer = "";
+            listView.GroupHeaderTemplate = CreateGroupHeaderTemplate();
+            listView.FooterTemplate = CreateFooterTemplate();
+            listView.Behaviors.Add(new DeselectItemBehavior());
+            moduleContent.Children.Add(listView);
+
+            var baseModule = new BaseModule();
+            baseModule.Content = moduleContent;
+            layout.Children.Add(baseModule);
+
+            Content = layout;
         }
-
-        private static Span CaptionSpan(string text, double fontSize)
-        {
-            return new Span { Text = text, FontAttributes = FontAttributes.Bold, FontSize = fontSize };
-        }
-
-        private static Span BoundSpan(BindingBase binding)
-        {
-            var span = new Span();
-            span.SetBinding(Span.TextProperty, binding);
-            return span;
-        }
-
-        private IValueConverter Converter(string key)
-        {
-            return FindResource(key) as IValueConverter;
-        }
-
-        private object FindResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-            if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
-                return value;
-            return null;
-        }
-	}
+    }
 }

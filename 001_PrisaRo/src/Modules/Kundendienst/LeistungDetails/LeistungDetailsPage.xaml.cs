@@ -1,222 +1,134 @@
+using System;
+using System.Threading.Tasks;
+using PrisaRo.Data;
 using PrisaRo.Controls;
 using PrisaRo.Modules.ModuleTemplate;
-using System.Threading;
-
 using Xamarin.Forms;
-using Button = Xamarin.Forms.Button;
 using Xamarin.Forms.Xaml;
+using PrisaRo.Overlays;
+using System.Linq;
 
-
-#nullable enable
 namespace PrisaRo.Modules.Kundendienst.LeistungDetails
 {
+    ///<summary>Die View (also die Benutzeroberfläche - typischerweise Steuerelemente wie Textboxen, Labels, Buttons, Listboxen etc.) für die View "LeistungDetails".</summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LeistungDetailsPage : ModulePage
     {
-        private LeistungDetailsPage LeistungDetailsPageView;
-        private PrisaRo.Controls.ScrollView scrollview;
+        ///<summary>Relevanter Code für die Funktion des Moduls</summary>
+        public LeistungDetailsViewModel LeistungDetailsViewModel { get; set; }
 
-        private void InitializeComponent()
+        ///<summary>Eine neue Instanz der LeistungDetailsPage für Kundendienstaufträge mit einer bestehenden Leistung wird im Code vorbereitet</summary>
+        public LeistungDetailsPage(string previousPageTitle, KDAuftr auftrag, Data.Leistung leistung, ILeistungDelegate leistungDelegate = null)
         {
-            LeistungDetailsPageView = this;
+            InitializeComponent();
 
-            // Kopfzeile mit Bearbeiten, Abbrechen und Fertig
-            var bearbeitenButton = new Button { Text = "Bearbeiten" };
-            bearbeitenButton.SetBinding(VisualElement.IsVisibleProperty, "IsBearbeitenButtonVisible");
-            bearbeitenButton.SetBinding(Button.CommandProperty, "BearbeitenCommand");
+            NativeBackAllowed = false;
 
-            var abbrechenButton = new Button { Text = "Abbrechen" };
-            abbrechenButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            abbrechenButton.SetBinding(Button.CommandProperty, "NavigateBackCommand");
+            LeistungDetailsViewModel = new LeistungDetailsViewModel(previousPageTitle, auftrag, leistung, leistungDelegate);
+            LeistungDetailsViewModel.Scrollable = this.scrollview;
 
-            var fertigButton = new Button { Text = "Fertig" };
-            fertigButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            fertigButton.SetBinding(Button.CommandProperty, "FertigCommand");
+            BindingContext = LeistungDetailsViewModel;
+        }
 
-            var loeschenButton = new Button { Text = "Löschen" };
-            loeschenButton.SetBinding(VisualElement.IsVisibleProperty, "IsLoeschenButtonVisible");
-            loeschenButton.SetBinding(Button.CommandProperty, "LoeschenCommand");
+        ///<summary>Eine neue Instanz der LeistungDetailsPage für Projektaufträge wird im Code vorbereitet</summary>
+        public LeistungDetailsPage(string previousPageTitle, Projekt projekt, Data.Leistung leistung, ILeistungDelegate leistungDelegate = null)
+        {
+            InitializeComponent();
 
-            var kopfzeile = new StackLayout { Orientation = StackOrientation.Horizontal };
-            kopfzeile.Children.Add(bearbeitenButton);
-            kopfzeile.Children.Add(abbrechenButton);
-            kopfzeile.Children.Add(fertigButton);
-            kopfzeile.Children.Add(loeschenButton);
+            NativeBackAllowed = false;
 
-            // Datum
-            var datumZeile = new StackLayout();
-            datumZeile.SetBinding(VisualElement.IsEnabledProperty, "IsInBearbeitung");
-            var datumLabel = new Label();
-            datumLabel.SetBinding(Label.TextProperty, "Leistung.Datum", stringFormat: "Datum: {0:dd.MM.yyyy}");
-            datumZeile.Children.Add(datumLabel);
-            datumZeile.GestureRecognizers.Add(CreateTapGesture("ShowDatumDatepickerCommand"));
+            LeistungDetailsViewModel = new LeistungDetailsViewModel(previousPageTitle, projekt, leistung, leistungDelegate);
+            LeistungDetailsViewModel.Scrollable = this.scrollview;
 
-            // Mitarbeiter oder Team
-            var monteurLabel = new Label { IsVisible = false };
-            monteurLabel.Triggers.Add(CreateTeamListeTrigger(true));
-            monteurLabel.SetBinding(Label.TextProperty, "Leistung.Monteur.Name");
+            BindingContext = LeistungDetailsViewModel;
+        }
 
-            var mitarbeiterButton = new Button();
-            mitarbeiterButton.SetBinding(Button.TextProperty, "Leistung.Monteur.Name");
-            mitarbeiterButton.SetBinding(VisualElement.IsEnabledProperty, "IsMitarbeiterButtonEnabled");
-            mitarbeiterButton.SetBinding(Button.CommandProperty, "SelectMitarbeiterOrTeamCommand");
+        ///<summary>Eine neue Instanz der LeistungDetailsPage für Kundendienstaufträge wird im Code vorbereitet</summary>
+        public LeistungDetailsPage(string previousPageTitle, KDAuftr auftrag, ILeistungDelegate leistungDelegate = null)
+        {
+            InitializeComponent();
 
-            var teamLabel = new Label();
-            teamLabel.Triggers.Add(CreateTeamListeTrigger(false));
-            teamLabel.SetBinding(Label.TextProperty, "Leistung.TeamNamenString");
+            NativeBackAllowed = false;
 
-            var teamBearbeitenButton = new Button { Text = "Team" };
-            teamBearbeitenButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            teamBearbeitenButton.SetBinding(Button.CommandProperty, "SelectMitarbeiterOrTeamCommand");
+            LeistungDetailsViewModel = new LeistungDetailsViewModel(previousPageTitle, auftrag, leistungDelegate);
+            LeistungDetailsViewModel.Scrollable = this.scrollview;
 
-            var mitarbeiterZeile = new StackLayout();
-            mitarbeiterZeile.Children.Add(monteurLabel);
-            mitarbeiterZeile.Children.Add(mitarbeiterButton);
-            mitarbeiterZeile.Children.Add(teamLabel);
-            mitarbeiterZeile.Children.Add(teamBearbeitenButton);
+            BindingContext = LeistungDetailsViewModel;
+        }
 
-            // Stundenart, Art der Zeiterfassung und Zeiten
-            var stundenartButton = new Button();
-            stundenartButton.SetBinding(Button.TextProperty, "Leistung.Stundenart.Name", stringFormat: "Stundenart: {0}");
-            stundenartButton.SetBinding(VisualElement.IsEnabledProperty, "IsStundenartPickerEnabled");
-            stundenartButton.SetBinding(Button.CommandProperty, "ShowStundenartPickerCommand");
-            var zeitauswahl = new StackLayout { Orientation = StackOrientation.Horizontal };
-            zeitauswahl.SetBinding(VisualElement.IsVisibleProperty, "IsZeitauswahlVisible");
-            zeitauswahl.Children.Add(CreateZeitModusButton("Dauer", Data.Leistung.ZeitModus.Dauer, "IsDauerVisible", "IsDauerAuswahlEnabled"));
-            zeitauswahl.Children.Add(CreateZeitModusButton("Uhrzeit", Data.Leistung.ZeitModus.VonBisZeit, "IsUhrzeitVisible", "IsUhrzeitAuswahlEnabled"));
-            zeitauswahl.Children.Add(CreateZeitModusButton("Arbeitswerte", Data.Leistung.ZeitModus.Arbeitswerte, "IsArbeitswertVisible", "IsArbeitswertAuswahlEnabled"));
-            var zeitZeilen = new StackLayout();
-            zeitZeilen.Children.Add(stundenartButton);
-            zeitZeilen.Children.Add(zeitauswahl);
-            zeitZeilen.Children.Add(CreateZeitButton("Dauer: {0:hh\\:mm}", "Leistung.Dauer", "IsDauerChecked", "ShowDauerTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Von: {0:hh\\:mm}", "Leistung.VonZeit", "IsUhrzeitChecked", "ShowVonZeitTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Bis: {0:hh\\:mm}", "Leistung.BisZeit", "IsUhrzeitChecked", "ShowBisZeitTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Pause: {0:hh\\:mm}", "Leistung.Pause", "IsPausePickerShown", "ShowPauseTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Arbeitswerte: {0}", "Leistung.Arbeitswerte", "IsArbeitswertChecked", "ChangeArbeitswerteCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("In Rechnung: {0:hh\\:mm}", "Leistung.InRechnungZeit", "IsInRechungZeitVisible", "ShowInRechnungZeitTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Fahrtzeit: {0:hh\\:mm}", "Leistung.FahrtZeit", "IsFahrtZeitVisible", "ShowFahrtZeitTimepickerCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Fahrtstrecke: {0} km", "Leistung.AnfahrtKm", "FahrtstreckeErfassbar", "ShowAnfahrtKmOverlayCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("Zeit aus Stempeluhr übernehmen", null, "IsInBearbeitung", "ZeitAusStempeluhrUebernehmenCommand"));
-            var zulagenListe = new StackLayout();
-            zulagenListe.SetBinding(VisualElement.IsVisibleProperty, "AreZulagenVisible");
-            zulagenListe.SetBinding(BindableLayout.ItemsSourceProperty, "Leistung.ZulagenCollection");
-            BindableLayout.SetItemTemplate(zulagenListe, new DataTemplate(() =>
+        ///<summary>Eine neue Instanz der LeistungDetailsPage für Projektaufträge wird im Code vorbereitet</summary>
+        public LeistungDetailsPage(string previousPageTitle, Projekt projekt, ILeistungDelegate leistungDelegate = null)
+        {
+            InitializeComponent();
+
+            NativeBackAllowed = false;
+
+            LeistungDetailsViewModel = new LeistungDetailsViewModel(previousPageTitle, projekt, leistungDelegate);
+            LeistungDetailsViewModel.Scrollable = this.scrollview;
+
+            BindingContext = LeistungDetailsViewModel;
+        }
+
+        public static async Task PruefeProjektAddLeistungAndShowLeistungDetails(KDAuftr auftrag, Projekt projekt, string previousPageTitle)
+        {
+            if (projekt != null)
             {
-                var mengeButton = new Button();
-                mengeButton.SetBinding(Button.TextProperty, "Menge");
-                var zulageButton = new Button();
-                zulageButton.SetBinding(Button.TextProperty, "Zulage.AnzeigeText");
-                var loeschen = new Button { Text = "Zulage löschen" };
-                loeschen.SetBinding(VisualElement.IsVisibleProperty, new Binding("BindingContext.IsInBearbeitung", source: this));
-                var zeile = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { mengeButton, zulageButton, loeschen } };
-                foreach (var (button, command) in new[] { (mengeButton, "ChangeZulageMengeCommand"), (zulageButton, "ShowZulagenPickerCommand"), (loeschen, "DeleteZulageCommand") })
+                var (status, meldung) = projekt.StatusPruefen();
+                switch (status)
                 {
-                    button.SetBinding(Button.CommandProperty, new Binding("BindingContext." + command, source: this));
-                    button.SetBinding(Button.CommandParameterProperty, ".");
+                    case Projekt.StatusPruefergebnis.OK:
+                        break;
+                    case Projekt.StatusPruefergebnis.Stop:
+                        Popup.Show(meldung, "", false);
+                        return;
+                    case Projekt.StatusPruefergebnis.Warnung:
+                        Popup.Show(meldung + "Trotzdem weiter (Status ignorieren)?", "Projektstatus", false, "Trotzdem weiter", null, async () =>
+                        {
+                            await AddLeistungAndShowLeistungDetails(auftrag, projekt, previousPageTitle);
+                        }, "Nein");
+                        return;
                 }
-                return zeile;
-            }));
-            zeitZeilen.Children.Add(zulagenListe);
-            zeitZeilen.Children.Add(CreateZeitButton("Zulage hinzufügen", null, "IsAddingZulageAllowed", "ShowZulagenPickerCommand"));
+            }
 
-            // Arbeitsbereich
-            var arbeitsbereichZeile = new StackLayout();
-            arbeitsbereichZeile.SetBinding(VisualElement.IsVisibleProperty, "IsArbeitsbereicheVisible");
-            var bereichLabel = new Label();
-            bereichLabel.SetBinding(Label.TextProperty, "Leistung.Arbeitsbereich.Bereich");
-            var bereichButton = new Button { Text = "Arbeitsbereich" };
-            bereichButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            bereichButton.SetBinding(Button.CommandProperty, "ShowArbeitsbereicheCommand");
-            arbeitsbereichZeile.Children.Add(bereichLabel);
-            arbeitsbereichZeile.Children.Add(bereichButton);
-
-            // Ort
-            var ortZeile = new StackLayout();
-            ortZeile.SetBinding(VisualElement.IsVisibleProperty, "IsOrtVisible");
-            var ortLabel = new Label();
-            ortLabel.SetBinding(Label.TextProperty, "Leistung.Ort");
-            var ortButton = new Button { Text = "Ort/Lage" };
-            ortButton.SetBinding(VisualElement.IsEnabledProperty, "IsBearbeitungPossible");
-            ortButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            ortButton.SetBinding(Button.CommandProperty, "ShowOrtLageOverlayCommand");
-            var ortEntry = new Entry();
-            ortEntry.SetBinding(VisualElement.IsEnabledProperty, "IsBearbeitungPossible");
-            ortEntry.SetBinding(Entry.TextProperty, "Leistung.Ort");
-            ortEntry.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            ortZeile.Children.Add(ortLabel);
-            ortZeile.Children.Add(ortButton);
-            ortZeile.Children.Add(ortEntry);
-
-            // Arbeitstext
-            var arbeitstextLabel = new Label();
-            arbeitstextLabel.SetBinding(Label.TextProperty, "Leistung.Arbeitstext");
-            var arbeitstextEditor = new Editor();
-            arbeitstextEditor.SetBinding(Editor.TextProperty, "Leistung.Arbeitstext");
-            arbeitstextEditor.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            var arbeitstextButton = new Button { Text = "Ausgeführte Arbeit" };
-            arbeitstextButton.SetBinding(VisualElement.IsVisibleProperty, "IsInBearbeitung");
-            arbeitstextButton.SetBinding(Button.CommandProperty, "ShowArbeitstextOverlayCommand");
-            var arbeitstextZeile = new StackLayout();
-            arbeitstextZeile.Children.Add(arbeitstextLabel);
-            arbeitstextZeile.Children.Add(arbeitstextEditor);
-            arbeitstextZeile.Children.Add(arbeitstextButton);
-
-            // Buchungshinweis
-            var buchungshinweisLabel = new Label();
-            buchungshinweisLabel.SetBinding(VisualElement.IsVisibleProperty, "IsBuchungshinweisVisible");
-            buchungshinweisLabel.SetBinding(VisualElement.IsEnabledProperty, "IsInBearbeitung");
-
-            var inhalt = new StackLayout();
-            inhalt.Children.Add(datumZeile);
-            inhalt.Children.Add(mitarbeiterZeile);
-            inhalt.Children.Add(zeitZeilen);
-            inhalt.Children.Add(arbeitsbereichZeile);
-            inhalt.Children.Add(ortZeile);
-            inhalt.Children.Add(arbeitstextZeile);
-            inhalt.Children.Add(buchungshinweisLabel);
-
-            scrollview = new PrisaRo.Controls.ScrollView { Content = inhalt };
-
-            var seite = new StackLayout();
-            seite.Children.Add(kopfzeile);
-            seite.Children.Add(scrollview);
-
-            Content = seite;
+            await AddLeistungAndShowLeistungDetails(auftrag, projekt, previousPageTitle);
         }
 
-        private static TapGestureRecognizer CreateTapGesture(string commandPath)
+        static async Task AddLeistungAndShowLeistungDetails(KDAuftr auftrag, Projekt projekt, string previousPageTitle)
         {
-            var tap = new TapGestureRecognizer();
-            tap.SetBinding(TapGestureRecognizer.CommandProperty, commandPath);
-            return tap;
-        }
-
-        private static Button CreateZeitButton(string text, string textPfad, string sichtbarPfad, string commandPfad)
-        {
-            var button = new Button { Text = text };
-            if (textPfad != null)
-                button.SetBinding(Button.TextProperty, textPfad, stringFormat: text);
-            button.SetBinding(VisualElement.IsVisibleProperty, sichtbarPfad);
-            button.SetBinding(Button.CommandProperty, commandPfad);
-            return button;
-        }
-
-        private static Button CreateZeitModusButton(string text, Data.Leistung.ZeitModus modus, string sichtbarPfad, string enabledPfad)
-        {
-            var button = CreateZeitButton(text, null, sichtbarPfad, "ChangeZeiterfassungModusCommand");
-            button.CommandParameter = modus;
-            button.SetBinding(VisualElement.IsEnabledProperty, enabledPfad);
-            return button;
-        }
-
-        private static DataTrigger CreateTeamListeTrigger(bool sichtbarOhneTeam)
-        {
-            var trigger = new DataTrigger(typeof(Label))
+            if (auftrag != null)
             {
-                Binding = new Binding("Leistung.TeamListe"),
-                Value = null
-            };
-            trigger.Setters.Add(new Setter { Property = VisualElement.IsVisibleProperty, Value = sichtbarOhneTeam });
-            return trigger;
+                await ModulePage.PushAsync(() => new LeistungDetailsPage(previousPageTitle, auftrag));
+            }
+            else if (projekt != null)
+            {
+                await ModulePage.PushAsync(() => new LeistungDetailsPage(previousPageTitle, projekt));
+            }
+        }
+
+        ///<summary>Schnelle, einfache Aktionen die beim Aufruf der Funktion/Maske ausgeführt werden sollen (Speziell: Popup für leere Stundenartenliste anzeigen)</summary>
+        public override void OnPush()
+        {
+            base.OnPush();
+
+            if ((this.LeistungDetailsViewModel.Leistung.StundenartLabelId == 0))
+            {
+                if (this.LeistungDetailsViewModel.Stundenarten == null || this.LeistungDetailsViewModel.Stundenarten.Count <= 0)
+                    Popup.Show("Sie werden diese Leistung nicht abschließen können, da auf diesem Gerät keine Stundenarten gefunden wurden. Prüfen Sie, ob in Solrira Stundenarten eingerichtet sind und diese an Label Mobile übertragen werden.", "", false);
+            }
+        }
+
+        ///<summary>Schnelle, einfache Aktionen die beim Zurückkehren auf diese Seite ausgeführt werden sollen (Speziell: Variable zum verbleibenden Foto in Lokalspeicher zurücksetzen)</summary>
+        public override void OnAppearingAfterPop()
+        {
+            this.LeistungDetailsViewModel.SetLocalImageCountValueToDefault();
+            this.LeistungDetailsViewModel.NotifyPropertyChanged("FotosText");
+        }
+
+        ///<summary>Schnelle, einfache Aktionen die beim Erscheinen dieser Seite ausgeführt werden sollen (Speziell: das ViewModel wird beim aktuellen Benutzer als Delegate registriert)</summary>
+        public override void OnAppearingAfterPushOrPop()
+        {
+            base.OnAppearingAfterPushOrPop();
+            PrisaRo.Models.AttendanceRecorder.CurrentUser.RegisterDelegate(LeistungDetailsViewModel);
         }
     }
 }

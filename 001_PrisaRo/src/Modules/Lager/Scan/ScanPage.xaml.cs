@@ -1,92 +1,68 @@
+using PrisaRo.Controls;
+using PrisaRo.Data;
 using PrisaRo.Modules.ModuleTemplate;
 using System;
+using System.Linq;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ZXing.Mobile;
-using ZXing.Net.Mobile.Forms;
 
-namespace PrisaRo.Modules.Lager.Scan {
-    public partial class ScanPage : ModulePage {
-        private static DataTemplate CreateScanItemTemplate() {
-            return new DataTemplate(() => {
-                var artnrLabel = new Label();
-                artnrLabel.SetBinding(Label.TextProperty, "Artikel.Artnr");
+namespace PrisaRo.Modules.Lager.Scan
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ScanPage : ModulePage
+    {
+        readonly ScanViewModel scanViewModel;
 
-                var katalogLabel = new Label();
-                katalogLabel.SetBinding(Label.TextProperty, nameof(ScanItem.Katalog));
+        public ScanPage(ScanViewModel scanViewModel)
+        {
+            this.scanViewModel = scanViewModel;
+            scanViewModel.SearchFinished += SearchFinished;
+            BindingContext = scanViewModel;
 
-                var eanLabel = new Label();
-                eanLabel.SetBinding(Label.TextProperty, "Artikel.Ean");
-
-                var suchwortLabel = new Label();
-                suchwortLabel.SetBinding(Label.TextProperty, nameof(ScanItem.Suchwort));
-
-                var kurztextLabel = new Label();
-                kurztextLabel.SetBinding(Label.TextProperty, "Artikel.Kurztext");
-                kurztextLabel.SetBinding(Label.FontAttributesProperty, nameof(ScanItem.FontAttr));
-
-                var lmeLabel = new Label();
-                lmeLabel.SetBinding(Label.TextProperty, "Artikel.Lme");
-
-                var mengeEntry = new Entry { Keyboard = Keyboard.Numeric };
-                mengeEntry.SetBinding(Entry.TextProperty, nameof(ScanItem.Menge), BindingMode.TwoWay);
-
-                var mengeButton = new Button { Text = "OK" };
-                mengeButton.SetBinding(Button.CommandParameterProperty, ".");
-
-                var formelLabel = new Label();
-                formelLabel.SetBinding(Label.TextProperty, "Artikel.Formel");
-
-                var formelEntry = new Entry();
-                formelEntry.SetBinding(Entry.TextProperty, "Artikel.Formel", BindingMode.TwoWay);
-
-                var formelButton = new Button { Text = "=" };
-                formelButton.SetBinding(Button.CommandParameterProperty, ".");
-
-                var formelClearButton = new Button { Text = "X" };
-                formelClearButton.SetBinding(Button.IsVisibleProperty, "Artikel.Formel", converter: new FormelVisibleConverter());
-                formelClearButton.SetBinding(Button.CommandParameterProperty, ".");
-
-                var layout = new StackLayout {
-                    Padding = new Thickness(5),
-                    Children = {
-                        artnrLabel,
-                        katalogLabel,
-                        eanLabel,
-                        suchwortLabel,
-                        kurztextLabel,
-                        lmeLabel,
-                        new StackLayout {
-                            Orientation = StackOrientation.Horizontal,
-                            Children = { mengeEntry, mengeButton }
-                        },
-                        formelLabel,
-                        new StackLayout {
-                            Orientation = StackOrientation.Horizontal,
-                            Children = { formelEntry, formelButton, formelClearButton }
+            InitializeComponent();
+            auswahlListe.ItemTemplate = LoadDataTemplate();
+        }
+        private void SearchFinished(bool isVorgangBeendet)
+        {
+            if (isVorgangBeendet)
+            {
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    suchEntry.Focus();
+                    suchEntry.entry.CursorPosition = 0;
+                    suchEntry.entry.SelectionLength = suchEntry.Text?.Length ?? 0;
+                });
+            }
+        }
+        public override void OnPush()
+        {
+            base.OnPush();
+            using (SqliteDB sqliteDB = new SqliteDB())
+            {
+                if (sqliteDB.DalveliaArtikel.Count() == 0)
+                {
+                    Overlays.Popup.Show("Es sind noch keine Artikel auf dem Gerät vorhanden. Vermutlich wurde der mobile Katalog noch nie aktualisiert. Die Aktualisierung kann je nach Verbindungsqualität und Größe der Artikeldatenbank zeitaufwendig sein. " + Environment.NewLine + "Möchten Sie den mobilen Katalog jetzt abgleichen?", "Keine Artikel vorhanden", false, "Ja", null, async () =>
+                    {
+                        await scanViewModel.DownloadDalveliaArtikel(false);
+                        using (SqliteDB sqliteDB2 = new SqliteDB())
+                        {
+                            if (sqliteDB2.DalveliaArtikel.Count() == 0)
+                            {
+                                Overlays.Popup.Show("Nach dem Abgleich wurde festgestellt, dass von Solrira noch kein mobiler Katalog zur Verfügung gestellt wurde. Dazu muss der mobile Katalog im Büro in Solrira unter Einstellungen->Mobil->DalveLia-Katalog ggfs. erstellt und anschließend per Klick auf den Button \"Katalog an Label Mobile\" übertragen werden." , "Mobiler Katalog steht nicht zur Verfügung", false, "Ok", null, async () => await PopAsync(), "", null, false);
+                            }
+                            else
+                            {
+                                Overlays.Popup.Show("Aktualisierung beendet", "", false, "Ok", null, null, "", null, true);
+                            }
                         }
-                    }
-                };
-
-                var animateTrigger = new DataTrigger(typeof(StackLayout)) {
-                    Binding = new Binding(nameof(ScanItem.ShouldAnimate)),
-                    Value = true
-                };
-                animateTrigger.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.LightGreen });
-                layout.Triggers.Add(animateTrigger);
-
-                return new ViewCell { View = layout };
-            });
-        }
-
-        private sealed class FormelVisibleConverter : IValueConverter {
-            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-                return !string.IsNullOrEmpty(value as string);
+                    }, "Nein", async () => await PopAsync(), false);
+                    return;
+                }
             }
 
-            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
-                return null;
-            }
+            suchEntry.Focus();
         }
+
     }
 }

@@ -1,0 +1,7 @@
+namespace PrisaRo.Models
+{
+    public interface IAbholIdentDelegate
+    {
+        void OnDataChangedBySolrira(AbholIdentData abholidentData);
+    }
+}
