@@ -48,8 +48,8 @@ namespace PrisaRo
 
                 if (Current.MainPage?.Navigation?.NavigationStack != null)
                 {
-                    var italic = Current.MainPage.Navigation.NavigationStack;
-                    foreach (var page in italic)
+                    var navigationStack = Current.MainPage.Navigation.NavigationStack;
+                    foreach (var page in navigationStack)
                     {
                         if (page.GetType()
                                 .GetInterface(typeof(IThemeChangedDelegate).ToString()) 

@@ -7,7 +7,7 @@ namespace PrisaRo
         Failed = 2,    // letzter Versuch einer Synchronisation fehlgeschlagen --> Bild nochmal in Fotos zur Uebertragung markieren
         PartsUploaded = 3, // Datei ist in Teilen auf dem Server, muss aber noch zusammengefuegt werden. Mobile muss aber selbst nichts mehr tun!!!
         PartsDownloaded = 4, // Datei wurde vom Server geholt und muss auf der mobilen Seite aus den Teilen noch zusammengesetzt werden. Mobile muss aber selbst nichts mehr tun!!!
-        DownloadFalied = 6,   // letzter Versuch, die Datei zu laden, ist gescheitert --> Bild nochmal in Fotos zur Uebertragung markieren
+        DownloadFailed = 6,   // letzter Versuch, die Datei zu laden, ist gescheitert --> Bild nochmal in Fotos zur Uebertragung markieren
         NotTriedToDownload = 7,  // noch nicht versucht, die Datei zu laden
     }
 }

@@ -50,16 +50,16 @@ namespace PrisaRo.Controls
                 {
                     ActualImageSize = (e.ImageInformation.OriginalWidth, e.ImageInformation.OriginalHeight);
 
-                    var intialImageSize = DependencyService.Get<ImageTools>().GetImageSize(e.ImageInformation.FilePath);
-                    if (intialImageSize.Width > 0 && intialImageSize.Height > 0)
+                    var originalImageSize = DependencyService.Get<ImageTools>().GetImageSize(e.ImageInformation.FilePath);
+                    if (originalImageSize.Width > 0 && originalImageSize.Height > 0)
                     {
-                        var widthRatio = this.Content.Width / intialImageSize.Width;
-                        var heightRatio = Content.Height / intialImageSize.Height;
+                        var widthRatio = this.Content.Width / originalImageSize.Width;
+                        var heightRatio = Content.Height / originalImageSize.Height;
                         var min = Math.Min(widthRatio, heightRatio);
 
-                        var originalImageWidth = intialImageSize.Width * min;
-                        var originalImageHeight = intialImageSize.Height * min;
-                        InitialRenderedImageSize = (originalImageWidth, originalImageHeight);
+                        var renderedImageWidth = originalImageSize.Width * min;
+                        var renderedImageHeight = originalImageSize.Height * min;
+                        InitialRenderedImageSize = (renderedImageWidth, renderedImageHeight);
                     }
 
                     if (Device.RuntimePlatform == Device.UWP)
@@ -246,9 +246,9 @@ namespace PrisaRo.Controls
                 var previousTranslationX = Content.TranslationX;
                 var previousTranslationY = Content.TranslationY;
                 var nextScale = CurrentScale + (e.Scale - 1) * startScale;
-                nextScale = Math.Max(1, nextScale);
+                nextScale = Math.Max(MIN_SCALE, nextScale);
 
-                if (nextScale > 4)
+                if (nextScale > MAX_SCALE)
                 {
                     return;
                 }
@@ -277,7 +277,7 @@ namespace PrisaRo.Controls
 
         public double RoundOff(double i, double roundTo = 10)
         {
-            return ((double)Math.Round(i / roundTo)) * roundTo;
+            return Math.Round(i / roundTo) * roundTo;
         }
 
         public double PreviousScrollOffset { get; set; }
@@ -289,18 +289,18 @@ namespace PrisaRo.Controls
             }
 
             var isScrollingDown = PreviousScrollOffset >= e.ScrollY;
-            if ((!isScrollingDown && CurrentScale == 1) || (isScrollingDown && CurrentScale == 4))
+            if ((!isScrollingDown && CurrentScale == MIN_SCALE) || (isScrollingDown && CurrentScale == MAX_SCALE))
             {
                 this.PreviousScrollOffset = 50000;
                 await this.PinchScrollView.ScrollToAsync(0, 50000, false);
                 return;
             }
 
-            var newScale = Math.Max(1, this.Content.Scale + (this.PreviousScrollOffset - e.ScrollY) / 5000);
+            var newScale = Math.Max(MIN_SCALE, this.Content.Scale + (this.PreviousScrollOffset - e.ScrollY) / 5000);
 
-            if (newScale > 4)
+            if (newScale > MAX_SCALE)
             {
-                newScale = 4;
+                newScale = MAX_SCALE;
             }
 
             this.PreviousScrollOffset = e.ScrollY;
@@ -364,14 +364,14 @@ namespace PrisaRo.Controls
             {
                 this.Content.ScaleTo(MIN_SCALE, 250, Easing.CubicInOut);
                 this.Content.TranslateTo(0, 0, 250, Easing.CubicInOut);
-                CurrentScale = 1;
+                CurrentScale = MIN_SCALE;
             }
             else
             {
                 this.AnchorX = AnchorY = 0.5;
                 this.Content.ScaleTo(MAX_SCALE, 250, Easing.CubicInOut);
                 this.Content.TranslateTo(0, 0, 250, Easing.CubicInOut);
-                CurrentScale = 4;
+                CurrentScale = MAX_SCALE;
             }
         }
 

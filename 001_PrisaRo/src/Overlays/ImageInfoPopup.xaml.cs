@@ -22,7 +22,7 @@ namespace PrisaRo.Overlays {
 			Size size = DependencyService.Get<ImageTools>().GetImageSize(image.Path);
 			
 			this.PxSize = string.Format("{0} x {1} Pixel", size.Height, size.Width);
-			this.IsEdititingEnabled = (image.UploadStatus == PrisaRo.Data.FileUploadStatus.Outstanding);
+			this.IsEditingEnabled = (image.UploadStatus == PrisaRo.Data.FileUploadStatus.Outstanding);
 			
 			this.BackgroundClickCommand = new Command(()=>{
 			});
@@ -43,7 +43,7 @@ namespace PrisaRo.Overlays {
 			get;
 			set;
 		}
-		public bool IsEdititingEnabled {
+		public bool IsEditingEnabled {
 			get;
 			set;
 		}

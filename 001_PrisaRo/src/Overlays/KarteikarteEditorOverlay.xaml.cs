@@ -29,8 +29,7 @@ namespace PrisaRo.Overlays
             {
                 return new Command((obj) =>
                 {
-                    string selectedProjekt = (string)obj;
-                    EditorText = selectedProjekt;
+                    EditorText = (string)obj;
                     OnPropertyChanged("EditorText");
                 });
             }

@@ -60,9 +60,9 @@ namespace PrisaRo.Overlays
         {
             base.OnDisappearing();
 
-            int modalIndex = Application.Current.MainPage.Navigation.NavigationStack.Count;
+            int stackSize = Application.Current.MainPage.Navigation.NavigationStack.Count;
 
-            if (modalIndex > 0 && Application.Current.MainPage.Navigation.NavigationStack[modalIndex - 1] is IOverlayDelegate page)
+            if (stackSize > 0 && Application.Current.MainPage.Navigation.NavigationStack[stackSize - 1] is IOverlayDelegate page)
                 page.OnOverlayClosed();
         }
 

@@ -47,15 +47,15 @@ namespace PrisaRo.Overlays
 
 		async void ConfirmSocket()
 		{
-			string number = "";
+			string requestApi = "";
 			if (int.TryParse(ServerNumber, out int check))
-				number = "https://s" + ServerNumber + ".server.example/api/label.php";
+				requestApi = "https://s" + ServerNumber + ".server.example/api/label.php";
 
 			string port = "";
 			if (int.TryParse(Port, out check))
 				port = Port;
 
-			RequestHandler.Instance.SetDummySocket(number, port);
+			RequestHandler.Instance.SetDummySocket(requestApi, port);
 			await Pop();
 		}
 	}

@@ -86,7 +86,7 @@ namespace PrisaRo.Overlays
             {
                 if (!IsLetzteZeitmeldungVorhanden.HasValue)
                 {
-                    _LetzteZeitmeldung = GetLetzeZeitmeldung();
+                    _LetzteZeitmeldung = GetLetzteZeitmeldung();
                     IsLetzteZeitmeldungVorhanden = _LetzteZeitmeldung != null;
                 }
                 return _LetzteZeitmeldung;
@@ -365,7 +365,7 @@ namespace PrisaRo.Overlays
             return StampStatus.Current.StampValidation.IsStampValid(date, this.StampType);
         }
 
-        private Data.Database.Zeitmeldung GetLetzeZeitmeldung()
+        private Data.Database.Zeitmeldung GetLetzteZeitmeldung()
         {
             Data.Database.Zeitmeldung zeitmeldung = AttendanceRecorder.CurrentUser.LastActiveTimeReport;
 
@@ -384,8 +384,7 @@ namespace PrisaRo.Overlays
         {
             if (obj is DateTime)
             {
-                DateTime choosenDate = (DateTime)obj;
-                SelectedDateTime = choosenDate;
+                SelectedDateTime = (DateTime)obj;
                 IsDateDecrementPossible = GetIsDateDecrementPossible();
                 IsDateIncrementPossible = GetIsDateIncrementPossible();
                 HinweisText = GetHinweisText();

@@ -61,8 +61,8 @@ namespace PrisaRo.Controls
 
         public ImageSource DisabledSource
         {
-            get => (ImageSource)GetValue(DisabeldSourceProperty);
-            set => SetValue(DisabeldSourceProperty, value);
+            get => (ImageSource)GetValue(DisabledSourceProperty);
+            set => SetValue(DisabledSourceProperty, value);
         }
 
         protected override void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
@@ -196,7 +196,7 @@ namespace PrisaRo.Controls
         public static readonly BindableProperty SourceProperty =
           BindableProperty.Create("Source", typeof(ImageSource), typeof(BarButton), null, BindingMode.TwoWay);
 
-        public static readonly BindableProperty DisabeldSourceProperty =
+        public static readonly BindableProperty DisabledSourceProperty =
         BindableProperty.Create("DisabledSource", typeof(ImageSource), typeof(BarButton), null, BindingMode.TwoWay);
 
         public static readonly BindableProperty AsyncCommandProperty =

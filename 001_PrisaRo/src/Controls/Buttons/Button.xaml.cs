@@ -65,7 +65,7 @@ namespace PrisaRo.Controls
         }
         public object CommandParameter
         {
-            get { return (object)GetValue(CommandParameterProperty); }
+            get { return GetValue(CommandParameterProperty); }
             set { SetValue(CommandParameterProperty, value); }
         }
         public string Text

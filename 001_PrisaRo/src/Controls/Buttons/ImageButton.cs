@@ -8,10 +8,10 @@ namespace PrisaRo.Controls
     /// </summary>
     public class ImageButton : Xamarin.Forms.ImageButton
     {
-        public static readonly BindableProperty DisabeldSourceProperty =
-            BindableProperty.Create(nameof(DisabeldSource), typeof(ImageSource), typeof(ImageButton), null, propertyChanged: (b, o, n) => ((ImageButton)b).UpdateSource());
+        public static readonly BindableProperty DisabledSourceProperty =
+            BindableProperty.Create(nameof(DisabledSource), typeof(ImageSource), typeof(ImageButton), null, propertyChanged: (b, o, n) => ((ImageButton)b).UpdateSource());
 
-        public ImageSource DisabeldSource { get => (ImageSource)GetValue(DisabeldSourceProperty); set => SetValue(DisabeldSourceProperty, value); }
+        public ImageSource DisabledSource { get => (ImageSource)GetValue(DisabledSourceProperty); set => SetValue(DisabledSourceProperty, value); }
 
         ImageSource enabledSource;
 
@@ -25,14 +25,14 @@ namespace PrisaRo.Controls
             base.OnPropertyChanged(propertyName);
             if (propertyName == IsEnabledProperty.PropertyName)
                 UpdateSource();
-            else if (propertyName == SourceProperty.PropertyName && Source != DisabeldSource)
+            else if (propertyName == SourceProperty.PropertyName && Source != DisabledSource)
                 enabledSource = Source;
         }
 
         void UpdateSource()
         {
-            if (!IsEnabled && DisabeldSource != null)
-                Source = DisabeldSource;
+            if (!IsEnabled && DisabledSource != null)
+                Source = DisabledSource;
             else if (enabledSource != null)
                 Source = enabledSource;
         }

@@ -36,8 +36,7 @@ namespace PrisaRo.Controls
             {
                 if (Time != null)
                 {
-                    var dts = Time ?? default;
-                    Text = TimeSpanToString(dts);
+                    Text = TimeSpanToString(Time.Value);
                 }
                 else
                 {

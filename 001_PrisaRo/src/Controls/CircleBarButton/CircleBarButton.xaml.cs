@@ -30,8 +30,8 @@ namespace PrisaRo.Controls
             declaringType: typeof(CircleBarButton),
             defaultBindingMode: BindingMode.OneWay);
 
-        public static readonly BindableProperty DisabeldSourceProperty = BindableProperty.Create(
-            propertyName: nameof(DisabeldSource),
+        public static readonly BindableProperty DisabledSourceProperty = BindableProperty.Create(
+            propertyName: nameof(DisabledSource),
             returnType: typeof(ImageSource),
             declaringType: typeof(CircleBarButton),
             defaultBindingMode: BindingMode.OneWay);
@@ -136,10 +136,10 @@ namespace PrisaRo.Controls
             set => SetValue(SourceProperty, value);
         }
 
-        public ImageSource DisabeldSource
+        public ImageSource DisabledSource
         {
-            get => (ImageSource)GetValue(DisabeldSourceProperty);
-            set => SetValue(DisabeldSourceProperty, value);
+            get => (ImageSource)GetValue(DisabledSourceProperty);
+            set => SetValue(DisabledSourceProperty, value);
         }
 
         public void OnThemeChanged()
@@ -171,11 +171,11 @@ namespace PrisaRo.Controls
 
         private void UpdateColors()
         {
-            if (!IsEnabled && DisabeldSource != null)
+            if (!IsEnabled && DisabledSource != null)
             {
                 Application.Current.Resources.TryGetValue("TextColorDisabled", out object c);
                 label.TextColor = (Color)c;
-                image.Source = DisabeldSource;
+                image.Source = DisabledSource;
                 return;
             }
 

@@ -41,7 +41,7 @@ namespace PrisaRo.Controls
 
         public object ToggleCommandParameter
         {
-            get => (object)GetValue(ToggleCommandParameterProperty);
+            get => GetValue(ToggleCommandParameterProperty);
             set => SetValue(ToggleCommandParameterProperty, value);
         }
 
@@ -93,13 +93,13 @@ namespace PrisaRo.Controls
             this.frame.BackgroundColor = BackgroundColor;
             var lightTheme = new LightTheme();
             lightTheme.TryGetValue("SelectedItemColor", out var selectedItem);
-            lightTheme.TryGetValue("BorderColorDisabledFrame", out var lightTheneDisabled);
+            lightTheme.TryGetValue("BorderColorDisabledFrame", out var lightBorderColorDisabled);
             var darkTheme = new DarkTheme();
-            darkTheme.TryGetValue("BorderColorDisabledFrame", out object darkTheneDisabled);
+            darkTheme.TryGetValue("BorderColorDisabledFrame", out object darkBorderColorDisabled);
 
             SelectedItemColor = (Color) selectedItem;
-            FrameColorLightDisabled = (Color) lightTheneDisabled;
-            FrameColorDarkDisabled = (Color)darkTheneDisabled;
+            FrameColorLightDisabled = (Color) lightBorderColorDisabled;
+            FrameColorDarkDisabled = (Color)darkBorderColorDisabled;
             UpdateCheckbox();
         }
 

@@ -128,9 +128,9 @@ namespace PrisaRo.Controls {
 
         private void SelectHourCommandFunction(object obj)
         {
-            var newTime = ((StyledTime) obj).Time;
+            var newHour = ((StyledTime) obj).Time;
 
-            Time = new TimeSpan(newTime, SelectedMinute.Time, 0);
+            Time = new TimeSpan(newHour, SelectedMinute.Time, 0);
         }
 
         private void SelectHour(int newHour)

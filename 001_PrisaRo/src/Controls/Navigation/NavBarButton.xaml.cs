@@ -187,20 +187,20 @@ namespace PrisaRo.Controls
                 return;
             }
 
-            object result = null;
+            object parameter = null;
             if (this.CommandParameter != null)
             {
-                result = this.CommandParameter;
+                parameter = this.CommandParameter;
             }
 
-            if (Command != null && Command.CanExecute(result))
+            if (Command != null && Command.CanExecute(parameter))
             {
-                Command.Execute(result);
+                Command.Execute(parameter);
             }
 
-            if (this.AsyncCommand != null && this.AsyncCommand.CanExecute(result))
+            if (this.AsyncCommand != null && this.AsyncCommand.CanExecute(parameter))
             {
-                await this.AsyncCommand.ExecuteAsync(result);
+                await this.AsyncCommand.ExecuteAsync(parameter);
             }
 
             await Task.Delay(200);

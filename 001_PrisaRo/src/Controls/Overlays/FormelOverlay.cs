@@ -148,17 +148,17 @@ namespace PrisaRo.Controls
             {
                 var ansichtdata = new DataTable();
                 var ansicht = ansichtdata.Compute(Formelanzeige.Text.Replace(",", ".").Replace(":","/"), null);
-                double ansichtzahlung;
+                double ansichtzahl;
 
-                if (double.TryParse(Convert.ToString(ansicht), out ansichtzahlung))
+                if (double.TryParse(Convert.ToString(ansicht), out ansichtzahl))
                 {
-                    Ergebnisanzeige.Text = string.Format("{0:0.00}", ansichtzahlung);
+                    Ergebnisanzeige.Text = string.Format("{0:0.00}", ansichtzahl);
                     Formel = Formelanzeige.Text;
                     Ergebnisanzeige.TextColor = Color.Green;
                     Ergebnisanzeige.FontAttributes = FontAttributes.Bold;
                     CommitBtn.IsEnabled = true;
 
-                    if(double.IsInfinity(ansichtzahlung))
+                    if(double.IsInfinity(ansichtzahl))
                     {
                         ok = false;
                     }

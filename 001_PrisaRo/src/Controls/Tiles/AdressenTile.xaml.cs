@@ -59,7 +59,7 @@ namespace PrisaRo.Controls
                                                       });
 
 
-        private void ChangeAdresseEditable()
+        private void UpdateIsArrowTileEnabled()
         {
             if ((Adresse != null) && (Adresse.LabelId > 0))
                 IsArrowTileEnabled = true;
@@ -78,7 +78,7 @@ namespace PrisaRo.Controls
         {
             base.OnPropertyChanged(propertyName);
             if (propertyName == AdresseProperty.PropertyName)
-                ChangeAdresseEditable();
+                UpdateIsArrowTileEnabled();
         }
 
         #region PropertyChanged

@@ -56,7 +56,7 @@ namespace PrisaRo.Modules.AdresseDetails
             fotosButton.SetValue(CircleBarButton.TextProperty, "Fotos");
             fotosButton.SetBinding(VisualElement.IsEnabledProperty, "IsGalleryButtonEnabled");
             fotosButton.SetValue(CircleBarButton.SourceProperty, ImageSource.FromFile("fotos.png"));
-            fotosButton.SetValue(CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile("fotos_grau.png"));
+            fotosButton.SetValue(CircleBarButton.DisabledSourceProperty, ImageSource.FromFile("fotos_grau.png"));
             fotosButton.SetBinding(CircleBarButton.CircleTextProperty, "FotosButtonText");
             fotosButton.SetBinding(CircleBarButton.CommandProperty, "ShowExistingFotosCommand");
             fotosButton.SetBinding(VisualElement.IsVisibleProperty, "IsNewGalleryFeatureSupported");

@@ -82,7 +82,7 @@ namespace PrisaRo.Modules.AnlageDetails
 
             var fotosButton = new CircleBarButton();
             fotosButton.SetValue(CircleBarButton.SourceProperty, ImageSource.FromFile("fotos.png"));
-            fotosButton.SetValue(CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile("fotos_grau.png"));
+            fotosButton.SetValue(CircleBarButton.DisabledSourceProperty, ImageSource.FromFile("fotos_grau.png"));
             fotosButton.SetValue(CircleBarButton.TextProperty, "Fotos");
             fotosButton.SetBinding(CircleBarButton.CommandProperty, new Binding("ShowFotosCommand"));
             fotosButton.SetBinding(CircleBarButton.CommandParameterProperty, new Binding("AnlageDetailsModel.Anlage.LabelId"));

@@ -273,7 +273,7 @@ namespace PrisaRo.Modules.Aufgaben
             fotosButton.SetValue(CircleBarButton.TextProperty, "Fotos");
             fotosButton.SetValue(CircleBarButton.SourceProperty, ImageSource.FromFile("fotos.png"));
             fotosButton.SetBinding(CircleBarButton.CommandProperty, "ShowExistingFotosCommand");
-            fotosButton.SetValue(CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile("fotos_grau.png"));
+            fotosButton.SetValue(CircleBarButton.DisabledSourceProperty, ImageSource.FromFile("fotos_grau.png"));
             fotosButton.SetBinding(VisualElement.IsEnabledProperty,
                 new Binding("IsLoading", converter: (IValueConverter)resources["InverseBoolConverter"]));
             fotosButton.SetBinding(CircleBarButton.CircleTextProperty, "FotosText");

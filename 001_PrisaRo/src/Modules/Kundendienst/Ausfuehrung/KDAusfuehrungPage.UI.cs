@@ -256,7 +256,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 
             var uploadLeistungenButton = new CircleBarButton { HorizontalOptions = LayoutOptions.End };
             uploadLeistungenButton.SetValue(CircleBarButton.SourceProperty, ImageSource.FromFile("cloud.png"));
-            uploadLeistungenButton.SetValue(CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile("cloud_grau.png"));
+            uploadLeistungenButton.SetValue(CircleBarButton.DisabledSourceProperty, ImageSource.FromFile("cloud_grau.png"));
             uploadLeistungenButton.SetBinding(VisualElement.IsEnabledProperty, new Binding("NumberUploadableLeistungen", converter: intNotZeroConverter));
             uploadLeistungenButton.SetBinding(CircleBarButton.CircleNumberProperty, "NumberUploadableLeistungen");
             uploadLeistungenButton.SetBinding(CircleBarButton.CommandProperty, "UploadLeistungenCommand");
@@ -368,7 +368,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
             var bueroinfoButton = new CircleBarButton { HorizontalOptions = LayoutOptions.CenterAndExpand };
             bueroinfoButton.SetValue(CircleBarButton.TextProperty, "Büroinfo");
             bueroinfoButton.SetBinding(CircleBarButton.CircleTextProperty, "BueroinfoHinterlegtText");
-            bueroinfoButton.SetValue(CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile("notizen_grau.png"));
+            bueroinfoButton.SetValue(CircleBarButton.DisabledSourceProperty, ImageSource.FromFile("notizen_grau.png"));
             bueroinfoButton.SetValue(CircleBarButton.SourceProperty, ImageSource.FromFile("notizen.png"));
             bueroinfoButton.SetBinding(CircleBarButton.CommandProperty, "ShowBueroInfoCommand");
             toolBar.Children.Add(bueroinfoButton);

@@ -155,7 +155,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungListe
             toolBar.Children.Add (buchungenButton);
             var uploadButton = new CircleBarButton ();
             uploadButton.SetValue (CircleBarButton.SourceProperty, ImageSource.FromFile ("cloud.png"));
-            uploadButton.SetValue (CircleBarButton.DisabeldSourceProperty, ImageSource.FromFile ("cloud_grau.png"));
+            uploadButton.SetValue (CircleBarButton.DisabledSourceProperty, ImageSource.FromFile ("cloud_grau.png"));
             uploadButton.SetValue (CircleBarButton.TextProperty, "Alle hochladen");
             uploadButton.HorizontalOptions = LayoutOptions.CenterAndExpand;
             uploadButton.SetBinding (VisualElement.IsEnabledProperty, new Binding ("NumberUploadableObjects", converter: (IValueConverter)resources["IntNotZeroConverter"]));
