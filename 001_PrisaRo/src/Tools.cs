@@ -34,13 +34,13 @@ namespace PrisaRo
             string text = wert.ToString().Trim();
             if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int ergebnis))
                 return ergebnis;
-            return (int)Obj2Ddl(text);
+            return (int)Obj2Dbl(text);
         }
 
         /// <summary>
         /// Zahl mit Dezimalkomma (de-DE); ohne Komma wird ein Punkt als Dezimalpunkt gelesen
         /// </summary>
-        public static double Obj2Ddl(this object wert)
+        public static double Obj2Dbl(this object wert)
         {
             if (wert == null)
                 return 0;

@@ -91,7 +91,7 @@ namespace PrisaRo.Tests
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(Harness.Server.DataDir, "files", (string)bild.Attribute("datei"))));
 
             // the gallery learns the photo's id from bilder_liste and the viewer downloads it
-            var imSolrira = Await(LocalFile.GetImagesFromSolriRa(FileEntityType.Projekt.ToLabelReferenceTypeString(), "2")).Single(f => f.Guid == foto.Guid);
+            var imSolrira = Await(LocalFile.GetImagesFromSolrira(FileEntityType.Projekt.ToLabelReferenceTypeString(), "2")).Single(f => f.Guid == foto.Guid);
             int blockSize = Harness.Server.DownloadBlockSize;
             Harness.Server.DownloadBlockSize = 300_000;
             try

@@ -83,9 +83,9 @@ namespace PrisaRo.Tests
             Assert.Equal("05.02.2024 08:03 Uhr", Tools.ToDateAndTimeString(montag, true));
             Assert.Equal("2:05 Std.", new TimeSpan(2, 5, 0).ToStundenMinutenString());
             Assert.Equal("-0:30 Std.", TimeSpan.FromMinutes(-30).ToStundenMinutenString());
-            Assert.Equal(1.5, "1,5".Obj2Ddl());
-            Assert.Equal(1.5, "1.5".Obj2Ddl());
-            Assert.Equal(0, "".Obj2Ddl());
+            Assert.Equal(1.5, "1,5".Obj2Dbl());
+            Assert.Equal(1.5, "1.5".Obj2Dbl());
+            Assert.Equal(0, "".Obj2Dbl());
             Assert.Equal(42, " 42 ".Obj2Int());
             Assert.Equal(0, ((object)null).Obj2Int());
         }

@@ -27,7 +27,7 @@ namespace PrisaRo.Data
         private Adresse _EigentuemerAdr;
 
         [NotMapped]
-        private Adresse _RechnungrAdr;
+        private Adresse _RechnungAdr;
 
         [NotMapped]
         private int _AnzGeraete;
@@ -133,14 +133,14 @@ namespace PrisaRo.Data
 
 
         [NotMapped]
-        public Adresse RechnungrAdr
+        public Adresse RechnungAdr
         {
-            get => _RechnungrAdr;
+            get => _RechnungAdr;
 
             set
             {
                 AdrRechnungId = value != null ? value.LabelId : 0;
-                _RechnungrAdr = value;
+                _RechnungAdr = value;
             }
         }
 
@@ -307,9 +307,9 @@ namespace PrisaRo.Data
         {
             using (var Db = new SqliteDB())
             {
-                var db = Anlage.GetFromDb(LabelId);
-                if (db != null)
-                    Id = db.Id;
+                var vorhanden = Anlage.GetFromDb(LabelId);
+                if (vorhanden != null)
+                    Id = vorhanden.Id;
                 Db.Update(this);
                 // die Wartungstermine mit der Anlage speichern: ohne Verbindung liest die App sie aus der Datenbank
                 if (_WartungstermineList != null)
@@ -345,7 +345,7 @@ namespace PrisaRo.Data
                     return ("Die Anlage konnte nicht gefunden werden.");
                 LabelId = int.Parse(anApi.SelectSingleNode("id").InnerText);
                 debugStelle = 3;
-                Adresse standortAdr, eigentuemerAdr, rechnungrAdr, hausmeisterAdr;
+                Adresse standortAdr, eigentuemerAdr, rechnungAdr, hausmeisterAdr;
 
                 if (anApi.SelectSingleNode("adr_standort") != null)
                 {
@@ -377,14 +377,14 @@ namespace PrisaRo.Data
                 EigentuemerAdr = eigentuemerAdr;
                 debugStelle = 5;
 
-                rechnungrAdr = new Adresse();
+                rechnungAdr = new Adresse();
                 if (anApi.SelectSingleNode("adr_rechnung") != null)
                 {
-                    // LabelId für rechnungrAdr ab jetzt im Xml-Attribut ID
-                    rechnungrAdr.LabelId = int.Parse(anApi.SelectSingleNode("adr_rechnung").Attributes.GetNamedItem("id").InnerText);
-                    rechnungrAdr.Suchwort = anApi.SelectSingleNode("adr_rechnung").InnerText;
+                    // LabelId für rechnungAdr ab jetzt im Xml-Attribut ID
+                    rechnungAdr.LabelId = int.Parse(anApi.SelectSingleNode("adr_rechnung").Attributes.GetNamedItem("id").InnerText);
+                    rechnungAdr.Suchwort = anApi.SelectSingleNode("adr_rechnung").InnerText;
                 }
-                RechnungrAdr = rechnungrAdr;
+                RechnungAdr = rechnungAdr;
                 debugStelle = 6;
 
                 hausmeisterAdr = new Adresse();

@@ -66,7 +66,7 @@ namespace PrisaRo.Data
 
                 UpdateProgressMessage($"{FileReferenceName} {i + 1} von {Files.Count} wird hochgeladen");
 
-                BaseFile file = Files[i] as BaseFile;
+                BaseFile file = Files[i];
 
                 double numberChunks = ListOfNumberChunks[i];
                 string zipPath = ZipFiles[i];
@@ -200,7 +200,7 @@ namespace PrisaRo.Data
 
             for (int i = 0; i < Files.Count; i++)
             {
-                ZipFiles[i] = CreateZipFile(Files[i] as BaseFile);
+                ZipFiles[i] = CreateZipFile(Files[i]);
             }
         }
 
@@ -212,7 +212,7 @@ namespace PrisaRo.Data
             {
                 using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Create))
                 {
-                    string destFilename = $"{file.Guid.ToString()}.{file.Extension}";
+                    string destFilename = $"{file.Guid}.{file.Extension}";
                     ZipFileExtensions.CreateEntryFromFile(archive, file.Path, destFilename);
                 }
             }

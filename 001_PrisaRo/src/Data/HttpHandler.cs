@@ -622,13 +622,13 @@ namespace PrisaRo.Data
 
                             using (var db = new SqliteDB())
                             {
-                                foreach (var chunk in db.LocalFiles.Where(f => f.ArtikelId == artikel.Id).ToList())
+                                foreach (var foto in db.LocalFiles.Where(f => f.ArtikelId == artikel.Id).ToList())
                                 {
-                                    var matPath = BaseFile.GetFullPath(chunk.RelativePath);
+                                    var matPath = BaseFile.GetFullPath(foto.RelativePath);
                                     if (File.Exists(matPath))
                                     {
                                         beschriftungInZip =
-                                            $"{chunk.Id}{Path.GetExtension(matPath)}";
+                                            $"{foto.Id}{Path.GetExtension(matPath)}";
 
                                         bildNode = infoXmlDoc.CreateElement("foto");
                                         var attribut1 = infoXmlDoc.CreateAttribute("artid");
@@ -637,13 +637,13 @@ namespace PrisaRo.Data
                                         attribut2.Value = beschriftungInZip;
                                         bildNode.Attributes.Append(attribut2);
                                         bildNode.Attributes.Append(attribut1);
-                                        bildNode.InnerText = chunk.Description;
+                                        bildNode.InnerText = foto.Description;
 
                                         archive.CreateEntryFromFile(matPath, beschriftungInZip);
                                         hatFoto = true;
                                         infoXmlFotosNode.AppendChild(bildNode);
 
-                                        MatFotos.Add(chunk);
+                                        MatFotos.Add(foto);
                                     }
                                 }
                             }
@@ -1546,10 +1546,10 @@ namespace PrisaRo.Data
                 return "";
             }
 
-            var asciiBytes = new UTF8Encoding(true).GetBytes(baseString);
+            var utf8Bytes = new UTF8Encoding(true).GetBytes(baseString);
 
             var md5CryptoServiceProvider = new MD5CryptoServiceProvider();
-            byte[] hash = md5CryptoServiceProvider.ComputeHash(asciiBytes);
+            byte[] hash = md5CryptoServiceProvider.ComputeHash(utf8Bytes);
 
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)

@@ -44,14 +44,14 @@ namespace PrisaRo.Data {
         return new List<string>();
       }
 
-      using (var documentFilesUploader = new FilesUploader<LocalFile>(
+      using (var filesUploader = new FilesUploader<LocalFile>(
         Files,
         Loader,
         "Bild",
         this
       )) {
 
-        return await documentFilesUploader.Upload();
+        return await filesUploader.Upload();
       }
     }
 

@@ -136,9 +136,9 @@ namespace PrisaRo.Data
 
             if (this.EntityBackup.ChangedProperties.ContainsKey("Terminanmerkung"))
             {
-                XmlNode nodeTermineingrenzung = xmlDoc.CreateElement("terminanmerkung");
-                nodeTermineingrenzung.InnerText = Terminanmerkung;
-                dataNode.AppendChild(nodeTermineingrenzung);
+                XmlNode nodeTerminanmerkung = xmlDoc.CreateElement("terminanmerkung");
+                nodeTerminanmerkung.InnerText = Terminanmerkung;
+                dataNode.AppendChild(nodeTerminanmerkung);
             }
 
             if (this.EntityBackup.ChangedProperties.ContainsKey("Anrufer"))
@@ -923,7 +923,7 @@ namespace PrisaRo.Data
                                 kdcheck.KdAuftragId = this.LabelId;
                                 kdcheck.Reihenfolge = reihenfolge;
                                 kdcheck.Zeilenart = zeilenart;
-                                kdcheck.Anzahl = Tools.Obj2Ddl(zeile["anzahl"].InnerText);
+                                kdcheck.Anzahl = Tools.Obj2Dbl(zeile["anzahl"].InnerText);
                                 kdcheck.Merkmal = zeile["merkmal"].InnerText;
                                 kdcheck.Eingabetext = zeile["eingabetext"].InnerText;
                                 kdcheck.OK = zeile["ok"].InnerText == "1";
@@ -1136,12 +1136,12 @@ namespace PrisaRo.Data
                 }
                 debugStelle = 29;
                 //StatusNeu
-                var gotStatusFromNeue = true;
+                var shouldUseStatusKdNode = true;
                 var statusNeuNode = kdNode.SelectSingleNode("statusneu");
                 var statusNeuNodeId = statusNeuNode.Attributes.GetNamedItem("id");
                 if (statusNeuNodeId != null && Int32.TryParse(statusNeuNodeId.InnerText, out int statusneu))
                 {
-                    gotStatusFromNeue = false;
+                    shouldUseStatusKdNode = false;
                     if (this.ChangePropertySolriraSide("Statusnummer", statusneu))
                     {
                         var status = KDStatus.GetFromDbByStatusnummer(statusneu);
@@ -1157,7 +1157,7 @@ namespace PrisaRo.Data
                     }
                 }
                 //Status
-                if (gotStatusFromNeue)
+                if (shouldUseStatusKdNode)
                 {
                     var statusNode = kdNode.SelectSingleNode("status");
                     if (statusNode != null)

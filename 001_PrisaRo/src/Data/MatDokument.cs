@@ -240,7 +240,7 @@ namespace PrisaRo.Data
         public MatDokument CloneToOwnDocument()
         {
             var copiedDokument = (MatDokument)this.MemberwiseClone();
-            int originalId;
+            int copiedId;
 
             using (var db = new SqliteDB())
             {
@@ -251,7 +251,7 @@ namespace PrisaRo.Data
                 db.SaveChanges();
             }
 
-            originalId = copiedDokument.Id;
+            copiedId = copiedDokument.Id;
             var originalArticles = GetArtikel();
 
             if (originalArticles.Count > 0)
@@ -262,7 +262,7 @@ namespace PrisaRo.Data
                     {
                         MatArt copiedArt = item.Clone();
                         copiedArt.Id = 0;
-                        copiedArt.DokId = originalId;
+                        copiedArt.DokId = copiedId;
                         db.Add(copiedArt);
                     }
 
@@ -542,14 +542,14 @@ namespace PrisaRo.Data
 
                 documentToUpdate = GetVorlageDokumentFromDb(projectLabelId, kdLabelId);
 
-                var dokumentNode = httpHandler.ResponseXml.GetElementsByTagName("dokument");
-                if (dokumentNode.Count == 0)
+                var dokumentNodes = httpHandler.ResponseXml.GetElementsByTagName("dokument");
+                if (dokumentNodes.Count == 0)
                 {
                     documentToUpdate?.Delete();
                     return "";
                 }
 
-                documentNode = (XmlElement)dokumentNode[0];
+                documentNode = (XmlElement)dokumentNodes[0];
             }
             #endregion
 
@@ -617,17 +617,17 @@ namespace PrisaRo.Data
 
                     if (Tools.Obj2Int(positionNode["art"].InnerText) == 1)
                     {
-                        matArt.Menge = Tools.Obj2Ddl(positionNode["menge"].InnerText);
+                        matArt.Menge = Tools.Obj2Dbl(positionNode["menge"].InnerText);
                         matArt.Lme = positionNode["lme"]?.InnerText ?? "";
                         matArt.Katnr = Tools.Obj2Int(positionNode["katnr"].InnerText);
                         matArt.Ean = positionNode["ean"]?.InnerText ?? "";
-                        matArt.Einzelpreis = Tools.Obj2Ddl(positionNode["ep"].InnerText);
-                        matArt.Preiseinheit = Tools.Obj2Ddl(positionNode["pe"].InnerText);
-                        matArt.Gesamtpreis = Tools.Obj2Ddl(positionNode["gp"].InnerText);
+                        matArt.Einzelpreis = Tools.Obj2Dbl(positionNode["ep"].InnerText);
+                        matArt.Preiseinheit = Tools.Obj2Dbl(positionNode["pe"].InnerText);
+                        matArt.Gesamtpreis = Tools.Obj2Dbl(positionNode["gp"].InnerText);
 
                         if (positionNode.InnerXml.Contains("<ek>"))
                         {
-                            matArt.EK = Tools.Obj2Ddl(positionNode["ek"].InnerText);
+                            matArt.EK = Tools.Obj2Dbl(positionNode["ek"].InnerText);
                         }
                     }
                 }

@@ -385,9 +385,9 @@ namespace PrisaRo.Data
         public static async Task<(Projekt, string)> GetFromSolrira(int labelId)
         {
             Projekt projekt = new Projekt() { LabelId = labelId };
-            string awr = await projekt.UpdateFromSolrira();
+            string fehler = await projekt.UpdateFromSolrira();
 
-            return (projekt, awr);
+            return (projekt, fehler);
         }
 
         /// <summary>
@@ -404,9 +404,9 @@ namespace PrisaRo.Data
                 };
                 debugStelle = 1;
                 RequestHandler.Instance.PrepareRequestXml(HttpHandler.Request.ProjektDetails, parameter);
-                string awr = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
+                string fehler = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
 
-                if (awr != "")
+                if (fehler != "")
                 {
                     debugStelle = 2;
 
@@ -422,7 +422,7 @@ namespace PrisaRo.Data
                         this.Verantwortlicher = null;
                     }
 
-                    return awr;
+                    return fehler;
                 }
 
                 debugStelle = 3;

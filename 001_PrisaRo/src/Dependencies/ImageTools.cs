@@ -33,11 +33,11 @@ namespace PrisaRo.Dependencies
         /// </summary>
         public static (double width, double height, double compressionQuality) GetResizeSettings()
         {
-            double breite = Math.Max(0, Tools.Obj2Ddl(Einstellung.Lesen(Einstellung.Keys.MaxBildbreite)));
-            double hoehe = Math.Max(0, Tools.Obj2Ddl(Einstellung.Lesen(Einstellung.Keys.MaxBildhoehe)));
-            double qualitaet = Tools.Obj2Ddl(Einstellung.Lesen(Einstellung.Keys.Bildqualitaet));
+            double breite = Math.Max(0, Tools.Obj2Dbl(Einstellung.Lesen(Einstellung.Keys.MaxBildbreite)));
+            double hoehe = Math.Max(0, Tools.Obj2Dbl(Einstellung.Lesen(Einstellung.Keys.MaxBildhoehe)));
+            double qualitaet = Tools.Obj2Dbl(Einstellung.Lesen(Einstellung.Keys.Bildqualitaet));
             if (qualitaet <= 0 || qualitaet > 100)
-                qualitaet = Tools.Obj2Ddl(Einstellung.Keys.Bildqualitaet.DefaultValue);
+                qualitaet = Tools.Obj2Dbl(Einstellung.Keys.Bildqualitaet.DefaultValue);
             return (breite, hoehe, qualitaet / 100.0);
         }
 

@@ -190,8 +190,8 @@ namespace PrisaRo.Models
 
             var qrCodeContentNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/abholxml");
 
-            var bestellNnrString = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/bestellnummer")?.InnerText ?? "";
-            BestellNr = Tools.Obj2Int(bestellNnrString);
+            var bestellnummerText = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/bestellnummer")?.InnerText ?? "";
+            BestellNr = Tools.Obj2Int(bestellnummerText);
 
             var abholzeilenNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/abholzeilen");
             var qrCodeTextsOptional = GetAbholIdentTextRowsFromXml(abholzeilenNode);

@@ -273,7 +273,7 @@ namespace PrisaRo.Models
         {
             using (var dbContext = new SqliteDB())
             {
-                var zeitmeldungenToKeep = new List<Zeitmeldung>();
+                var zeitmeldungenToRemove = new List<Zeitmeldung>();
                 var numberOfConsecutiveEndOfWorkTimeReportsToKeep = 0;
 
                 foreach (var zeitmeldung in dbContext.Zeitmeldungen.OrderByDescending(z => z.Stempel))
@@ -288,13 +288,13 @@ namespace PrisaRo.Models
 
                     if (numberOfConsecutiveEndOfWorkTimeReportsToKeep > 1 && zeitmeldung.UploadStatus == UploadStatus.Uploaded)
                     {
-                        zeitmeldungenToKeep.Add(zeitmeldung);
+                        zeitmeldungenToRemove.Add(zeitmeldung);
                     }
                 }
 
-                if (zeitmeldungenToKeep.Any())
+                if (zeitmeldungenToRemove.Any())
                 {
-                    dbContext.Zeitmeldungen.RemoveRange(zeitmeldungenToKeep);
+                    dbContext.Zeitmeldungen.RemoveRange(zeitmeldungenToRemove);
                     dbContext.SaveChanges();
                 }
             }

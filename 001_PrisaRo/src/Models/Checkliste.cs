@@ -333,15 +333,15 @@ namespace PrisaRo.Models
             if (error != "") return error;
             if (Data.RequestHandler.Instance.ResponseXml == null) return "";
 
-            var anlageNodes = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("zeile");
-            if (anlageNodes != null && anlageNodes.Count < 1) return "";
+            var zeileNodes = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("zeile");
+            if (zeileNodes != null && zeileNodes.Count < 1) return "";
 
-            var nachrichtenNodes = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("eintrag");
-            var anlagenXmlNl = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("anlage");
+            var karteieintragNodes = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("eintrag");
+            var anlageNodes = Data.RequestHandler.Instance.ResponseXml.GetElementsByTagName("anlage");
 
             using (Data.SqliteDB db = new Data.SqliteDB())
             {
-                foreach (XmlElement xn in anlageNodes)
+                foreach (XmlElement xn in zeileNodes)
                 {
                     int checkItemLabelId = Tools.Obj2Int(xn.GetAttribute("lfdnr"));
                     int kdAuftragId = Tools.Obj2Int(xn.GetAttribute("kdlfdnr"));
@@ -385,7 +385,7 @@ namespace PrisaRo.Models
                         checkItem.Korrigiert = !string.IsNullOrEmpty(xn.GetAttribute("korrigiert"));
                         checkItem.Bemerkung = xn.GetAttribute("bemerkung");
                         checkItem.Merkmal = xn.GetAttribute("merkmal");
-                        checkItem.Anzahl = Tools.Obj2Ddl(xn.GetAttribute("anzahl"));
+                        checkItem.Anzahl = Tools.Obj2Dbl(xn.GetAttribute("anzahl"));
                         checkItem.Artikelnr = xn.GetAttribute("artnr");
                         checkItem.Katnr = Tools.Obj2Int(xn.GetAttribute("katalognr"));
                         checkItem.Reihenfolge = Tools.Obj2Int(xn.GetAttribute("reihenfolge"));
@@ -425,7 +425,7 @@ namespace PrisaRo.Models
                         else
                         {
                             var anyCheckItemNotDeletedInDb = false;
-                            foreach (XmlElement xn in anlageNodes)
+                            foreach (XmlElement xn in zeileNodes)
                             {
                                 int ChecklistenEintragLabelId = Tools.Obj2Int(xn.GetAttribute("lfdnr"));
                                 if (dbCheckItem.LabelId == ChecklistenEintragLabelId)
@@ -446,7 +446,7 @@ namespace PrisaRo.Models
                         this.CheckItemGroups.RemoveAt(i);
                 }
 
-                foreach (XmlElement xn in nachrichtenNodes)
+                foreach (XmlElement xn in karteieintragNodes)
                 {
                     var karteieintrag = Data.Karteieintrag.GetFromDb(Tools.Obj2Int(xn.GetAttribute("id")));
                     if (karteieintrag == null)
@@ -472,7 +472,7 @@ namespace PrisaRo.Models
 
                 }
 
-                foreach (XmlElement xn in anlagenXmlNl)
+                foreach (XmlElement xn in anlageNodes)
                 {
                     int anlagenId = Tools.Obj2Int(xn.GetAttribute("lfdnr"));
                     var anlage = Data.Anlage.GetFromDb(anlagenId);

@@ -420,13 +420,13 @@ namespace PrisaRo.Models
 
             switch (value)
             {
-                case -1:
+                case (int)StandardWert.Keine:
                     return Leistung.ZeitModus.None; 
-                case 0:
+                case (int)StandardWert.Dauer:
                     return Leistung.ZeitModus.Dauer;
-                case 1:
+                case (int)StandardWert.Uhrzeit:
                     return Leistung.ZeitModus.VonBisZeit;
-                case 2:
+                case (int)StandardWert.Arbeitswerte:
                     return Leistung.ZeitModus.Arbeitswerte;
                 default:
                     return Leistung.ZeitModus.None;

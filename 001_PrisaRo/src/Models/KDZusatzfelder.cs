@@ -8,7 +8,7 @@ namespace PrisaRo.Models
     public static class KDZusatzfelder
     {
         private static string _AnruferBezeichner = null;
-        public static string AnfruferBezeichner
+        public static string AnruferBezeichner
         {
             get
             {
@@ -208,7 +208,7 @@ namespace PrisaRo.Models
         public static void SaveFromXml(XmlNode kdzusatzfelderNode)
         {
             XmlNode anruferNode = kdzusatzfelderNode.SelectSingleNode("textanrufer");
-            AnfruferBezeichner = anruferNode.InnerText;
+            AnruferBezeichner = anruferNode.InnerText;
 
             if (Int32.TryParse(anruferNode.Attributes.GetNamedItem("mindestlaenge").InnerText, out int anruferMindestlaenge))
             {
@@ -244,7 +244,7 @@ namespace PrisaRo.Models
 
             Einstellung.Schreiben(new Dictionary<Einstellung.Keys.Key, string>
             {
-                { Einstellung.Keys.KdAnruferBezeichner, AnfruferBezeichner },
+                { Einstellung.Keys.KdAnruferBezeichner, AnruferBezeichner },
                 { Einstellung.Keys.KdAnruferMinLaenge, AnruferMindestlaenge.ToString() },
 
                 { Einstellung.Keys.KdFremdnummer1Bezeichner, Fremdnummer1Bezeichner },

@@ -139,7 +139,7 @@ namespace PrisaRo.Models
                         var stundenNode = buchung.SelectSingleNode("stunden");
                         if (stundenNode != null)
                         {
-                            var stunden = Tools.Obj2Ddl(stundenNode.InnerText);
+                            var stunden = Tools.Obj2Dbl(stundenNode.InnerText);
                             leistung.GebuchteZeit = TimeSpan.FromHours(stunden);
                         }
 

@@ -78,14 +78,14 @@ namespace PrisaRo.Models
         /// Liefert basierend auf dem aktuellen Stempelzustand eine aktuelle, menschenlesbare
         /// Fehlermeldung inkl. Meldungshintergrundfarbe und Auszeichnung.
         /// </summary>
-        public abstract (string text, Color backgroundColor, string censorship) GetStampStatus();
+        public abstract (string text, Color backgroundColor, string message) GetStampStatus();
     }
 
     public class StartOfWorkEvent : ScheduledEvent
     {
         public StartOfWorkEvent(DateTime due) : base(due) { }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             return (StampStatus.GetDefaultDescription(), StampStatus.GetDefaultColor(), "");
         }
@@ -94,7 +94,7 @@ namespace PrisaRo.Models
     {
         public Break1StartedEvent(DateTime due) : base(due) { }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             var timeReportsUntilStamp = AttendanceRecorder.CurrentUser.TimeReportsUntilStartOfWork;
             var breakTimeReports = timeReportsUntilStamp.Where(z => z.Meldungsart == StampType.Pause).ToList();
@@ -116,7 +116,7 @@ namespace PrisaRo.Models
             Break1StartedEvent = break1StartedEvent;
         }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             // Nach max. 10 Minuten wird der Status, der sich auf die PAUSE-CONTINUATION bezieht,
             // auf den Standard-Status zurückgesetzt.
@@ -145,7 +145,7 @@ namespace PrisaRo.Models
             }
         }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             var timeReportsUntilStamp = AttendanceRecorder.CurrentUser.TimeReportsUntilStartOfWork;
             var breakTimeReports = timeReportsUntilStamp.Where(z => z.Meldungsart == StampType.Pause).ToList();
@@ -167,7 +167,7 @@ namespace PrisaRo.Models
             Break2StartedEvent = break2StartedEvent;
         }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             // Nach max. 10 Minuten wird der Status, der sich auf die PAUSE-CONTINUATION bezieht,
             // auf den Standard-Status zurückgesetzt.
@@ -184,7 +184,7 @@ namespace PrisaRo.Models
     {
         public EndOfWorkEvent(DateTime due) : base(due) { }
 
-        public override (string text, Color backgroundColor, string censorship) GetStampStatus()
+        public override (string text, Color backgroundColor, string message) GetStampStatus()
         {
             string text = "Sie haben seit " + Due.ToString("HH:mm") + " Uhr Feierabend.";
             return (StampStatus.GetDefaultDescription(), Color.Red, text);

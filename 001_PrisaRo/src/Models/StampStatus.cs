@@ -235,7 +235,7 @@ namespace PrisaRo.Models
             if(sinceStamping.TotalHours > 6)
             {
                 var timeReportsUntilStartOfWork = AttendanceRecorder.CurrentUser.TimeReportsUntilStartOfWork;
-                var tDauer = timeReportsUntilStartOfWork.Where(z => z.Meldungsart != StampType.Pause && z.Meldungsart != StampType.Arbeitsende && z.Meldungsart != 0)
+                var tDauer = timeReportsUntilStartOfWork.Where(z => z.Meldungsart != StampType.Pause && z.Meldungsart != StampType.Arbeitsende && z.Meldungsart != StampType.BitteWaehlen)
                                                         .Aggregate(default(TimeSpan), (res, it) => res.Add(it.Dauer));
 
                 var pDauer = timeReportsUntilStartOfWork.Where(z => z.Meldungsart == StampType.Pause)

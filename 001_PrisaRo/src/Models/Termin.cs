@@ -64,11 +64,11 @@ namespace PrisaRo.Models
 
         public PrisaRo.Data.Personal Personal { get; set; }
 
-        private string _BeteiligeMitarbeiterString;
-        public string BeteiligeMitarbeiterString
+        private string _BeteiligteMitarbeiterString;
+        public string BeteiligteMitarbeiterString
         {
-            get => _BeteiligeMitarbeiterString;
-            set { _BeteiligeMitarbeiterString = value; NotifyPropertyChanged(nameof(BeteiligeMitarbeiterString)); }
+            get => _BeteiligteMitarbeiterString;
+            set { _BeteiligteMitarbeiterString = value; NotifyPropertyChanged(nameof(BeteiligteMitarbeiterString)); }
         }
         
         public string Rechte { get; set; }

@@ -621,7 +621,7 @@ namespace PrisaRo.Models
                 var (fehlercode, meldung) = await verweis.UploadToSolrira(true);
                 // der Fehlercode stammt nur dann aus dieser Antwort, wenn Solrira geantwortet hat
                 bool bereitsZugewiesen = meldung.EndsWith("(64)");
-                if (meldung == "" && fehlercode == "0" || bereitsZugewiesen)
+                if (meldung == "" && fehlercode == HttpHandler.StatusCodes.Ok || bereitsZugewiesen)
                 {
                     using (var db = new SqliteDB())
                     {

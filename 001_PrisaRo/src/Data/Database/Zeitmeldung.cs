@@ -87,9 +87,9 @@ namespace PrisaRo.Data.Database
 
 			if (node.Meldungsart == StampType.ProjektAuftragsarbeit || node.Meldungsart == StampType.RegiezeitProjektAuftragsarbeit || node.Meldungsart == StampType.FahrzeitProjektAuftragsarbeit)
 			{
-				if (LinkedLabelType == 1)
+				if (LinkedLabelType == (int)LinkedLabelTypes.Auftrag)
 					_Name = LinkedObject is null ? $"{node.Name} (Auftrag)" : $"{node.Name} (KD {LinkedObject})";
-				else if (LinkedLabelType == 2)
+				else if (LinkedLabelType == (int)LinkedLabelTypes.Projekt)
 					_Name = LinkedObject is null ? $"{node.Name} (Projekt)" : $"{node.Name} (P {LinkedObject})";
 				else
 					_Name = node.Name;
@@ -194,7 +194,7 @@ namespace PrisaRo.Data.Database
 			using var db = new SqliteDB();
 
 			IOrderedQueryable<Zeitmeldung> all = db.Zeitmeldungen.OrderByDescending(z => z.Stempel);
-			foreach (var item in all) // all is a sorted list (HK0058933), the newest time is first elem etc., here also storno elems are taken into account
+			foreach (var item in all) // all is a sorted list, the newest time is first elem etc., here also storno elems are taken into account
 			{
 				if (item.Meldungsart == StampType.Arbeitsende)
 					break;
@@ -212,7 +212,7 @@ namespace PrisaRo.Data.Database
 			Zeitmeldung currentBegin = null;
 
 			IOrderedQueryable<Zeitmeldung> all = db.Zeitmeldungen.OrderByDescending(z => z.Stempel);
-			foreach (var item in all) // all is a sorted list (HK0058933), the newest time is first elem etc.
+			foreach (var item in all) // all is a sorted list, the newest time is first elem etc.
 			{
 				var type = item.Meldungsart;
 
@@ -259,11 +259,11 @@ namespace PrisaRo.Data.Database
 
 					switch (LinkedLabelType)
 					{
-						case 1:
+						case (int)LinkedLabelTypes.Auftrag:
 							_LinkedObject = db.KDAuftraege.FirstOrDefault(a => a.LabelId == LinkedLabelId);
 							break;
 
-						case 2:
+						case (int)LinkedLabelTypes.Projekt:
 							_LinkedObject = db.Projekte.FirstOrDefault(a => a.LabelId == LinkedLabelId);
 							break;
 
@@ -396,9 +396,9 @@ namespace PrisaRo.Data.Database
 		{
 			using var db = new SqliteDB();
 
-			// fix for HK0028887 and HK0044527, just update the one in db in such an unlikely case
+			// if it is already stored (unlikely), just update the one in db
 			var item = db.Zeitmeldungen.AsNoTracking().FirstOrDefault(z => z.TimestampGuid == TimestampGuid && z.MonteurLabelId == MonteurLabelId && z.ErfasserLabelId == ErfasserLabelId && z.Meldungsart == Meldungsart
-						&& ((z.LinkedLabelType == 1 && z.LinkedLabelId == LinkedLabelId) || (z.LinkedLabelType == 2 && z.LinkedLabelId == LinkedLabelId)));
+						&& ((z.LinkedLabelType == (int)LinkedLabelTypes.Auftrag && z.LinkedLabelId == LinkedLabelId) || (z.LinkedLabelType == (int)LinkedLabelTypes.Projekt && z.LinkedLabelId == LinkedLabelId)));
 
 			// the general case
 			if (item is not null)
@@ -471,10 +471,10 @@ namespace PrisaRo.Data.Database
 					var folgemeldungenLabelIds = zeitmeldungNode.SelectSingleNode("folgestatus").InnerText.Trim(',').Split(',');
 
 					var index = existingNodesList.FindIndex((ZeitmeldungNode n) => { return n.LabelId == labelId; });
-					ZeitmeldungNode note;
+					ZeitmeldungNode dbNode;
 					if (index == -1)
 					{
-						note = new ZeitmeldungNode(labelId, name, meldungsart, stundenartLabelId, reihenfolge, geloescht);
+						dbNode = new ZeitmeldungNode(labelId, name, meldungsart, stundenartLabelId, reihenfolge, geloescht);
 
 						foreach (var folgemeldungLabelId in folgemeldungenLabelIds)
 						{
@@ -485,21 +485,21 @@ namespace PrisaRo.Data.Database
 							}
 						}
 
-						db.ZeitmeldungNodes.Add(note);
-						dbZeitmeldungNodes.Add(note);
+						db.ZeitmeldungNodes.Add(dbNode);
+						dbZeitmeldungNodes.Add(dbNode);
 					}
 					else
 					{
-						note = existingNodesList[index];
+						dbNode = existingNodesList[index];
 						existingNodesList.RemoveAt(index);
 
-						note.Name = name;
-						note.Meldungsart = meldungsart;
-						note.StundenartLabelId = stundenartLabelId;
-						note.Reihenfolge = reihenfolge;
-						note.Geloescht = geloescht;
+						dbNode.Name = name;
+						dbNode.Meldungsart = meldungsart;
+						dbNode.StundenartLabelId = stundenartLabelId;
+						dbNode.Reihenfolge = reihenfolge;
+						dbNode.Geloescht = geloescht;
 
-						dbZeitmeldungNodes.Add(note);
+						dbZeitmeldungNodes.Add(dbNode);
 
 						foreach (var folgemeldungLabelId in folgemeldungenLabelIds)
 						{
@@ -549,7 +549,7 @@ namespace PrisaRo.Data.Database
 					DateTime createdAt = DateTime.Parse(zeitmeldungNode.SelectSingleNode("created_at").InnerText);
 					int meldungsartLabelId = int.Parse(zeitmeldungNode.SelectSingleNode("stempeluhrlfdnr").InnerText);
 					int linkedLabelId = 0;
-					int linkedLabelType = 0;
+					int linkedLabelType = (int)LinkedLabelTypes.Undefiniert;
 					int atkr_lfd = int.TryParse(zeitmeldungNode.SelectSingleNode("kdlfdnr").InnerText, out int lfd) ? lfd : 0;
 					string atkr_nr = zeitmeldungNode.SelectSingleNode("auftragsnr").InnerText;
 					int pkrt_lfd = int.TryParse(zeitmeldungNode.SelectSingleNode("projektlfdnr").InnerText, out pkrt_lfd) ? pkrt_lfd : 0;
@@ -584,38 +584,38 @@ namespace PrisaRo.Data.Database
 							name = !string.IsNullOrEmpty(atkr_nr) ? $"{node.Name} (KD {atkr_nr})" : $"{node.Name} (Auftrag)";
 
 							linkedLabelId = atkr_lfd;
-							linkedLabelType = 1;
+							linkedLabelType = (int)LinkedLabelTypes.Auftrag;
 						}
 						else if (pkrt_lfd > 0)
 						{
 							name = !string.IsNullOrEmpty(pkrt_nr) ? $"{node.Name} (P {pkrt_nr})" : $"{node.Name} (Projekt)";
 
 							linkedLabelId = pkrt_lfd;
-							linkedLabelType = 2;
+							linkedLabelType = (int)LinkedLabelTypes.Projekt;
 						}
 						else
 						{
 							name = node.Name;
-							linkedLabelType = 0;
+							linkedLabelType = (int)LinkedLabelTypes.Undefiniert;
 						}
 					}
 					else
 					{
 						name = node.Name;
-						linkedLabelType = 0;
+						linkedLabelType = (int)LinkedLabelTypes.Undefiniert;
 					}
 
 					if (z is null)
-						z = db.Zeitmeldungen.FirstOrDefault(z => z.TimestampGuid == timestampGuid && z.MonteurLabelId == monteurLabelId && ((z.LinkedLabelType == 0) || (z.LinkedLabelType == 1 && z.LinkedLabelId == atkr_lfd) || (z.LinkedLabelType == 2 && z.LinkedLabelId == pkrt_lfd)));
+						z = db.Zeitmeldungen.FirstOrDefault(z => z.TimestampGuid == timestampGuid && z.MonteurLabelId == monteurLabelId && ((z.LinkedLabelType == (int)LinkedLabelTypes.Undefiniert) || (z.LinkedLabelType == (int)LinkedLabelTypes.Auftrag && z.LinkedLabelId == atkr_lfd) || (z.LinkedLabelType == (int)LinkedLabelTypes.Projekt && z.LinkedLabelId == pkrt_lfd)));
 
 					if (z is null)
 					{
 						z = CreateZeitmeldung(meldungsartLabelId, monteurLabelId, linkedLabelId, linkedLabelType, timestampGuid, stempel, createdAt, name, StampType.BitteWaehlen, false, false, UploadStatus.Uploaded);
 					}
-					else // fix for HK0044527
+					else // already stored: mark it as uploaded
 					{
-						z.UploadStatus = UploadStatus.Uploaded; // to fix HK0045198
-						z.SetNotRemovableByUser(); // to fix HK0045198
+						z.UploadStatus = UploadStatus.Uploaded;
+						z.SetNotRemovableByUser();
 					}
 
 					z.LabelId = labelId;

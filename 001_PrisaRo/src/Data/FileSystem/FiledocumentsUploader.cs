@@ -62,7 +62,7 @@ namespace PrisaRo.Data
             List<DocumentFile> documentFiles = new List<DocumentFile>();
             foreach (var document in Documents)
             {
-                documentFiles.Add((DocumentFile)document.DocumentFile);
+                documentFiles.Add(document.DocumentFile);
             }
 
             using (FilesUploader<DocumentFile> documentFilesUploader = new FilesUploader<DocumentFile>(documentFiles, Loader, "Dateidokument", this))
@@ -95,7 +95,7 @@ namespace PrisaRo.Data
 
         public void PrepareUploadFile(HttpHandler httpHandler, int fileIndex, double numberChunks)
         {
-            // #5555 Upload-Liste nur mit erfogreichen MatDokumenten prüfen
+            // Upload-Liste nur mit erfolgreichen MatDokumenten prüfen
             MatDokument document = Documents[fileIndex];
 
             // Create request for file upload

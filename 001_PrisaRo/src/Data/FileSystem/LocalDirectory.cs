@@ -51,7 +51,7 @@ namespace PrisaRo.Data.FileSystem
     }
 
 
-    public static LocalDirectory GetPicturesDirectoryPath()
+    public static LocalDirectory GetPicturesDirectory()
     {
       return new LocalDirectory(GetDirectoryPath("Pictures"));
     }
@@ -63,7 +63,7 @@ namespace PrisaRo.Data.FileSystem
     }
 
 
-    public static LocalDirectory GetTempMediaDirectoryPath()
+    public static LocalDirectory GetTempMediaDirectory()
     {
       return new LocalDirectory(GetDirectoryPath("TmpMedia"));
     }

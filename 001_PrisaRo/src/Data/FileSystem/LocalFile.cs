@@ -100,9 +100,9 @@ namespace PrisaRo.Data.FileSystem
 
         #region Verzeichnisse
 
-        public static string GetTempMediaDirectoryPath() => LocalDirectory.GetTempMediaDirectoryPath().DirectoryPath;
+        public static string GetTempMediaDirectoryPath() => LocalDirectory.GetTempMediaDirectory().DirectoryPath;
 
-        public static string GetPicturesDirectoryPath() => LocalDirectory.GetPicturesDirectoryPath().DirectoryPath;
+        public static string GetPicturesDirectoryPath() => LocalDirectory.GetPicturesDirectory().DirectoryPath;
 
         public static string GetDatabaseBackupDirectoryPath() => LocalDirectory.GetDatabaseBackupDirectory().DirectoryPath;
 
@@ -260,7 +260,7 @@ namespace PrisaRo.Data.FileSystem
         /// <summary>
         /// Ordnet die Fotos, die für einen neuen Artikel (noch ohne Id) aufgenommen wurden, dem gespeicherten Artikel zu
         /// </summary>
-        public static void UpdateArtikelIdForNewlyAddedAtrikel(int artikelId)
+        public static void UpdateArtikelIdForNewlyAddedArtikel(int artikelId)
         {
             using (var db = new SqliteDB())
             {
@@ -305,7 +305,7 @@ namespace PrisaRo.Data.FileSystem
         /// <summary>
         /// Fotoliste eines Eintrags aus Solrira (bilder_liste), mit Vorschaubildern
         /// </summary>
-        public static async Task<List<LocalFile>> GetImagesFromSolriRa(string referenzTyp, string referenz)
+        public static async Task<List<LocalFile>> GetImagesFromSolrira(string referenzTyp, string referenz)
         {
             var parameters = new Dictionary<string, string>
             {

@@ -40,9 +40,9 @@ namespace PrisaRo.Data.HttpHandling {
         XmlNode header = ResponseXml.SelectSingleNode("prisaro/header");
         XmlNode error = header.SelectSingleNode("error");
         switch (error.InnerText) {
-          case "0":
+          case StatusCodes.Ok:
           return "";
-          case "799":
+          case StatusCodes.FileApiError:
           default:
           string errorText = header.SelectSingleNode("errortext").InnerText;
           return errorText + " (" + error.InnerText + ")";

@@ -10,7 +10,7 @@ namespace PrisaRo.Models
 	public class Aufgabe : BaseNotifyPropertyChanged
 	{
 		private Personal _Personal;
-		private Farbe _wert;
+		private Farbe _Farbe;
 		public Taetigkeit _Taetigkeit;
 		private string _Thema;
 		public string _Text;
@@ -38,10 +38,10 @@ namespace PrisaRo.Models
 		public string Suchwort { get; set; }
 		public Farbe Farbe
 		{
-			get { return _wert; }
+			get { return _Farbe; }
 			set
 			{
-				_wert = value;
+				_Farbe = value;
 				NotifyPropertyChanged("Farbe");
 			}
 		}

@@ -285,7 +285,7 @@ namespace PrisaRo.Modules.AnlageDetails
                     Anlagename = anlagename,
                     StandortAdr = adresseStandort,
                     EigentuemerAdr = adresseEigentuemer,
-                    RechnungrAdr = adresseRechnung,
+                    RechnungAdr = adresseRechnung,
                     HausmeisterAdr = adresseHausmeister,
                     Standorttext = responseNode.SelectSingleNode("standorttext").InnerText,
                     Info = responseNode.SelectSingleNode("info").InnerText,

@@ -202,7 +202,7 @@ namespace PrisaRo.Modules.AnlageDetails
 
             var rechnungsempfaengerText = new LabeledText();
             rechnungsempfaengerText.SetValue(LabeledText.LabelTextProperty, "Rechnungsempfänger");
-            rechnungsempfaengerText.SetBinding(LabeledText.TextProperty, new Binding("AnlageDetailsModel.Anlage.RechnungrAdr.Suchwort"));
+            rechnungsempfaengerText.SetBinding(LabeledText.TextProperty, new Binding("AnlageDetailsModel.Anlage.RechnungAdr.Suchwort"));
             Grid.SetRow(rechnungsempfaengerText, 2);
             Grid.SetColumn(rechnungsempfaengerText, 1);
             detailsGrid.Children.Add(rechnungsempfaengerText);

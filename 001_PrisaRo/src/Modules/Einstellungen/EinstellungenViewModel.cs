@@ -305,11 +305,11 @@ namespace PrisaRo.Modules.Einstellungen
                                 dalveliaArt.Kurztext = art["Kurztext"].InnerText;
                                 dalveliaArt.Lme = art["LME"].InnerText;
                                 dalveliaArt.Suchwort = art["SW"].InnerText;
-                                dalveliaArt.Preis = Tools.Obj2Ddl(art["Preis"].InnerText);
+                                dalveliaArt.Preis = Tools.Obj2Dbl(art["Preis"].InnerText);
                                 dalveliaArt.Ean = art["EAN"].InnerText;
-                                dalveliaArt.Preiseinheit = Tools.Obj2Ddl(art["PE"].InnerText);
+                                dalveliaArt.Preiseinheit = Tools.Obj2Dbl(art["PE"].InnerText);
                                 if (art.InnerXml.Contains("<EK>"))
-                                    dalveliaArt.EK = Tools.Obj2Ddl(art["EK"].InnerText);
+                                    dalveliaArt.EK = Tools.Obj2Dbl(art["EK"].InnerText);
                                 else
                                     dalveliaArt.EK = null;
                                 db.DalveliaArtikel.Add(dalveliaArt);

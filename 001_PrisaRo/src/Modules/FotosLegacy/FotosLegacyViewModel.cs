@@ -158,7 +158,7 @@ namespace PrisaRo.Modules.FotosLegacy
 		{
 			var viewModel = new FotosLegacyViewModel(previousPageTitle, settings);
 
-			var images = await LocalFile.GetImagesFromSolriRa(DbHelper.ToLabelReferenceTypeString(settings.EntityType), settings.SolriraReference);
+			var images = await LocalFile.GetImagesFromSolrira(DbHelper.ToLabelReferenceTypeString(settings.EntityType), settings.SolriraReference);
 			viewModel.Images = new ItemObservableCollection<LocalFile>(images);
 
 			await ModulePage.PushAsync(new FotosLegacyPage(viewModel));

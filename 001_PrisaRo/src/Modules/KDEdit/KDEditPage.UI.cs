@@ -230,7 +230,7 @@ namespace PrisaRo.Modules.KDEdit
             // Caller
             var anruferLayout = new StackLayout();
             var anruferTileLabel = new TileLabel();
-            anruferTileLabel.SetBinding(Label.TextProperty, new Binding(".", source: KDZusatzfelder.AnfruferBezeichner));
+            anruferTileLabel.SetBinding(Label.TextProperty, new Binding(".", source: KDZusatzfelder.AnruferBezeichner));
             anruferLayout.Children.Add(anruferTileLabel);
             var anruferButton = new PickerButton();
             anruferButton.SetBinding(TextImageButton.TextProperty, "Auftrag.Anrufer");

@@ -320,7 +320,7 @@ namespace PrisaRo.Modules.KDEdit
                     switch (obj)
                     {
                         case "Anrufer":
-                            message = KDZusatzfelder.AnfruferBezeichner;
+                            message = KDZusatzfelder.AnruferBezeichner;
                             text = Auftrag.Anrufer;
                             propertyname = "Anrufer";
                             maxlength = 30;
@@ -817,9 +817,9 @@ namespace PrisaRo.Modules.KDEdit
 
                                     PopupPage billingAddressPopup = null;
 
-                                    if (deviceProvider.Anlage.RechnungrAdr != null)
+                                    if (deviceProvider.Anlage.RechnungAdr != null)
                                     {
-                                        billingAddressPopup = await ChangeBillingAdress(deviceProvider.Anlage.RechnungrAdr);
+                                        billingAddressPopup = await ChangeBillingAdress(deviceProvider.Anlage.RechnungAdr);
                                     }
 
                                     db.SaveChanges();

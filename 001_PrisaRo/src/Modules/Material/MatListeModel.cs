@@ -269,17 +269,17 @@ namespace PrisaRo.Modules.Material
 
                         if ((el["art"].InnerText).Obj2Int() == 1) //Nur bei Artikel vorhanden
                         {
-                            artikel.Menge = el["menge"].InnerText.Obj2Ddl();
+                            artikel.Menge = el["menge"].InnerText.Obj2Dbl();
                             artikel.Lme = el["lme"]?.InnerText ?? "";
                             artikel.Katnr = (el["katnr"].InnerText).Obj2Int();
                             artikel.Ean = el["ean"]?.InnerText ?? "";
-                            artikel.Einzelpreis = (el["ep"].InnerText).Obj2Ddl();
-                            artikel.Preiseinheit = ((el["pe"].InnerText)).Obj2Ddl();
-                            artikel.Gesamtpreis = (el["gp"].InnerText).Obj2Ddl();
+                            artikel.Einzelpreis = (el["ep"].InnerText).Obj2Dbl();
+                            artikel.Preiseinheit = ((el["pe"].InnerText)).Obj2Dbl();
+                            artikel.Gesamtpreis = (el["gp"].InnerText).Obj2Dbl();
 
                             if (el.InnerXml.Contains("<ek>"))
                             {
-                                artikel.EK = el["ek"].InnerText.Obj2Ddl();
+                                artikel.EK = el["ek"].InnerText.Obj2Dbl();
                             }
                         }
                         dbContext.Add(artikel);

@@ -53,7 +53,7 @@ namespace PrisaRo.Modules.Material
 
                 NotifyEdit(Artikel, isNewArticle);
 
-                LocalFile.UpdateArtikelIdForNewlyAddedAtrikel(Artikel.Id);
+                LocalFile.UpdateArtikelIdForNewlyAddedArtikel(Artikel.Id);
 
                 return "";
             }

@@ -369,7 +369,7 @@ namespace PrisaRo.Modules.Material
         }
         private void ShowMengeOverlay()
         {
-            var s = (Tools.Obj2Ddl(Artikel.MengeFormatiert) == 0.0) ? "0" : Artikel.MengeFormatiert;
+            var s = (Tools.Obj2Dbl(Artikel.MengeFormatiert) == 0.0) ? "0" : Artikel.MengeFormatiert;
             Formel = String.IsNullOrEmpty(Artikel.Formel) ? s : Artikel.Formel;
             NotifyPropertyChanged("Formel");
             IsMengeOverlayShown = true;

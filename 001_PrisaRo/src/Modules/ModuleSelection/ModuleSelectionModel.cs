@@ -284,7 +284,7 @@ namespace PrisaRo.Modules.ModuleSelection
                         {
                             LabelId = Tools.Obj2Int(node.Attributes.GetNamedItem("id").InnerText),
                             Name = node["name"].InnerText,
-                            Zuschlag = Tools.Obj2Ddl(node["zuschlag"].InnerText),
+                            Zuschlag = Tools.Obj2Dbl(node["zuschlag"].InnerText),
                             Reihenfolge = Tools.Obj2Int(node["reihenfolge"].InnerText),
                             Mandant = int.Parse(node.Attributes.GetNamedItem("mandant").InnerText),
                             OhneBerechnung = ohneBerechnung,
@@ -375,10 +375,10 @@ namespace PrisaRo.Modules.ModuleSelection
                         item.Name = node["name"].InnerText;
                         item.LME = node["lme"].InnerText;
                         item.Artikeltext = node["artikeltext"].InnerText;
-                        item.Preis = Tools.Obj2Ddl(node["preis"].InnerText);
-                        item.PreisVk = Tools.Obj2Ddl(node["preisvk"].InnerText);
-                        item.AwSk = Tools.Obj2Ddl(node["awsk"].InnerText);
-                        item.AwVk = Tools.Obj2Ddl(node["awvk"].InnerText);
+                        item.Preis = Tools.Obj2Dbl(node["preis"].InnerText);
+                        item.PreisVk = Tools.Obj2Dbl(node["preisvk"].InnerText);
+                        item.AwSk = Tools.Obj2Dbl(node["awsk"].InnerText);
+                        item.AwVk = Tools.Obj2Dbl(node["awvk"].InnerText);
                         XmlNode inrechnungnodes = node.SelectSingleNode("nichtinrechnung");
                         if (inrechnungnodes != null && int.TryParse(inrechnungnodes.InnerText, out int nichtInRechnung))
                         {
@@ -415,7 +415,7 @@ namespace PrisaRo.Modules.ModuleSelection
                             item.KdAuftragId = 0;
                             item.Reihenfolge = Tools.Obj2Int(node["reihenfolge"].InnerText);
                             item.Zeilenart = Tools.Obj2Int(node["zeilentyp"].InnerText);
-                            item.Anzahl = Tools.Obj2Ddl(node["anzahl"].InnerText);
+                            item.Anzahl = Tools.Obj2Dbl(node["anzahl"].InnerText);
                             item.Merkmal = node["merkmal"].InnerText;
                             item.Eingabetext = node["eingabetext"].InnerText;
                             item.OK = node["ok"].InnerText == "1";

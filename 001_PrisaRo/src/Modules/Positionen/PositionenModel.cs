@@ -102,7 +102,7 @@ namespace PrisaRo.Modules.Positionen
 				 double menge = 0;
 				 if (positionXml.SelectSingleNode("menge") != null)
 				 {
-					 menge = Tools.Obj2Ddl(positionXml.SelectSingleNode("menge").InnerText);
+					 menge = Tools.Obj2Dbl(positionXml.SelectSingleNode("menge").InnerText);
 				 }
 
 				 string gp = "";

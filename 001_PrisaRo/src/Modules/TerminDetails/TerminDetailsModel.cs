@@ -201,7 +201,7 @@ namespace PrisaRo.Modules.TerminDetails
                 var beteiligteNode = terminNode.SelectSingleNode("beteiligte");
                 if (beteiligteNode != null)
                 {
-                    this.Termin.BeteiligeMitarbeiterString = beteiligteNode.InnerText;
+                    this.Termin.BeteiligteMitarbeiterString = beteiligteNode.InnerText;
                 }
 
                 var aufgabeNode = terminNode.SelectSingleNode("aufgabe");

@@ -315,7 +315,7 @@ namespace PrisaRo.Modules.KD.NeuerAuftrag
             {
                 NeuerAuftragModel.ObjAdresse = anlageDetailsModel.Anlage.StandortAdr;
                 NeuerAuftragModel.AdrBauSuchwort = anlageDetailsModel.Anlage.StandortAdr.Suchwort;
-                NeuerAuftragModel.RgAdresse = anlageDetailsModel.Anlage.RechnungrAdr;
+                NeuerAuftragModel.RgAdresse = anlageDetailsModel.Anlage.RechnungAdr;
                 NeuerAuftragModel.AnlageName = anlageDetailsModel.Anlage.Hauptnummer;
                 NeuerAuftragModel.Anlage = anlageDetailsModel.Anlage;
                 NeuerAuftragModel.Anlage.Karteikarte = anlageDetailsModel.Anlage.Karteikarte;

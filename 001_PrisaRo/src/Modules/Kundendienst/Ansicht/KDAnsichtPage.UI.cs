@@ -28,7 +28,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
             })
                 inhalt.Children.Add(view);
             // the additional fields (Anrufer, Fremdnummer 1-3) with their names from Grunddaten, each edited by OpenZusatzfeldEditorCommand
-            foreach (var (feld, name) in new[] { ("Anrufer", KDZusatzfelder.AnfruferBezeichner), ("Fremdnummer1", KDZusatzfelder.Fremdnummer1Bezeichner),
+            foreach (var (feld, name) in new[] { ("Anrufer", KDZusatzfelder.AnruferBezeichner), ("Fremdnummer1", KDZusatzfelder.Fremdnummer1Bezeichner),
                 ("Fremdnummer2", KDZusatzfelder.Fremdnummer2Bezeichner), ("Fremdnummer3", KDZusatzfelder.Fremdnummer3Bezeichner) })
                 if (!string.IsNullOrEmpty(name))
                 {

@@ -636,7 +636,7 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
 
             if(field == "Anrufer")
             {
-                bezeichnung = KDZusatzfelder.AnfruferBezeichner;
+                bezeichnung = KDZusatzfelder.AnruferBezeichner;
                 value = Auftrag.Anrufer;
                 propertyname = "Anrufer";
                 maxLength = 30;

@@ -349,14 +349,14 @@ namespace PrisaRo.Modules.Lager.Scan
                         Kurztext = node["Kurztext"].InnerText,
                         Lme = node["LME"].InnerText,
                         Suchwort = node["SW"].InnerText,
-                        Preis = Tools.Obj2Ddl(node["Preis"].InnerText),
+                        Preis = Tools.Obj2Dbl(node["Preis"].InnerText),
                         Ean = node["EAN"].InnerText,
-                        Preiseinheit = Tools.Obj2Ddl(node["PE"].InnerText)
+                        Preiseinheit = Tools.Obj2Dbl(node["PE"].InnerText)
                     };
 
                     if (node.InnerXml.Contains("<EK>"))
                     {
-                        artikel.EK = Tools.Obj2Ddl(node["EK"].InnerText);
+                        artikel.EK = Tools.Obj2Dbl(node["EK"].InnerText);
                     }
 
                     db.DalveliaArtikel.Add(artikel);

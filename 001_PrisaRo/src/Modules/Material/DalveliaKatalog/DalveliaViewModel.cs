@@ -463,12 +463,12 @@ namespace PrisaRo.Modules.Material.DalveliaKatalog
                     dalveliaArt.Kurztext = node["Kurztext"].InnerText;
                     dalveliaArt.Lme = node["LME"].InnerText;
                     dalveliaArt.Suchwort = node["SW"].InnerText;
-                    dalveliaArt.Preis = Tools.Obj2Ddl(node["Preis"].InnerText);
+                    dalveliaArt.Preis = Tools.Obj2Dbl(node["Preis"].InnerText);
                     dalveliaArt.Ean = node["EAN"].InnerText;
-                    dalveliaArt.Preiseinheit = Tools.Obj2Ddl(node["PE"].InnerText);
+                    dalveliaArt.Preiseinheit = Tools.Obj2Dbl(node["PE"].InnerText);
                     if(node.InnerXml.Contains("<EK>"))
                     {
-                        dalveliaArt.EK = Tools.Obj2Ddl(node["EK"].InnerText);
+                        dalveliaArt.EK = Tools.Obj2Dbl(node["EK"].InnerText);
                     }
                     db.DalveliaArtikel.Add(dalveliaArt);
                 }

@@ -162,9 +162,9 @@ namespace PrisaRo.Modules.Material.LabelKatalog
                             Suchwort = xmlArtikel.SelectSingleNode("SW").InnerText,
                             Kurztext = xmlArtikel.SelectSingleNode("Kurztext").InnerText,
                             Lme = xmlArtikel.SelectSingleNode("LME").InnerText,
-                            EK = Tools.Obj2Ddl(xmlArtikel.SelectSingleNode("EK").InnerText),
-                            Preis = Tools.Obj2Ddl(xmlArtikel.SelectSingleNode("Preis").InnerText),
-                            Preiseinheit = Tools.Obj2Ddl(xmlArtikel.SelectSingleNode("PE").InnerText),
+                            EK = Tools.Obj2Dbl(xmlArtikel.SelectSingleNode("EK").InnerText),
+                            Preis = Tools.Obj2Dbl(xmlArtikel.SelectSingleNode("Preis").InnerText),
+                            Preiseinheit = Tools.Obj2Dbl(xmlArtikel.SelectSingleNode("PE").InnerText),
                             Artikelart = (Artikelart)Tools.Obj2Int(xmlArtikel.SelectSingleNode("Artikelart").InnerText),
                             Katalog = xmlArtikel.SelectSingleNode("katalognr").InnerText + " - " + xmlArtikel.SelectSingleNode("Katalogname").InnerText
                         };

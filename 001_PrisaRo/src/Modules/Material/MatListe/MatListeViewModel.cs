@@ -685,9 +685,9 @@ namespace PrisaRo.Modules.Material
                                     art.Suchwort = artNode.SelectSingleNode("SW").InnerText;
                                     art.Kurztext = artNode.SelectSingleNode("Kurztext").InnerText;
                                     art.Lme = artNode.SelectSingleNode("LME").InnerText;
-                                    art.EK = Tools.Obj2Ddl(artNode.SelectSingleNode("EK").InnerText);
-                                    art.Preis = Tools.Obj2Ddl(artNode.SelectSingleNode("Preis").InnerText);
-                                    art.Preiseinheit = Tools.Obj2Ddl(artNode.SelectSingleNode("PE").InnerText);
+                                    art.EK = Tools.Obj2Dbl(artNode.SelectSingleNode("EK").InnerText);
+                                    art.Preis = Tools.Obj2Dbl(artNode.SelectSingleNode("Preis").InnerText);
+                                    art.Preiseinheit = Tools.Obj2Dbl(artNode.SelectSingleNode("PE").InnerText);
                                 }
                             }
                         }

@@ -306,16 +306,16 @@ namespace PrisaRo.Modules.Material.Vorlage
                             xmlDokpos.Artikelart = (Artikelart)Tools.Obj2Int(pos["artikelart"]?.InnerText);
                             if (Tools.Obj2Int(pos["art"].InnerText) == 1)
                             {
-                                xmlDokpos.Menge = Tools.Obj2Ddl(pos["menge"].InnerText);
+                                xmlDokpos.Menge = Tools.Obj2Dbl(pos["menge"].InnerText);
                                 xmlDokpos.Lme = pos["lme"].InnerText;
                                 xmlDokpos.Katnr = Tools.Obj2Int(pos["katnr"].InnerText);
                                 xmlDokpos.Ean = pos["ean"].InnerText;
-                                xmlDokpos.Einzelpreis = Tools.Obj2Ddl(pos["ep"].InnerText);
-                                xmlDokpos.Preiseinheit = Tools.Obj2Ddl(pos["pe"].InnerText);
-                                xmlDokpos.Gesamtpreis = Tools.Obj2Ddl(pos["gp"].InnerText);
+                                xmlDokpos.Einzelpreis = Tools.Obj2Dbl(pos["ep"].InnerText);
+                                xmlDokpos.Preiseinheit = Tools.Obj2Dbl(pos["pe"].InnerText);
+                                xmlDokpos.Gesamtpreis = Tools.Obj2Dbl(pos["gp"].InnerText);
                                 if (pos.InnerXml.Contains("<ek>"))
                                 {
-                                    xmlDokpos.EK = Tools.Obj2Ddl(pos["ek"].InnerText);
+                                    xmlDokpos.EK = Tools.Obj2Dbl(pos["ek"].InnerText);
                                 }
                             }
                             dbContext.MatArtikel.Add(xmlDokpos);
