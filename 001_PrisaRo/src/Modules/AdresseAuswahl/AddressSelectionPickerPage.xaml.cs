@@ -10,13 +10,13 @@ namespace PrisaRo.Modules.AdresseAuswahl
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddressSelectionPickerPage : ModulePage
     {
-        public AddressSelectionPickerPage(string previousPageTitle, List<Adresse> adresses, Action<Adresse> confirmAction, string pageTitle = "Adresswahl")
+        public AddressSelectionPickerPage(string previousPageTitle, List<Adresse> addresses, Action<Adresse> confirmAction, string pageTitle = "Adresswahl")
         {
             InitializeComponent();
 
             #region ViewModel
 
-            BindingContext = new AddressSelectionPickerViewModel(previousPageTitle, adresses, confirmAction, pageTitle);
+            BindingContext = new AddressSelectionPickerViewModel(previousPageTitle, addresses, confirmAction, pageTitle);
 
             #endregion
         }

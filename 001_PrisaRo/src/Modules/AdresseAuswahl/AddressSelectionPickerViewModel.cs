@@ -38,8 +38,8 @@ namespace PrisaRo.Modules.AdresseAuswahl
         }
         private readonly Action<Adresse> ConfirmAction;
 
-        public AddressSelectionPickerViewModel(string previousPageTitle, List<Adresse> adresses, Action<Adresse> confirmAction, string pageTitle) : base(previousPageTitle, pageTitle) {
-            Addresses = adresses;
+        public AddressSelectionPickerViewModel(string previousPageTitle, List<Adresse> addresses, Action<Adresse> confirmAction, string pageTitle) : base(previousPageTitle, pageTitle) {
+            Addresses = addresses;
             NumberOfAddresses = Addresses.Count;
             FilteredAddresses = new ObservableCollection<Adresse>(Addresses);
             NumberOfFilteredAddresses = FilteredAddresses.Count;

@@ -396,8 +396,7 @@ namespace PrisaRo.Modules.AdresseDetails
 
             await UpdateModel(dokumenteModel, dokumenteParameters, async () =>
             {
-                DokumentePage ap = new DokumentePage(dokumenteModel, true);
-                await ModulePage.PushAsync(ap);
+                await ModulePage.PushAsync(new DokumentePage(dokumenteModel, true));
                 return true;
             });
         }
@@ -423,8 +422,7 @@ namespace PrisaRo.Modules.AdresseDetails
 
             await UpdateModel(dokumenteModel, dokumenteParameters, async () =>
             {
-                DokumentePage page = new DokumentePage(dokumenteModel, true);
-                await ModulePage.PushAsync(page);
+                await ModulePage.PushAsync(new DokumentePage(dokumenteModel, true));
                 return true;
             });
         }

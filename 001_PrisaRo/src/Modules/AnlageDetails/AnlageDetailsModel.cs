@@ -407,15 +407,15 @@ namespace PrisaRo.Modules.AnlageDetails
                 if(Anlage.LabelId != 0)
                 {
                     Models.Checkliste checkliste = Models.Checkliste.GetFromDbByAnlage(AnlageDb);
-                    ClVh = checkliste.CheckItemGroups.Count;
-                    if(ClVh <= 0 && isConnected == true)
+                    AnzahlCheckgruppen = checkliste.CheckItemGroups.Count;
+                    if(AnzahlCheckgruppen <= 0 && isConnected == true)
                     {
                         string error = await checkliste.UpdateFromSolrira();
                         if (error != "")
                         {
                             return "Fehler beim Abgleich der Anlagencheckliste: " + error;
                         }
-                        ClVh = checkliste.CheckItemGroups.Count;
+                        AnzahlCheckgruppen = checkliste.CheckItemGroups.Count;
                     }
                 }
             }
@@ -423,7 +423,7 @@ namespace PrisaRo.Modules.AnlageDetails
             return "";
         }
 
-        public int ClVh { get; set; }
+        public int AnzahlCheckgruppen { get; set; }
 
         public void ResetChangeables()
         {

@@ -59,7 +59,7 @@ namespace PrisaRo.Modules.AnlageDetails
             anlageDetailsModel.Zusatz2 = anlage.Zusatz2;
             anlageDetailsModel.Zusatz3 = anlage.Zusatz3;
             PrisaRo.Models.Checkliste checkliste = PrisaRo.Models.Checkliste.GetFromDbByAnlage(anlage);
-            anlageDetailsModel.ClVh = checkliste.CheckItemGroups.Count;
+            anlageDetailsModel.AnzahlCheckgruppen = checkliste.CheckItemGroups.Count;
             await PushAsync(new AnlageDetailsPage(anlageDetailsModel, IsNavigationToAnlageOrGeraeteAllowed), true);
         }
 

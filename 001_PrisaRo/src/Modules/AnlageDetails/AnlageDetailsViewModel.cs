@@ -135,7 +135,7 @@ namespace PrisaRo.Modules.AnlageDetails
         {
             get
             {
-                return AnlageDetailsModel.ClVh > 0;
+                return AnlageDetailsModel.AnzahlCheckgruppen > 0;
             }
         }
 

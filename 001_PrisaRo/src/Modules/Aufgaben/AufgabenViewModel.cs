@@ -65,14 +65,14 @@ namespace PrisaRo.Modules.Aufgaben
             set { _Aufgaben = value; }
         }
 
-        private IEnumerable<Aufgabe> _FilterdAufgaben;
-        public IEnumerable<Aufgabe> FilterdAufgaben
+        private IEnumerable<Aufgabe> _FilteredAufgaben;
+        public IEnumerable<Aufgabe> FilteredAufgaben
         {
-            get { return _FilterdAufgaben; }
+            get { return _FilteredAufgaben; }
             set
             {
-                _FilterdAufgaben = value;
-                NotifyPropertyChanged(nameof(FilterdAufgaben));
+                _FilteredAufgaben = value;
+                NotifyPropertyChanged(nameof(FilteredAufgaben));
             }
 
         }
@@ -295,7 +295,7 @@ namespace PrisaRo.Modules.Aufgaben
         });
 
 
-        public ICommand ShowTeatigkeitenPickerCommand => new Command(() =>
+        public ICommand ShowTaetigkeitenPickerCommand => new Command(() =>
         {
             PickerPage.Show(AufgabenTaetigkeit.AufgabenTaetigkeitList, this.CurrentTaetigkeit.ApiId,
                 result =>
@@ -450,7 +450,7 @@ namespace PrisaRo.Modules.Aufgaben
                     return false;
                 });
             }
-            this.FilterdAufgaben = tmpAufgaben;
+            this.FilteredAufgaben = tmpAufgaben;
         }
 
         public override bool IsHomebuttonVisible()

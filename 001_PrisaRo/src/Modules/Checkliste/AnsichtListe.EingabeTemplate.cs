@@ -48,12 +48,12 @@ namespace PrisaRo.Modules.Checkliste
                 html.Children.Add(spaltenStack);
 
 
-                var seperator = new BoxView();
-                seperator.HeightRequest = 1;
-                seperator.Color = (Color)Application.Current.Resources["SeparatorLineColor"];
-                seperator.Margin = new Thickness(-2, 5, 0, 3);
-                seperator.SetBinding(View.IsVisibleProperty, "Eingabetext", converter: (IValueConverter)Application.Current.Resources["StringNotNullOrEmptyBoolConverter"]);
-                html.Children.Add(seperator);
+                var separator = new BoxView();
+                separator.HeightRequest = 1;
+                separator.Color = (Color)Application.Current.Resources["SeparatorLineColor"];
+                separator.Margin = new Thickness(-2, 5, 0, 3);
+                separator.SetBinding(View.IsVisibleProperty, "Eingabetext", converter: (IValueConverter)Application.Current.Resources["StringNotNullOrEmptyBoolConverter"]);
+                html.Children.Add(separator);
 
 
 

@@ -49,7 +49,7 @@ namespace PrisaRo.Modules.Checkliste
 
 
         #region Commands
-        public ICommand SichbarkeitInaktiveUmschaltenCommand => new Command((obj) =>
+        public ICommand SichtbarkeitInaktiveUmschaltenCommand => new Command((obj) =>
         {
             InactiveItemsAusblenden = !InactiveItemsAusblenden;
 
@@ -69,7 +69,7 @@ namespace PrisaRo.Modules.Checkliste
             await ModulePage.PopAsync();
         }); }
 
-        public bool AchkHatAuftrag => IsKdabschlus && Checkliste.Auftrag != null;
+        public bool AchkHatAuftrag => IsKdAbschluss && Checkliste.Auftrag != null;
 
         public string AbschliessenBezeichnung => "Auftrag abschließen";
 
@@ -395,13 +395,13 @@ namespace PrisaRo.Modules.Checkliste
                     });
             }
         );
-        public bool IsKdabschlus { get; set; }
+        public bool IsKdAbschluss { get; set; }
 
         public bool IsMaterialVisible
         {
             get
             {
-                if (IsKdabschlus)
+                if (IsKdAbschluss)
                 {
                     return false;
                 }
@@ -461,7 +461,7 @@ namespace PrisaRo.Modules.Checkliste
         {
             get
             {
-                if (IsKdabschlus)
+                if (IsKdAbschluss)
                 {
                     return false;
                 }
@@ -596,7 +596,7 @@ namespace PrisaRo.Modules.Checkliste
                         new SidebarContent()
                         {
                             Text = "Inaktive Einträge " + (InactiveItemsAusblenden ? "ein" : "aus") + "blenden",
-                            Command = SichbarkeitInaktiveUmschaltenCommand,
+                            Command = SichtbarkeitInaktiveUmschaltenCommand,
                             Source = "anzeigen.png"
                         }
                     }
@@ -615,7 +615,7 @@ namespace PrisaRo.Modules.Checkliste
 
             FromChecklisten = fromChecklisten;
 
-            IsKdabschlus = checklisteArt == KDCheck.ChecklisteArt.KDABSCHLUSS;
+            IsKdAbschluss = checklisteArt == KDCheck.ChecklisteArt.KDABSCHLUSS;
 
             if (kdCheckObservableCollection != null)
             {
@@ -626,7 +626,7 @@ namespace PrisaRo.Modules.Checkliste
             }
             else
             {
-                if(auftrag != null && IsKdabschlus)
+                if(auftrag != null && IsKdAbschluss)
                 {
                     Models.Checkliste.CopyAbschlussVorlageIfNeeded(auftrag);
                 }
@@ -640,7 +640,7 @@ namespace PrisaRo.Modules.Checkliste
 
             KarteikarteQrCodeZuweisenCommand = new Command(KarteikarteEditViewModel.QrCodeZuweisen);
 
-            IsSidebarButtonIndicatorVisible = !IsKdabschlus && this.Checkliste.CheckItemGroups.Count > 0;
+            IsSidebarButtonIndicatorVisible = !IsKdAbschluss && this.Checkliste.CheckItemGroups.Count > 0;
         }
 
         public async Task<string> UpdateFromSolrira()

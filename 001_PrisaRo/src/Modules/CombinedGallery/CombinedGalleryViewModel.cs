@@ -30,7 +30,7 @@ namespace PrisaRo.Modules.CombinedGallery
         #region MemberVariables
 
 
-        private bool _IsGalleryInitilized;
+        private bool _IsGalleryInitialized;
 
         #endregion
 
@@ -69,10 +69,10 @@ namespace PrisaRo.Modules.CombinedGallery
 
         public bool IsGalleryInitialized
         {
-            get => _IsGalleryInitilized;
+            get => _IsGalleryInitialized;
             set
             {
-                _IsGalleryInitilized = value;
+                _IsGalleryInitialized = value;
                 NotifyPropertyChanged("IsGalleryInitialized");
             }
         }

@@ -80,11 +80,11 @@ namespace PrisaRo.Modules.DokumentDetails
             }
 
             XmlNodeList zusatzNodes = selectedElement.SelectNodes("zusaetze/zusatz");
-            List<Models.Dokument.Zusatz> zusaeztze = new List<Models.Dokument.Zusatz>();
+            List<Models.Dokument.Zusatz> zusaetze = new List<Models.Dokument.Zusatz>();
 
             foreach (XmlNode node in zusatzNodes)
             {
-                zusaeztze.Add(new Models.Dokument.Zusatz()
+                zusaetze.Add(new Models.Dokument.Zusatz()
                 {
                     Key = node.Attributes.GetNamedItem("key").InnerText,
                     Value = node.InnerText
@@ -108,7 +108,7 @@ namespace PrisaRo.Modules.DokumentDetails
                 Anschreibeadresse = schreibAdresse,
                 Anlageadresse = anlageAdresse,
                 Versandadresse = versandAdresse,
-                Zusaetze = zusaeztze,
+                Zusaetze = zusaetze,
                 Anmerkung = selectedElement.SelectSingleNode("anmerk").InnerText,
                 Vorbemerkung = selectedElement.SelectSingleNode("vorbem").InnerText,
                 Nachbemerkung = selectedElement.SelectSingleNode("nachbem").InnerText,

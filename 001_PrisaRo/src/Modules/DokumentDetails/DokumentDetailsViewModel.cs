@@ -28,7 +28,7 @@ namespace PrisaRo.Modules.DokumentDetails
 
         public bool IsAnzeigenVisible => ((DokumentDetailsModel)Model).Dokument.Dateityp != "";
         public bool IsPositionenVisible => DokumentDetailsModel.Dokument.AnzPositionen > 0;
-        public bool IsHineweiseEnabled => DokumentDetailsModel.Dokument.Anmerkung != "" || DokumentDetailsModel.Dokument.Vorbemerkung != "" || DokumentDetailsModel.Dokument.Nachbemerkung != "";
+        public bool IsHinweiseEnabled => DokumentDetailsModel.Dokument.Anmerkung != "" || DokumentDetailsModel.Dokument.Vorbemerkung != "" || DokumentDetailsModel.Dokument.Nachbemerkung != "";
 
         public DokumentDetailsModel DokumentDetailsModel { get; protected set; }
 

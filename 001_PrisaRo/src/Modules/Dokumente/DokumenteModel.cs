@@ -259,14 +259,14 @@ namespace PrisaRo.Modules.Dokumente
                 return fehler;
             }
 
-            XmlNode antwoort = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/doks");
+            XmlNode antwort = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/doks");
 
             if (dokumenteParameters.AbDokumentLabelId == 0)
             {
                 MainThread.BeginInvokeOnMainThread(() => LabelDokumente.Clear());
             }
 
-            if (antwoort == null)
+            if (antwort == null)
             {
                 LabelDokumente.Gesamt = 0;
                 LabelDokumente.NotifyPropertyChanged(nameof(DokumenteListe.Gesamt));
@@ -275,13 +275,13 @@ namespace PrisaRo.Modules.Dokumente
 
             if (dokumenteParameters.AbDokumentLabelId == 0)
             {
-                LabelDokumente.Gesamt = int.Parse(antwoort.Attributes.GetNamedItem("count").InnerText);
+                LabelDokumente.Gesamt = int.Parse(antwort.Attributes.GetNamedItem("count").InnerText);
                 LabelDokumente.NotifyPropertyChanged(nameof(DokumenteListe.Gesamt));
                 DocumentCollector?.UpdateNumberDocuments(LabelDokumente.Gesamt);
             }
 
 
-            foreach (XmlNode xmlDok in antwoort.SelectNodes("dok"))
+            foreach (XmlNode xmlDok in antwort.SelectNodes("dok"))
             {
                 Adresse objektAdresse = new Adresse { LabelId = int.Parse(xmlDok.SelectSingleNode("adrobj").Attributes.GetNamedItem("id").InnerText),
                                                       Suchwort = xmlDok.SelectSingleNode("adrobj").InnerText

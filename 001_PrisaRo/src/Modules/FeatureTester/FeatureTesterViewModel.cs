@@ -356,10 +356,10 @@ namespace PrisaRo.Modules.FeatureTester
 		/// <param name="value">The new value of the feature</param>
 		private void SetFeature(int index, bool value)
 		{
-			var befor = Features.Substring(0, index);
+			var before = Features.Substring(0, index);
 			var current = BoolToString(value);
 			var after = Features.Substring(index + 1);
-			Features = befor + current + after;
+			Features = before + current + after;
 		}
 
 		/// <summary>
@@ -369,10 +369,10 @@ namespace PrisaRo.Modules.FeatureTester
 		/// <param name="value">The new value of the feature</param>
 		private void SetFeatureGlobal(int index, bool value)
 		{
-			var befor = FeaturesGlobal.Substring(0, index);
+			var before = FeaturesGlobal.Substring(0, index);
 			var current = BoolToString(value);
 			var after = FeaturesGlobal.Substring(index + 1);
-			FeaturesGlobal = befor + current + after;
+			FeaturesGlobal = before + current + after;
 		}
 
 		/// <summary>

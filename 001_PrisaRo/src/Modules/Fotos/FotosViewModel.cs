@@ -45,7 +45,7 @@ namespace PrisaRo.Modules.Fotos
         public ICommand SwipeCommand { get; protected set; }
 
         public IAsyncCommand ShowImageInfoCommand { get; protected set; }
-        public IAsyncCommand RotateImageCommnad { get; protected set; }
+        public IAsyncCommand RotateImageCommand { get; protected set; }
 
         private int _Position;
         public int Position
@@ -194,14 +194,14 @@ namespace PrisaRo.Modules.Fotos
             });
         }
 
-        private Thickness _iOSSageArea;
+        private Thickness _iOSSafeArea;
 
         public Thickness iOSSafeArea
         {
-            get => _iOSSageArea;
+            get => _iOSSafeArea;
             set
             {
-                _iOSSageArea = value;
+                _iOSSafeArea = value;
 
                 NotifyPropertyChanged("IsFrameVisible");
                 NotifyPropertyChanged("FrameLayoutBounds");
@@ -395,7 +395,7 @@ namespace PrisaRo.Modules.Fotos
             UploadImageCommand = new Command(UploadImage);
             SwipeCommand = new Command((obj) => Swipe(obj));
             ShowImageInfoCommand = new AsyncCommand(ShowImageInfo);
-            RotateImageCommnad = new AsyncCommand((obj) => RotateImage(obj));
+            RotateImageCommand = new AsyncCommand((obj) => RotateImage(obj));
             PreviousPageTitle = previousPageTitle;
             Images = images;
             ShowHomeButton = showHomeButton;
@@ -575,7 +575,7 @@ namespace PrisaRo.Modules.Fotos
                 Bildfunktionen.Add(new SidebarContent()
                 {
                     Text = "Um 90° nach rechts",
-                    Command = RotateImageCommnad,
+                    Command = RotateImageCommand,
                     CommandParameter = 90,
                     Source = "rotate_right.png"
                 });
@@ -583,7 +583,7 @@ namespace PrisaRo.Modules.Fotos
                 Bildfunktionen.Add(new SidebarContent()
                 {
                     Text = "Um 90° nach links",
-                    Command = RotateImageCommnad,
+                    Command = RotateImageCommand,
                     CommandParameter = -90,
                     Source = "rotate_left.png"
                 });

@@ -232,10 +232,10 @@ namespace PrisaRo.Modules.FotosLegacy
 			// Has local image. No updating needed.
 			if (Images[newPosition].DownloadStatus == FileDownloadStatus.Done) { return string.Empty; }
 
-			return await DowloadFullResolutionOfImage(newPosition);
+			return await DownloadFullResolutionOfImage(newPosition);
 		}
 
-		public async Task<string> DowloadFullResolutionOfImage(int newPosition)
+		public async Task<string> DownloadFullResolutionOfImage(int newPosition)
 		{
 			if (Images[newPosition].DownloadStatus == FileDownloadStatus.Done) { return string.Empty; }
 
@@ -341,7 +341,7 @@ namespace PrisaRo.Modules.FotosLegacy
 			}
 		}
 
-		public LocalFile CreteLocalFileWithNewPath(string newPath, string guid)
+		public LocalFile CreateLocalFileWithNewPath(string newPath, string guid)
 		{
 			var localFile = new LocalFile(newPath);
 			localFile.Guid = guid;
@@ -402,7 +402,7 @@ namespace PrisaRo.Modules.FotosLegacy
 			var newFullFilePath = Path.Combine(LocalFile.GetPicturesDirectoryPath(), filename);
 			File.Move(file.Path, newFullFilePath);
 
-			var newLocalFile = CreteLocalFileWithNewPath(newFullFilePath, guid);
+			var newLocalFile = CreateLocalFileWithNewPath(newFullFilePath, guid);
 			newLocalFile.SaveToDb();
 
 			Images.Add(newLocalFile);
@@ -432,7 +432,7 @@ namespace PrisaRo.Modules.FotosLegacy
 			SwapFoto(e.Bildpfad);
 		}
 
-		public async Task MoveToNextAvailabeImage()
+		public async Task MoveToNextAvailableImage()
 		{
 			if (CurrentPosition + 1 < Images.Count)
 			{
@@ -456,7 +456,7 @@ namespace PrisaRo.Modules.FotosLegacy
 			{
 				var currentImage = Images[CurrentPosition];
 				var removedPosition = CurrentPosition;
-				await MoveToNextAvailabeImage();
+				await MoveToNextAvailableImage();
 				currentImage.Delete();
 				Images.Remove(currentImage);
 				if (CurrentPosition > removedPosition || CurrentPosition == Images.Count) { CurrentPosition--; }
@@ -487,7 +487,7 @@ namespace PrisaRo.Modules.FotosLegacy
 			{
 				var currentImage = Images[CurrentPosition];
 				var removedPosition = CurrentPosition;
-				await MoveToNextAvailabeImage();
+				await MoveToNextAvailableImage();
 				currentImage.Delete();
 				Images.Remove(currentImage);
 

@@ -282,8 +282,8 @@ namespace PrisaRo.Modules.KD
 				return new List<Data.KDStatus>();
 			}
 
-			var statusIndArbeit = stati.FirstOrDefault(s => s.Statusnummer == Data.Statusnummern.InArbeit);
-			if (statusIndArbeit == null)
+			var statusInArbeit = stati.FirstOrDefault(s => s.Statusnummer == Data.Statusnummern.InArbeit);
+			if (statusInArbeit == null)
 			{
 				return new List<Data.KDStatus>();
 			}
@@ -855,9 +855,8 @@ namespace PrisaRo.Modules.KD
 
 					var errorMessages = new List<string>();
 
-					foreach (var oldKdAuftraeg in OutdatedKDAuftraege)
+					foreach (var auftrag in OutdatedKDAuftraege)
 					{
-						var auftrag = oldKdAuftraeg;
 						LoadingIndex++;
 
 						errorMessage = await auftrag.UpdateFromSolrira(true);
@@ -884,9 +883,8 @@ namespace PrisaRo.Modules.KD
 
 					if (WeitereKDAuftraege.Count > 0)
 					{
-						foreach (var weitererAuftrag in WeitereKDAuftraege)
+						foreach (var auftrag in WeitereKDAuftraege)
 						{
-							var auftrag = weitererAuftrag;
 							LoadingIndex++;
 
 							errorMessage = await auftrag.UpdateFromSolrira(true);

@@ -72,7 +72,7 @@ namespace PrisaRo.Modules.KDEdit
             var adrRgLabel = CreateCommandLabel("Auftrag.AdrRg.Suchwort", "OpenAdresseAuswahlCommand");
 
             var monteurLabel = CreateCommandLabel("Auftrag.Monteur.Name", "PickTechnikerCommand");
-            monteurLabel.SetBinding(VisualElement.IsEnabledProperty, "IsTechnicanPickerEnabled");
+            monteurLabel.SetBinding(VisualElement.IsEnabledProperty, "IsTechnicianPickerEnabled");
 
             var auftragtextLabel = CreateCommandLabel("Auftrag.Auftragtext", "OpenArbeitEditorCommand");
 

@@ -12,18 +12,18 @@ namespace PrisaRo.Modules.KDEdit
 {
     public partial class KDEditPage : ModulePage
     {
-        private KDEditPage SearchTreeModulePage;
+        private KDEditPage KDEditModulePage;
 
         private void InitializeComponent()
         {
             var nameScope = NameScope.GetNameScope(this) ?? new NameScope();
             NameScope.SetNameScope(this, nameScope);
-            nameScope.RegisterName("SearchTreeModulePage", this);
+            nameScope.RegisterName("KDEditModulePage", this);
             if (StyleId == null)
             {
-                StyleId = "SearchTreeModulePage";
+                StyleId = "KDEditModulePage";
             }
-            SearchTreeModulePage = this;
+            KDEditModulePage = this;
 
             var objectNotNullBoolConverter = new ObjectNotNullBoolConverter();
             var intGreaterZeroBoolConverter = new IntGreaterZeroBoolConverter();
@@ -256,7 +256,7 @@ namespace PrisaRo.Modules.KDEdit
             monteurLayout.Children.Add(new TileLabel { Text = "Ausführender Mitarbeiter" });
             var monteurButton = new PickerButton();
             monteurButton.SetBinding(TextImageButton.TextProperty, "Auftrag.Monteur.Name");
-            monteurButton.SetBinding(VisualElement.IsEnabledProperty, "IsTechnicanPickerEnabled");
+            monteurButton.SetBinding(VisualElement.IsEnabledProperty, "IsTechnicianPickerEnabled");
             monteurButton.SetBinding(TextImageButton.CommandProperty, "PickTechnikerCommand");
             monteurLayout.Children.Add(monteurButton);
             mainLayout.Children.Add(monteurLayout);

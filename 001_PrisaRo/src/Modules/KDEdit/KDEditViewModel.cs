@@ -48,7 +48,7 @@ namespace PrisaRo.Modules.KDEdit
             }
         }
 
-        public bool IsTechnicanPickerEnabled
+        public bool IsTechnicianPickerEnabled
         {
             get
             { 
@@ -221,7 +221,7 @@ namespace PrisaRo.Modules.KDEdit
 
         private async Task SetInvoiceAddress(Adresse invoiceAddress)
         {
-            PopupPage billingAddressPopup = await ChangeBillingAdress(invoiceAddress);
+            PopupPage billingAddressPopup = await ChangeBillingAddress(invoiceAddress);
             if (billingAddressPopup is not null)
             {
                 Tools.RunOnMainThread(() =>
@@ -473,7 +473,7 @@ namespace PrisaRo.Modules.KDEdit
                         }
                         else if (Auftrag.Termineingrenzung.CalendarMonth is CalendarMonth month)
                         {
-                            dateToShow = new DateTime(month.Jahr, (int)month.Monatszahl, 1);
+                            dateToShow = new DateTime(month.Jahr, month.Monatszahl, 1);
                         }
                         else if (Auftrag.Termineingrenzung.Kalenderwoche is Kalenderwoche week)
                         {
@@ -550,7 +550,7 @@ namespace PrisaRo.Modules.KDEdit
             }
         }
 
-        public ICommand FertigCommnad
+        public ICommand FertigCommand
         {
             get
             {
@@ -758,7 +758,7 @@ namespace PrisaRo.Modules.KDEdit
             }
         }
 
-        public void AssignDefaltStatus()
+        public void AssignDefaultStatus()
         {
             using (SqliteDB db = new SqliteDB())
             {
@@ -819,7 +819,7 @@ namespace PrisaRo.Modules.KDEdit
 
                                     if (deviceProvider.Anlage.RechnungAdr != null)
                                     {
-                                        billingAddressPopup = await ChangeBillingAdress(deviceProvider.Anlage.RechnungAdr);
+                                        billingAddressPopup = await ChangeBillingAddress(deviceProvider.Anlage.RechnungAdr);
                                     }
 
                                     db.SaveChanges();
@@ -868,7 +868,7 @@ namespace PrisaRo.Modules.KDEdit
 
                 if (SelectingRechnungsAdresse)
                 {
-                    var billingAddressPopup = await ChangeBillingAdress(adresse);
+                    var billingAddressPopup = await ChangeBillingAddress(adresse);
                     db.SaveChanges();
 
                     billingAddressPopup?.Show();
@@ -889,11 +889,11 @@ namespace PrisaRo.Modules.KDEdit
 
                     if (adresse.AdrRg.LabelId == 0) // Noch keine Rechnungsadresse ausgewählt
                     {
-                        billingAddressPopup = await ChangeBillingAdress(adresse);
+                        billingAddressPopup = await ChangeBillingAddress(adresse);
                     }
                     else
                     {
-                        billingAddressPopup = await ChangeBillingAdress(adresse.AdrRg);
+                        billingAddressPopup = await ChangeBillingAddress(adresse.AdrRg);
                     }
 
                     db.SaveChanges();
@@ -904,7 +904,7 @@ namespace PrisaRo.Modules.KDEdit
 
         }
 
-        private async Task<PopupPage> ChangeBillingAdress(Adresse newBillingAddress)
+        private async Task<PopupPage> ChangeBillingAddress(Adresse newBillingAddress)
         {
             if (!KundendienstFeatures.ShowOpWarnung.IsSet())
             {

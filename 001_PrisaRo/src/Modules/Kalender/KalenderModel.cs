@@ -76,13 +76,13 @@ namespace PrisaRo.Modules.Kalender
 
             var dateBeforeRequest = Datum;
             var personalBeforeRequest = Personal;
-            string gddig = Datum.Day.ToString().PadLeft(2, '0')
+            string datumText = Datum.Day.ToString().PadLeft(2, '0')
                    + "." + Datum.Month.ToString().PadLeft(2, '0')
                    + "." + Datum.Year.ToString().PadLeft(4, '0');
             IDictionary<string, string> requestParameters = new Dictionary<string, string>
             {
                 ["persnr"] = Personal.LabelId.ToString(),
-                ["datum"] = gddig
+                ["datum"] = datumText
             };
             XmlNodeList resp;
             using (var requestHandler = new HttpHandler())
@@ -153,14 +153,14 @@ namespace PrisaRo.Modules.Kalender
                 appointments.Add(t);
             }
 
-            var calenderDay = CalendarDay.CreateCalendarDayFromAppointments(appointments, RowHeight, RowOffset);
+            var calendarDay = CalendarDay.CreateCalendarDayFromAppointments(appointments, RowHeight, RowOffset);
 
             if (dateBeforeRequest != Datum || personalBeforeRequest != Personal)
             {
                 return ""; // another date was requested while waiting for the response -> don't change anything.
             }
 
-            CalendarDay = calenderDay;
+            CalendarDay = calendarDay;
             NotifyPropertyChanged("CalendarDay");
 
             if (lowestStartTime == null)

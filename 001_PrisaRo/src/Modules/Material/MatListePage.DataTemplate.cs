@@ -39,25 +39,25 @@ namespace PrisaRo.Modules.Material
 
 			grid.Children.Add(lblPosCounter);
 
-			var stackArtikelnr = new StackLayout()
+			var stackMenge = new StackLayout()
 			{
 				Orientation = StackOrientation.Vertical,
 				HorizontalOptions = LayoutOptions.Center
 			};
-			Grid.SetRow(stackArtikelnr, 0);
-			Grid.SetColumn(stackArtikelnr, 1);
+			Grid.SetRow(stackMenge, 0);
+			Grid.SetColumn(stackMenge, 1);
 
-			var lblBelegNummer = new Label
+			var lblMenge = new Label
 			{
 				Text = "Menge",
 				MaxLines = 1,
 				FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Small"),
 			};
-			lblBelegNummer.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
+			lblMenge.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
 
-			stackArtikelnr.Children.Add(lblBelegNummer);
+			stackMenge.Children.Add(lblMenge);
 
-			var lblKdBestellung = new Label
+			var lblGeplant = new Label
 			{
 				Text = "/Geplant",
 				MaxLines = 1,
@@ -65,14 +65,14 @@ namespace PrisaRo.Modules.Material
 				VerticalOptions = LayoutOptions.End,
 
 			};
-			lblKdBestellung.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
+			lblGeplant.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
 
-			lblKdBestellung.SetBinding(Label.IsVisibleProperty,
+			lblGeplant.SetBinding(Label.IsVisibleProperty,
 				new Binding { Path = "IsKdMat" });
 			
-			stackArtikelnr.Children.Add(lblKdBestellung);
+			stackMenge.Children.Add(lblGeplant);
 
-			grid.Children.Add(stackArtikelnr);
+			grid.Children.Add(stackMenge);
 
 			var lblEinheit = new Label()
 			{
@@ -87,18 +87,18 @@ namespace PrisaRo.Modules.Material
 
 			grid.Children.Add(lblEinheit);
 
-			var lblKdAuftrag = new Label()
+			var lblArtikelnr = new Label()
 			{
 				Text = "Artikelnr.",
 				MaxLines = 1,
 				HorizontalOptions = LayoutOptions.Start,
 				FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Small"),
 			};
-			lblKdAuftrag.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
-			Grid.SetRow(lblKdAuftrag, 0);
-			Grid.SetColumn(lblKdAuftrag, 3);
+			lblArtikelnr.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
+			Grid.SetRow(lblArtikelnr, 0);
+			Grid.SetColumn(lblArtikelnr, 3);
 
-			grid.Children.Add(lblKdAuftrag);
+			grid.Children.Add(lblArtikelnr);
 
 			return grid;
 		}

@@ -57,89 +57,89 @@ namespace PrisaRo.Modules.ModuleSelection
             {
                 Feature.ReadFeaturesFromResponse(responseXml, true);
 
-                XmlNode instellung = responseXml.SelectSingleNode("labelmobile/content/AufgabeEmailSenden");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.AufgabeEmailSenden, instellung.InnerText);
+                XmlNode einstellungNode = responseXml.SelectSingleNode("labelmobile/content/AufgabeEmailSenden");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.AufgabeEmailSenden, einstellungNode.InnerText);
                 
                 XmlNode setting = responseXml.SelectSingleNode("labelmobile/content/AufgabeEmailSendenTeam");
                 if (setting != null)
                     Einstellung.Schreiben(Einstellung.Keys.AufgabeTeamEmailSenden, setting.InnerText);
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/AufgabeKeineEigeneEmailSenden");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.AufgabeKeineEigeneEmailSenden, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/AufgabeKeineEigeneEmailSenden");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.AufgabeKeineEigeneEmailSenden, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/AwZeit");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.ArbeitswertInMinuten, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/AwZeit");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.ArbeitswertInMinuten, einstellungNode.InnerText);
 
                 LabelVersion.ReadLabelVersionInformationFromXmlResponse(
                     responseXml.SelectSingleNode("labelmobile/content/solriraversion"), 
                     responseXml.SelectSingleNode("labelmobile/content/solriradatum"));
-                instellung = responseXml.SelectSingleNode("labelmobile/content/anzahlgeraete");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.NumberLoggedInDevices, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/anzahlgeraete");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.NumberLoggedInDevices, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/buchungenmonate");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.Buchungenmonate, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/buchungenmonate");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.Buchungenmonate, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/UnterschriftHinweis");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.UnterschriftHinweis, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/UnterschriftHinweis");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.UnterschriftHinweis, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/Fotodokumentation");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.Fotodokumentationspflicht, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/Fotodokumentation");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.Fotodokumentationspflicht, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_rueckwirkend");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.TageRueckwirkend, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_rueckwirkend");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.TageRueckwirkend, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/maximal_bis_monatsanfang");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.MaximalBisMonatsanfang, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/maximal_bis_monatsanfang");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.MaximalBisMonatsanfang, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/editieren_zulassen");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.EditierenZulassen, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/editieren_zulassen");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.EditierenZulassen, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_im_voraus");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.TageImVoraus, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/tage_im_voraus");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.TageImVoraus, einstellungNode.InnerText);
                 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/zwpruefung");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.ZwPruefung, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/zeitenbuchen/zwpruefung");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.ZwPruefung, einstellungNode.InnerText);
 
                 setting = responseXml.SelectSingleNode("labelmobile/content/MaterialSofortVerbaut");
                 if (setting != null)
                     Einstellung.Schreiben(Einstellung.Keys.MaterialSofortVerbaut, setting.InnerText);
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/KeinMaterialMitMenge0");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.KeinMaterialMitMenge0, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/KeinMaterialMitMenge0");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.KeinMaterialMitMenge0, einstellungNode.InnerText);
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/checkkorr");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.CheckKorrText, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/checkkorr");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.CheckKorrText, einstellungNode.InnerText);
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/AbholidentKeineBestAnlegen");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.AbholidentKeineBestellungAnlegen, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/AbholidentKeineBestAnlegen");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.AbholidentKeineBestellungAnlegen, einstellungNode.InnerText);
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/Marketingnummer");
-                if (instellung != null && int.TryParse(instellung.InnerText, out int marketingnummer) && marketingnummer >= 0)
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/Marketingnummer");
+                if (einstellungNode != null && int.TryParse(einstellungNode.InnerText, out int marketingnummer) && marketingnummer >= 0)
                     Einstellung.Schreiben(Einstellung.Keys.KdMarketingschluesselNummer, marketingnummer.ToString());
 
-                instellung = responseXml.SelectSingleNode("labelmobile/content/KmAusZeitwirtschaft");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaft, instellung.InnerText);
+                einstellungNode = responseXml.SelectSingleNode("labelmobile/content/KmAusZeitwirtschaft");
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaft, einstellungNode.InnerText);
 
-                instellung = 
+                einstellungNode = 
                     responseXml.SelectSingleNode("labelmobile/content/KmAusZeitwirtschaft_NurWennKMInAnlOdAdr");
-                if (instellung != null)
-                    Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaftNurWennKmInAnlOdAdr, instellung.InnerText);
+                if (einstellungNode != null)
+                    Einstellung.Schreiben(Einstellung.Keys.KmAusZeitwirtschaftNurWennKmInAnlOdAdr, einstellungNode.InnerText);
 
                 XmlNodeList monteurNodes = responseXml.SelectNodes("labelmobile/content/personal/pers");
                 if (monteurNodes != null && monteurNodes.Count > 0)

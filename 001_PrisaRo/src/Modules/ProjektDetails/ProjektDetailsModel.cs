@@ -145,9 +145,9 @@ namespace PrisaRo.Modules.ProjektDetails
 				{
 					// 65: off im Projekt
 					// 21: Projekt nicht gefunden
-					int letzesProjektId;
-					int.TryParse(Einstellung.Lesen(PrisaRo.Data.Einstellung.Keys.LetztesProjektLabelId), out letzesProjektId);
-					if (letzesProjektId == projektLabelId)
+					int letztesProjektId;
+					int.TryParse(Einstellung.Lesen(PrisaRo.Data.Einstellung.Keys.LetztesProjektLabelId), out letztesProjektId);
+					if (letztesProjektId == projektLabelId)
 					{
 						Einstellung.Schreiben(PrisaRo.Data.Einstellung.Keys.LetztesProjektLabelId, "0");
 					}

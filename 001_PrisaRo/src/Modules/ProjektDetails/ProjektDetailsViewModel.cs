@@ -189,10 +189,10 @@ namespace PrisaRo.Modules.ProjektDetails
             NavigateBackCommand = ProjektNavigateBackCommand;
             IsSidebarButtonIndicatorVisible = true;
             
-            InitilizeImageCount(projektDetailsModel.NumberFotos);
+            InitializeImageCount(projektDetailsModel.NumberFotos);
         }
 
-        public void InitilizeImageCount(int uploadedNumberOfPhotos)
+        public void InitializeImageCount(int uploadedNumberOfPhotos)
         {
             if (IsNewGalleryFeatureSupported)
             {

@@ -131,8 +131,8 @@ namespace PrisaRo.Modules.Stempeluhr
             {
                 if (modalPages[i] is StempeluhrPopup)
                 {
-                    var stempeluhrPage = (StempeluhrPopup)modalPages[i];
-                    return stempeluhrPage.ViewModel;
+                    var stempeluhrPopup = (StempeluhrPopup)modalPages[i];
+                    return stempeluhrPopup.ViewModel;
                 }
             }
 

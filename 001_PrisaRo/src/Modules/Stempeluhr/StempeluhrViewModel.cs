@@ -20,7 +20,7 @@ namespace PrisaRo.Modules.Stempeluhr
     {
         public const int TimerSeconds = 10;
 
-        int LinkedLabelArt = 0;
+        int LinkedLabelArt = (int)Database.LinkedLabelTypes.Undefiniert;
         int LinkedLabelId = 0;
         public string LinkedSummaryName { get; set; }
         public bool IsSuppressPopupVisible => Feature.Paket != Feature.Pakete.Grund;
@@ -83,20 +83,20 @@ namespace PrisaRo.Modules.Stempeluhr
                 {
                     KDAuftr auftrag = (KDAuftr)labelObject;
                     LinkedLabelId = auftrag.LabelId;
-                    LinkedLabelArt = 1;//KD Auftrag
+                    LinkedLabelArt = (int)Database.LinkedLabelTypes.Auftrag;
                     LinkedSummaryName = auftrag.Auftrnr;
                 }
                 else if (labelObject is Projekt)
                 {
                     Projekt projekt = (Projekt)labelObject;
                     LinkedLabelId = projekt.LabelId;
-                    LinkedLabelArt = 2;//Projekt
+                    LinkedLabelArt = (int)Database.LinkedLabelTypes.Projekt;
                     LinkedSummaryName = projekt.Projektnr;
                 }
                 else
                 {
                     LinkedLabelId = labelObject.LabelId;
-                    LinkedLabelArt = 0;
+                    LinkedLabelArt = (int)Database.LinkedLabelTypes.Undefiniert;
                     LinkedSummaryName = labelObject.ToString();
                 }
             }
@@ -106,14 +106,14 @@ namespace PrisaRo.Modules.Stempeluhr
         public StempeluhrViewModel(string previousPageTitle, KDAuftr auftrag, StempeluhrPopup stempeluhrPopup = null) : base (previousPageTitle, "Stempeluhr")
         {
             LinkedLabelId = auftrag.LabelId;
-            LinkedLabelArt = 1;//KD Auftrag
+            LinkedLabelArt = (int)Database.LinkedLabelTypes.Auftrag;
             LinkedSummaryName = auftrag.Auftrnr;
             InitializeViewModel(stempeluhrPopup);
         }
         public StempeluhrViewModel(string previousPageTitle, Projekt projekt, StempeluhrPopup stempeluhrPopup = null) : base(previousPageTitle, "Stempeluhr")
         {
             LinkedLabelId = projekt.LabelId;
-            LinkedLabelArt = 2;//Projekt
+            LinkedLabelArt = (int)Database.LinkedLabelTypes.Projekt;
             LinkedSummaryName = projekt.Projektnr;
 
             InitializeViewModel(stempeluhrPopup);
@@ -275,9 +275,9 @@ namespace PrisaRo.Modules.Stempeluhr
                                         n.Meldungsart == StampType.ProjektAuftragsarbeit
                                         || n.Meldungsart == StampType.RegiezeitProjektAuftragsarbeit
                                         || n.Meldungsart == StampType.FahrzeitProjektAuftragsarbeit).ToList();
-            if (LinkedLabelArt == 1) //Auftrag
+            if (LinkedLabelArt == (int)Database.LinkedLabelTypes.Auftrag)
                 allKdAndProjectNodes.ForEach(n => n.Name += " (KD " + LinkedSummaryName + ")");
-            else if (LinkedLabelArt == 2) //Projekt
+            else if (LinkedLabelArt == (int)Database.LinkedLabelTypes.Projekt)
                 allKdAndProjectNodes.ForEach(n => n.Name += " (P " + LinkedSummaryName + ")");
 
             //Move Projektauftragsarbeit to the beginning of the list to make them more accessible for the user
@@ -499,16 +499,14 @@ namespace PrisaRo.Modules.Stempeluhr
             }
 
             //Build time report Zeitmeldung from node
-            int auftragId = node.LabelId;
+            int zeitmeldungNodeLabelId = node.LabelId;
             int monteurIdentNr = Personal.AktuelleMonteurIdentNr;
-            int kategory = 0;
-            int durationInMinutes = 0;
+            int linkedLabelId = 0;
+            int linkedLabelType = (int)Database.LinkedLabelTypes.Undefiniert;
             int meldungGuid = Tools.GetTimestampGuid();
-            DateTime datetime = stampTime;
             StampType meldungsart = node.Meldungsart;
-            bool isManipulated = isTimeManipulated;
-            Database.Zeitmeldung zeitmeldung = Database.Zeitmeldung.CreateZeitmeldung(auftragId, monteurIdentNr, kategory, durationInMinutes, meldungGuid, 
-                                                                datetime, default, null, meldungsart, isManipulated, true, UploadStatus.NotTried);
+            Database.Zeitmeldung zeitmeldung = Database.Zeitmeldung.CreateZeitmeldung(zeitmeldungNodeLabelId, monteurIdentNr, linkedLabelId, linkedLabelType, meldungGuid, 
+                                                                stampTime, default, null, meldungsart, isTimeManipulated, true, UploadStatus.NotTried);
             if (zeitmeldung.Meldungsart == StampType.ProjektAuftragsarbeit
                 || zeitmeldung.Meldungsart == StampType.FahrzeitProjektAuftragsarbeit
                 || zeitmeldung.Meldungsart == StampType.RegiezeitProjektAuftragsarbeit)

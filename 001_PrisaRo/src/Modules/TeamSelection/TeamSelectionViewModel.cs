@@ -41,14 +41,14 @@ namespace PrisaRo.Modules.TeamSelection
             {
                 foreach (Personal p in selectedPersonal)
                 {
-                    TeamMember teamMtm = Auswahl.FirstOrDefault(m => m.Personal.LabelId == p.LabelId);
-                    if (teamMtm != null) teamMtm.Checked = true;
+                    TeamMember teamMember = Auswahl.FirstOrDefault(m => m.Personal.LabelId == p.LabelId);
+                    if (teamMember != null) teamMember.Checked = true;
                 }
             } else
             {
                 int hauptmonteurId = int.Parse(Einstellung.Lesen(Einstellung.Keys.Identnr));
-                TeamMember teamMtm = Auswahl.FirstOrDefault(m => m.Personal.LabelId == hauptmonteurId);
-                if (teamMtm != null) teamMtm.Checked = true;
+                TeamMember teamMember = Auswahl.FirstOrDefault(m => m.Personal.LabelId == hauptmonteurId);
+                if (teamMember != null) teamMember.Checked = true;
             }
         }
 

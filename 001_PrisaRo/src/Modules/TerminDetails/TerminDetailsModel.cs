@@ -84,7 +84,7 @@ namespace PrisaRo.Modules.TerminDetails
             Termin termin = new Termin
             {
                 Personal = new Personal(),
-                BelegartLabelId = 100,
+                BelegartLabelId = (int)Models.Termin.BelegartLabelIds.Frei,
                 Datum = date,
             };
 
@@ -92,7 +92,7 @@ namespace PrisaRo.Modules.TerminDetails
             {
                 Termin = termin,
                 EditMode = true,
-                Rights = new Rechte("1111")
+                Rights = new Rechte(Rechte.AllRightsAllowed)
             };
 
 
@@ -119,7 +119,7 @@ namespace PrisaRo.Modules.TerminDetails
 
             TerminDetailsModel model = new TerminDetailsModel(previousPageTitle, personalliste)
             {
-                Rights = new Rechte("1111"),
+                Rights = new Rechte(Rechte.AllRightsAllowed),
                 Termin = termin,
                 AreEditingAndShortcutsEnabled = areEditingAndShortcutsEnabled
             };
@@ -136,17 +136,17 @@ namespace PrisaRo.Modules.TerminDetails
 
 
             RequestHandler.Instance.PrepareRequestXml(HttpHandler.Request.TerminDetails, parameters);
-            var request = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
+            var fehler = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
             var labelmobileserror = RequestHandler.Instance.ResponseXml?.SelectSingleNode("labelmobile/header/error")?.InnerText;
 
-            if (request != "")
+            if (fehler != "")
             {
-                return (request, labelmobileserror);
+                return (fehler, labelmobileserror);
             }
 
 
             int personalLabelId = 0;
-            string tempRights = "0000";
+            string tempRights = Rechte.NoRightsAllowed;
             string projektLabelStr;
             int projektLabelId = 0;
             var terminNode = RequestHandler.Instance.ResponseXml.SelectSingleNode("labelmobile/content/termin");
@@ -250,7 +250,7 @@ namespace PrisaRo.Modules.TerminDetails
                 var terminrechteNode = terminNode.SelectSingleNode("terminrechte");
                 if (terminrechteNode == null || terminrechteNode.InnerText == "")
                 {
-                    tempRights = "1111";
+                    tempRights = Rechte.AllRightsAllowed;
                 }
                 else
                 {
@@ -260,7 +260,7 @@ namespace PrisaRo.Modules.TerminDetails
 
             if (!Feature.KalenderFeatures.ChangeTermineOfOthers.IsSet() && Int32.Parse(Einstellung.Lesen(Einstellung.Keys.Identnr)) != personalLabelId)
             {
-                tempRights = "0000";
+                tempRights = Rechte.NoRightsAllowed;
             }
 
             if (this.AreEditingAndShortcutsEnabled && this.Termin.IsKdTermin)
@@ -269,14 +269,14 @@ namespace PrisaRo.Modules.TerminDetails
                 {
                     if (!Feature.KundendienstFeatures.EditEigeneTermine.IsSet())
                     {
-                        tempRights = "0000";
+                        tempRights = Rechte.NoRightsAllowed;
                     }
                 }
                 else
                 {
                     if (!Feature.KundendienstFeatures.EditFremdeTermine.IsSet())
                     {
-                        tempRights = "0000";
+                        tempRights = Rechte.NoRightsAllowed;
                     }
                 }
             }
@@ -300,9 +300,9 @@ namespace PrisaRo.Modules.TerminDetails
 
 
             RequestHandler.Instance.PrepareRequestXml(HttpHandler.Request.TerminLoeschen, parameters);
-            var request = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
+            var fehler = await RequestHandler.Instance.SendRequestAndValidateResponse(true);
 
-            return request;
+            return fehler;
         }
 
         private void SelectPersonal(int personalLabelId)

@@ -30,7 +30,7 @@ namespace PrisaRo.Modules.TerminDetails
         private KalenderModel KalenderModel { get; set; }
 
         public Personal Personal { get => TerminDetailsModel.Termin.Personal; set { TerminDetailsModel.Termin.Personal = value; NotifyPropertyChanged(nameof(Personal)); } }
-        public bool IsDeletable => TerminDetailsModel.Termin.BelegartLabelId == 100;
+        public bool IsDeletable => TerminDetailsModel.Termin.BelegartLabelId == (int)Models.Termin.BelegartLabelIds.Frei;
 
         public int TextMaxLength => IsDeletable ? 100 : -1;
 

@@ -56,7 +56,7 @@ namespace PrisaRo.Modules.Aufgaben
         public override void OnPush()
         {
             base.OnPush();
-            AufgabenTaetigkeit.InitializeTeatigkeitenFromSolrira();
+            AufgabenTaetigkeit.InitializeTaetigkeitenFromSolrira();
             AufgabenViewModel.GetAufgaben();
         }
 

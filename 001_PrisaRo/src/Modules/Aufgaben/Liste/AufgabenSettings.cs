@@ -64,7 +64,7 @@ namespace PrisaRo.Modules.Aufgaben.Liste
             Name = name;
         }
 
-        public async static Task<string> InitializeTeatigkeitenFromSolrira()
+        public async static Task<string> InitializeTaetigkeitenFromSolrira()
         {
             return await Task.Run(async () =>
             {

@@ -456,17 +456,17 @@ namespace PrisaRo.Modules.Kundendienst.Ansicht
         {
             if(Auftrag.Statusnummer >= Statusnummern.Erledigt)
             {
-                KDStatus statuusHaupt = Auftrag.Status.Hauptstatus;
+                KDStatus hauptstatus = Auftrag.Status.Hauptstatus;
 
-                if(statuusHaupt.Statusnummer == Statusnummern.Erledigt)
+                if(hauptstatus.Statusnummer == Statusnummern.Erledigt)
                     Popup.Show("Der Status von erledigten Aufträgen kann nicht mehr geändert werden.", "", false, "Ok");
-                else if(statuusHaupt.Statusnummer == Statusnummern.Berechnet)
+                else if(hauptstatus.Statusnummer == Statusnummern.Berechnet)
                     Popup.Show("Der Status von berechneten Aufträgen kann nicht mehr geändert werden.", "", false, "Ok");
-                else if(statuusHaupt.Statusnummer == Statusnummern.Storniert)
+                else if(hauptstatus.Statusnummer == Statusnummern.Storniert)
                     Popup.Show("Der Status von stornierten Aufträgen kann nicht mehr geändert werden.", "", false, "Ok");
-                else if(statuusHaupt.Statusnummer == Statusnummern.OhneBerechnung)
+                else if(hauptstatus.Statusnummer == Statusnummern.OhneBerechnung)
                     Popup.Show("Der Status von nicht-berechneten Aufträgen kann nicht mehr geändert werden.", "", false, "Ok");
-                else if(statuusHaupt.Statusnummer == Statusnummern.Projektabrechnung)
+                else if(hauptstatus.Statusnummer == Statusnummern.Projektabrechnung)
                     Popup.Show("Der Status Projektabrechnung kann nicht mehr geändert werden.", "", false, "Ok");
 
                 return;

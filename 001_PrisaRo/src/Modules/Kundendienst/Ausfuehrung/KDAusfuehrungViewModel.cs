@@ -35,7 +35,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
 
         #endregion
 
-        #region Abschlussckeckliste
+        #region Abschlusscheckliste
 
         public bool IsAbschlusschecklisteVisible
         {
@@ -240,8 +240,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
                 return materialDocumentVorlageVormMaterialabschluss.GetArtikel().Count(a => a.Menge > 0).ToString()
                     + " Positionen verbaut";
             }
-            var materialtext = GetMaterialtextGivenUserSideDocumentExists(materialDocumentApp);
-            return materialtext;
+            return GetMaterialtextGivenUserSideDocumentExists(materialDocumentApp);
         }
 
         public string MaterialText
@@ -280,8 +279,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
                     return materialtext;
                 }
 
-                var newMaterialtext = GetMaterialtextGivenUserSideDocumentExists(materialDocumentApp);
-                return newMaterialtext;
+                return GetMaterialtextGivenUserSideDocumentExists(materialDocumentApp);
             }
         }
 
@@ -675,7 +673,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
         
         private void CheckUnusedMaterial(Action continueAction)
         {
-            var message = IsKdMatUnverbautMessage();
+            var message = GetKdMatUnverbautMessage();
             if (message != "")
             {
                 Popup.Show(text: message + " Trotzdem fortfahren?",
@@ -1100,7 +1098,7 @@ namespace PrisaRo.Modules.Kundendienst.Ausfuehrung
             }
         }
 
-        private string IsKdMatUnverbautMessage()
+        private string GetKdMatUnverbautMessage()
         {
             using (var db = new SqliteDB())
             {

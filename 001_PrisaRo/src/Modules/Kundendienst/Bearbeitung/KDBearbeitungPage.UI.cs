@@ -13,7 +13,7 @@ namespace PrisaRo.Modules.Kundendienst.Bearbeitung
                 ("Adresse", nameof(KDBearbeitungViewModel.OpenAdresseAuswahlCommand)), ("Anlage", nameof(KDBearbeitungViewModel.OpenAnlageAuswahlCommand)),
                 ("Monteur", nameof(KDBearbeitungViewModel.ShowPersonalPickerCommand)), ("Kalender", nameof(KDBearbeitungViewModel.ShowCalendarCommand)),
                 ("Termin von", nameof(KDBearbeitungViewModel.ShowTerminVonDatepickerCommand)), ("Termin bis", nameof(KDBearbeitungViewModel.ShowTerminBisDatepickerCommand)),
-                ("Arbeit", nameof(KDBearbeitungViewModel.ChangeAufragstextCommand)), ("Anmerkung", nameof(KDBearbeitungViewModel.ChangeAnmerkungCommand)),
+                ("Arbeit", nameof(KDBearbeitungViewModel.ChangeAuftragstextCommand)), ("Anmerkung", nameof(KDBearbeitungViewModel.ChangeAnmerkungCommand)),
                 ("Fertig", nameof(KDBearbeitungViewModel.FertigCommand))
             })
             {

@@ -229,7 +229,7 @@ namespace PrisaRo.Modules.Kundendienst.Bearbeitung
             
         });
 
-        public ICommand ChangeAufragstextCommand => new Command(() =>
+        public ICommand ChangeAuftragstextCommand => new Command(() =>
         {
             Popup.Show("", "Arbeit", false, "Übernehmen", null, null, "Abbrechen", null, showEntry: true, entryText: Auftrag.Auftragtext, entryAction: result =>
             {

@@ -92,7 +92,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             zeitZeilen.Children.Add(CreateZeitButton("Bis: {0:hh\\:mm}", "Leistung.BisZeit", "IsUhrzeitChecked", "ShowBisZeitTimepickerCommand"));
             zeitZeilen.Children.Add(CreateZeitButton("Pause: {0:hh\\:mm}", "Leistung.Pause", "IsPausePickerShown", "ShowPauseTimepickerCommand"));
             zeitZeilen.Children.Add(CreateZeitButton("Arbeitswerte: {0}", "Leistung.Arbeitswerte", "IsArbeitswertChecked", "ChangeArbeitswerteCommand"));
-            zeitZeilen.Children.Add(CreateZeitButton("In Rechnung: {0:hh\\:mm}", "Leistung.InRechnungZeit", "IsInRechungZeitVisible", "ShowInRechnungZeitTimepickerCommand"));
+            zeitZeilen.Children.Add(CreateZeitButton("In Rechnung: {0:hh\\:mm}", "Leistung.InRechnungZeit", "IsInRechnungZeitVisible", "ShowInRechnungZeitTimepickerCommand"));
             zeitZeilen.Children.Add(CreateZeitButton("Fahrtzeit: {0:hh\\:mm}", "Leistung.FahrtZeit", "IsFahrtZeitVisible", "ShowFahrtZeitTimepickerCommand"));
             zeitZeilen.Children.Add(CreateZeitButton("Fahrtstrecke: {0} km", "Leistung.AnfahrtKm", "FahrtstreckeErfassbar", "ShowAnfahrtKmOverlayCommand"));
             zeitZeilen.Children.Add(CreateZeitButton("Zeit aus Stempeluhr übernehmen", null, "IsInBearbeitung", "ZeitAusStempeluhrUebernehmenCommand"));

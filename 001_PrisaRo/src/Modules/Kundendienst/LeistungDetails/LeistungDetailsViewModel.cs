@@ -605,7 +605,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                         return;
                     }
 
-                    //37684: Die PropertyChanged Werte sollen nicht ausgeführt werden
+                    // Die PropertyChanged Werte sollen nicht ausgeführt werden
                     //       Die Leistung in einmalig in der DB anfassen
 
                     if (Leistung.IsFertig != OriginalLeistung.IsFertig)
@@ -849,7 +849,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                         {
                             db.Attach(Leistung);
                             Leistung.Dauer = result;
-                            if (IsInRechungZeitVisible && _InRechnungZeitManuallySet == false)
+                            if (IsInRechnungZeitVisible && _InRechnungZeitManuallySet == false)
                             {
                                 if (Leistung.Dauer is TimeSpan dauer)
                                 {
@@ -881,7 +881,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                             {
                                 Leistung.BisZeit = result;
                             }
-                            if (IsInRechungZeitVisible && _InRechnungZeitManuallySet == false)
+                            if (IsInRechnungZeitVisible && _InRechnungZeitManuallySet == false)
                             {
                                 if (Leistung.VonZeit is TimeSpan vonZeit && Leistung.BisZeit is TimeSpan bisZeit)
                                 {
@@ -911,7 +911,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                             {
                                 Leistung.VonZeit = result;
                             }
-                            if (IsInRechungZeitVisible && _InRechnungZeitManuallySet == false)
+                            if (IsInRechnungZeitVisible && _InRechnungZeitManuallySet == false)
                             {
                                 if (Leistung.VonZeit is TimeSpan vonZeit && Leistung.BisZeit is TimeSpan bisZeit)
                                 {
@@ -979,7 +979,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                         {
                             db.Attach(Leistung);
                             Leistung.Pause = result;
-                            if (IsInRechungZeitVisible && _InRechnungZeitManuallySet == false)
+                            if (IsInRechnungZeitVisible && _InRechnungZeitManuallySet == false)
                             {
                                 if (Leistung.VonZeit is TimeSpan vonZeit && Leistung.BisZeit is TimeSpan bisZeit)
                                 {
@@ -1266,7 +1266,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             }
         }
 
-        public bool IsInRechungZeitVisible
+        public bool IsInRechnungZeitVisible
         {
             get
             {
@@ -2057,18 +2057,18 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             return (minimalesDatum, maximalesDatum);
         }
 
-        public enum ZeitererfassungCheckResult
+        public enum ZeiterfassungCheckResult
         {
             ZeitNull, ZeitValid,
-            ZeitZero, ZeitNegative, ZeitInvalid, ZeitInplausable,
+            ZeitZero, ZeitNegative, ZeitInvalid, ZeitUnplausibel,
             FotoMissing, FotoMissingButNotNecessary,
         }
 
-        ZeitererfassungCheckResult GetZeiterfassungCheckResult()
+        ZeiterfassungCheckResult GetZeiterfassungCheckResult()
         {
             if (KdFotodokumentationspflicht == "1" && !Leistung.HasFotos() && Leistung.Auftrag != null)
             {
-                return ZeitererfassungCheckResult.FotoMissing;
+                return ZeiterfassungCheckResult.FotoMissing;
             }
             if (IsDauerChecked || IsUhrzeitChecked)
             {
@@ -2077,7 +2077,7 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                 {
                     if (Leistung.Dauer == null)
                     {
-                        return ZeitererfassungCheckResult.ZeitNull;
+                        return ZeiterfassungCheckResult.ZeitNull;
                     }
                     dauer = Leistung.Dauer;
                 }
@@ -2085,11 +2085,11 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                 {
                     if (Leistung.BisZeit == null && Leistung.VonZeit == null)
                     {
-                        return ZeitererfassungCheckResult.ZeitNull;
+                        return ZeiterfassungCheckResult.ZeitNull;
                     }
                     else if (Leistung.BisZeit == null || Leistung.VonZeit == null)
                     {
-                        return ZeitererfassungCheckResult.ZeitInvalid;
+                        return ZeiterfassungCheckResult.ZeitInvalid;
                     }
                     else
                     {
@@ -2109,16 +2109,16 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                 {
                     if (erf_min == 0)
                     {
-                        return ZeitererfassungCheckResult.ZeitZero;
+                        return ZeiterfassungCheckResult.ZeitZero;
                     }
                     else
                     {
-                        return ZeitererfassungCheckResult.ZeitNegative;
+                        return ZeiterfassungCheckResult.ZeitNegative;
                     }
                 }
                 else if (erf_min >= 720) //12h
                 {
-                    return ZeitererfassungCheckResult.ZeitInplausable;
+                    return ZeiterfassungCheckResult.ZeitUnplausibel;
                 }
 
             }
@@ -2126,26 +2126,26 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
             {
                 if (Leistung.Arbeitswerte == null)
                 {
-                    return ZeitererfassungCheckResult.ZeitNull;
+                    return ZeiterfassungCheckResult.ZeitNull;
                 }
                 else if (Leistung.Arbeitswerte <= 0)
                 {
                     if (Leistung.Arbeitswerte == 0)
                     {
-                        return ZeitererfassungCheckResult.ZeitZero;
+                        return ZeiterfassungCheckResult.ZeitZero;
                     }
                     else
                     {
-                        return ZeitererfassungCheckResult.ZeitNegative;
+                        return ZeiterfassungCheckResult.ZeitNegative;
                     }
                 }
             }
 
             if (KdFotodokumentationspflicht == "2" && !Leistung.HasFotos() && Leistung.Auftrag != null)
             {
-                return ZeitererfassungCheckResult.FotoMissingButNotNecessary;
+                return ZeiterfassungCheckResult.FotoMissingButNotNecessary;
             }
-            return ZeitererfassungCheckResult.ZeitValid;
+            return ZeiterfassungCheckResult.ZeitValid;
         }
 
         async void Fertig()
@@ -2192,44 +2192,44 @@ namespace PrisaRo.Modules.Kundendienst.LeistungDetails
                 return;
             }
 
-            ZeitererfassungCheckResult zeiterfassung;
+            ZeiterfassungCheckResult zeiterfassung;
             zeiterfassung = GetZeiterfassungCheckResult();
 
-            if (zeiterfassung == ZeitererfassungCheckResult.ZeitZero)
+            if (zeiterfassung == ZeiterfassungCheckResult.ZeitZero)
             {
                 if (KdFotodokumentationspflicht == "2" && !Leistung.HasFotos())
                 {
-                    zeiterfassung = ZeitererfassungCheckResult.FotoMissingButNotNecessary;
+                    zeiterfassung = ZeiterfassungCheckResult.FotoMissingButNotNecessary;
                 }
             }
 
             switch (zeiterfassung)
             {
-                case ZeitererfassungCheckResult.ZeitNull:
+                case ZeiterfassungCheckResult.ZeitNull:
                     Popup.Show("Sie haben keine Zeit erfasst. Soll die Leistung trotzdem gespeichert werden?", "", false, "Ja", null, async () =>
                     {
                         await SaveLeistungAndLeave();
                     }, "Abbrechen", null);
                     break;
-                case ZeitererfassungCheckResult.ZeitInplausable:
+                case ZeiterfassungCheckResult.ZeitUnplausibel:
                     Popup.Show("Sie haben eine ungewöhnlich große Zeit erfasst. Soll die Leistung trotzdem gespeichert werden?", "", false, "Ja", null, async () =>
                     {
                         await SaveLeistungAndLeave();
                     }, "Abbrechen", null);
                     break;
-                case ZeitererfassungCheckResult.ZeitInvalid:
+                case ZeiterfassungCheckResult.ZeitInvalid:
                     Popup.Show("Ihre erfasste Zeit ist unvollständig. Bitte korrigieren Sie ihre Eingabe.");
                     break;
-                case ZeitererfassungCheckResult.ZeitNegative:
+                case ZeiterfassungCheckResult.ZeitNegative:
                     Popup.Show("Die erfasste Arbeitszeit ist negativ. Bitte korrigieren Sie ihre Eingabe.");
                     break;
-                case ZeitererfassungCheckResult.FotoMissing:
+                case ZeiterfassungCheckResult.FotoMissing:
                     Popup.Show("Diese Leistung kann erst gespeichert werden, wenn Sie mindestens ein Foto erfasst haben.", "Foto fehlt", false, "Unfertig speichern", null, async () =>
                     {
                         await SaveLeistungAndLeave(0);
                     }, "Foto erfassen", () => ShowFotos(), false);
                     break;
-                case ZeitererfassungCheckResult.FotoMissingButNotNecessary:
+                case ZeiterfassungCheckResult.FotoMissingButNotNecessary:
                     Popup.Show("Es sollte zu jeder Leistung mindestens ein Foto erfasst werden.", "Foto fehlt", false, "Ignorieren", null, async () =>
                     {
                         await SaveLeistungAndLeave();

@@ -153,9 +153,9 @@ namespace PrisaRo.Modules.Lager.Scan
 
             if (!match.Success) return null;
 
-            string bezug = match.Groups[1].Value;
+            string katnr = match.Groups[1].Value;
 
-            return new Tuple<string, string>(match.Groups[2].Value, bezug);
+            return new Tuple<string, string>(match.Groups[2].Value, katnr);
         }
 
         public bool IsAuswahllisteShown

@@ -20,16 +20,16 @@ namespace PrisaRo.Modules.Leistung.Arbeitskategorien
 
         void KategorienListviewItemTapped(object sender, ItemTappedEventArgs e)
         {
-	        ArbeitskategorienViewModel.StyledArea selectedHeart = e.Item as ArbeitskategorienViewModel.StyledArea;
+	        ArbeitskategorienViewModel.StyledArea kategorie = e.Item as ArbeitskategorienViewModel.StyledArea;
 
-	        ArbeitskategorienViewModel.SelectCategory(selectedHeart.Arbeitskategorie);
+	        ArbeitskategorienViewModel.SelectCategory(kategorie.Arbeitskategorie);
         }
         
         void BereicheListviewItemTapped(object sender, ItemTappedEventArgs e)
         {
-	        ArbeitskategorienViewModel.StyledArea selectedHeart = e.Item as ArbeitskategorienViewModel.StyledArea;
+	        ArbeitskategorienViewModel.StyledArea bereich = e.Item as ArbeitskategorienViewModel.StyledArea;
 
-	        ArbeitskategorienViewModel.SelectArea(selectedHeart.Arbeitsbereich);
+	        ArbeitskategorienViewModel.SelectArea(bereich.Arbeitsbereich);
         }
     }
 }

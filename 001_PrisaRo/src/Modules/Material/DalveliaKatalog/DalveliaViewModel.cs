@@ -548,7 +548,7 @@ namespace PrisaRo.Modules.Material.DalveliaKatalog
                     {
                         suchErgebnis = suchErgebnis.Where(a => a.Katnr == Katalog.Nummer).ToList(); //Filterung nach Katalog
                     }
-                    ItemObservableCollection<DalveliaLvItem> Treffers = new ItemObservableCollection<DalveliaLvItem>();
+                    ItemObservableCollection<DalveliaLvItem> neueTreffer = new ItemObservableCollection<DalveliaLvItem>();
 
                     if (suchErgebnis != null)
                     {
@@ -563,11 +563,11 @@ namespace PrisaRo.Modules.Material.DalveliaKatalog
                             {
                                 dArt.Katalog += " - " + matchingKatalog.Name;
                             }
-                            Treffers.Add(dArt);
+                            neueTreffer.Add(dArt);
                         }
                     }
                     
-                    Treffer = Treffers;
+                    Treffer = neueTreffer;
 
                     foreach (AuswahlItem item in Auswahl)
                     {

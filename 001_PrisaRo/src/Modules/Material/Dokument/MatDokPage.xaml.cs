@@ -7,9 +7,9 @@ namespace PrisaRo.Modules.Material.Dokument
     public partial class MatDokPage : ModuleTemplate.ModulePage
     {
         public MatDokViewModel ViewModel { get; private set; }
-        public MatDokPage(string previousPageTitle, int projektLabelId, int kdLabelId, int aufgabeId, int sonstigesDokumentId)
+        public MatDokPage(string previousPageTitle, int projektLabelId, int kdLabelId, int aufgabeId, int dokumentId)
         {
-            ViewModel = new MatDokViewModel(previousPageTitle, projektLabelId, kdLabelId, aufgabeId, sonstigesDokumentId);
+            ViewModel = new MatDokViewModel(previousPageTitle, projektLabelId, kdLabelId, aufgabeId, dokumentId);
             BindingContext = ViewModel;
             InitializeComponent();
             NativeBackAllowed = false;

@@ -155,7 +155,7 @@ namespace PrisaRo.Modules.Material.Vorlage
             Grid.SetColumn(artikelnummerLabel, 3);
             columnHeaderGrid.Children.Add(artikelnummerLabel);
 
-            var kategorieLabel = new Label
+            var katnrLabel = new Label
             {
                 Text = "Kat.",
                 MaxLines = 1,
@@ -163,10 +163,10 @@ namespace PrisaRo.Modules.Material.Vorlage
                 Margin = new Thickness(0, 0, 5, 0),
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
             };
-            kategorieLabel.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
-            Grid.SetRow(kategorieLabel, 0);
-            Grid.SetColumn(kategorieLabel, 4);
-            columnHeaderGrid.Children.Add(kategorieLabel);
+            katnrLabel.SetDynamicResource(Label.TextColorProperty, "SelectedItemColor");
+            Grid.SetRow(katnrLabel, 0);
+            Grid.SetColumn(katnrLabel, 4);
+            columnHeaderGrid.Children.Add(katnrLabel);
 
             listStack.Children.Add(columnHeaderGrid);
 

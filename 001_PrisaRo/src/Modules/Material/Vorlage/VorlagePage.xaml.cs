@@ -16,9 +16,9 @@ namespace PrisaRo.Modules.Material.Vorlage
         private VorlageViewModel vorlageViewModel;
         private VorlageModel vorlageModel;
 
-        public VorlagePage(VorlageModel vm)
+        public VorlagePage(VorlageModel vorlageModel)
         {
-            vorlageModel = vm;
+            vorlageModel = vorlageModel;
             vorlageViewModel = new VorlageViewModel(vorlageModel);
             BindingContext = vorlageViewModel;
             InitializeComponent();

@@ -124,7 +124,7 @@ namespace PrisaRo.Modules.Leistung.Arbeitskategorien
                         {
                             Application.Current.Resources.TryGetValue("SelectedItemColor", out object selectedItemColor);
                             Application.Current.Resources.TryGetValue("DefaultBackgroundColor", out object itemBackGround);
-                            var arbeitsbereice = new StyledArea()
+                            var ausgewaehlterBereich = new StyledArea()
                             {
                                 TextColor = (Color)selectedItemColor,
                                 BackgroundColor = (Color)itemBackGround,
@@ -132,8 +132,8 @@ namespace PrisaRo.Modules.Leistung.Arbeitskategorien
                                 FontAttributes = FontAttributes.Bold,
                                 FontSize = 15
                             };
-                                bereiche.Add(arbeitsbereice);
-                            SelectedBereich = arbeitsbereice;                         
+                                bereiche.Add(ausgewaehlterBereich);
+                            SelectedBereich = ausgewaehlterBereich;                         
                         }
                         else
                         {

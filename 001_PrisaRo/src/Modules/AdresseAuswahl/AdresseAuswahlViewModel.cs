@@ -16,7 +16,7 @@ namespace PrisaRo.Modules.AdresseAuswahl
 
         public ICommand SelectAdresseCommand { get; set; }
 
-        public ICommand OpenCreateAddressCommnad
+        public ICommand OpenCreateAddressCommand
         {
             get
             {

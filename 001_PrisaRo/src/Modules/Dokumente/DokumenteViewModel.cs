@@ -85,7 +85,7 @@ namespace PrisaRo.Modules.Dokumente
             SendRequestDokumenteCommand = new Command(SendRequestDokumente);
             ShowDetailsCommand = new Command(ShowDetails);
             DownloadDocumentCommand = new Command(StartDownloadAndShowDocumentIntention);
-            SetObjektadresseCommand = new Command(SetkObjektadresse);
+            SetObjektadresseCommand = new Command(SetObjektadresse);
             SetAnschreibeadresseCommand = new Command(SetAnschreibeadresse);
             ShowLokalesDokumentCommand = new Command(ShowLokalesDokument);
             AddLokalesDokumentCommand = new Command(AddLokalesDokument);
@@ -171,7 +171,7 @@ namespace PrisaRo.Modules.Dokumente
         /// <summary>
         /// Event-Handler für das Ereignis, das ausgeführt wird, wenn das Kommando zum Setzten der Objektadresse ausgeführt wird.
         /// </summary>
-        private async void SetkObjektadresse()
+        private async void SetObjektadresse()
         {
             var parameters = new DokumenteParameters { ObjektAdresseLabelId = DokumenteModel.AdresseLabelId };
             await UpdateModel(parameters);
