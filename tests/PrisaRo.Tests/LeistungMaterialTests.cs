@@ -534,7 +534,7 @@ namespace PrisaRo.Tests
         {
             ZeitmeldungNode node;
             using (var db = new SqliteDB()) node = db.ZeitmeldungNodes.First(n => n.Meldungsart == art);
-            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : 0, Tools.GetTimestampGuid(),
+            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : (int)LinkedLabelTypes.Undefiniert, Tools.GetTimestampGuid(),
                 zeit, zeit, null, art, uploadStatus: UploadStatus.Uploaded));
         }
     }

@@ -628,7 +628,7 @@ namespace Xamarin.Forms
     {
         public static readonly BindableProperty SelectionModeProperty = BP.Make<SelectableItemsView, SelectionMode>(nameof(SelectionMode), SelectionMode.None);
         public static readonly BindableProperty SelectedItemProperty = BP.Make<SelectableItemsView, object>(nameof(SelectedItem), null, BindingMode.TwoWay,
-            changed: (b, o, n) => ((SelectableItemsView)b).OnSelectionChanged(new SelectionChangedEventArgs(o, n)));
+            changed: (b, o, n) => ((SelectableItemsView)b).RaiseSelectionChanged(new SelectionChangedEventArgs(o, n)));
         public static readonly BindableProperty SelectedItemsProperty = BP.Make<SelectableItemsView, IList<object>>(nameof(SelectedItems), null, BindingMode.OneWay,
             changed: (b, o, n) => ((SelectableItemsView)b).SelectedItemsSet((IList<object>)o, (IList<object>)n),
             creator: b => ((SelectableItemsView)b).NewSelection());
@@ -661,7 +661,7 @@ namespace Xamarin.Forms
             var now = SelectedItems?.ToList() ?? new List<object>();
             var prev = _lastSelection;
             _lastSelection = now;
-            OnSelectionChanged(new SelectionChangedEventArgs(prev, now));
+            RaiseSelectionChanged(new SelectionChangedEventArgs(prev, now));
         }
         public void UpdateSelectedItems(IList<object> newSelection)
         {
@@ -670,13 +670,13 @@ namespace Xamarin.Forms
             finally { _updating = false; }
             OnSelectedItemsChanged(null, null);
         }
-        void OnSelectionChanged(SelectionChangedEventArgs args)
+        void RaiseSelectionChanged(SelectionChangedEventArgs args)
         {
             SelectionChanged?.Invoke(this, args);
             Cmd.Run(SelectionChangedCommand, SelectionChangedCommandParameter);
-            OnSelectionChanged2(args);
+            OnSelectionChanged(args);
         }
-        protected virtual void OnSelectionChanged2(SelectionChangedEventArgs args) { }
+        protected virtual void OnSelectionChanged(SelectionChangedEventArgs args) { }
 
         /// <summary>A tap on an item: Single mode selects it, Multiple toggles it in SelectedItems.</summary>
         public void SendItemTapped(object item)

@@ -13,7 +13,7 @@ public class AndroidAutofillEffect : PlatformEffect
     {
         AutofillEffect effect = Element.Effects.FirstOrDefault(e => e is AutofillEffect) as AutofillEffect;
 
-        if (effect == null || (int)Android.OS.Build.VERSION.SdkInt < 26)
+        if (effect == null || Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.O)
         {
             return;
         }
@@ -41,7 +41,7 @@ public class AndroidAutofillEffect : PlatformEffect
 
     protected override void OnDetached()
     {
-        if ((int)Android.OS.Build.VERSION.SdkInt < 26)
+        if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.O)
         {
             return;
         }

@@ -12,7 +12,7 @@ namespace LoginAutofill.Droid
     {
         public void Commit()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
             {
                 var autofillManager = (AutofillManager)Application.Context.GetSystemService(Class.FromType(typeof(AutofillManager)));
                 autofillManager.Commit();

@@ -76,12 +76,12 @@ namespace PrisaRo.Droid
             Forms.Init(this, savedInstanceState);
             ZXing.Net.Mobile.Forms.Android.Platform.Init();
 
-            var dbPath = PrisaRo.Data.FileSystem.LocalDirectory.DataDirectoryPath;
-            var fullPath = Path.Combine(dbPath, "LabelMobile.db");
+            var dataDirectoryPath = PrisaRo.Data.FileSystem.LocalDirectory.DataDirectoryPath;
+            var dbPath = Path.Combine(dataDirectoryPath, "LabelMobile.db");
 
             CrossCurrentActivity.Current.Init(this, savedInstanceState);
 
-            LoadApplication(new PrisaRo.App(fullPath, PhotosPicker.SharedInstance));
+            LoadApplication(new PrisaRo.App(dbPath, PhotosPicker.SharedInstance));
 
             SetAppTheme();
 
@@ -279,7 +279,7 @@ namespace PrisaRo.Droid
     public class PhotosPicker : IPhotosPicker
     {
         public static PhotosPicker SharedInstance = new PhotosPicker();
-        public static int MultiPickerResultCode = 9793;
+        public static int MultiPickerRequestCode = 9793;
         TaskCompletionSource<IList<LocalFile>> mediaPickedTcs;
         private PhotosPicker() { }
         public event EventHandler<LocalFile> OnMediaPicked;
@@ -288,7 +288,7 @@ namespace PrisaRo.Droid
         public void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             ObservableCollection<LocalFile> results = null;
-            if (requestCode == MultiPickerResultCode)
+            if (requestCode == MultiPickerRequestCode)
             {
                 if (resultCode == Result.Ok)
                 {
@@ -421,16 +421,16 @@ namespace PrisaRo.Droid
 
         public async Task<IList<LocalFile>> PickPhotosAsync()
         {
-            return await PickMediaAsync("image/*", "Bilder auswählen", MultiPickerResultCode);
+            return await PickMediaAsync("image/*", "Bilder auswählen", MultiPickerRequestCode);
         }
 
-        async Task<IList<LocalFile>> PickMediaAsync(string type, string title, int resultCode)
+        async Task<IList<LocalFile>> PickMediaAsync(string type, string title, int requestCode)
         {
             mediaPickedTcs = new TaskCompletionSource<IList<LocalFile>>();
             var intent = new Intent(Intent.ActionPick);
             intent.SetType(type);
             intent.PutExtra(Intent.ExtraAllowMultiple, true);
-            CrossCurrentActivity.Current.Activity.StartActivityForResult(Intent.CreateChooser(intent, title), resultCode);
+            CrossCurrentActivity.Current.Activity.StartActivityForResult(Intent.CreateChooser(intent, title), requestCode);
             return await mediaPickedTcs.Task;
         }
     }

@@ -28,7 +28,7 @@ namespace PrisaRo.Droid
 
         private string[] GetCameraPermissionsToRequest()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt < 33)
+            if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.Tiramisu)
             {
                 return new string[]
                 {
@@ -49,7 +49,7 @@ namespace PrisaRo.Droid
 
         private string[] GetGalleryPermissionsToRequest()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt < 33)
+            if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.Tiramisu)
             {
                 return new string[]
                 {
