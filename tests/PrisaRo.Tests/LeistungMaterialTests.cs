@@ -374,7 +374,7 @@ namespace PrisaRo.Tests
             Tippe(phone, "Übernehmen");
             Assert.Contains("TV-12", phone.Show());
 
-            // a special article found in the ERP (the catalogue list comes with the mobile catalogue, issue 19)
+            // a special article found in the ERP (the catalogue list comes with the mobile catalogue)
             using (var db = new SqliteDB()) { db.Kataloge.Add(new Katalog { Nummer = 1, Name = "Haustechnik" }); db.SaveChanges(); }
             Tippe(phone, "Sonderartikel", "Artikel suchen");
             Gib(phone, "Artikelnummer", "HK");
@@ -534,7 +534,7 @@ namespace PrisaRo.Tests
         {
             ZeitmeldungNode node;
             using (var db = new SqliteDB()) node = db.ZeitmeldungNodes.First(n => n.Meldungsart == art);
-            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : 0, Tools.GetTimestampGuid(),
+            AttendanceRecorder.CurrentUser.Stamp(Zeitmeldung.CreateZeitmeldung(node.LabelId, 1, auftrag, auftrag > 0 ? (int)LinkedLabelTypes.Auftrag : (int)LinkedLabelTypes.Undefiniert, Tools.GetTimestampGuid(),
                 zeit, zeit, null, art, uploadStatus: UploadStatus.Uploaded));
         }
     }
