@@ -107,16 +107,19 @@ namespace PrisaRo.Tests
                     phone.Do("toggle " + schalter.Substring(0, schalter.IndexOf(')')));
                 }
 
-                // the save sets the device's copy, before the start screen comes back and asks the server again
+                // the save sets the device's copy; the start screen that comes back asks the server again, held back until it is checked
                 Thread.Sleep(550);
-                Assert.Null(phone.Screen.Act(phone.Number("[Button]"), "tap", null));
-                Assert.False(Feature.AdressenFeatures.AccessAdressen.IsSet());
-                Assert.False(Feature.ProjekteFeatures.AccessProjekte.IsSet());
-                Assert.False(Feature.KundendienstFeatures.ShowAuftraegeOfOthers.IsSet());
-                Assert.False(Feature.KundendienstFeatures.ChangeMitarbeiter.IsSet());   // bit 22, index 21 on the page
-                Assert.True(Feature.AdressenFeatures.ShowAnlagen.IsSet());
-                Assert.True(Feature.KundendienstFeatures.AddAuftrag.IsSet());
-                Assert.True(Feature.CustomFeatures.IsDeveloper.IsSet());
+                lock (typeof(LabelServer.Server).GetField("Lock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Harness.Server))
+                {
+                    Assert.Null(phone.Screen.Act(phone.Number("[Button]"), "tap", null));
+                    Assert.False(Feature.AdressenFeatures.AccessAdressen.IsSet());
+                    Assert.False(Feature.ProjekteFeatures.AccessProjekte.IsSet());
+                    Assert.False(Feature.KundendienstFeatures.ShowAuftraegeOfOthers.IsSet());
+                    Assert.False(Feature.KundendienstFeatures.ChangeMitarbeiter.IsSet());   // bit 22, index 21 on the page
+                    Assert.True(Feature.AdressenFeatures.ShowAnlagen.IsSet());
+                    Assert.True(Feature.KundendienstFeatures.AddAuftrag.IsSet());
+                    Assert.True(Feature.CustomFeatures.IsDeveloper.IsSet());
+                }
                 phone.Settle();
                 Assert.Contains("== ModuleSelectionPage ==", phone.Show());
             });
