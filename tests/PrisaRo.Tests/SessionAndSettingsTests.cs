@@ -208,6 +208,8 @@ namespace PrisaRo.Tests
         {
             var phone = Harness.LoggedIn();
             string key = Einstellung.Lesen(Einstellung.Keys.Authkey);
+            // StampStatusMonitoring uploads the stamps a second after each full minute: the stamp is made clear of that
+            while (DateTime.Now.Second < 5 || DateTime.Now.Second > 45) System.Threading.Thread.Sleep(500);
             AttendanceRecorder.CurrentUser.Stamp(Stempel(2));   // "Arbeit", not yet uploaded
             TapAfterReading(phone, "Einstellungen");
 
