@@ -58,6 +58,18 @@ namespace PrisaRo.Tests
             Assert.Equal("2", (string)session.Attribute("persnr"));
             Assert.Equal(Einstellung.Lesen(Einstellung.Keys.Geraetnr), (string)session.Attribute("geraetnr"));
             Assert.Equal("Erika Technik", Einstellung.Lesen(Einstellung.Keys.Persname));
+            // Olaf takes the phone over, first with a mistyped password: Erika's last project is not kept for him
+            Einstellung.Schreiben(Einstellung.Keys.LetztesProjektLabelId, "2");
+            Einstellung.Schreiben(Einstellung.Keys.Authkey, "");
+            phone = Harness.StartPhone();
+            phone.Do("type " + phone.Number("entry: 2") + " 3");
+            phone.TypeInto("Passwort", "falsch");
+            phone.Tap("Anmelden");
+            Assert.True(MainLoop.RunUntil(() => phone.Show().Contains("Die Identnummer oder das Passwort ist falsch."), TimeSpan.FromSeconds(20)), phone.Show());
+            phone.Do("type " + phone.Number("entry: ******") + " buero");
+            phone.Tap("Anmelden");
+            Assert.Contains("== ModuleSelectionPage ==", phone.Show());
+            Assert.Equal("0", Einstellung.Lesen(Einstellung.Keys.LetztesProjektLabelId));
         }
 
         [Fact]

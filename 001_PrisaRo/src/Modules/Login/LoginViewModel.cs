@@ -142,12 +142,12 @@ namespace PrisaRo.Modules.Login
             }
 
             var monteurChanged = false;
+            var vorherigeMonteurIdentNr = Personal.AktuelleMonteurIdentNr;
 
             if (int.TryParse(_identnr, out int identnr))
             {
                 if (Personal.AktuelleMonteurIdentNr != identnr)
                 {
-                    Personal.AktuelleMonteurIdentNr = identnr;
                     monteurChanged = true;
                 }
             }
@@ -186,6 +186,12 @@ namespace PrisaRo.Modules.Login
                 Einstellung.Schreiben(dictionary);
             }
 
+            // die Anmeldung legt die Zeiterfassung für diesen Monteur an; schlägt sie fehl, gilt wieder der vorherige (sofern es einen gab)
+            if (monteurChanged)
+            {
+                Personal.AktuelleMonteurIdentNr = identnr;
+            }
+
             var parameters = new LoginModel.LoginParameters
             {
                 Kdnr = _kdnr,
@@ -215,6 +221,10 @@ namespace PrisaRo.Modules.Login
             })))
             {
                 Password = "";
+            }
+            else if (monteurChanged && vorherigeMonteurIdentNr > 0)
+            {
+                Personal.AktuelleMonteurIdentNr = vorherigeMonteurIdentNr;
             }
         }
     }
