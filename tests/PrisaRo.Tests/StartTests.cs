@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using PrisaRo.Data;
 using PrisaRo.Data.FileSystem;
 using Xunit;
@@ -23,6 +26,24 @@ namespace PrisaRo.Tests
             Assert.True(File.Exists(Harness.DbPath));
             using (var migration = new Migration())
                 Assert.True(migration.IsMigrated());
+
+            // the back key on the login page asks, and "Ja" ends the app: on the device program, whose process it ends
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "PrisaRo.Device.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["PRISARO_DATA"] = Path.Combine(Harness.Root, "beenden");
+            var output = new StringBuilder();
+            string Gezeigt() { lock (output) return output.ToString(); }
+            using (var device = Process.Start(start))
+            {
+                device.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                device.BeginOutputReadLine();
+                device.StandardInput.WriteLine("back");
+                for (int i = 0; i < 300 && !Gezeigt().Contains("[Ja]"); i++) System.Threading.Thread.Sleep(100);
+                var ja = Gezeigt().Split('\n').Last(l => l.EndsWith("[Ja]")).Trim();
+                device.StandardInput.WriteLine("tap " + ja.Substring(0, ja.IndexOf(')')));
+                bool beendet = device.WaitForExit(20000);
+                if (!beendet) device.Kill();
+                Assert.True(beendet, Gezeigt());
+            }
         }
 
         [Fact]

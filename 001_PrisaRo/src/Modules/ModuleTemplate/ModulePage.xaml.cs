@@ -321,7 +321,7 @@ namespace PrisaRo.Modules.ModuleTemplate
                     "Möchten Sie Label Mobile wirklich beenden?",
                     confirmAction: () => 
                     { 
-                        Process.GetCurrentProcess().CloseMainWindow();
+                        Process.GetCurrentProcess().Kill();
                     }, 
                     confirmText: "Ja", 
                     cancelText: "Nein"
