@@ -58,6 +58,11 @@ namespace PrisaRo.Tests
             Assert.Equal("2", (string)session.Attribute("persnr"));
             Assert.Equal(Einstellung.Lesen(Einstellung.Keys.Geraetnr), (string)session.Attribute("geraetnr"));
             Assert.Equal("Erika Technik", Einstellung.Lesen(Einstellung.Keys.Persname));
+            // the login data kept for sharing files lies encrypted beside the preferences
+            string prefs = string.Concat(Directory.GetFiles(Path.Combine(Harness.AppData, "shared_prefs")).Select(File.ReadAllText));
+            Assert.Contains("\"AuthKey\"", prefs);
+            Assert.DoesNotContain(Einstellung.Lesen(Einstellung.Keys.Authkey), prefs);
+
             // Olaf takes the phone over, first with a mistyped password: Erika's last project is not kept for him
             Einstellung.Schreiben(Einstellung.Keys.LetztesProjektLabelId, "2");
             Einstellung.Schreiben(Einstellung.Keys.Authkey, "");

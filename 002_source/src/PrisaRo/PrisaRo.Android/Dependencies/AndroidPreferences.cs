@@ -4,18 +4,18 @@ using PrisaRo.Dependencies;
 namespace PrisaRo.Droid
 {
     /// <summary>
-    /// Anmeldedaten in den geteilten Einstellungen des Geräts (für das Teilen von Dateien ohne laufende App)
+    /// Anmeldedaten verschlüsselt im sicheren Speicher des Geräts (für das Teilen von Dateien ohne laufende App)
     /// </summary>
     public class AndroidPreferences : IPreferences
     {
         public void SetStringForKey(string value, string key)
         {
-            Xamarin.Essentials.Preferences.Set(key, value ?? "");
+            Xamarin.Essentials.SecureStorage.SetAsync(key, value ?? "");
         }
 
         public void RemovePreference(string key)
         {
-            Xamarin.Essentials.Preferences.Remove(key);
+            Xamarin.Essentials.SecureStorage.Remove(key);
         }
     }
 }
